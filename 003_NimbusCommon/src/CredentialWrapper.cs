@@ -1,0 +1,9 @@
+namespace NimbusCommon {
+public class CredentialWrapper
+{
+    public string username;
+    public string password;
+}
+
+
+}
