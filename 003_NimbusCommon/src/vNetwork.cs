@@ -1,7 +1,9 @@
+using System;
 using System.Collections.Generic;
 
 namespace NimbusCommon
 {
+    [Serializable]
     public class vNetwork
     {
         public string uuid;
