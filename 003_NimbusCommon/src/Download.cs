@@ -7,4 +7,6 @@ namespace NimbusCommon
      ***********************************************************************/
     // Event Handler for Download Events
     public delegate void DownloadEventHandler(object sender, DownloadEventArgs e);
+
+    public class DownloadEventArgs : EventArgs { }
 }

@@ -93,7 +93,14 @@ namespace NimbusCommon
         rawReplicate = 14,
         validateVm = 15,
         rawRestoreToFile = 16,
-        systemHidden = 17
+        systemHidden = 17,
+        // Names the Hyper-V and physical tools read: the first three name the types above,
+        // the last two are kinds of their own.
+        BACKUP = backup,
+        REPLICATE = replicate,
+        QUORUMHYBRIDBACKUP = agentBackup,
+        parallelism = 9,
+        SNAPSHOT = 11,
     }
     /***********************************************
     * PolicyJobType - when scheduling, what to match the 
@@ -117,6 +124,10 @@ namespace NimbusCommon
         OneOh = 1, // Managed-AMB
         TwoOh = 2, // AMB
         ThreeOh = 3, // Visor
+        // Names the licence code reads: XML is the product whose keys the report lists (v3.0);
+        // Two_TwoOh is the 2.x line, from which on enhanced backups come with the licence.
+        XML = ThreeOh,
+        Two_TwoOh = TwoOh,
     }
     /***********************************************
     * The moterhost Target interface will need to 
@@ -166,6 +177,11 @@ namespace NimbusCommon
         vaultComplete = 6,
         purgedOnlyOnsite = -2,
         purgedOnlyOffsite = -3,
+        // GOOD: a freshly saved version; vaultingFailed..vaultingTooBig: vaulting attempts that
+        // stopped, the version staying where it was.
+        GOOD = committed,
+        vaultingFailed = 8,
+        vaultingTooBig = 9,
     }
     /***********************************************
     * these are all the options the visor offers when
@@ -191,6 +207,7 @@ namespace NimbusCommon
         vmActionPurgeOffsite = -1,
         vmActionPurgeOnsite = -2,
         vmActionPurgeAll = -3,
+        NONE = vmActionNone,
     }
     /// <summary>
     /// Bit flags, so several retention levels combine with OR; gfsEmptyMask is zero and tests as no
@@ -255,6 +272,11 @@ namespace NimbusCommon
         marathon,
         marathonBlockedOps,
         physical = 10,
+        // Names the host code reads for the same types.
+        XenServer = xen,
+        HyperV = hyperv,
+        HYPER_V = hyperv,
+        Physical = physical,
     }
     public enum InitialSetupWizardStages
     {
@@ -276,5 +298,38 @@ namespace NimbusCommon
         diskAndMemory = 2, //STM (not persisted in the DB)
         guestFallback = 3, //Kurgan 4.0, a standard VSS(on XP) or quiesced(on 2K3) refused to run because the OS didnt support it, so we fell back to standard or quiesce
         noSnapshot = 9, //agent backup, it doesnt require a snapshot - AMB only
+        ENHANCED_QHB = 4, // Q-Hybrid backup that falls back to an enhanced (snapshot) backup
+    }
+    /***********************************************
+     * Job status and stage - where a job stands,
+     * stored with each job
+     **********************************************/
+    public enum JobStatus
+    {
+        pending = 0,
+        paused = 1,
+        active = 2,
+        activeWithErrors = 3,
+        errored = 4,
+        cancelled = 5,
+        complete = 6,
+        failed = 7,
+    }
+    public enum JobStage
+    {
+        jobStageInitial = 0,
+        jobStageMunging = 1,
+        jobStageVaulting = 2,
+        jobStageVaultComplete = 3,
+        jobStageFinished = 4,
+    }
+    /***********************************************
+     * ReplicationType - how a replication copies:
+     * block by block, or through a Q-Hybrid cache
+     **********************************************/
+    public enum ReplicationType
+    {
+        BlockLevel = 0,
+        QHB_REP = 1,
     }
 }

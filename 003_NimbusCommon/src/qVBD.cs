@@ -6,6 +6,9 @@ namespace NimbusCommon
     [Serializable()]
     public class qVBD : ISerializable 
     {
+        /// <summary>Kind of virtual drive, stored as "devicetype"; kept inside qVBD so it does not hide System.IO.DriveType.</summary>
+        public enum DriveType { disk = 0 }
+
         public string name;
         public string description;
         public string uuid;

@@ -335,13 +335,13 @@ namespace NimbusCommon.Physical
             //See if we have a leftover installation of QHybridBackup on the remote system, this
             //can happen in the edge case that we're pointed at a QSIWin that's running in interactive mode and the operator
             //restarted the QSI machine.
-            string remoteVSSBin = puter.QuadricSoftwareRemoteAdminShare + "\\QHBVss.exe";
+            string remoteVSSBin = puter.BrinodorSoftwareRemoteAdminShare + "\\QHBVss.exe";
             string breaker = "";
             if (File.Exists(remoteVSSBin))
             {
                 if (!deleteFile(remoteVSSBin, 5))
                 {
-                    breaker = puter.QuadricSoftwareRemoteAdminShare + "\\VssBreaker";
+                    breaker = puter.BrinodorSoftwareRemoteAdminShare + "\\VssBreaker";
                     makeBreakerFile(breaker);
                     if (waitForBreakerFile(5, breaker, "QHBVss.exe"))
                     {
@@ -352,12 +352,12 @@ namespace NimbusCommon.Physical
                 }
             }
 
-            string remoteMungerBin = puter.QuadricSoftwareRemoteAdminShare + "\\QSRC.exe";
+            string remoteMungerBin = puter.BrinodorSoftwareRemoteAdminShare + "\\QSRC.exe";
             if (File.Exists(remoteMungerBin))
             {
                 if (!deleteFile(remoteMungerBin, 5))
                 {
-                    breaker = puter.QuadricSoftwareRemoteAdminShare + "\\repbreaker";
+                    breaker = puter.BrinodorSoftwareRemoteAdminShare + "\\repbreaker";
                     makeBreakerFile(breaker);
                     if (waitForBreakerFile(5, breaker, "QSRC.exe"))
                     {
@@ -368,7 +368,7 @@ namespace NimbusCommon.Physical
                 }
             }
 
-            string remoteQSBin = puter.QuadricSoftwareRemoteAdminShare + "\\QHybridAgent.exe";
+            string remoteQSBin = puter.BrinodorSoftwareRemoteAdminShare + "\\QHybridAgent.exe";
             if (File.Exists(remoteQSBin))
             {
                 deleteFile(remoteQSBin, 20);
@@ -482,8 +482,8 @@ namespace NimbusCommon.Physical
             string args = " -s " + vols + " -t " + opt.vssTimeoutSec + " -m QHybridAgent.exe";
             string vssExe = opt.localBinaryBasePath + getBinaryForSystem(puter);
             CopyAndExecuteRemoteProcess snapper = new CopyAndExecuteRemoteProcess(puter, args, new TimeSpan(90, 10, 0), vssExe, "QHBVss.exe");
-            string datFile = puter.QuadricSoftwareRemoteAdminShare + "\\vssTool.dat";
-            string resFile = puter.QuadricSoftwareRemoteAdminShare + "\\VSSTool.result";
+            string datFile = puter.BrinodorSoftwareRemoteAdminShare + "\\vssTool.dat";
+            string resFile = puter.BrinodorSoftwareRemoteAdminShare + "\\VSSTool.result";
             runVssSnap(snapper);
 
             int timeout = 90;
@@ -678,7 +678,7 @@ namespace NimbusCommon.Physical
         {
             eid = 0;
             Thread.Sleep(1000);           // give the main thread a chance to make the dat file
-            string progFile = puter.QuadricSoftwareRemoteAdminShare + "\\job." + jobID + "." + device;
+            string progFile = puter.BrinodorSoftwareRemoteAdminShare + "\\job." + jobID + "." + device;
             try
             {
                 baseMsg += "Progress: ";
@@ -720,13 +720,13 @@ namespace NimbusCommon.Physical
 
         public void cleanRemoteShare(Computer puter)
         {
-            if (!Directory.Exists(puter.QuadricSoftwareRemoteAdminShare))
+            if (!Directory.Exists(puter.BrinodorSoftwareRemoteAdminShare))
             {
-                Directory.CreateDirectory(puter.QuadricSoftwareRemoteAdminShare);
+                Directory.CreateDirectory(puter.BrinodorSoftwareRemoteAdminShare);
                 return;
             }
 
-            string[] files = Directory.GetFiles(puter.QuadricSoftwareRemoteAdminShare);
+            string[] files = Directory.GetFiles(puter.BrinodorSoftwareRemoteAdminShare);
             foreach (string f in files)
             {
                 try
@@ -734,7 +734,7 @@ namespace NimbusCommon.Physical
                     FileInfo fi = new FileInfo(f);
                     if (fi.Extension.ToLower().Equals(".log"))
                     {
-                        string logsFolder = puter.QuadricSoftwareRemoteAdminShare + "\\logs";
+                        string logsFolder = puter.BrinodorSoftwareRemoteAdminShare + "\\logs";
                         if (!Directory.Exists(logsFolder))
                             Directory.CreateDirectory(logsFolder);
 
@@ -907,7 +907,7 @@ namespace NimbusCommon.Physical
                 CopyAndExecuteRemoteProcess process = new CopyAndExecuteRemoteProcess(puter, cmd, new TimeSpan(90, 10, 0), opt.localMungerPath, "QHybridAgent.exe");
                 process.execute(true);
 
-                string progResFile = puter.QuadricSoftwareRemoteAdminShare + "\\result." + virtualDiskNum;
+                string progResFile = puter.BrinodorSoftwareRemoteAdminShare + "\\result." + virtualDiskNum;
                 vhdInProgress = false;
                 mungeProgressThread.Join(5000);
 
@@ -930,7 +930,7 @@ namespace NimbusCommon.Physical
 
                 //The QHybridAgent.exe file can still be held open for a moment after the agent exits,
                 //so retry removing it for a while.
-                string remoteVSSBin = puter.QuadricSoftwareRemoteAdminShare + "\\QHybridAgent.exe";
+                string remoteVSSBin = puter.BrinodorSoftwareRemoteAdminShare + "\\QHybridAgent.exe";
                 int to = 20;
                 while (File.Exists(remoteVSSBin))
                 {
@@ -1070,7 +1070,7 @@ namespace NimbusCommon.Physical
                 CopyAndExecuteRemoteProcess process = new CopyAndExecuteRemoteProcess(puter, cmd, new TimeSpan(90, 10, 0), opt.localMungerPath, "QHybridAgent.exe");
                 process.execute(true);
 
-                string progResFile = puter.QuadricSoftwareRemoteAdminShare + "\\result." + volNum;
+                string progResFile = puter.BrinodorSoftwareRemoteAdminShare + "\\result." + volNum;
                 phys_InProgress = false;
                 mungeProgressThread.Join(5000);
 
@@ -1146,9 +1146,9 @@ namespace NimbusCommon.Physical
                 }
                 cmd += " -x";
 
-                string progResFile = puter.QuadricSoftwareRemoteAdminShare + "\\result." + opt.diskPosition;
+                string progResFile = puter.BrinodorSoftwareRemoteAdminShare + "\\result." + opt.diskPosition;
 
-                string remoteBin = puter.QuadricSoftwareRemoteAdminShare + "\\QHybridAgent.exe";
+                string remoteBin = puter.BrinodorSoftwareRemoteAdminShare + "\\QHybridAgent.exe";
                 if (File.Exists(remoteBin))
                 {
                     deleteFile(remoteBin, 20);
@@ -1299,14 +1299,14 @@ namespace NimbusCommon.Physical
         /// <param name="puter"></param>
         private void createScriptDirs(Computer puter)
         {
-            if (!Directory.Exists(puter.QuadricSoftwareRemoteAdminShare + "UserScripts\\"))
-                Directory.CreateDirectory(puter.QuadricSoftwareRemoteAdminShare + "UserScripts\\");
-            if (!Directory.Exists(puter.QuadricSoftwareRemoteUserPreScriptShare))
-                Directory.CreateDirectory(puter.QuadricSoftwareRemoteUserPreScriptShare);
-            if (!Directory.Exists(puter.QuadricSoftwareRemoteUserPostScriptShare))
-                Directory.CreateDirectory(puter.QuadricSoftwareRemoteUserPostScriptShare);
-            if (!Directory.Exists(puter.QuadricSoftwareRemoteUserPostAlwaysScriptShare))
-                Directory.CreateDirectory(puter.QuadricSoftwareRemoteUserPostAlwaysScriptShare);
+            if (!Directory.Exists(puter.BrinodorSoftwareRemoteAdminShare + "UserScripts\\"))
+                Directory.CreateDirectory(puter.BrinodorSoftwareRemoteAdminShare + "UserScripts\\");
+            if (!Directory.Exists(puter.BrinodorSoftwareRemoteUserPreScriptShare))
+                Directory.CreateDirectory(puter.BrinodorSoftwareRemoteUserPreScriptShare);
+            if (!Directory.Exists(puter.BrinodorSoftwareRemoteUserPostScriptShare))
+                Directory.CreateDirectory(puter.BrinodorSoftwareRemoteUserPostScriptShare);
+            if (!Directory.Exists(puter.BrinodorSoftwareRemoteUserPostAlwaysScriptShare))
+                Directory.CreateDirectory(puter.BrinodorSoftwareRemoteUserPostAlwaysScriptShare);
         }
 
         /// <summary>
@@ -1317,19 +1317,19 @@ namespace NimbusCommon.Physical
         /// <param name="type">0 for pre, 1 for post, 2 for post (final)</param>
         private void executeRemoteScripts(Computer puter, int jobID, int type)
         {
-            string scriptLocal = puter.QuadricSoftwareRemoteUserPreScriptShare;
-            string scriptRemote = puter.QuadricSoftwareRemoteUserPreScriptPath;
+            string scriptLocal = puter.BrinodorSoftwareRemoteUserPreScriptShare;
+            string scriptRemote = puter.BrinodorSoftwareRemoteUserPreScriptPath;
             string preOrPost = "Pre-script";
             if (type == 1)
             {
-                scriptLocal = puter.QuadricSoftwareRemoteUserPostScriptShare;
-                scriptRemote = puter.QuadricSoftwareRemoteUserPostScriptPath;
+                scriptLocal = puter.BrinodorSoftwareRemoteUserPostScriptShare;
+                scriptRemote = puter.BrinodorSoftwareRemoteUserPostScriptPath;
                 preOrPost = "Post-script";
             }
             else if (type == 2)
             {
-                scriptLocal = puter.QuadricSoftwareRemoteUserPostAlwaysScriptShare;
-                scriptRemote = puter.QuadricSoftwareRemoteUserPostAlwaysScriptPath;
+                scriptLocal = puter.BrinodorSoftwareRemoteUserPostAlwaysScriptShare;
+                scriptRemote = puter.BrinodorSoftwareRemoteUserPostAlwaysScriptPath;
                 preOrPost = "Post-script (final)";
             }
 
@@ -1441,7 +1441,7 @@ namespace NimbusCommon.Physical
                 CopyAndExecuteRemoteProcess process = new CopyAndExecuteRemoteProcess(puter, cmd, new TimeSpan(90, 10, 0), localMungerPath, "QHybridAgent.exe");
                 process.execute(true);
 
-                string progResFile = puter.QuadricSoftwareRemoteAdminShare + "\\result." + opt.diskPosition;
+                string progResFile = puter.BrinodorSoftwareRemoteAdminShare + "\\result." + opt.diskPosition;
                 vhdInProgress = false;
                 mungeProgressThread.Join(5000);
 
@@ -1475,7 +1475,7 @@ namespace NimbusCommon.Physical
         {
             string baseDir = InternalsManager.getBasePath() + "\\bin\\";
             string localMungerPath = baseDir + "munger.exe";
-            string hclFile = puter.QuadricSoftwareRemoteAdminShare + opt.diskPosition + ".hcl";
+            string hclFile = puter.BrinodorSoftwareRemoteAdminShare + opt.diskPosition + ".hcl";
 
             if (File.Exists(hclFile))
                 File.Delete(hclFile);
@@ -1597,7 +1597,7 @@ namespace NimbusCommon.Physical
                 //Performs the breaker write in the nbd server to shut it down remotely
                 if (nbdProc != null)
                 {
-                    System.IO.StreamWriter clientnbdbreaker = new System.IO.StreamWriter(puter.QuadricSoftwareRemoteAdminShare + "\\qsnbdbreaker");
+                    System.IO.StreamWriter clientnbdbreaker = new System.IO.StreamWriter(puter.BrinodorSoftwareRemoteAdminShare + "\\qsnbdbreaker");
                     clientnbdbreaker.WriteLine("Wakey wakey, eggs and bacey");
                     clientnbdbreaker.Close();
                     nbdProc.cancelProcess();
@@ -1845,8 +1845,8 @@ namespace NimbusCommon.Physical
         /// <param name="puter"></param>
         public void breakJob(Computer puter, int notifyVSSWriters)
         {
-            string breakerFile = puter.QuadricSoftwareRemoteAdminShare + "\\VssBreaker";
-            string breakerTmpFile = puter.QuadricSoftwareRemoteAdminShare + "\\VssBreaker.tmp";
+            string breakerFile = puter.BrinodorSoftwareRemoteAdminShare + "\\VssBreaker";
+            string breakerTmpFile = puter.BrinodorSoftwareRemoteAdminShare + "\\VssBreaker.tmp";
             
             try
             {
@@ -1943,9 +1943,9 @@ namespace NimbusCommon.Physical
             string localCacheBinary = baseDir + "repbreaker";
             string localResFile = baseDir + "result.0";
 
-            string nbdBreaker = puter.QuadricSoftwareRemoteAdminShare + "qsnbdbreaker";
-            string remoteRes = puter.QuadricSoftwareRemoteAdminShare + "\\job.0.0";
-            string remoteBin = puter.QuadricSoftwareRemoteAdminShare + "QSRepServer.exe";
+            string nbdBreaker = puter.BrinodorSoftwareRemoteAdminShare + "qsnbdbreaker";
+            string remoteRes = puter.BrinodorSoftwareRemoteAdminShare + "\\job.0.0";
+            string remoteBin = puter.BrinodorSoftwareRemoteAdminShare + "QSRepServer.exe";
             //stale files the replication process leaves behind
             if (File.Exists(localHCL))
                 File.Delete(localHCL);

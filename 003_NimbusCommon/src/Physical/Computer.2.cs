@@ -4,11 +4,10 @@ using System.Management;
 using System.Threading;
 using System.ServiceProcess;
 using System.IO;
-using Win32;
 
 namespace NimbusCommon.Physical
 {
-    public class Computer
+    public partial class Computer
 	{
         
         public Computer()
@@ -129,7 +128,7 @@ namespace NimbusCommon.Physical
 		if (!File.Exists(gfile))
 		{
 		StreamWriter sw = new StreamWriter(gfile);
-		Guid g = Guid.NewGuid();
+		Guid g = System.Guid.NewGuid();
 		sw.WriteLine(g.ToString());
 		sw.Close();
 		File.SetAttributes(gfile,FileAttributes.ReadOnly | FileAttributes.Hidden);

@@ -171,7 +171,7 @@ namespace NimbusCommon.Physical
 
         private void startRepClientRemote(Computer puter, mungeOptions opt)
         {
-            m_remoteAdminSharePath = puter.WelriMexRemoteAdminShare;
+            m_remoteAdminSharePath = puter.BrinodorSoftwareRemoteAdminShare;
 
             // The flag is set to true before any work starts, so a caller that reads it while the
             // thread is still running, or after an exception, sees a failure.

@@ -5,7 +5,7 @@ namespace Visor
 {
     public class PhysicalTool : NimbusCommon.VisorInterface
     {
-        NimbusCommon.VisorOptions m_vo = null;
+        NimbusCommon.VisorOptions m_vo;
 
         public NimbusCommon.NativeImpl native = null;
         public NimbusCommon.Job j = null;
