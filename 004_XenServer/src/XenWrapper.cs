@@ -10,7 +10,7 @@ namespace XenServer
     /// storage repositories, networks and VMs mapped onto the NimbusCommon model. Every call
     /// answered with a failure throws with the error it names.
     /// </summary>
-    public class XenWrapper
+    public class XenWrapper : TargetManager
     {
         private XenRpc m_rpc;
         private string m_session;
@@ -241,7 +241,7 @@ namespace XenServer
             Dictionary<string, object> software = (Dictionary<string, object>)r["software_version"];
             Dictionary<string, object> metrics = records("host_metrics");
 
-            host.Type = VirtType.xen;
+            host.Type = VirtType.XenServer;
             host.UUID = (string)r["uuid"];
             host.PoolID = (string)pool["uuid"];
             host.isMaster = (string)pool["master"] == reference;
@@ -334,7 +334,7 @@ namespace XenServer
                 VMInfo vm = new VMInfo((string)r["name_label"], (string)field(hosts, on, "name_label"));
                 vm.Guid = (string)r["uuid"];
                 vm.PoolID = (string)pool["uuid"];
-                vm.virtType = VirtType.xen;
+                vm.virtType = VirtType.XenServer;
                 VMState state;
                 vm.State = Enum.TryParse((string)r["power_state"], out state) ? state : VMState.unknown;
                 vm.Memory = long.Parse((string)r["memory_static_max"]);

@@ -18,7 +18,7 @@ namespace Tests.XenServer
 
         private HostServer master(string password, int port)
         {
-            HostServer h = new HostServer(1, "127.0.0.1", "root", password, VirtType.xen, true);
+            HostServer h = new HostServer(1, "127.0.0.1", "root", password, VirtType.XenServer, true);
             h.Port = port;
             return h;
         }
@@ -35,7 +35,7 @@ namespace Tests.XenServer
             HostServer a = hosts[0];
             Assert.Equal("a1f0c3d2-6e4b-4f1a-8c9d-0b1e2f3a4b5c", a.UUID);
             Assert.Equal("5e4c1c7a-0b6d-4d7e-9a51-3f2a8c0d1e01", a.PoolID);
-            Assert.Equal(VirtType.xen, a.Type);
+            Assert.Equal(VirtType.XenServer, a.Type);
             Assert.Equal("XenServer 6.2.0", a.SoftwareInfo);
             Assert.Equal(2, a.socketNum);
             Assert.Equal(8, a.CpuNum);
