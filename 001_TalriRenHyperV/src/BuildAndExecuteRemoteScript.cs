@@ -32,7 +32,8 @@ namespace TalriRen.HyperV
             base(host.Computer, commandLineArguments, maxWaitTime)
         {
             ScriptValue = localScriptContents;
-            // The command-line arguments also become the remote executable path.
+            // The command-line arguments name the remote program; PreRemoteExecution gives it the
+            // script as its arguments.
             RemoteExecutablePath = commandLineArguments;
             m_subDir = subDirectory;
         }
@@ -43,7 +44,7 @@ namespace TalriRen.HyperV
             string targetBasename = Globals.NewGuidString() + ".txt";
             // The subdirectory must already exist on the share, because the StreamWriter does not
             // create folders.
-            m_targetFile = base.Computer.WelriMexRemoteAdminShare + @"\" + m_subDir + @"\" + targetBasename;
+            m_targetFile = base.Computer.BrinodorSoftwareRemoteAdminShare + @"\" + m_subDir + @"\" + targetBasename;
             try
             {
                 using (StreamWriter stream = new StreamWriter(m_targetFile))
@@ -55,6 +56,9 @@ namespace TalriRen.HyperV
             {
                 throw new Exception("Could Not create remote script", e);
             }
+            // The program reads the script (/s, as diskshadow and diskpart take it) from its path
+            // on the host.
+            Arguments = "/s \"" + base.Computer.BrinodorSoftwareRemoteAdminPath + m_subDir + @"\" + targetBasename + "\"";
         }
 
         protected override void PostRemoteExecution()

@@ -764,9 +764,9 @@ namespace TalriRen.HyperV
                 vmHost.host.Computer.testConnections();
 
                 // in case the path is not there
-                if (!System.IO.Directory.Exists(vmHost.host.Computer.WelriMexRemoteAdminShare))
+                if (!System.IO.Directory.Exists(vmHost.host.Computer.BrinodorSoftwareRemoteAdminShare))
                 {
-                    System.IO.Directory.CreateDirectory(vmHost.host.Computer.WelriMexRemoteAdminShare);
+                    System.IO.Directory.CreateDirectory(vmHost.host.Computer.BrinodorSoftwareRemoteAdminShare);
                 }
 
                 // Populate the Host's info
@@ -1437,13 +1437,13 @@ namespace TalriRen.HyperV
             
             // clean up remote stuff before going
             vmHost.host.Computer.testConnections();
-            if (!System.IO.Directory.Exists(targetHost.Computer.WelriMexRemoteAdminShare))
+            if (!System.IO.Directory.Exists(targetHost.Computer.BrinodorSoftwareRemoteAdminShare))
             {
-                System.IO.Directory.CreateDirectory(targetHost.Computer.WelriMexRemoteAdminShare);
+                System.IO.Directory.CreateDirectory(targetHost.Computer.BrinodorSoftwareRemoteAdminShare);
             }
-            if (!System.IO.Directory.Exists(vmHost.host.Computer.WelriMexRemoteAdminShare))
+            if (!System.IO.Directory.Exists(vmHost.host.Computer.BrinodorSoftwareRemoteAdminShare))
             {
-                System.IO.Directory.CreateDirectory(vmHost.host.Computer.WelriMexRemoteAdminShare);
+                System.IO.Directory.CreateDirectory(vmHost.host.Computer.BrinodorSoftwareRemoteAdminShare);
             }
             vmHost.host.Computer.cleanAdminShare();
             vmHost.host.Computer.populateInfo();
@@ -1758,7 +1758,7 @@ namespace TalriRen.HyperV
                 volPartPairs = new SortedDictionary<string, string>();
                 // SortedDictionary orders the pairs by volume key. That order decides which target
                 // VHD gets each volume, so it must stay the same between runs.
-                abm.doVSSforMunge(srcVM, driveLetters, ref volPartPairs, opt);
+                abm.doVSSforMunge(srcVM, driveLetters, out volPartPairs, opt);
                 
                 abm.handleSystemPartition(srcVM, opt, result);
             }
@@ -1802,8 +1802,6 @@ namespace TalriRen.HyperV
                             ce = scanAndNBDVHD(targetPuter, vhd.Path, opt, abm);
                             Interop.saveJobEntryBadDebug((long)JobID, "DEBUG: NBD Server started for: " + vhd.Path);
                         }
-
-                        opt.disk_id = curIndex;
 
                         abm.mungeVolume(srcVM, xinfo, curIndex, pair.Key, pair.Value, protectedAmount, result, opt);
 
@@ -1903,7 +1901,7 @@ namespace TalriRen.HyperV
              */
 
             // make a stopper
-            String aFile = hostPuter.WelriMexRemoteAdminShare + @"\qsnbdbreaker";
+            String aFile = hostPuter.BrinodorSoftwareRemoteAdminShare + @"\qsnbdbreaker";
             // Stop file for the block-device server: writing it asks the server to exit, and the
             // server is expected to delete it once it has seen it. The wait loop below relies on
             // that deletion.
@@ -1932,13 +1930,13 @@ namespace TalriRen.HyperV
             }
 
             // Move the NBDServer logs to their disk line
-            String oldLog = hostPuter.WelriMexRemoteAdminShare + @"\repServer.log";
+            String oldLog = hostPuter.BrinodorSoftwareRemoteAdminShare + @"\repServer.log";
             // The server always writes to the same log name, so the log is renamed per disk
             // position to stop the next disk from overwriting it. Any older log with the target
             // name is deleted first, because File.Move throws if the destination exists.
             if (System.IO.File.Exists(oldLog))
             {
-                String newLog = hostPuter.WelriMexRemoteAdminShare + @"\QHB_ER_repServer_disk" + opt.diskPosition + ".log";
+                String newLog = hostPuter.BrinodorSoftwareRemoteAdminShare + @"\QHB_ER_repServer_disk" + opt.diskPosition + ".log";
                 if (System.IO.File.Exists(newLog))
                 {
                     System.IO.File.Delete(newLog);
@@ -1988,12 +1986,12 @@ namespace TalriRen.HyperV
                 // That can only happen if something else wrote it after the existence check above.
                 System.IO.File.Copy(newVHDPath, dstPath);
                 // keep the scan log per disk
-                String aLog = hostPuter.WelriMexRemoteAdminShare + "\\QHB.log";
+                String aLog = hostPuter.BrinodorSoftwareRemoteAdminShare + "\\QHB.log";
                 // The scan log has a fixed name, so it is moved per disk. File.Move throws if a
                 // log for this disk position is already there.
                 if (System.IO.File.Exists(aLog))
                 {
-                    String aLog2 = hostPuter.WelriMexRemoteAdminShare + "\\QHB_ER_Scan_disk" + opt.diskPosition + ".log";
+                    String aLog2 = hostPuter.BrinodorSoftwareRemoteAdminShare + "\\QHB_ER_Scan_disk" + opt.diskPosition + ".log";
                     System.IO.File.Move(aLog, aLog2);
                 }
                 Interop.saveJobEntryBadDebug((long)JobID, "DScan complete, created HCL: " + dstPath);
@@ -2108,8 +2106,8 @@ namespace TalriRen.HyperV
             int driveNo = 2; // default to a known bad / not boot drive
             // The script is written through the admin share, but diskpart is given the same file's
             // path as the remote machine sees it. The two paths must point at the same file.
-            String scriptFile = puter.WelriMexRemoteAdminShare + "dpscript." + this.JobID.ToString();
-            String otherScriptFile = puter.WelriMexRemoteAdminPath + "dpscript." + this.JobID.ToString();
+            String scriptFile = puter.BrinodorSoftwareRemoteAdminShare + "dpscript." + this.JobID.ToString();
+            String otherScriptFile = puter.BrinodorSoftwareRemoteAdminPath + "dpscript." + this.JobID.ToString();
             String dp = puter.RemoteAdminPath + "\\system32\\diskpart.exe";
             if (!puter.remoteFileExists(dp))
             {

@@ -1,6 +1,5 @@
 using System;
 using TalriRen.HyperV.Computer;
-using TalriRen.ManagedDao;
 
 namespace TalriRen.HyperV.ActiveDirectory
 {

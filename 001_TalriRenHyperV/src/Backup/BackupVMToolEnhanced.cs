@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using TalriRen.HyperV.VSS;
 using TalriRen.HyperV.Computer;
-using TalriRen.HyperV.Hypervisors;
 
 namespace TalriRen.HyperV.Backup {
     /// <summary>

@@ -47,8 +47,8 @@ namespace TalriRen.HyperV.Computer
                     foreach (ResourceGroup rg in FailoverCluster.ResourceGroups)
                     {
                         ResourceGroup rgVM = null;
-                        Resource vmResource = null;
-                        Resource vmConfigResource = null;
+                        FailoverClustering.Resource vmResource = null;
+                        FailoverClustering.Resource vmConfigResource = null;
 
                         // Group type 111 marks a virtual-machine group; other groups are skipped.
                         if (rg.GroupType == 111) //All virtual machine rgs == 111
@@ -56,7 +56,7 @@ namespace TalriRen.HyperV.Computer
                             rgVM = rg; 
                             // If a group holds several resources of the same type, the last one
                             // read wins.
-                            foreach(Resource res in rgVM.Resources)
+                            foreach(FailoverClustering.Resource res in rgVM.Resources)
                             {
                                 if (res.TypeName == "Virtual Machine")
                                 {

@@ -6,7 +6,6 @@ using System.DirectoryServices;
 using TalriRen.HyperV.VSS;
 using TalriRen.HyperV.WMI;
 using TalriRen.HyperV.Networking;
-using Quorum.Business.Proxy;
 using NimbusCommon.Physical;
 
 namespace TalriRen.HyperV.Computer

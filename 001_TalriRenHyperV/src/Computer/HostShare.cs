@@ -1,5 +1,5 @@
 using System.Management;
-using TalriRen.HyperV.Job;
+using TalriRen.WMI;
 using TalriRen.HyperV.WMI;
 
 namespace TalriRen.HyperV.Computer

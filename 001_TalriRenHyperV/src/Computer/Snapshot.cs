@@ -1,7 +1,6 @@
 using System;
 using System.Management;
 using TalriRen.HyperV.WMI;
-using TalriRen.HyperV.Computer.Architecture;
 using TalriRen.HyperV.Networking;
 using System.Collections.Generic;
 

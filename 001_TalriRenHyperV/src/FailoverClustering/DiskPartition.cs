@@ -1,8 +1,6 @@
 using System;
 using System.Management;
-using ManagedDao;
 using TalriRen.HyperV;
-using TalriRen.HyperV.Interfaces;
 
 namespace TalriRen.HyperV.FailoverClustering
 {

@@ -1,8 +1,6 @@
 using System.Management;
 using TalriRen.HyperV;
-using TalriRen.HyperV.Interfaces;
 using TalriRen.HyperV.Local;
-using ManagedDao;
 
 namespace TalriRen.HyperV.Local
 {

@@ -339,10 +339,10 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                         break;
                     }
 
-                    Memory mem = null;
+                    WMI.Memory mem = null;
                     foreach (ManagementObject x in memorySettings.GetRelated("Msvm_Memory"))
                     {
-                        mem = new Memory(x);
+                        mem = new WMI.Memory(x);
                         break;
                     }
                     m_memory = new Memory(this,MSD,mem);

@@ -14,7 +14,7 @@ namespace NimbusCommon.Physical
     {
         private const int POLL_MS = 1000;
         private readonly Computer m_puter;
-        private readonly String m_arguments;
+        private String m_arguments;
         private readonly TimeSpan m_maxWaitTime;
         private uint m_processId = 0;
 
@@ -34,6 +34,12 @@ namespace NimbusCommon.Physical
         protected String RemoteStorageFolder { get; set; }
 
         protected Computer Computer { get { return m_puter; } }
+        /// <summary>The arguments after the executable (or the whole command line).</summary>
+        protected String Arguments { get { return m_arguments; } set { m_arguments = value; } }
+
+        /// <summary>Run by execute before the process starts and after it ends (or fails).</summary>
+        protected virtual void PreRemoteExecution() { }
+        protected virtual void PostRemoteExecution() { }
 
         private ManagementScope Scope
         {
@@ -49,6 +55,13 @@ namespace NimbusCommon.Physical
         /// the maximum wait. Throws when the machine refuses to start it; returns Create's return value (0).
         /// </summary>
         public virtual int execute(bool waitForExit)
+        {
+            PreRemoteExecution();
+            try { return run(waitForExit); }
+            finally { PostRemoteExecution(); }
+        }
+
+        private int run(bool waitForExit)
         {
             String commandLine = m_arguments;
             if (RemoteExecutablePath != null) { commandLine = "\"" + RemoteExecutablePath + "\" " + m_arguments; }
