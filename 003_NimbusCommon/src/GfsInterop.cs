@@ -62,7 +62,7 @@ namespace NimbusCommon
         private static extern int getGfsPoliciesByTag(string uniqueTag, int[] cards, int[] versions, int[] policies, ref int maxInstances);
 
         [DllImport("uidao.dll")]
-        private static extern int listGfsTags([In, Out, MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr)] string[] outTags, ref int maxTags);
+        private static extern int listGfsTags([In, Out, MarshalAs(UnmanagedType.CustomMarshaler, MarshalTypeRef = typeof(StringArrayMarshaler))] string[] outTags, ref int maxTags);
 
         [DllImport("uidao.dll")]
         private static extern int getGfsTagForSchedule(int schedId, int siteId, string installId, StringBuilder outTagName);

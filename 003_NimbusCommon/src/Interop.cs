@@ -53,7 +53,7 @@ namespace NimbusCommon
         /// filled in.
         /// </summary>
         [DllImport("uidao.dll", EntryPoint = "loadSettings")]
-        public static extern int loadSettings(string dbPath, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr), In, Out] string[] keys, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr), In, Out] string[] vals, ref int maxKeys, int maxStrLen);
+        public static extern int loadSettings(string dbPath, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalTypeRef = typeof(StringArrayMarshaler)), In, Out] string[] keys, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalTypeRef = typeof(StringArrayMarshaler)), In, Out] string[] vals, ref int maxKeys, int maxStrLen);
 
         [DllImport("uidao.dll", EntryPoint = "storeSettings")]
         public static extern int storeSettings(string dbPath, string[] keys, string[] vals, int keyCount);
@@ -107,8 +107,8 @@ namespace NimbusCommon
             StringBuilder username, 
             StringBuilder password, 
             StringBuilder targetPath, 
-            [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr), In, Out] string[] targets,
-            [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr), In, Out] string[] targetGuids,
+            [MarshalAs(UnmanagedType.CustomMarshaler, MarshalTypeRef = typeof(StringArrayMarshaler)), In, Out] string[] targets,
+            [MarshalAs(UnmanagedType.CustomMarshaler, MarshalTypeRef = typeof(StringArrayMarshaler)), In, Out] string[] targetGuids,
             int[] targetVMIDs,
             int[] targetTypes,
             int[] versions,
@@ -136,10 +136,10 @@ namespace NimbusCommon
             int[] successFlags,
             ulong[] sizes,
             int[] vmIds,
-            [MarshalAs(UnmanagedType.LPArray, ArraySubType=UnmanagedType.LPStr), In, Out] string[] vmUUIDs,
+            [MarshalAs(UnmanagedType.CustomMarshaler, MarshalTypeRef = typeof(StringArrayMarshaler)), In, Out] string[] vmUUIDs,
             int[] vmHostIds,
             ref int maxVersions,
-            [MarshalAs(UnmanagedType.LPArray, ArraySubType=UnmanagedType.LPStr), In, Out] string[] targets,
+            [MarshalAs(UnmanagedType.CustomMarshaler, MarshalTypeRef = typeof(StringArrayMarshaler)), In, Out] string[] targets,
             ref int virtType,
             StringBuilder targetPath,  
             ref int maxTargets,
@@ -198,7 +198,7 @@ namespace NimbusCommon
         public static extern int getJobEntriesByJobId(Int64 jobId);
 
         [DllImport("uidao.dll", EntryPoint = "getAllVmGuids")]
-        public static extern int getAllVmGuids([MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr), In, Out] string[] guids, ref int maxGuids, int maxStrLen);
+        public static extern int getAllVmGuids([MarshalAs(UnmanagedType.CustomMarshaler, MarshalTypeRef = typeof(StringArrayMarshaler)), In, Out] string[] guids, ref int maxGuids, int maxStrLen);
 
         [DllImport("uidao.dll", EntryPoint = "getAllVms")]
         public static extern int getAllVms();
@@ -328,7 +328,7 @@ namespace NimbusCommon
             ref int lifespan, ref int uid, ref int activationStatus, ref UInt64 installTime);
 
         [DllImport("uidao.dll", EntryPoint = "getAllProductKeys")]
-        public static extern int getAllProductKeys([MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr), In, Out] string[] keys, ref int max);
+        public static extern int getAllProductKeys([MarshalAs(UnmanagedType.CustomMarshaler, MarshalTypeRef = typeof(StringArrayMarshaler)), In, Out] string[] keys, ref int max);
 
         [DllImport("uidao.dll", EntryPoint="delProductKey")]
         public static extern int delProductKey(string key);
@@ -372,7 +372,7 @@ namespace NimbusCommon
         public static extern int setInternalItem(string item, string vale);
 
         [DllImport("uidao.dll", EntryPoint = "getVolumeGuids")]
-        public static extern int getVolumeGuids([MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr), In, Out] string[] guids, ref int max);
+        public static extern int getVolumeGuids([MarshalAs(UnmanagedType.CustomMarshaler, MarshalTypeRef = typeof(StringArrayMarshaler)), In, Out] string[] guids, ref int max);
 
         [DllImport("uidao.dll", EntryPoint = "assignMountPoint")]
         public static extern int assignMountPoint(string volume, string path);
