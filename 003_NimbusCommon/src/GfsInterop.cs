@@ -91,7 +91,7 @@ namespace NimbusCommon
 
             throwIfError(listGfsTags(foo, ref maxTags));
 
-            return new List<string>(foo);
+            return new List<string>(foo).GetRange(0, maxTags);
         }
         public string getTagForSchedule(int schedId, int siteId, string installId)
         {
