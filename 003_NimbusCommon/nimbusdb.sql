@@ -35,9 +35,15 @@ CREATE TABLE schedule (scheduleID INTEGER PRIMARY KEY, name TEXT DEFAULT '', job
 CREATE TABLE schedule_vms (scheduleID INTEGER NOT NULL, vmid INTEGER, name TEXT DEFAULT '', uuid TEXT DEFAULT '',
   type INTEGER DEFAULT 0, version INTEGER DEFAULT 0);
 
+-- Times in epoch seconds; sizes in bytes; deleteFlag set = deleted.
 CREATE TABLE job (jobID INTEGER PRIMARY KEY, scheduleID INTEGER, name TEXT DEFAULT '', jobType INTEGER DEFAULT 0,
   beginTime INTEGER DEFAULT 0, endTime INTEGER DEFAULT 0, status INTEGER DEFAULT 0, stage INTEGER DEFAULT 0,
-  targetPath TEXT DEFAULT '', options TEXT DEFAULT '', restoreOptions TEXT DEFAULT '', activeState INTEGER DEFAULT 0);
+  targetPath TEXT DEFAULT '', options TEXT DEFAULT '', restoreOptions TEXT DEFAULT '', activeState INTEGER DEFAULT 0,
+  originalSize INTEGER DEFAULT 0, sizeOnDisk INTEGER DEFAULT 0, sizeSent INTEGER DEFAULT 0, restoreType INTEGER DEFAULT 0,
+  virtType INTEGER DEFAULT 0, deleteFlag INTEGER);
+-- The VM versions a job made or used.
+CREATE TABLE job_vms (jobID INTEGER NOT NULL, VMID INTEGER NOT NULL, version INTEGER DEFAULT 0, success INTEGER DEFAULT 1,
+  size INTEGER DEFAULT 0);
 -- The job log: messageId 0 is free text in description, else description holds the message's
 -- values separated by "}<}".
 CREATE TABLE job_entry (entryID INTEGER PRIMARY KEY, jobID INTEGER NOT NULL, status INTEGER DEFAULT 0,
@@ -50,6 +56,11 @@ INSERT INTO job_message VALUES (190500001, 'en', 'us', 'Copy failed: %s');
 INSERT INTO job_message VALUES (190500002, 'en', 'us', 'Copy failed: the disk is write-protected');
 INSERT INTO job_message VALUES (190500008, 'en', 'us', 'Error: %s');
 
+-- Backup appliances (ABD), the fields ABD.cs mirrors.
+CREATE TABLE appliance (id INTEGER PRIMARY KEY, name TEXT DEFAULT '', uuid TEXT DEFAULT '', poolID TEXT DEFAULT '',
+  netID TEXT DEFAULT '', version TEXT DEFAULT '', ip TEXT DEFAULT '', mask TEXT DEFAULT '', gw TEXT DEFAULT '',
+  dns TEXT DEFAULT '', srUUID TEXT DEFAULT '', parentUUID TEXT DEFAULT '', motion INTEGER DEFAULT 0,
+  vmOwner INTEGER DEFAULT 0, publicIP TEXT DEFAULT '', mac TEXT DEFAULT '');
 CREATE TABLE abd_image (id INTEGER PRIMARY KEY, poolID TEXT DEFAULT '', uuid TEXT DEFAULT '', srid TEXT DEFAULT '',
   version TEXT DEFAULT '');
 CREATE TABLE abd_net (id INTEGER PRIMARY KEY, poolID TEXT DEFAULT '', ip TEXT DEFAULT '', mask TEXT DEFAULT '',

@@ -10,6 +10,7 @@
  * Product keys: stored keys are listed, but no key decodes and no activation succeeds.
  */
 #define _GNU_SOURCE
+#include <dirent.h>
 #include <openssl/evp.h>
 #include <openssl/rand.h>
 #include <pthread.h>
@@ -177,6 +178,24 @@ static int next(int id, sqlite3_value ***row)
     return rc;
 }
 
+/* Copies the baton's next row into the pointers that follow, one per letter of fmt and column:
+ * s text (room maxStrLen), i int (a 4-byte bool too), l int64 (uint64 too). */
+static int fetch(int baton, int maxStrLen, const char *fmt, ...)
+{
+    sqlite3_value **r;
+    va_list ap;
+    int rc = next(baton, &r);
+    if (rc != OK) return rc;
+    va_start(ap, fmt);
+    for (int i = 0; fmt[i]; i++) {
+        if (fmt[i] == 's') put(va_arg(ap, char *), txt(r[i]), maxStrLen);
+        else if (fmt[i] == 'i') *va_arg(ap, int *) = I64(r[i]);
+        else *va_arg(ap, int64_t *) = I64(r[i]);
+    }
+    va_end(ap);
+    return OK;
+}
+
 EXPORT int freeBaton(int id)
 {
     int rc = OK;
@@ -227,11 +246,53 @@ static int changed(int rc)
     return rc == OK && lastChanges == 0 ? fail(NOT_FOUND, "no such object") : rc;
 }
 
+/* The first column of each row of sql into out (room len each, up to *max); *max comes back as the count. */
+static int strings(char **out, int *max, int len, const char *sql)
+{
+    int n = 0, b = query(sql, "");
+    if (b < 0) return b;
+    while (n < *max && fetch(b, len, "s", out[n]) == OK) n++;
+    freeBaton(b);
+    *max = n;
+    return OK;
+}
+
+/* The first column of a baton's first row as a number (a count), or the baton's error code. */
+static int firstInt(int b)
+{
+    int64_t n = 0;
+    if (b < 0) return b;
+    fetch(b, 0, "l", &n);
+    freeBaton(b);
+    return (int)n;
+}
+
+/* Joins n numbers into text as "1,0,1". */
+static void joinInts(char *out, size_t size, const int *v, int n)
+{
+    out[0] = 0;
+    for (int i = 0; i < n; i++) {
+        size_t len = strlen(out);
+        snprintf(out + len, size - len, i ? ",%d" : "%d", v[i]);
+    }
+}
+
 /* ---- environment, settings and errors ---- */
 
 EXPORT int connect_db(const char *basePath)
 {
     return openBase(basePath);
+}
+
+/* A transaction over the following calls; a failure shows only in lastError. */
+EXPORT void beginTX(void)
+{
+    exec("BEGIN", "");
+}
+
+EXPORT void commitTX(void)
+{
+    exec("COMMIT", "");
 }
 
 EXPORT void lastError(char *msg, int maxStrLen)
@@ -408,15 +469,7 @@ EXPORT int getJobEntriesByJobId(int64_t jobId)
 
 EXPORT int loadJobEntry(int baton, int maxStrLen, int64_t *id, int *status, int64_t *timestamp, int64_t *messageId, char *paramz)
 {
-    sqlite3_value **r;
-    int rc = next(baton, &r);
-    if (rc != OK) return rc;
-    *id = I64(r[0]);
-    *status = I64(r[1]);
-    *timestamp = I64(r[2]);
-    *messageId = I64(r[3]);
-    put(paramz, txt(r[4]), maxStrLen);
-    return OK;
+    return fetch(baton, maxStrLen, "lills", id, status, timestamp, messageId, paramz);
 }
 
 EXPORT int getNativeLocalizedString(int messageId, const char *lang, const char *locale, char *outmsg, int *max)
@@ -462,29 +515,37 @@ EXPORT int printfStyle(const char *format, const char *param, char *output)
 
 /* ---- hosts, VMs and jobs ---- */
 
+#define HOST_COLS "SELECT hostID, virtType, hostName, username, password, uuid, poolID, role, licensed, port FROM host"
+
 EXPORT int getAllHosts(void)
 {
-    return query("SELECT hostID, virtType, hostName, username, password, uuid, poolID, role, licensed, port"
-                 " FROM host WHERE deleteFlag IS NULL ORDER BY hostID", "");
+    return query(HOST_COLS " WHERE deleteFlag IS NULL ORDER BY hostID", "");
+}
+
+EXPORT int getOneHost(int64_t id)
+{
+    return query(HOST_COLS " WHERE deleteFlag IS NULL AND hostID = ?", "l", id);
 }
 
 EXPORT int loadHost(int baton, int maxStrLen, int64_t *id, int *type, char *hostname, char *username, char *password,
                     char *uuid, char *poolid, int *master, int *licensed, int *port)
 {
-    sqlite3_value **r;
-    int rc = next(baton, &r);
-    if (rc != OK) return rc;
-    *id = I64(r[0]);
-    *type = I64(r[1]);
-    put(hostname, txt(r[2]), maxStrLen);
-    put(username, txt(r[3]), maxStrLen);
-    put(password, txt(r[4]), maxStrLen);
-    put(uuid, txt(r[5]), maxStrLen);
-    put(poolid, txt(r[6]), maxStrLen);
-    *master = I64(r[7]);
-    *licensed = I64(r[8]);
-    *port = I64(r[9]);
-    return OK;
+    return fetch(baton, maxStrLen, "lisssssiii", id, type, hostname, username, password, uuid, poolid, master, licensed, port);
+}
+
+/* Writes host *id, or a new host (id back in *id) when *id <= 0. */
+EXPORT int saveHost(int64_t *id, const char *hostname, int type, const char *username, const char *password, const char *uuid,
+                    const char *poolid, int master, int licensed, int port)
+{
+    return insert(id, "INSERT OR REPLACE INTO host (hostID, hostName, virtType, username, password, uuid, poolID, role, licensed, port)"
+                  " VALUES (NULLIF(?, 0), ?, ?, ?, ?, ?, ?, ?, ?, ?)", "lsissssiii", *id > 0 ? *id : 0, hostname, type, username,
+                  password, uuid, poolid, master, licensed, port);
+}
+
+/* Marks the host deleted; its VMs and versions stay. */
+EXPORT int delHost(int64_t id)
+{
+    return changed(exec("UPDATE host SET deleteFlag = 1 WHERE hostID = ? AND deleteFlag IS NULL", "l", id));
 }
 
 /* Writes the VM (a new one when id <= 0) and, unless quickSave, its version's row when version > 0.
@@ -509,6 +570,102 @@ EXPORT int saveVm(int64_t id, int64_t hostId, const char *name, const char *uuid
     return rc == OK ? (int)vmid : rc;
 }
 
+#define VM_COLS "SELECT v.VMID, v.hostID, v.VMName, v.UUID, v.metaInfo, IFNULL(vv.VMVersion, 0), v.maxVersions," \
+    " v.maxVersionsOffsite, IFNULL(vv.committed, 0), IFNULL((SELECT MIN(committed) FROM vm_files f WHERE f.VMID = v.VMID" \
+    " AND f.VMVersion = vv.VMVersion), -1), 0, IFNULL(vv.timestamp, v.timestamp), IFNULL(vv.size, 0), IFNULL(vv.vmType, 1)," \
+    " IFNULL(vv.action, 0), v.poolID, v.authProfile, v.accessIP, v.virtTech FROM vm v LEFT JOIN vm_version vv ON vv.VMID = v.VMID AND "
+#define NEWEST "vv.VMVersion = (SELECT MAX(VMVersion) FROM vm_version WHERE VMID = v.VMID)"
+
+EXPORT int getAllVms(void)
+{
+    return query(VM_COLS NEWEST " WHERE v.deleteFlag IS NULL ORDER BY v.VMID", "");
+}
+
+EXPORT int getOneVm(int64_t id)
+{
+    return query(VM_COLS NEWEST " WHERE v.VMID = ?", "l", id);
+}
+
+EXPORT int getAllVmVersions(const char *vmguid)
+{
+    return query(VM_COLS "1 WHERE v.UUID = ? AND vv.VMID IS NOT NULL ORDER BY vv.timestamp DESC", "s", vmguid);
+}
+
+/* A VM with its newest version (getAllVms, getOneVm) or with one of its versions (getAllVmVersions);
+ * vmFileStatus is the lowest committed value of the version's files (-1 without files); isDirty is
+ * always 0, as nothing here marks a VM dirty. */
+EXPORT int loadVm(int baton, int maxStrLen, int64_t *id, int64_t *hostId, char *name, char *uuid, char *metaInfo, int *version,
+                  int *maxVersionsOnsite, int *maxVersionsOffsite, int *isCommitted, int *vmFileStatus, int *isDirty,
+                  int64_t *timestamp, uint64_t *diskSize, int *format, int *action, char *poolID, int *authProfile, char *ip,
+                  int *virtType)
+{
+    return fetch(baton, maxStrLen, "llsssiiiiiilliisisi", id, hostId, name, uuid, metaInfo, version, maxVersionsOnsite,
+                 maxVersionsOffsite, isCommitted, vmFileStatus, isDirty, timestamp, diskSize, format, action, poolID, authProfile,
+                 ip, virtType);
+}
+
+EXPORT int getAllVmGuids(char **guids, int *maxGuids, int maxStrLen)
+{
+    return strings(guids, maxGuids, maxStrLen, "SELECT DISTINCT UUID FROM vm WHERE deleteFlag IS NULL ORDER BY UUID");
+}
+
+EXPORT int updateVmAccessIP(int64_t vmId, const char *ip)
+{
+    return changed(exec("UPDATE vm SET accessIP = ? WHERE VMID = ?", "sl", ip, vmId));
+}
+
+EXPORT int updateVmAuthProfile(int64_t vmId, int authProfile)
+{
+    return changed(exec("UPDATE vm SET authProfile = ? WHERE VMID = ?", "il", authProfile, vmId));
+}
+
+EXPORT int updateVmRetention(int64_t vmId, int onsite, int offsite)
+{
+    return changed(exec("UPDATE vm SET maxVersions = ?, maxVersionsOffsite = ? WHERE VMID = ?", "iil", onsite, offsite, vmId));
+}
+
+EXPORT int updateVmVersionAction(int64_t vmId, int version, int action)
+{
+    return changed(exec("UPDATE vm_version SET action = ? WHERE VMID = ? AND VMVersion = ?", "ili", action, vmId, version));
+}
+
+/* The number of files of the VM's kept versions (action 1 or -3) that failed their check. */
+EXPORT int vmCorruptionCount(const char *guid)
+{
+    return firstInt(query("SELECT COUNT(*) FROM vm v, vm_files vf, vm_version vmv WHERE v.UUID = ? AND v.VMID = vf.VMID"
+                          " AND vmv.VMID = v.VMID AND vf.committed < 0 AND vf.VMVersion = vmv.VMVersion"
+                          " AND (vmv.action = 1 OR vmv.action = -3)", "s", guid));
+}
+
+/* The number of VMs: only those with a version when justProtected; the appliance's own VMs
+ * (ABD targets and templates) only with includeTemplates. */
+EXPORT int getVMCounts(int justProtected, int includeTemplates)
+{
+    return firstInt(query("SELECT COUNT(*) FROM vm WHERE deleteFlag IS NULL AND (NOT ?1 OR VMID IN (SELECT VMID FROM vm_version))"
+                          " AND (?2 OR (VMName NOT LIKE 'ABD target%' AND VMName NOT LIKE 'QS ABD Template%'))", "ii",
+                          justProtected, includeTemplates));
+}
+
+/* Forgets what the data store holds: every VM version and its files. */
+EXPORT int wipeoutADS(void)
+{
+    int rc = exec("DELETE FROM vm_files", "");
+    return rc == OK ? exec("DELETE FROM vm_version", "") : rc;
+}
+
+/* The machine's volumes: the names under /dev/disk/by-uuid (up to *max, each with STR_LEN room). */
+EXPORT int getVolumeGuids(char **guids, int *max)
+{
+    DIR *d = opendir("/dev/disk/by-uuid");
+    struct dirent *e;
+    int n = 0;
+    while (d && n < *max && (e = readdir(d)))
+        if (e->d_name[0] != '.') put(guids[n++], e->d_name, STR_LEN);
+    if (d) closedir(d);
+    *max = n;
+    return OK;
+}
+
 /* Writes a job's target path and options: job *id, or a new job (id back in *id) when *id <= 0. */
 EXPORT int saveJob(int64_t *id, const char *targetPath, const char *options)
 {
@@ -517,12 +674,130 @@ EXPORT int saveJob(int64_t *id, const char *targetPath, const char *options)
     return insert(id, "INSERT INTO job (targetPath, options) VALUES (?, ?)", "ss", targetPath, options);
 }
 
+#define JOB_COLS "SELECT jobID, name, scheduleID, jobType, beginTime, endTime, originalSize, sizeOnDisk, sizeSent, restoreType," \
+    " status, stage, virtType, targetPath, options, restoreOptions, activeState FROM job"
+#define SINCE_DAYS " AND beginTime >= strftime('%s', 'now') - ?2 * 86400"
+
+EXPORT int getOneJob(int64_t id)
+{
+    return query(JOB_COLS " WHERE jobID = ?", "l", id);
+}
+
+EXPORT int getAllJobs(int loadDeletedJobs)
+{
+    return query(JOB_COLS " WHERE (? OR deleteFlag IS NULL) ORDER BY jobID", "i", loadDeletedJobs);
+}
+
+EXPORT int getAllJobsByDay(int loadDeletedJobs, int days)
+{
+    return query(JOB_COLS " WHERE (?1 OR deleteFlag IS NULL)" SINCE_DAYS " ORDER BY jobID", "ii", loadDeletedJobs, days);
+}
+
+EXPORT int getAllJobsBySchedule(int schedID, int days)
+{
+    return query(JOB_COLS " WHERE deleteFlag IS NULL AND scheduleID = ?1" SINCE_DAYS " ORDER BY jobID", "ii", schedID, days);
+}
+
+/* A page of jobs, newest first; a type below 0 takes every job type. */
+EXPORT int getSomeJobs(int offset, int type, int chunkSize)
+{
+    return query(JOB_COLS " WHERE deleteFlag IS NULL AND (?2 < 0 OR jobType = ?2) ORDER BY jobID DESC LIMIT ?3 OFFSET ?1", "iii",
+                 offset, type, chunkSize);
+}
+
+EXPORT int getJobsByVm(const char *name)
+{
+    return query(JOB_COLS " WHERE deleteFlag IS NULL AND jobID IN (SELECT jv.jobID FROM job_vms jv JOIN vm v ON v.VMID = jv.VMID"
+                 " WHERE v.VMName = ?) ORDER BY jobID", "s", name);
+}
+
+/* The job and its VMs: versions, success flags, sizes, ids, uuids and host ids (up to *maxVersions),
+ * and their names as targets (up to *maxTargets); the counts come back. */
+EXPORT int loadJob(int baton, int maxStrLen, int64_t *id, char *name, int64_t *schedId, int *jobType, int64_t *begin, int64_t *end,
+                   int64_t *originalSize, int64_t *sizeOnDisk, int64_t *sizeSent, int *restoreType, int *jobStatus, int *stage,
+                   int *versions, int *successFlags, uint64_t *sizes, int *vmIds, char **vmUUIDs, int *vmHostIds, int *maxVersions,
+                   char **targets, int *virtType, char *targetPath, int *maxTargets, char *jobOptions, char *restoreOptions,
+                   int *activeState)
+{
+    int n = 0, rc = fetch(baton, maxStrLen, "lslillllliiiisssi", id, name, schedId, jobType, begin, end, originalSize, sizeOnDisk,
+                          sizeSent, restoreType, jobStatus, stage, virtType, targetPath, jobOptions, restoreOptions, activeState);
+    if (rc != OK) return rc;
+    int b = query("SELECT jv.version, jv.success, jv.size, jv.VMID, v.UUID, v.hostID, v.VMName FROM job_vms jv"
+                  " LEFT JOIN vm v ON v.VMID = jv.VMID WHERE jv.jobID = ? ORDER BY jv.rowid", "l", *id);
+    if (b < 0) return b;
+    while (n < *maxVersions && fetch(b, maxStrLen, "iilisis", &versions[n], &successFlags[n], &sizes[n], &vmIds[n], vmUUIDs[n],
+                                     &vmHostIds[n], n < *maxTargets ? targets[n] : NULL) == OK)
+        n++;
+    freeBaton(b);
+    *maxVersions = n;
+    if (n < *maxTargets) *maxTargets = n;
+    return OK;
+}
+
+/* Marks the job deleted (getAllJobs still lists it when asked for deleted jobs). */
+EXPORT int destroyJobEntry(int64_t id)
+{
+    return changed(exec("UPDATE job SET deleteFlag = 1 WHERE jobID = ?", "l", id));
+}
+
+EXPORT int destroyJobLogEntry(int64_t id)
+{
+    return changed(exec("DELETE FROM job_entry WHERE entryID = ?", "l", id));
+}
+
 /* ---- schedules ---- */
+
+#define SCHED_COLS "SELECT scheduleID, name, jobType, timestamp, schedType, schedInterval, occurances, virtType, days, options," \
+    " restoreOptions, targetPath, runBase, extensions, active FROM schedule"
 
 EXPORT int getSchedules(void)
 {
-    return query("SELECT scheduleID, name, jobType, timestamp, schedType, schedInterval, occurances, virtType, days, options,"
-                 " restoreOptions, targetPath, runBase, extensions, active FROM schedule ORDER BY scheduleID", "");
+    return query(SCHED_COLS " ORDER BY scheduleID", "");
+}
+
+EXPORT int getOneSchedule(int64_t id)
+{
+    return query(SCHED_COLS " WHERE scheduleID = ?", "l", id);
+}
+
+EXPORT int getSchedulesByName(const char *name)
+{
+    return query(SCHED_COLS " WHERE name = ? ORDER BY scheduleID", "s", name);
+}
+
+EXPORT int getSchedulesByVm(const char *vmName)
+{
+    return query(SCHED_COLS " WHERE scheduleID IN (SELECT scheduleID FROM schedule_vms WHERE name = ?) ORDER BY scheduleID", "s", vmName);
+}
+
+/* Writes schedule *schedId, or a new one (id back in *schedId) when *schedId <= 0, with its days (7),
+ * job options (options), restore options (passwd), VMs (a VM's id found by its uuid, its type the
+ * schedule's virtType) and extensions. */
+EXPORT int saveSchedule(int64_t *schedId, const char *schedName, int jobType, int64_t timestamp, int schedType, int interval,
+                        int occurances, int *days, const char *options, const char *passwd, const char *targetPath,
+                        char **targets, char **targetGuids, int *targetVersions, int virtType, int targetCount, int runBase,
+                        int *extensions, int extensionCount, int active)
+{
+    char d[64], ext[4096];
+    joinInts(d, sizeof d, days, 7);
+    joinInts(ext, sizeof ext, extensions, extensionCount);
+    int rc = insert(schedId, "INSERT OR REPLACE INTO schedule (scheduleID, name, jobType, timestamp, schedType, schedInterval,"
+                    " occurances, virtType, days, options, restoreOptions, targetPath, runBase, extensions, active)"
+                    " VALUES (NULLIF(?, 0), ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)", "lsiliiiissssisi",
+                    *schedId > 0 ? *schedId : 0, schedName, jobType, timestamp, schedType, interval, occurances, virtType, d,
+                    options, passwd, targetPath, runBase, ext, active);
+    if (rc == OK) rc = exec("DELETE FROM schedule_vms WHERE scheduleID = ?", "l", *schedId);
+    for (int i = 0; rc == OK && i < targetCount; i++)
+        rc = exec("INSERT INTO schedule_vms (scheduleID, vmid, name, uuid, type, version)"
+                  " VALUES (?1, (SELECT VMID FROM vm WHERE UUID = ?3), ?2, ?3, ?4, ?5)", "lssii", *schedId, targets[i],
+                  targetGuids[i], virtType, targetVersions[i]);
+    return rc;
+}
+
+EXPORT int destroySchedule(int id)
+{
+    int rc = exec("DELETE FROM schedule_vms WHERE scheduleID = ?", "i", id);
+    return rc == OK ? changed(exec("DELETE FROM schedule WHERE scheduleID = ?", "i", id)) : rc;
 }
 
 /* Reads up to max comma-separated numbers of text into out; answers the count. */
@@ -586,15 +861,7 @@ EXPORT int getAbdImages(void)
 
 EXPORT int loadAbdImage(int baton, int maxStrLen, int64_t *id, char *poolID, char *uuid, char *srid, char *version)
 {
-    sqlite3_value **r;
-    int rc = next(baton, &r);
-    if (rc != OK) return rc;
-    *id = I64(r[0]);
-    put(poolID, txt(r[1]), maxStrLen);
-    put(uuid, txt(r[2]), maxStrLen);
-    put(srid, txt(r[3]), maxStrLen);
-    put(version, txt(r[4]), maxStrLen);
-    return OK;
+    return fetch(baton, maxStrLen, "lssss", id, poolID, uuid, srid, version);
 }
 
 /* Writes image *id, or a new image (id back in *id) when *id <= 0. */
@@ -613,17 +880,103 @@ EXPORT int delAbdImage(int64_t id, int alsoNets)
     return rc == OK ? changed(exec("DELETE FROM abd_image WHERE id = ?", "l", id)) : rc;
 }
 
+/* ---- appliances (ABD), their networks and auth profiles ---- */
+
+#define APP_COLS "SELECT id, name, uuid, poolID, netID, version, ip, mask, gw, dns, srUUID, parentUUID, motion, vmOwner," \
+    " publicIP, mac FROM appliance"
+
+EXPORT int getAppliances(void)
+{
+    return query(APP_COLS " ORDER BY id", "");
+}
+
+EXPORT int getOneAppliance(int64_t id)
+{
+    return query(APP_COLS " WHERE id = ?", "l", id);
+}
+
+EXPORT int loadAppliance(int baton, int maxStrLen, int64_t *id, char *appName, char *uuid, char *poolID, char *netID, char *version,
+                         char *ip, char *mask, char *gw, char *dns, char *SRuuid, char *parentUuid, int *motion, int *vmOwner,
+                         char *publicIP, char *mac)
+{
+    return fetch(baton, maxStrLen, "lsssssssssssiiss", id, appName, uuid, poolID, netID, version, ip, mask, gw, dns, SRuuid,
+                 parentUuid, motion, vmOwner, publicIP, mac);
+}
+
+/* Writes appliance *id, or a new one (id back in *id) when *id <= 0. */
+EXPORT int saveAppliance(int64_t *id, const char *appName, const char *uuid, const char *poolID, const char *netID,
+                         const char *version, const char *ip, const char *mask, const char *gw, const char *dns,
+                         const char *SRuuid, const char *parentUuid, int motion, int vmOwner, const char *publicIP, const char *mac)
+{
+    return insert(id, "INSERT OR REPLACE INTO appliance (id, name, uuid, poolID, netID, version, ip, mask, gw, dns, srUUID,"
+                  " parentUUID, motion, vmOwner, publicIP, mac) VALUES (NULLIF(?, 0), ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)",
+                  "lsssssssssssiiss", *id > 0 ? *id : 0, appName, uuid, poolID, netID, version, ip, mask, gw, dns, SRuuid,
+                  parentUuid, motion, vmOwner, publicIP, mac);
+}
+
+EXPORT int delAppliance(int64_t id)
+{
+    return changed(exec("DELETE FROM appliance WHERE id = ?", "l", id));
+}
+
+EXPORT int getAbdNets(void)
+{
+    return query("SELECT id, poolID, ip, mask, gw, dns, pubAddress, netID, mac, checkedOut FROM abd_net ORDER BY id", "");
+}
+
+EXPORT int loadAbdNet(int baton, int maxStrLen, int64_t *id, char *poolID, char *ip, char *mask, char *gw, char *dns,
+                      char *pubAddress, char *netID, char *mac, int *checkedOut)
+{
+    return fetch(baton, maxStrLen, "lssssssssi", id, poolID, ip, mask, gw, dns, pubAddress, netID, mac, checkedOut);
+}
+
+/* Writes network *id, or a new one (id back in *id) when *id <= 0. */
+EXPORT int saveAbdNet(int64_t *id, const char *poolID, const char *ip, const char *mask, const char *gw, const char *dns,
+                      const char *pubAddress, const char *netID, const char *mac, int checkedOut)
+{
+    return insert(id, "INSERT OR REPLACE INTO abd_net (id, poolID, ip, mask, gw, dns, pubAddress, netID, mac, checkedOut)"
+                  " VALUES (NULLIF(?, 0), ?, ?, ?, ?, ?, ?, ?, ?, ?)", "lssssssssi", *id > 0 ? *id : 0, poolID, ip, mask, gw,
+                  dns, pubAddress, netID, mac, checkedOut);
+}
+
+EXPORT int delAbdNet(int64_t id)
+{
+    return changed(exec("DELETE FROM abd_net WHERE id = ?", "l", id));
+}
+
+/* Checks out network id of the pool: N_UIDAO_OBJECT_NOT_FOUND when it is not there or is checked out already. */
+EXPORT int checkoutABD(const char *poolid, int64_t id)
+{
+    return changed(exec("UPDATE abd_net SET checkedOut = 1 WHERE id = ? AND poolID = ? AND checkedOut = 0", "ls", id, poolid));
+}
+
+EXPORT int getAllAuths(void)
+{
+    return query("SELECT id, name, username, password, context, isDefault FROM AUTHPROFILE ORDER BY id", "");
+}
+
+EXPORT int loadAuth(int baton, int maxStrLen, int64_t *id, char *name, char *username, char *password, char *context, int *isDefault)
+{
+    return fetch(baton, maxStrLen, "lssssi", id, name, username, password, context, isDefault);
+}
+
+/* Writes profile *id, or a new one (id back in *id) when *id <= 0. */
+EXPORT int saveAuth(int64_t *id, const char *name, const char *username, const char *password, const char *context, int isDefault)
+{
+    return insert(id, "INSERT OR REPLACE INTO AUTHPROFILE (id, name, username, password, context, isDefault)"
+                  " VALUES (NULLIF(?, 0), ?, ?, ?, ?, ?)", "lssssi", *id > 0 ? *id : 0, name, username, password, context, isDefault);
+}
+
+EXPORT int delAuth(int64_t id)
+{
+    return changed(exec("DELETE FROM AUTHPROFILE WHERE id = ?", "l", id));
+}
+
 /* ---- product keys: listed when stored; none decodes, none activates ---- */
 
 EXPORT int getAllProductKeys(char **keys, int *max)
 {
-    sqlite3_value **r;
-    int n = 0, b = query("SELECT productKey FROM product_key ORDER BY installTime, productKey", "");
-    if (b < 0) return b;
-    while (n < *max && next(b, &r) == OK) put(keys[n++], txt(r[0]), STR_LEN);
-    freeBaton(b);
-    *max = n;
-    return OK;
+    return strings(keys, max, STR_LEN, "SELECT productKey FROM product_key ORDER BY installTime, productKey");
 }
 
 EXPORT int getProductFeatures(const char *key, int *product, int *edition, int *flavor, int *quantity, int *lifespan,
@@ -676,13 +1029,7 @@ EXPORT int getGfsPoliciesByTag(const char *tag, int *cards, int *versions, int *
 
 EXPORT int listGfsTags(char **outTags, int *maxTags)
 {
-    sqlite3_value **r;
-    int n = 0, b = query("SELECT DISTINCT tag FROM gfs_policy ORDER BY tag", "");
-    if (b < 0) return b;
-    while (n < *maxTags && next(b, &r) == OK) put(outTags[n++], txt(r[0]), gfsStrLen);
-    freeBaton(b);
-    *maxTags = n;
-    return OK;
+    return strings(outTags, maxTags, gfsStrLen, "SELECT DISTINCT tag FROM gfs_policy ORDER BY tag");
 }
 
 EXPORT int getGfsTagForSchedule(int schedId, int siteId, const char *installId, char *outTagName)
