@@ -1,0 +1,221 @@
+// Stand-in for System.Management.ManagementBaseObject, PropertyData and PropertyDataCollection: a class
+// name and its typed properties (an instance read from a machine description, method parameters, or
+// an embedded object), with the system properties __CLASS, __PATH, __RELPATH, __NAMESPACE, ….
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace System.Management
+{
+    public class ManagementBaseObject : IDisposable, ICloneable
+    {
+        internal static readonly string[] SystemNames =
+            { "__GENUS", "__CLASS", "__SUPERCLASS", "__DYNASTY", "__RELPATH", "__PROPERTY_COUNT", "__DERIVATION", "__SERVER", "__NAMESPACE", "__PATH" };
+
+        internal string className;
+        internal PropBag props = new PropBag();
+        /// <summary>The described instance this object was read from, and where it lives.</summary>
+        internal Instance source;
+        internal WmiNamespace ns;
+
+        internal ManagementBaseObject() { }
+
+        internal ManagementBaseObject(string cls)
+        {
+            className = cls;
+        }
+
+        /// <summary>ManagementObject reads its instance here on first use.</summary>
+        internal virtual void Load() { }
+
+        public object this[string propertyName]
+        {
+            get { return GetPropertyValue(propertyName); }
+            set { SetPropertyValue(propertyName, value); }
+        }
+
+        public PropertyDataCollection Properties { get { return new PropertyDataCollection(this, false); } }
+        public PropertyDataCollection SystemProperties { get { return new PropertyDataCollection(this, true); } }
+
+        public ManagementPath ClassPath
+        {
+            get
+            {
+                Load();
+                return new ManagementPath(ns == null ? className : @"\\" + ns.Machine.Name + @"\" + ns.Path + ":" + className);
+            }
+        }
+
+        public object GetPropertyValue(string propertyName)
+        {
+            Load();
+            if (propertyName.StartsWith("__")) return SystemValue(propertyName);
+            Prop p = props.Find(propertyName);
+            if (p == null) CheckKnown(propertyName);
+            return p == null ? null : p.Value;
+        }
+
+        public void SetPropertyValue(string propertyName, object propertyValue)
+        {
+            Load();
+            props.Set(propertyName, propertyValue);
+        }
+
+        public string GetText(TextFormat format)
+        {
+            Load();
+            return format == TextFormat.Mof ? Cim.Mof(this) : Cim.Write(this);
+        }
+
+        public virtual object Clone()
+        {
+            Load();
+            ManagementBaseObject c = (ManagementBaseObject)MemberwiseClone();
+            c.props = props.Copy();
+            return c;
+        }
+
+        public virtual void Dispose() { }
+
+        /// <summary>A property that no instance of the class has is not found, as in WMI.</summary>
+        internal void CheckKnown(string name)
+        {
+            lock (Machines.Sync)
+                if (source != null && ns != null && !ns.HasProperty(className, name) && !SystemNames.Contains(name.ToUpperInvariant()))
+                    throw new ManagementException(ManagementStatus.NotFound);
+        }
+
+        internal object SystemValue(string name)
+        {
+            List<string> derivation = ns == null ? new List<string>() : ns.Derivation(className);
+            bool placed = source != null && ns != null;
+            switch (name.ToUpperInvariant())
+            {
+                case "__GENUS": return 2;
+                case "__CLASS": return className;
+                case "__SUPERCLASS": return derivation.FirstOrDefault();
+                case "__DYNASTY": return derivation.LastOrDefault() ?? className;
+                case "__DERIVATION": return derivation.ToArray();
+                case "__PROPERTY_COUNT": return props.Count;
+                case "__SERVER": return placed ? ns.Machine.Name : null;
+                case "__NAMESPACE": return placed ? ns.Path : null;
+                case "__RELPATH": return placed ? ns.RelPath(source) : null;
+                case "__PATH": return placed ? ns.FullPath(source) : null;
+                default: throw new ManagementException(ManagementStatus.NotFound);
+            }
+        }
+    }
+
+    public class PropertyData
+    {
+        readonly ManagementBaseObject owner;
+        readonly string name;
+        readonly bool system;
+
+        internal PropertyData(ManagementBaseObject owner, string name, bool system)
+        {
+            this.owner = owner;
+            this.name = name;
+            this.system = system;
+        }
+
+        Prop Prop { get { return system ? null : owner.props.Find(name); } }
+
+        public string Name { get { return Prop == null ? name : Prop.Name; } }
+
+        public object Value
+        {
+            get { return owner.GetPropertyValue(name); }
+            set { owner.SetPropertyValue(name, value); }
+        }
+
+        public CimType Type
+        {
+            get { return Prop != null ? Prop.Type : name == "__GENUS" || name == "__PROPERTY_COUNT" ? CimType.SInt32 : CimType.String; }
+        }
+
+        public bool IsArray { get { return Prop != null ? Prop.IsArray : name == "__DERIVATION"; } }
+        public bool IsLocal { get { return true; } }
+        public string Origin { get { return owner.className; } }
+    }
+
+    public class PropertyDataCollection : ICollection, IEnumerable
+    {
+        readonly ManagementBaseObject owner;
+        readonly bool system;
+
+        internal PropertyDataCollection(ManagementBaseObject owner, bool system)
+        {
+            this.owner = owner;
+            this.system = system;
+        }
+
+        IEnumerable<string> Names
+        {
+            get
+            {
+                owner.Load();
+                return system ? ManagementBaseObject.SystemNames : owner.props.Select(p => p.Name).ToArray();
+            }
+        }
+
+        public virtual PropertyData this[string propertyName]
+        {
+            get
+            {
+                owner.Load();
+                if (system ? !ManagementBaseObject.SystemNames.Contains(propertyName.ToUpperInvariant()) : owner.props.Find(propertyName) == null)
+                {
+                    if (system) throw new ManagementException(ManagementStatus.NotFound);
+                    owner.CheckKnown(propertyName);
+                }
+                return new PropertyData(owner, propertyName, system);
+            }
+        }
+
+        public int Count { get { return Names.Count(); } }
+        public bool IsSynchronized { get { return false; } }
+        public object SyncRoot { get { return this; } }
+
+        public virtual void Add(string propertyName, object propertyValue)
+        {
+            owner.SetPropertyValue(propertyName, propertyValue);
+        }
+
+        public void Add(string propertyName, object propertyValue, CimType propertyType)
+        {
+            owner.Load();
+            bool isArray = propertyValue is Array;
+            owner.props.RemoveAll(p => string.Equals(p.Name, propertyName, StringComparison.OrdinalIgnoreCase));
+            owner.props.Add(new Prop { Name = propertyName, Type = propertyType, IsArray = isArray, Value = Cim.Convert(propertyValue, propertyType, isArray) });
+        }
+
+        public void Add(string propertyName, CimType propertyType, bool isArray)
+        {
+            owner.Load();
+            owner.props.RemoveAll(p => string.Equals(p.Name, propertyName, StringComparison.OrdinalIgnoreCase));
+            owner.props.Add(new Prop { Name = propertyName, Type = propertyType, IsArray = isArray });
+        }
+
+        public virtual void Remove(string propertyName)
+        {
+            owner.Load();
+            owner.props.RemoveAll(p => string.Equals(p.Name, propertyName, StringComparison.OrdinalIgnoreCase));
+        }
+
+        public void CopyTo(Array array, int index)
+        {
+            foreach (PropertyData p in this) array.SetValue(p, index++);
+        }
+
+        public void CopyTo(PropertyData[] propertyArray, int index)
+        {
+            CopyTo((Array)propertyArray, index);
+        }
+
+        public IEnumerator GetEnumerator()
+        {
+            return Names.Select(n => new PropertyData(owner, n, system)).ToList().GetEnumerator();
+        }
+    }
+}

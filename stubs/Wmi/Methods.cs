@@ -1,0 +1,432 @@
+// Stand-in for the WMI providers' methods that the code calls: the Hyper-V virtual system, snapshot
+// and image management services and their jobs, RequestStateChange, Win32_Share, Win32_Process and
+// StdRegProv. Each is answered plainly on the described machine: a return value, the out-parameters
+// callers read, a completed job (JobState 7) where callers wait on one, and the instances it adds,
+// changes or removes. Other methods return 0.
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace System.Management
+{
+    internal static class Methods
+    {
+        const uint Started = 4096, Failed = 32768, InvalidParameter = 32773, NotFound = 2;
+
+        sealed class Call
+        {
+            public WmiNamespace Ns;
+            public string Class, Method;
+            public Instance Target;
+            public ManagementBaseObject In, Out;
+
+            public object Arg(string name) { return In.props.Get(name); }
+            public string Str(string name) { return Cim.Text(Arg(name)); }
+
+            /// <summary>A text, path or object argument, or an array of them, as strings.</summary>
+            public string[] Strs(string name)
+            {
+                object v = Arg(name);
+                IEnumerable items = v == null ? new object[0] : v is string || !(v is IEnumerable) ? new[] { v } : (IEnumerable)v;
+                return items.Cast<object>().Select(x => (string)Cim.Convert(x, CimType.String, false)).ToArray();
+            }
+
+            public void Set(string name, object value) { Out.props.Set(name, value); }
+            public uint Ret { set { Out.props.Set("ReturnValue", value); } }
+
+            public Instance At(string path)
+            {
+                if (string.IsNullOrEmpty(path)) return null;
+                ManagementPath p = new ManagementPath(path);
+                WmiNamespace n = p.NamespacePath == "" ? Ns : Ns.Machine.Namespaces.ContainsKey(p.NamespacePath) ? Ns.Machine.Namespace(p.NamespacePath) : null;
+                return n == null ? null : n.Find(p);
+            }
+        }
+
+        /// <summary>Names of the parameters of a method called with positional arguments.</summary>
+        public static string[] ParameterNames(string cls, string method)
+        {
+            if (Is(cls, "Win32_Process") && Is(method, "Create")) return new[] { "CommandLine", "CurrentDirectory", "ProcessStartupInformation", "ProcessId" };
+            if (Is(cls, "Win32_Share") && Is(method, "Create")) return new[] { "Path", "Name", "Type", "MaximumAllowed", "Description", "Password", "Access" };
+            return new string[0];
+        }
+
+        public static ManagementBaseObject Invoke(WmiNamespace ns, string cls, Instance target, string method, ManagementBaseObject inParams, ManagementObject caller)
+        {
+            Call c = new Call { Ns = ns, Class = cls, Method = method, Target = target, In = inParams, Out = new ManagementBaseObject("__PARAMETERS") };
+            c.Ret = 0;
+            if (Is(cls, "StdRegProv")) Registry(c);
+            else if (Is(cls, "Win32_Share") || Is(cls, "Win32_Process")) Windows(c);
+            else if (Is(method, "RequestStateChange")) StateChange(c, caller);
+            else if (cls.IndexOf("ImageManagement", StringComparison.OrdinalIgnoreCase) >= 0 || Is(method, "Unplug")) Image(c);
+            else Virtualization(c);
+            return c.Out;
+        }
+
+        static bool Is(string a, string b)
+        {
+            return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>A completed job for the call (Msvm_StorageJob for the image service), in the
+        /// Hyper-V namespaces; the call returns 4096 (started) with the job's path.</summary>
+        static Instance Job(Call c)
+        {
+            if (!c.Ns.Path.StartsWith(@"root\virtualization", StringComparison.OrdinalIgnoreCase)) return null;
+            bool storage = c.Class.IndexOf("ImageManagement", StringComparison.OrdinalIgnoreCase) >= 0;
+            Instance j = c.Ns.New(storage ? "Msvm_StorageJob" : "Msvm_ConcreteJob", "InstanceID", Guid.NewGuid().ToString().ToUpperInvariant(),
+                "Caption", c.Method, "ElementName", c.Method, "JobState", (ushort)7, "ErrorCode", (ushort)0, "PercentComplete", (ushort)100);
+            c.Set("Job", new ManagementPath(j.Path));
+            c.Ret = Started;
+            return j;
+        }
+
+        static void StateChange(Call c, ManagementObject caller)
+        {
+            if (c.Target == null)
+            {
+                c.Ret = InvalidParameter;
+                return;
+            }
+            ushort state = Convert.ToUInt16(c.Arg("RequestedState"));
+            c.Target.Props.Set("EnabledState", state);
+            if (caller != null) caller.props.Set("EnabledState", state);
+            Job(c);
+        }
+
+        static void Virtualization(Call c)
+        {
+            Instance x;
+            switch (c.Method.ToLowerInvariant())
+            {
+                case "definevirtualsystem":
+                case "definesystem":
+                    string[] settings = c.Strs(c.Arg("SystemSettings") != null ? "SystemSettings" : "SystemSettingData");
+                    x = Define(c, settings.FirstOrDefault(), c.Strs(c.Arg("ResourceSettings") != null ? "ResourceSettings" : "ResourceSettingData"));
+                    c.Set(Is(c.Method, "DefineSystem") ? "ResultingSystem" : "DefinedSystem", new ManagementPath(x.Path));
+                    Job(c);
+                    break;
+                case "destroyvirtualsystem":
+                case "destroysystem":
+                    x = c.At(c.Str(c.Arg("AffectedSystem") != null ? "AffectedSystem" : "ComputerSystem"));
+                    if (x == null) { c.Ret = InvalidParameter; return; }
+                    foreach (Instance s in c.Ns.Machine.Related(x, null, null, null, null).Where(s => s.Class.EndsWith("SettingData", StringComparison.OrdinalIgnoreCase)))
+                        RemoveSettings(c, s, false);
+                    c.Ns.Machine.Remove(x);
+                    Job(c);
+                    break;
+                case "modifyvirtualsystem":
+                case "modifysystemsettings":
+                    x = Apply(c, c.Strs(c.Arg("SystemSettings") != null ? "SystemSettings" : "SystemSettingData").FirstOrDefault());
+                    if (x == null) { c.Ret = InvalidParameter; return; }
+                    c.Set("ModifiedSettingData", new ManagementPath(x.Path));
+                    Job(c);
+                    break;
+                case "modifyvirtualsystemresources":
+                case "modifyresourcesettings":
+                    List<Instance> changed = c.Strs(c.Arg("ResourceSettings") != null ? "ResourceSettings" : "ResourceSettingData").Select(t => Apply(c, t)).ToList();
+                    if (changed.Contains(null)) { c.Ret = InvalidParameter; return; }
+                    c.Set("ResultingResourceSettings", changed.Select(i => new ManagementPath(i.Path)).ToArray());
+                    Job(c);
+                    break;
+                case "addvirtualsystemresources":
+                case "addresourcesettings":
+                    x = c.At(c.Str(c.Arg("AffectedConfiguration") != null ? "AffectedConfiguration" : "TargetSystem"));
+                    if (x != null && !x.Class.EndsWith("SettingData", StringComparison.OrdinalIgnoreCase)) x = Current(x);
+                    if (x == null) { c.Ret = InvalidParameter; return; }
+                    ManagementPath[] added = c.Strs(c.Arg("ResourceSettings") != null ? "ResourceSettings" : "ResourceSettingData")
+                        .Select(t => new ManagementPath(AddResource(c.Ns, x, Cim.Read(t)).Path)).ToArray();
+                    c.Set(Is(c.Method, "AddResourceSettings") ? "ResultingResourceSettings" : "NewResources", added);
+                    Job(c);
+                    break;
+                case "removevirtualsystemresources":
+                case "removeresourcesettings":
+                    foreach (string p in c.Strs(c.Arg("ResourceSettings") != null ? "ResourceSettings" : "ResourceSettingData"))
+                        if ((x = c.At(p)) != null) c.Ns.Machine.Remove(x);
+                    Job(c);
+                    break;
+                case "createvirtualsystemsnapshot":
+                case "createsnapshot":
+                    x = c.At(c.Str(c.Arg("AffectedSystem") != null ? "AffectedSystem" : "SourceSystem"));
+                    if (x == null || Current(x) == null) { c.Ret = InvalidParameter; return; }
+                    c.Set(Is(c.Method, "CreateSnapshot") ? "ResultingSnapshot" : "SnapshotSettingData", new ManagementPath(Snapshot(c, x).Path));
+                    Job(c);
+                    break;
+                case "removevirtualsystemsnapshot":
+                case "removevirtualsystemsnapshottree":
+                case "destroysnapshot":
+                case "destroysnapshottree":
+                    x = c.At(c.Str(c.Arg("AffectedSnapshot") != null ? "AffectedSnapshot" : "SnapshotSettingData"));
+                    if (x == null) { c.Ret = InvalidParameter; return; }
+                    RemoveSettings(c, x, c.Method.EndsWith("Tree", StringComparison.OrdinalIgnoreCase));
+                    Job(c);
+                    break;
+                case "getsummaryinformation":
+                    c.Set("SummaryInformation", c.Strs("SettingData").Select(p => Summary(c, c.At(p))).ToArray());
+                    break;
+                case "getvirtualsystemimportsettingdata":
+                    ManagementBaseObject import = new ManagementBaseObject("Msvm_VirtualSystemImportSettingData");
+                    import.props.Set("CurrentVirtualSystemDataRoot", c.Str("ImportDirectory"));
+                    c.Set("ImportSettingData", import);
+                    Job(c);
+                    break;
+                case "formaterror":
+                    c.Set("ErrorMessage", string.Join("\n", c.Strs("Errors").Select(e => e.StartsWith("<") ? Cim.Text(Cim.Read(e)["Message"]) : e)));
+                    break;
+                case "geterrorex":
+                    string error = c.Target == null ? "" : c.Target.Text("ErrorDescription");
+                    ManagementBaseObject m = new ManagementBaseObject("Msvm_Error");
+                    m.props.Set("Message", error);
+                    c.Set("Errors", error == "" ? new string[0] : new[] { Cim.Write(m) });
+                    break;
+                case "exportvirtualsystem":
+                case "exportvirtualsystemex":
+                case "importvirtualsystem":
+                case "importvirtualsystemex":
+                    Job(c);
+                    break;
+            }
+        }
+
+        /// <summary>A new virtual machine: its computer system, current settings (from the given
+        /// settings text, or global settings beside them), and its resources.</summary>
+        static Instance Define(Call c, string settingsText, string[] resources)
+        {
+            string guid = Guid.NewGuid().ToString().ToUpperInvariant();
+            ManagementBaseObject given = settingsText == null ? new ManagementBaseObject("Msvm_VirtualSystemSettingData") : Cim.Read(settingsText);
+            string name = Cim.Text(given.props.Get("ElementName"));
+            Instance cs = c.Ns.New("Msvm_ComputerSystem", "CreationClassName", "Msvm_ComputerSystem", "Name", guid, "ElementName", name,
+                "Caption", "Virtual Machine", "EnabledState", (ushort)3);
+            Instance vssd = new Instance { Class = "Msvm_VirtualSystemSettingData" };
+            Instance global = given.className.IndexOf("Global", StringComparison.OrdinalIgnoreCase) >= 0 ? new Instance { Class = given.className, Props = given.props } : null;
+            if (global == null) vssd.Props = given.props;
+            vssd.Props.Set("VirtualSystemType", "Microsoft:Hyper-V:System:Realized");
+            foreach (Instance s in new[] { vssd, global }.Where(s => s != null))
+            {
+                s.Props.Set("InstanceID", "Microsoft:" + guid);
+                s.Props.Set("SystemName", guid);
+                s.Props.Set("ElementName", name);
+            }
+            vssd.Props.Set("SettingType", (ushort)3);
+            c.Ns.Link("Msvm_SettingsDefineState", "ManagedElement", cs, "SettingData", c.Ns.Add(vssd));
+            if (global != null) c.Ns.Link("Msvm_ElementSettingData", "ManagedElement", cs, "SettingData", c.Ns.Add(global));
+            foreach (string r in resources) AddResource(c.Ns, vssd, Cim.Read(r));
+            return cs;
+        }
+
+        /// <summary>The current settings of a computer system.</summary>
+        static Instance Current(Instance cs)
+        {
+            return cs.Ns.Machine.Related(cs, "Msvm_VirtualSystemSettingData", "Msvm_SettingsDefineState", null, null).FirstOrDefault();
+        }
+
+        static Instance AddResource(WmiNamespace ns, Instance settings, ManagementBaseObject resource)
+        {
+            Instance r = new Instance { Class = resource.className, Props = resource.props.Copy() };
+            r.Props.Set("InstanceID", settings.Text("InstanceID") + "\\" + Guid.NewGuid().ToString().ToUpperInvariant());
+            ns.Link("Msvm_VirtualSystemSettingDataComponent", "GroupComponent", settings, "PartComponent", ns.Add(r));
+            return r;
+        }
+
+        /// <summary>Writes the properties of an instance given as text onto the described instance with
+        /// the same keys.</summary>
+        static Instance Apply(Call c, string text)
+        {
+            if (text == null) return null;
+            ManagementBaseObject given = Cim.Read(text);
+            Instance probe = new Instance { Class = given.className, Props = given.props, Ns = c.Ns };
+            string rel = c.Ns.RelPath(probe);
+            Instance i = c.Ns.Of(given.className).FirstOrDefault(x => string.Equals(c.Ns.RelPath(x), rel, StringComparison.OrdinalIgnoreCase));
+            if (i != null) foreach (Prop p in given.props) i.Props.Set(p.Name, p.Value);
+            return i;
+        }
+
+        static List<Instance> Components(Instance settings)
+        {
+            return settings.Ns.Machine.Related(settings, null, "Msvm_VirtualSystemSettingDataComponent", "PartComponent", "GroupComponent");
+        }
+
+        /// <summary>A snapshot: a copy of the current settings and their resources, the newest of the
+        /// system, child of the one before.</summary>
+        static Instance Snapshot(Call c, Instance cs)
+        {
+            Instance current = Current(cs);
+            Instance snap = c.Ns.Add(new Instance { Class = current.Class, Props = current.Props.Copy() });
+            snap.Props.Set("InstanceID", "Microsoft:" + Guid.NewGuid().ToString().ToUpperInvariant());
+            snap.Props.Set("SettingType", (ushort)5);
+            snap.Props.Set("ElementName", cs.Text("ElementName") + " - (" + DateTime.Now.ToString("M/d/yyyy - h:mm:ss tt", Globalization.CultureInfo.InvariantCulture) + ")");
+            snap.Props.Set("CreationTime", DateTime.Now);
+            foreach (Instance r in Components(current)) AddResource(c.Ns, snap, new ManagementBaseObject(r.Class) { props = r.Props });
+            Instance before = c.Ns.Machine.Related(cs, null, "Msvm_MostCurrentSnapshotInBranch", null, null).FirstOrDefault();
+            if (before != null) c.Ns.Link("Msvm_ParentChildSettingData", "Antecedent", before, "Dependent", snap);
+            foreach (Instance old in c.Ns.Machine.Relationships(cs, "Msvm_MostCurrentSnapshotInBranch", null)) c.Ns.Machine.Remove(old);
+            c.Ns.Link("Msvm_MostCurrentSnapshotInBranch", "Antecedent", cs, "Dependent", snap);
+            c.Ns.Link("Msvm_ElementSettingData", "ManagedElement", cs, "SettingData", snap);
+            return snap;
+        }
+
+        static void RemoveSettings(Call c, Instance settings, bool tree)
+        {
+            if (tree)
+                foreach (Instance child in c.Ns.Machine.Related(settings, null, "Msvm_ParentChildSettingData", "Dependent", "Antecedent"))
+                    RemoveSettings(c, child, true);
+            foreach (Instance r in Components(settings)) c.Ns.Machine.Remove(r);
+            c.Ns.Machine.Remove(settings);
+        }
+
+        /// <summary>The Msvm_SummaryInformation described for the system the settings belong to.</summary>
+        static ManagementBaseObject Summary(Call c, Instance settings)
+        {
+            string system = settings == null ? null : settings.Text("SystemName");
+            Instance s = c.Ns.Of("Msvm_SummaryInformation").FirstOrDefault(i => Is(i.Text("Name"), system));
+            ManagementBaseObject o = new ManagementBaseObject("Msvm_SummaryInformation");
+            if (s != null) o.props = s.Props.Copy();
+            else o.props.Set("Name", system);
+            return o;
+        }
+
+        /// <summary>Virtual hard disks are the described Msvm_VirtualHardDiskInfo instances, found by
+        /// their Path.</summary>
+        static Instance Disk(Call c, string path)
+        {
+            return c.Ns.Of("Msvm_VirtualHardDiskInfo").FirstOrDefault(i => Is(i.Text("Path"), path));
+        }
+
+        static void Image(Call c)
+        {
+            string path = c.Str("Path");
+            Instance disk = Disk(c, path);
+            switch (c.Method.ToLowerInvariant())
+            {
+                case "createdynamicvirtualharddisk":
+                case "createfixedvirtualharddisk":
+                case "createdifferencingvirtualharddisk":
+                case "createvirtualharddisk":
+                    ManagementBaseObject given = c.Arg("VirtualDiskSettingData") != null ? Cim.Read(c.Str("VirtualDiskSettingData")) : c.In;
+                    path = Cim.Text(given.props.Get("Path"));
+                    string parent = Cim.Text(given.props.Get("ParentPath"));
+                    Instance parentDisk = Disk(c, parent);
+                    if (Disk(c, path) != null || path == "" || (parent != "" && parentDisk == null)) { c.Ret = Failed; return; }
+                    ushort type = c.Method.IndexOf("Fixed", StringComparison.OrdinalIgnoreCase) >= 0 ? (ushort)2
+                        : parent != "" ? (ushort)4 : given.props.Get("Type") != null ? Convert.ToUInt16(given.props.Get("Type")) : (ushort)3;
+                    object size = parentDisk != null ? parentDisk.Props.Get("MaxInternalSize") : given.props.Get("MaxInternalSize");
+                    c.Ns.New("Msvm_VirtualHardDiskInfo", "Path", path, "Type", type, "MaxInternalSize", Convert.ToUInt64(size ?? 0),
+                        "FileSize", (ulong)(type == 2 ? Convert.ToUInt64(size ?? 0) : 4096), "ParentPath", parent == "" ? null : parent, "InUse", false);
+                    Job(c);
+                    break;
+                case "getvirtualharddiskinfo":
+                    if (disk == null) { c.Ret = Failed; return; }
+                    c.Set("Info", Cim.Write(new ManagementBaseObject("Msvm_VirtualHardDiskInfo") { props = disk.Props }));
+                    break;
+                case "mount":
+                case "attachvirtualharddisk":
+                    if (disk == null) { c.Ret = Failed; return; }
+                    Mount(c, disk, Job(c));
+                    break;
+                case "unplug":
+                case "detachvirtualharddisk":
+                    Instance image = c.Target != null && Is(c.Method, "Unplug") ? c.Target
+                        : c.Ns.Of("Msvm_MountedStorageImage").FirstOrDefault(i => Is(i.Text("Name"), path));
+                    if (image == null) { c.Ret = InvalidParameter; return; }
+                    WmiNamespace cim = c.Ns.Machine.Namespace(@"root\cimv2");
+                    foreach (Instance d in cim.Of("Win32_DiskDrive").Where(d => Is(d.Text("Model"), "Msft Virtual Disk SCSI Disk Device") &&
+                        d.Text("SCSITargetId") == image.Text("TargetId") && d.Text("SCSILogicalUnit") == image.Text("Lun") && d.Text("SCSIPort") == image.Text("PortNumber")))
+                        cim.Machine.Remove(d);
+                    c.Ns.Machine.Remove(image);
+                    if (!Is(c.Method, "Unplug")) Job(c);
+                    break;
+            }
+        }
+
+        /// <summary>A mounted image (linked to its job) and the SCSI disk drive the host then shows.</summary>
+        static void Mount(Call c, Instance disk, Instance job)
+        {
+            byte target = (byte)c.Ns.Of("Msvm_MountedStorageImage").Count();
+            Instance image = c.Ns.New("Msvm_MountedStorageImage", "Name", disk.Text("Path"), "TargetId", target, "Lun", (byte)0, "PortNumber", (byte)1, "PathId", (byte)0);
+            if (job != null) c.Ns.Link("Msvm_AffectedJobElement", "AffectedElement", image, "AffectingElement", job);
+            WmiNamespace cim = c.Ns.Machine.Namespace(@"root\cimv2");
+            int index = cim.Of("Win32_DiskDrive").Count();
+            string id = @"\\.\PHYSICALDRIVE" + index;
+            cim.New("Win32_DiskDrive", "DeviceID", id, "Name", id, "Index", (uint)index, "Model", "Msft Virtual Disk SCSI Disk Device",
+                "Caption", "Msft Virtual Disk SCSI Disk Device", "InterfaceType", "SCSI", "MediaType", "Fixed hard disk media",
+                "SCSIBus", (uint)0, "SCSIPort", (ushort)1, "SCSITargetId", (ushort)target, "SCSILogicalUnit", (ushort)0,
+                "Size", Convert.ToUInt64(disk.Props.Get("MaxInternalSize") ?? 0));
+        }
+
+        static void Windows(Call c)
+        {
+            bool share = Is(c.Class, "Win32_Share");
+            if (Is(c.Method, "Create") && share)
+            {
+                string name = c.Str("Name");
+                if (c.Ns.Of("Win32_Share").Any(s => Is(s.Text("Name"), name))) { c.Ret = 22; return; }
+                c.Ns.New("Win32_Share", "Name", name, "Caption", name, "Path", c.Str("Path"), "Type", Convert.ToUInt32(c.Arg("Type") ?? 0),
+                    "Description", c.Str("Description"), "MaximumAllowed", c.Arg("MaximumAllowed") == null ? null : (object)Convert.ToUInt32(c.Arg("MaximumAllowed")),
+                    "AllowMaximum", c.Arg("MaximumAllowed") == null, "Status", "OK");
+            }
+            else if (Is(c.Method, "Create"))
+            {
+                string command = c.Str("CommandLine");
+                uint id = (uint)(1000 + c.Ns.Of("Win32_Process").Count());
+                string exe = command.TrimStart('"').Split(new[] { '"', ' ' }, 2)[0];
+                c.Ns.New("Win32_Process", "Handle", id.ToString(), "ProcessId", id, "CommandLine", command, "ExecutablePath", exe,
+                    "Name", exe.Substring(exe.LastIndexOf('\\') + 1), "Caption", exe.Substring(exe.LastIndexOf('\\') + 1));
+                c.Set("ProcessId", id);
+            }
+            else if (c.Target == null) c.Ret = InvalidParameter;
+            else if (Is(c.Method, "Delete") || Is(c.Method, "Terminate")) c.Ns.Machine.Remove(c.Target);
+            else if (Is(c.Method, "SetShareInfo"))
+                foreach (string p in new[] { "MaximumAllowed", "Description" })
+                    if (c.Arg(p) != null) c.Target.Props.Set(p, c.Arg(p));
+        }
+
+        /// <summary>StdRegProv over the machine's described registry (hDefKey defaults to HKLM).</summary>
+        static void Registry(Call c)
+        {
+            Dictionary<string, PropBag> reg = c.Ns.Machine.Registry;
+            uint hive = c.Arg("hDefKey") == null ? 0x80000002 : unchecked((uint)Convert.ToInt64(c.Arg("hDefKey")));
+            string root = hive == 0x80000000 ? "HKCR" : hive == 0x80000001 ? "HKCU" : hive == 0x80000003 ? "HKU" : hive == 0x80000005 ? "HKCC" : "HKLM";
+            string key = (root + "\\" + c.Str("sSubKeyName")).Trim('\\');
+            PropBag values;
+            reg.TryGetValue(key, out values);
+            Prop value = values == null ? null : values.Find(c.Str("sValueName"));
+            switch (c.Method.ToLowerInvariant())
+            {
+                case "createkey":
+                    c.Ns.Machine.AddKey(key);
+                    return;
+                case "enumkey":
+                    if (values != null)
+                        c.Set("sNames", reg.Keys.Where(k => k.StartsWith(key + "\\", StringComparison.OrdinalIgnoreCase) && k.IndexOf('\\', key.Length + 1) < 0)
+                            .Select(k => k.Substring(key.Length + 1)).ToArray());
+                    break;
+                case "enumvalues":
+                    if (values != null)
+                    {
+                        c.Set("sNames", values.Select(v => v.Name).ToArray());
+                        c.Set("Types", values.Select(v => v.IsArray ? (v.Type == CimType.UInt8 ? 3 : 7) : v.Type == CimType.UInt32 ? 4 : v.Type == CimType.UInt64 ? 11 : 1).ToArray());
+                    }
+                    break;
+                case "deletekey":
+                    if (values != null) reg.Remove(key);
+                    break;
+                case "setstringvalue":
+                case "setdwordvalue":
+                    if (values == null) break;
+                    values.RemoveAll(v => Is(v.Name, c.Str("sValueName")));
+                    values.Add(new Prop { Name = c.Str("sValueName"), Type = Is(c.Method, "SetStringValue") ? CimType.String : CimType.UInt32 });
+                    values[values.Count - 1].Value = Cim.Convert(c.Arg(Is(c.Method, "SetStringValue") ? "sValue" : "uValue"), values[values.Count - 1].Type, false);
+                    return;
+                case "getstringvalue":
+                case "getdwordvalue":
+                    if (value != null) c.Set(Is(c.Method, "GetStringValue") ? "sValue" : "uValue", value.Value);
+                    c.Ret = value == null ? NotFound : 0;
+                    return;
+                case "deletevalue":
+                    c.Ret = values != null && values.Remove(value) ? 0 : NotFound;
+                    return;
+            }
+            c.Ret = values == null ? NotFound : 0;
+        }
+    }
+}
