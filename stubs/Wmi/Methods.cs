@@ -317,6 +317,8 @@ namespace System.Management
                 case "getvirtualharddiskinfo":
                     if (disk == null) { c.Ret = Failed; return; }
                     c.Set("Info", Cim.Write(new ManagementBaseObject("Msvm_VirtualHardDiskInfo") { props = disk.Props }));
+                    Job(c);
+                    c.Ret = 0;
                     break;
                 case "mount":
                 case "attachvirtualharddisk":
