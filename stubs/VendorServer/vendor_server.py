@@ -7,7 +7,7 @@ proxyPort=<port>), so requests arrive with the vendor's absolute URL and are ans
                                           <store>/upload-<n>/<field name>; answers 200 "OK"
   GET  .../checkVersion.php?prod=alike    <Alike><version>..</version><url>..</url></Alike>
   GET  .../checkVersion.php?prod=alike_abd2  the appliance version number as plain text
-Every request line is appended to <store>/requests.log.
+Every request line is appended to <store>/requests.log. Prints "ready" once it listens.
 Usage: vendor_server.py PORT STORE_DIR [VERSION URL ABD_VERSION]
 """
 import email.parser
@@ -67,4 +67,6 @@ class Handler(http.server.BaseHTTPRequestHandler):
 
 
 os.makedirs(STORE, exist_ok=True)
-http.server.ThreadingHTTPServer(("127.0.0.1", PORT), Handler).serve_forever()
+server = http.server.ThreadingHTTPServer(("127.0.0.1", PORT), Handler)
+print("ready", flush=True)
+server.serve_forever()
