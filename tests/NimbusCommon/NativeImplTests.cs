@@ -1,9 +1,5 @@
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
-using Microsoft.CSharp;
 using NimbusCommon;
 using Xunit;
 
@@ -82,30 +78,6 @@ namespace Tests.NimbusCommon
             }
         }
 
-        /// <summary>
-        /// Runs body as a program of its own in the base folder, where DBManager looks for the DB
-        /// (beside the entry assembly); answers what it writes.
-        /// </summary>
-        private static string runInBaseFolder(ProductDb db, string body)
-        {
-            string bin = Path.GetDirectoryName(typeof(ProductDb).Assembly.Location);
-            var options = new CompilerParameters(new[] { Path.Combine(bin, "NimbusCommon.dll"), "System.Core.dll" },
-                Path.Combine(db.BasePath, "probe.exe")) { GenerateExecutable = true };
-            CompilerResults built = new CSharpCodeProvider().CompileAssemblyFromSource(options,
-                "using System.Linq; class P { static void Main() { var m = NimbusCommon.DBManager.Instance; " + body + " } }");
-            Assert.Empty(built.Errors);
-            var start = new ProcessStartInfo("mono", options.OutputAssembly)
-                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            start.EnvironmentVariables["MONO_PATH"] = bin;
-            using (Process p = Process.Start(start))
-            {
-                string output = p.StandardOutput.ReadToEnd(), errors = p.StandardError.ReadToEnd();
-                p.WaitForExit();
-                Assert.True(p.ExitCode == 0, errors);
-                return output;
-            }
-        }
-
         [Fact]
         public void JobsAndVmsWrittenAsTheVisorsDoAreReadAndDeletedByDBManagerToo()
         {
@@ -129,7 +101,7 @@ namespace Tests.NimbusCommon
                 Assert.Equal(new[] { 2, 1 }, native.getAllVmVersions("vm-1").Select(v => v.Version));
                 Assert.Equal("127.0.0.1", native.getVm("vm-1").AccessIP);
 
-                Assert.Equal("2,1|127.0.0.1", runInBaseFolder(db, "System.Console.Write(string.Join(\",\", m.getAllVmVersions(\"vm-1\")"
+                Assert.Equal("2,1|127.0.0.1", db.Run("System.Console.Write(string.Join(\",\", m.getAllVmVersions(\"vm-1\")"
                     + ".Select(v => v.Version)) + \"|\" + m.getVM(\"vm-1\").AccessIP); m.deleteSingleVMVersion(" + vm.VmId + ", 1, 2);"));
                 Assert.Equal(new[] { 2 }, native.getAllVmVersions("vm-1").Select(v => v.Version));
             }

@@ -1,6 +1,10 @@
 using System;
+using System.CodeDom.Compiler;
 using System.Data.SQLite;
+using System.Diagnostics;
 using System.IO;
+using Microsoft.CSharp;
+using Xunit;
 
 namespace Tests.NimbusCommon
 {
@@ -28,6 +32,30 @@ namespace Tests.NimbusCommon
                 for (int i = 0; i < values.Length; i++)
                     cmd.Parameters.AddWithValue("@p" + i, values[i]);
                 return cmd.ExecuteScalar();
+            }
+        }
+
+        /// <summary>
+        /// Runs body as a program of its own in the base folder, where DBManager looks for the DB
+        /// (beside the entry assembly), with m = DBManager.Instance; answers what it writes.
+        /// </summary>
+        public string Run(string body)
+        {
+            string bin = Path.GetDirectoryName(typeof(ProductDb).Assembly.Location);
+            var options = new CompilerParameters(new[] { Path.Combine(bin, "NimbusCommon.dll"), Path.Combine(bin, "Wmi.Standin.dll"), "System.Core.dll" },
+                Path.Combine(BasePath, "probe.exe")) { GenerateExecutable = true };
+            CompilerResults built = new CSharpCodeProvider().CompileAssemblyFromSource(options,
+                "using System.Linq; class P { static void Main() { var m = NimbusCommon.DBManager.Instance; " + body + " } }");
+            Assert.Empty(built.Errors);
+            var start = new ProcessStartInfo("mono", options.OutputAssembly)
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            start.EnvironmentVariables["MONO_PATH"] = bin;
+            using (Process p = Process.Start(start))
+            {
+                string output = p.StandardOutput.ReadToEnd(), errors = p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                Assert.True(p.ExitCode == 0, errors);
+                return output;
             }
         }
 

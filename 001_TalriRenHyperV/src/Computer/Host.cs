@@ -389,7 +389,7 @@ namespace TalriRen.HyperV.Computer
                     int count = AllComputerSystems.Count;
                     for (int i = 0; i < count; i++) //skip the host entry
                     {
-                        if (i > 0)
+                        if (AllComputerSystems[i].Name != ComputerSystem.Name)
                         {
                             smallList.Add(AllComputerSystems[i]);
                         }
@@ -451,7 +451,7 @@ namespace TalriRen.HyperV.Computer
         {
             get
             {
-                return Convert.ToInt32(Win32_OperatingSystem["ServicePackMajorVersion"].ToString());
+                return Convert.ToInt32(OSVersion.Split('.')[0]);
             }
         }
 
@@ -459,7 +459,7 @@ namespace TalriRen.HyperV.Computer
         {
             get
             {
-                return Convert.ToInt32(Win32_OperatingSystem["ServicePackMinorVersion"].ToString());
+                return Convert.ToInt32(OSVersion.Split('.')[1]);
             }
         }
 
@@ -502,7 +502,7 @@ namespace TalriRen.HyperV.Computer
         {
             get
             {
-                return (TotalPhysicalMemory - FreePhysicalMemory);
+                return (TotalPhysicalMemory - FreePhysicalMemory * 1024);
             }
         }
         public long TotalVirtualMemory
@@ -537,7 +537,7 @@ namespace TalriRen.HyperV.Computer
             {
                 if (string.IsNullOrEmpty(m_is2012))
                 {
-                    if (this.Host.OSName.Contains("2012"))
+                    if (OSMajorVersion > 6 || OSMajorVersion == 6 && OSMinorVersion >= 2)
                     {
                         m_is2012 = "true";
                     }
@@ -812,7 +812,7 @@ namespace TalriRen.HyperV.Computer
                     }
                 }
             }
-            m_computerSystem = AllComputerSystems[0];
+            m_computerSystem = AllComputerSystems.Find(c => c.Name == Win32_ComputerSystem["Name"].ToString());
         }
 
         private void checkConnectivity(bool force)

@@ -1,0 +1,46 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace Tests.NimbusCommon
+{
+    /// <summary>
+    /// Points the WMI stand-in (stubs/Wmi) at a folder of machine descriptions and makes the admin
+    /// share \\name\admin$ of each machine there (/name/admin$ under MONO_IOMAP=all, as .ci/run does).
+    /// WMI_STANDIN_DIR is process-wide, so the tests that set it run one at a time.
+    /// </summary>
+    [CollectionDefinition(Name)]
+    public class WmiSamples
+    {
+        public const string Name = "WMI stand-in";
+
+        /// <summary>stubs/Wmi/samples, found by walking up to Alike.slnx.</summary>
+        public static string Folder
+        {
+            get
+            {
+                string root = Path.GetDirectoryName(typeof(WmiSamples).Assembly.Location);
+                while (!File.Exists(Path.Combine(root, "Alike.slnx")))
+                {
+                    root = Path.GetDirectoryName(root);
+                }
+                return Path.Combine(root, "stubs", "Wmi", "samples");
+            }
+        }
+
+        public static void Use(string folder)
+        {
+            foreach (string file in Directory.GetFiles(folder, "*.xml"))
+            {
+                Directory.CreateDirectory(@"\\" + Path.GetFileNameWithoutExtension(file) + @"\admin$");
+            }
+            Environment.SetEnvironmentVariable("WMI_STANDIN_DIR", folder);
+        }
+
+        /// <summary>The id a machine keeps in its admin share (written on first use).</summary>
+        public static string GuidOf(string machine)
+        {
+            return File.ReadAllText(@"\\" + machine + @"\admin$\QSI\guid.id").Trim();
+        }
+    }
+}
