@@ -14,10 +14,8 @@ rm -f "$bin/DBs/nimbusdb.db"
 sqlite3 "$bin/DBs/nimbusdb.db" < "$root/003_NimbusCommon/nimbusdb.sql"
 sqlite3 "$bin/DBs/nimbusdb.db" < "$root/stubs/sample/sample.sql"
 
-# The admin shares \\hv1\admin$ and \\phys1\admin$ (/hv1/admin$ under MONO_IOMAP=all); hv1's
-# machine id is the one the sample DB licenses.
-for m in hv1 phys1; do mkdir -p "/$m/admin\$/QSI"; done
-[ -f '/hv1/admin$/QSI/guid.id' ] || echo 6f1d2c3b-4a59-4e68-9d7c-1b2a3c4d5e6f > '/hv1/admin$/QSI/guid.id'
+# The admin share \\name\admin$ of each sample machine (/name/admin$ under MONO_IOMAP=all).
+for f in "$root"/stubs/Wmi/samples/*.xml; do mkdir -p "/$(basename "$f" .xml)/admin\$"; done
 
 python3 "$root/stubs/XenServerHost/xenhost.py" 18090 > /dev/null &
 xen=$!

@@ -14,7 +14,7 @@ INSERT INTO settings (name, value) VALUES
 INSERT INTO host (hostName, virtType, username, password, uuid, poolID, role, licensed, port) VALUES
   ('127.0.0.1', 2, 'root', 'xenpass', 'a1f0c3d2-6e4b-4f1a-8c9d-0b1e2f3a4b5c', '5e4c1c7a-0b6d-4d7e-9a51-3f2a8c0d1e01', 1, 1, 18090),
   ('localhost', 2, 'root', 'xenpass', '', '', 1, 0, 1),
-  ('hv1', 3, 'administrator', 'hvpass', '6f1d2c3b-4a59-4e68-9d7c-1b2a3c4d5e6f', '', 1, 1, 0),
+  ('hv1', 3, 'administrator', 'hvpass', '', '', 1, 1, 0),
   ('hv-offline', 3, 'administrator', 'hvpass', '', '', 1, 0, 0),
   ('phys1', 10, 'administrator', 'physpass', '', '', 0, 1, 0),
   ('phys-offline', 10, 'administrator', 'physpass', '', '', 0, 0, 0);

@@ -17,15 +17,7 @@ namespace Tests.NimbusCommon
         /// <summary>stubs/Wmi/samples, found by walking up to Alike.slnx.</summary>
         public static string Folder
         {
-            get
-            {
-                string root = Path.GetDirectoryName(typeof(WmiSamples).Assembly.Location);
-                while (!File.Exists(Path.Combine(root, "Alike.slnx")))
-                {
-                    root = Path.GetDirectoryName(root);
-                }
-                return Path.Combine(root, "stubs", "Wmi", "samples");
-            }
+            get { return Path.Combine(StandIn.RepoRoot, "stubs", "Wmi", "samples"); }
         }
 
         public static void Use(string folder)
