@@ -218,6 +218,7 @@ namespace NimbusCommon.Forms
 
         private void abdDiag_NewErrorMessageText(string message)
         {
+            m_stdErr += message;
             this.BeginInvoke(new MethodInvoker(() =>
             {
                 txtStdOut.Text += this.parseOutputForProblems(message) + Environment.NewLine;

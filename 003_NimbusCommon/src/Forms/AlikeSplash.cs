@@ -126,7 +126,7 @@ namespace NimbusCommon.Forms
 
             // Reports only licences with a lifespan; expired ones still enter while daysRemaining
             // is positive. Example: 10 days left gives "10 days remaining".
-            if ((!l.isExpired() || l.daysRemaining() > 0) && l.Lifespan > 0)
+            if (l != null && (!l.isExpired() || l.daysRemaining() > 0) && l.Lifespan > 0)
             {
                 string msg = (l.daysRemaining()) + " days remaining";
                 // Negative day counts are shown as "expired" rather than as a negative number.

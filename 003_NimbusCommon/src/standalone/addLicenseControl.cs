@@ -105,7 +105,7 @@ namespace standalone
 
             FeatureManager featureMan = new FeatureManager(native);
             ProductLicense presentLicense = featureMan.getPrimaryLicense();
-            if (presentLicense.Edition == EditionType.DR && lic.Edition != EditionType.DR && presentLicense.Lifespan != 30)
+            if (presentLicense != null && presentLicense.Edition == EditionType.DR && lic.Edition != EditionType.DR && presentLicense.Lifespan != 30)
             {
                 waitLabel.Hide();
                 errorLabel.Text = "This product key (Standard) cannot be mixed with Alike DR";
@@ -116,7 +116,7 @@ namespace standalone
                 return;
             }
 
-            if (presentLicense.Edition == EditionType.Standard && lic.Edition == EditionType.DR)
+            if (presentLicense != null && presentLicense.Edition == EditionType.Standard && lic.Edition == EditionType.DR)
             {
                 String message1 = "Are you sure you want to apply this new license?";
                 message1 += "\r\nBecause you cannot mix Alike edition licenses, this new license will overwrite your current licenses, and upgrade your Alike Edition to DR.";
