@@ -290,7 +290,7 @@ namespace NimbusCommon
             res = Regex.Replace(res, "\n", "-");
             string[] parts = Regex.Split(res, "-");
             List<string> outs = new List<string>();
-            foreach (string p in parts) { outs.Add(p); }
+            foreach (string p in parts) { if (!string.IsNullOrEmpty(p)) { outs.Add(p); } }
             return outs;
         }
         

@@ -59,7 +59,11 @@ namespace Tamir.SharpSsh.jsch
             {
                 password = m_userInfo.getPassword();
             }
-            m_client = new SshClient(m_host, m_port, m_user, password ?? "");
+            // SSH_STANDIN_PORT, where set, stands for the SSH port 22 that the callers name: the
+            // appliance stand-in (stubs/ABD) listens on a port of its own.
+            String standInPort = Environment.GetEnvironmentVariable("SSH_STANDIN_PORT");
+            int port = m_port == 22 && !String.IsNullOrEmpty(standInPort) ? Int32.Parse(standInPort) : m_port;
+            m_client = new SshClient(m_host, port, m_user, password ?? "");
             m_client.Connect();
         }
 
