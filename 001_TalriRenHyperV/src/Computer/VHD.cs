@@ -171,9 +171,9 @@ namespace TalriRen.HyperV.Computer
             {
                 ManagementPath job;
                 uint job1 = host.ManagementServices.ImageManagementService.CreateDifferencingVirtualHardDisk(parentPath, path, out job);
-                // A return of 0 means the job was started, and the method blocks until it
-                // finishes. Any other code throws before the job is waited on.
-                if (job1 == 0)
+                // Completed (0) or Started (4096): the method blocks until the job finishes. Any
+                // other code throws before the job is waited on.
+                if (job1 == ReturnCode.Completed || job1 == ReturnCode.Started)
                 {
                     Job createVHDJob = new Job(host);
                     if (!createVHDJob.WaitOnJob(job))

@@ -317,6 +317,8 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                     ManagementObject processorSettings = getVmSettings();
                     ManagementObjectCollection processors = processorSettings.GetRelated("Msvm_ProcessorSettingData");
                     foreach(ManagementObject processor in processors) {
+                        // One settings object holds the machine's virtual processor count.
+                        for (ulong n = 0; n < Convert.ToUInt64(processor["VirtualQuantity"]); n++)
                         m_processors.Add(new Processor(this,new ProcessorSettingData(processor),null));
                     }
                 }
@@ -1678,8 +1680,8 @@ namespace TalriRen {namespace HyperV { namespace Computer {
             // removed.
             UInt32 y = removeVirtualSystemResource((ManagementObject)vhd.Settings.LateBoundObject);
             UInt32 x = removeVirtualSystemResource((ManagementObject)vhd.SyntheticDiskDrive.Settings.LateBoundObject);
-            // True only when both removal calls return 0.
-            return (x == 0) && (y == 0);
+            // True when both removals completed, at once or through their jobs.
+            return (x == 0 || x == ReturnCode.Started) && (y == 0 || y == ReturnCode.Started);
         }
 
         //Forces the TLFS to re-enumerate its PDC lists

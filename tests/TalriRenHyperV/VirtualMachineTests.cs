@@ -1,0 +1,96 @@
+using System.Linq;
+using NimbusCommon;
+using TalriRen.HyperV;
+using TalriRen.HyperV.Computer;
+using Tests.NimbusCommon;
+using Xunit;
+
+namespace Tests.TalriRenHyperV
+{
+    /// <summary>The virtual machine jobs on hv1 (Hyper-V on 2008 R2), each on a fresh copy of the samples.</summary>
+    [Collection(WmiSamples.Name)]
+    public class VirtualMachineTests
+    {
+        private static Host Hv1()
+        {
+            return new Host(new ConnectionContext("hv1", "administrator", "pw"));
+        }
+
+        [Fact]
+        public void AMachineIsInspectedAndTurnedOffAndOn()
+        {
+            using (new FreshSamples())
+            {
+                VirtualMachine web = Hv1().findVMByName("web01");
+
+                Assert.Equal(new object[] { VirtualComputer.State.Enabled, false, 4096UL, 2 },
+                    new object[] { web.CurrentState, web.isGen2(), web.Memory.Settings.VirtualQuantity, web.Processors.Count });
+                Assert.Equal("0:0", string.Join(",", web.IDEControllers.Select(c => c.Address + ":" + c.DiskDrives.Count)));
+                SCSIController scsi = Assert.Single(web.SCSIControllers);
+                Assert.Equal(1, scsi.nextAvailableAddress(1));
+                Assert.Equal(new[] { @"D:\VMs\web01\web01.vhd Dynamic IDE 0", @"D:\VMs\web01\web01-data.vhd Fixed SCSI 0" },
+                    web.VHDs.Select(v => v.Path + " " + v.VHDType + " " + v.Controller.Type + " " + v.IndexOnController));
+                Assert.Equal(@"D:\VMs\web01", web.GlobalSettings.LateBoundObject["ExternalDataRoot"]);
+
+                Assert.True(web.turnOff());
+                Assert.True(Hv1().findVMByName("db01").turnOn());
+                Host again = Hv1();
+                Assert.Equal(new[] { VirtualComputer.State.Disabled, VirtualComputer.State.Enabled },
+                    new[] { again.findVMByName("web01").CurrentState, again.findVMByName("db01").CurrentState });
+                // The VM list reports the virtual processors, not the settings objects holding them.
+                VMInfo db = new HyperVWrapper(again).convertVirtualMachineToVMInfo(again.findVMByName("db01"), true);
+                Assert.Equal(new object[] { VMState.Running, 4L }, new object[] { db.State, db.CpuNum });
+            }
+        }
+
+        [Fact]
+        public void MemoryProcessorsAndNICsAreChanged()
+        {
+            using (new FreshSamples())
+            {
+                VirtualMachine db = Hv1().findVMByName("db01");
+                db.setStaticMemoryMB(2048);
+                db.setProcessorCount(2);
+                db.addNIC();
+
+                VirtualMachine after = Hv1().findVMByName("db01");
+                Assert.Equal(new object[] { 2048UL, 2 }, new object[] { after.Memory.Settings.VirtualQuantity, after.Processors.Count });
+                Assert.Equal(new[] { "Legacy Network Adapter", "New Virtual NIC" }, after.NICs.Select(n => n.Name));
+            }
+        }
+
+        [Fact]
+        public void AMachineIsCreatedExportedAndDeleted()
+        {
+            using (new FreshSamples())
+            {
+                Host host = Hv1();
+                VirtualMachine vm = VirtualMachine.CreateVM(host, "new01", null, null, 1);
+                Assert.Equal(new object[] { "new01", VirtualComputer.State.Disabled }, new object[] { vm.Name, vm.CurrentState });
+                Assert.Equal(vm.ID, Hv1().findVMByName("new01").ID);
+
+                VirtualMachine.ExportVM(vm, @"D:\Export", true, false, true, 0, null);
+                VirtualMachine.DeleteVM(vm);
+                Assert.Equal(new[] { "web01", "db01" }, Hv1().VMs.Select(v => v.Name));
+            }
+        }
+
+        [Fact]
+        public void SnapshotsAreTakenListedAndDeleted()
+        {
+            using (new FreshSamples())
+            {
+                VirtualMachine web = Hv1().findVMByName("web01");
+                Assert.Empty(web.Snapshots);
+                string first = web.snapshotVM().InstanceID;
+                string second = web.snapshotVM().InstanceID;
+
+                VirtualMachine again = Hv1().findVMByName("web01");
+                Assert.Equal(new[] { first, second }, again.Snapshots.Select(s => s.Settings.InstanceID));
+                again.deleteVMSnapshot(again.Snapshots[0], false);
+                again.refresh();
+                Assert.Equal(second, Assert.Single(again.Snapshots).Settings.InstanceID);
+            }
+        }
+    }
+}
