@@ -57,7 +57,8 @@ namespace TalriRen.HyperV
                 throw new Exception("Could Not create remote script", e);
             }
             // The program reads the script (/s, as diskshadow and diskpart take it) from its path
-            // on the host.
+            // on the host, which the host's WMI tells.
+            if (base.Computer.CimV2Scope == null) base.Computer.testWMI();
             Arguments = "/s \"" + base.Computer.BrinodorSoftwareRemoteAdminPath + m_subDir + @"\" + targetBasename + "\"";
         }
 
