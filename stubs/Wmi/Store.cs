@@ -281,8 +281,10 @@ namespace System.Management
             lock (Sync)
             {
                 string dir = Environment.GetEnvironmentVariable(DirVariable);
-                string file = string.IsNullOrEmpty(dir) || !Directory.Exists(dir) ? null : Directory.GetFiles(dir, "*.xml")
-                    .FirstOrDefault(f => WmiNamespace.Same(System.IO.Path.GetFileNameWithoutExtension(f), name));
+                // A machine also answers to its DNS name (host.domain): its file is named by the host part.
+                string[] files = string.IsNullOrEmpty(dir) || !Directory.Exists(dir) ? new string[0] : Directory.GetFiles(dir, "*.xml");
+                string file = files.FirstOrDefault(f => WmiNamespace.Same(System.IO.Path.GetFileNameWithoutExtension(f), name))
+                    ?? files.FirstOrDefault(f => WmiNamespace.Same(System.IO.Path.GetFileNameWithoutExtension(f) + ".", name.Substring(0, name.IndexOf('.') + 1)));
                 if (file == null)
                     throw new COMException("The RPC server is unavailable. (Exception from HRESULT: 0x800706BA)", unchecked((int)0x800706BA));
                 file = System.IO.Path.GetFullPath(file);

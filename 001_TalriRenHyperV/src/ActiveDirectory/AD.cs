@@ -207,7 +207,9 @@ namespace TalriRen.HyperV.ActiveDirectory{
             }
             // Get SID
             try {
-                byte[] sid = (byte[])res.InvokeGet("objectSID");
+                // Mono's DirectoryServices hands every value over as text (binary ones as UTF-8).
+                object value = res.Properties["objectSID"].Value;
+                byte[] sid = value as byte[] ?? Encoding.UTF8.GetBytes((string)value);
                 // Offset 0: the attribute holds just the binary SID. The result is the string
                 // form, such as "S-1-5-21-…".
                 SecurityIdentifier si = new SecurityIdentifier(sid, 0);

@@ -178,9 +178,9 @@ namespace TalriRen.HyperV.FailoverClustering
                 {
                     m_nodes = new List<Node>();
 
-                    // The roles are the reverse of the other queries: the node is the Dependant
-                    // end and the cluster the Antecendent end, spelled as the class defines them.
-                    foreach (ManagementObject node in MSCluster_Cluster.GetRelated("MSCluster_Node", "MSCluster_ClusterToNode", null, null, "Dependant", "Antecendent", false, null))
+                    // The roles are the reverse of the other queries: the node is the Dependent
+                    // end and the cluster the Antecedent end.
+                    foreach (ManagementObject node in MSCluster_Cluster.GetRelated("MSCluster_Node", "MSCluster_ClusterToNode", null, null, "Dependent", "Antecedent", false, null))
                     {
                         m_nodes.Add(new Node(node));                       
                     }

@@ -1,0 +1,61 @@
+using System.IO;
+using System.Linq;
+using NimbusCommon;
+using TalriRen.HyperV;
+using TalriRen.HyperV.ActiveDirectory;
+using TalriRen.HyperV.Computer;
+using TalriRen.HyperV.FailoverClustering;
+using Tests.NimbusCommon;
+using Xunit;
+
+namespace Tests.TalriRenHyperV
+{
+    /// <summary>Computer accounts in the domain, and the failover cluster found through them.</summary>
+    [Collection(WmiSamples.Name)]
+    public class ClusterTests
+    {
+        [Fact]
+        public void ComputersAreFoundInTheDomainByName()
+        {
+            using (DomainController dc = new DomainController())
+            {
+                AD ad = new AD(dc.Domain, DomainController.Admin, DomainController.Password);
+                Assert.Equal(DomainController.Sid("HV1"), ad.getComputerSIDByName("hv1"));
+                Assert.True(ad.isComputerInDomain("HV2"));
+                Assert.False(ad.isComputerInDomain("hv3"));
+                Assert.False(new AD(dc.Domain, DomainController.Admin, "wrong").isComputerInDomain("hv1"));
+            }
+        }
+
+        [Fact]
+        public void AClusteredHostIsReadWithItsClusterNodesAndMachines()
+        {
+            using (DomainController dc = new DomainController())
+            using (FreshSamples samples = new FreshSamples())
+            {
+                // hv1 and hv2 are members of the domain.
+                foreach (string host in new[] { "hv1", "hv2" })
+                {
+                    string file = Path.Combine(samples.Folder, host + ".xml");
+                    File.WriteAllText(file, File.ReadAllText(file).Replace("<Domain>WORKGROUP</Domain>", "<Domain>" + dc.Domain + "</Domain>"));
+                }
+                Cluster cluster = ClusterFinder.getClusterForHost(new Host(new ConnectionContext("hv1", DomainController.Admin, DomainController.Password)));
+
+                FailoverCluster fc = cluster.FailoverCluster;
+                Assert.Equal(new object[] { "HVCLUSTER", DomainController.Sid("HVCLUSTER"), "Cluster Disk 1" }, new object[] { fc.Name, fc.ID, fc.Quorum.Name });
+                Assert.Equal(new[] { "HV1", "HV2" }, fc.Nodes.Select(n => n.Name));
+                Assert.Equal(new[] { DomainController.Sid("HV1"), DomainController.Sid("HV2") }, cluster.FailoverHosts.Select(h => h.Host.ID));
+                FailoverClusterVirtualMachine web = Assert.Single(cluster.VMs);
+                Assert.Equal(new[] { "web01", "web01", "Virtual Machine Configuration web01" },
+                    new[] { web.VM.Name, web.Resource_Group.Name, web.Resource_VM_Config.Name });
+                Assert.Equal("HV1", cluster.getHostForVMID(web.VM.ID).Node.Name);
+
+                // The host reports the cluster as its pool.
+                HostServer server = new HostServer(1, "hv1", DomainController.Admin, DomainController.Password, VirtType.HyperV, true);
+                XenPool pool = new HyperVWrapper(server).getPool();
+                Assert.Equal(new object[] { fc.ID, fc.ID, "HVCLUSTER", "HV1", "Cluster Disk 1", true },
+                    new object[] { server.PoolID, pool.UUID, pool.Name, pool.MasterHost, pool.DefaultSR, pool.HaEnabled });
+            }
+        }
+    }
+}
