@@ -24,6 +24,11 @@ namespace Tests.TalriRenHyperV
                 Assert.True(ad.isComputerInDomain("HV2"));
                 Assert.False(ad.isComputerInDomain("hv3"));
                 Assert.False(new AD(dc.Domain, DomainController.Admin, "wrong").isComputerInDomain("hv1"));
+                Assert.Equal("hv2", ad.getComputerNameBySID(DomainController.Sid("HV2")));
+
+                // A host saved by its SID is reached by its name.
+                WmiSamples.Use(WmiSamples.Folder);
+                Assert.Equal("hv2", new HyperVWrapper(DomainController.Sid("HV2"), dc.Domain, DomainController.Admin, DomainController.Password).Host.Name);
             }
         }
 
