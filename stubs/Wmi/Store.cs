@@ -110,6 +110,7 @@ namespace System.Management
 
         public IEnumerable<Instance> Of(string cls)
         {
+            if (Shadows.Serves(cls)) Shadows.Refresh(this);
             return Instances.Where(i => IsA(i.Class, cls)).ToList();
         }
 
