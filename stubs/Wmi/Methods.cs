@@ -1,8 +1,8 @@
 // Stand-in for the WMI providers' methods that the code calls: the Hyper-V virtual system, snapshot
 // and image management services and their jobs, RequestStateChange, Win32_Share, Win32_Process and
-// StdRegProv. Each is answered plainly on the described machine: a return value, the out-parameters
-// callers read, a completed job (JobState 7) where callers wait on one, and the instances it adds,
-// changes or removes. Other methods return 0.
+// StdRegProv (Win32_Process.Create runs a program: see Files.cs). Each is answered plainly on the
+// described machine: a return value, the out-parameters callers read, a completed job (JobState 7)
+// where callers wait on one, and the instances it adds, changes or removes. Other methods return 0.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -368,15 +368,16 @@ namespace System.Management
             }
             else if (Is(c.Method, "Create"))
             {
-                string command = c.Str("CommandLine");
-                uint id = (uint)(1000 + c.Ns.Of("Win32_Process").Count());
-                string exe = command.TrimStart('"').Split(new[] { '"', ' ' }, 2)[0];
-                c.Ns.New("Win32_Process", "Handle", id.ToString(), "ProcessId", id, "CommandLine", command, "ExecutablePath", exe,
-                    "Name", exe.Substring(exe.LastIndexOf('\\') + 1), "Caption", exe.Substring(exe.LastIndexOf('\\') + 1));
-                c.Set("ProcessId", id);
+                Instance process;
+                c.Ret = Files.Start(c.Ns, c.Str("CommandLine"), c.Str("CurrentDirectory"), out process);
+                if (process != null) c.Set("ProcessId", process.Props.Get("ProcessId"));
             }
             else if (c.Target == null) c.Ret = InvalidParameter;
-            else if (Is(c.Method, "Delete") || Is(c.Method, "Terminate")) c.Ns.Machine.Remove(c.Target);
+            else if (Is(c.Method, "Delete") || Is(c.Method, "Terminate"))
+            {
+                if (c.Target.Process != null && !c.Target.Process.HasExited) c.Target.Process.Kill();
+                c.Ns.Machine.Remove(c.Target);
+            }
             else if (Is(c.Method, "SetShareInfo"))
                 foreach (string p in new[] { "MaximumAllowed", "Description" })
                     if (c.Arg(p) != null) c.Target.Props.Set(p, c.Arg(p));

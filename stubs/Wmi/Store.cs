@@ -71,6 +71,8 @@ namespace System.Management
         public PropBag Props = new PropBag();
         public WmiNamespace Ns;
         public bool Deleted;
+        /// <summary>The program a Win32_Process instance stands for (see Files.cs); the instance is listed while it runs.</summary>
+        public Diagnostics.Process Process;
 
         public bool IsAssociation { get { return Props.Exists(p => p.Type == CimType.Reference); } }
         public string Path { get { return Ns.FullPath(this); } }
@@ -110,7 +112,8 @@ namespace System.Management
 
         public IEnumerable<Instance> Of(string cls)
         {
-            return Instances.Where(i => IsA(i.Class, cls)).ToList();
+            if (Files.Serves(cls)) Files.Refresh(this);
+            return Instances.Where(i => IsA(i.Class, cls) && (i.Process == null || !i.Process.HasExited)).ToList();
         }
 
         /// <summary>Key properties: declared for the class or a base; else an association's references;

@@ -474,7 +474,8 @@ namespace NimbusCommon.Physical
 		{
 		//Use the first one if multiple base paths exist
 		string sadminpath = basep["Path"].ToString().Trim();
-		string drive = Path.GetPathRoot(sadminpath);
+		// the drive ("C:"), which Path.GetPathRoot does not give for a Windows path under Mono
+		string drive = sadminpath.Split('\\')[0];
 		Volume v = getVolumeByDriveLetter(drive);
 		return (long)v.free;
 		}

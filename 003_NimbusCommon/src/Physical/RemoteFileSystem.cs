@@ -187,7 +187,7 @@ namespace NimbusCommon.Physical
         public List<string> listDirectories(string directoryPath)
         {
             ManagementScope scope = Computer.CimV2Scope;
-            ObjectQuery queryDir = new ObjectQuery("Associators OF {Win32_Directory.Name='" + directoryPath.Replace("'", "\\'") + "'} WHERE AssocClass = Win32_Subdirectory ResultRole = PartComponent");
+            ObjectQuery queryDir = new ObjectQuery("Associators OF {Win32_Directory.Name='" + directoryPath.Replace("\\", "\\\\").Replace("'", "\\'") + "'} WHERE AssocClass = Win32_Subdirectory ResultRole = PartComponent");
             ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, queryDir);
             List<string> retSet = new List<string>();
             string dirName;

@@ -18,11 +18,13 @@ namespace NimbusCommon.Physical
         private ThreadStart repClientTS = null;
         private string m_remoteAdminSharePath = null;
         private int m_jobID = 0;
+        private readonly ManualResetEvent m_started = new ManualResetEvent(false);
 
         public bool isErrored;
 
         /// <summary>
-        /// Issues a task to start repclient in the background.
+        /// Issues a task to start repclient in the background; returns once it runs remotely or
+        /// failed to start (isErrored).
         /// </summary>
         public void startRemote(Computer puter, mungeOptions opt, int jobID)
         {
@@ -30,6 +32,7 @@ namespace NimbusCommon.Physical
             repClientTS = delegate() { startRepClientRemote(puter, opt); };
             repClientThread = new Thread(repClientTS);
             repClientThread.Start();
+            m_started.WaitOne();
         }
 
         /// <summary>
@@ -173,8 +176,6 @@ namespace NimbusCommon.Physical
         {
             m_remoteAdminSharePath = puter.BrinodorSoftwareRemoteAdminShare;
 
-            // The flag is set to true before any work starts, so a caller that reads it while the
-            // thread is still running, or after an exception, sees a failure.
             isErrored = true;
             try
             {
@@ -186,7 +187,7 @@ namespace NimbusCommon.Physical
                 string binDir = InternalsManager.getBasePath() + @"\bin\";
                 string fullPath = binDir + "Replication-client.exe";
                 // make some args
-                string args = " -d CaltaRia" + opt.jobID + opt.vmID + " -s " + opt.targetAddress + " -p " + opt.tcpPort;
+                string args = " -d QSRepPipe" + opt.jobID + opt.vmID + " -s " + opt.targetAddress + " -p " + opt.tcpPort;
 
                 if (opt.useComp)
                 {
@@ -202,12 +203,12 @@ namespace NimbusCommon.Physical
                 Interop.saveJobEntryBadDebug(m_jobID, "Starting repClient: " + args);
 
 
-                // The timeout is 90 hours and 10 minutes. Passing true to execute is assumed to
-                // wait for the remote process, since isErrored is cleared only after this call
-                // returns.
                 CopyAndExecuteRemoteProcess cep = new CopyAndExecuteRemoteProcess(puter, args, new TimeSpan(90, 10, 0), fullPath, "CALRERIA.exe");
-                cep.execute(true);
+                cep.execute(false);
                 isErrored = false;
+                m_started.Set();
+                while (cep.isProcessRunning())
+                    Thread.Sleep(1000);
             }
             catch (Exception ex)
             {
@@ -216,6 +217,7 @@ namespace NimbusCommon.Physical
             }
             finally
             {
+                m_started.Set();
                 Interop.saveJobEntryBadDebug(m_jobID, "CALRERIA.exe has exited");
             }
         }
