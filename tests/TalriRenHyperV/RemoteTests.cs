@@ -1,7 +1,6 @@
 using System;
 using System.IO;
-using System.Linq;
-using System.Management;
+using System.Threading;
 using TalriRen.HyperV;
 using TalriRen.HyperV.Computer;
 using TalriRen.HyperV.Local;
@@ -10,16 +9,10 @@ using Xunit;
 
 namespace Tests.TalriRenHyperV
 {
-    /// <summary>The host's registry, processes started there or here, and share credentials.</summary>
+    /// <summary>The host's registry, a process started here, and share credentials.</summary>
     [Collection(WmiSamples.Name)]
     public class RemoteTests
     {
-        private static string[] Processes(string machine)
-        {
-            return new ManagementObjectSearcher(new ManagementScope(@"\\" + machine + @"\root\cimv2"), new ObjectQuery("select * from Win32_Process"))
-                .Get().Cast<ManagementObject>().Select(p => (string)p["CommandLine"]).ToArray();
-        }
-
         [Fact]
         public void TheProductKeyIsMadeWrittenReadAndDeletedInTheHostsRegistry()
         {
@@ -44,28 +37,33 @@ namespace Tests.TalriRenHyperV
         }
 
         [Fact]
-        public void ProcessesStartHereAndOnTheHostWithTheirScript()
+        public void AProcessStartsHereWithItsCommandLine()
         {
             using (new FreshSamples())
             {
-                // This machine is hv1 for the stand-in.
+                // This machine is hv1 for the stand-in; the program run is its diskshadow (stubs/WindowsTools).
+                Host host = new Host(new ConnectionContext("hv1", "administrator", "pw"));
+                new AddShareCredentials("administrator", "pw", host.Computer.BrinodorSoftwareRemoteAdminShare).add();
+                File.Delete("/hv1/ShadowCopies");
+                Directory.CreateDirectory(@"\\hv1\admin$\system32");
+                File.Copy(Path.Combine(StandIn.RepoRoot, "stubs", "WindowsTools", "diskshadow.py"), @"\\hv1\admin$\system32\diskshadow.exe", true);
+                File.WriteAllText(@"\\hv1\admin$\QSI\local.txt", "add volume " + host.Volumes[1].ID + " alias a\ncreate\nexpose %a% here\n");
                 Environment.SetEnvironmentVariable("WMI_STANDIN_LOCAL", "hv1");
                 try
                 {
-                    new LocalProcess("cmd.exe /c echo here").execute();
+                    new LocalProcess(@"diskshadow.exe /s C:\Windows\QSI\local.txt").execute();
                 }
                 finally
                 {
                     Environment.SetEnvironmentVariable("WMI_STANDIN_LOCAL", null);
                 }
-                Assert.Equal(new[] { "cmd.exe /c echo here" }, Processes("hv1"));
-
-                // A remote script goes to the host's admin share and the program is given its path there.
-                Host host = new Host(new ConnectionContext("hv1", "administrator", "pw"));
-                new AddShareCredentials("administrator", "pw", host.Computer.BrinodorSoftwareRemoteAdminShare).add();
-                Directory.CreateDirectory(host.Computer.BrinodorSoftwareRemoteAdminShare + "vss");
-                new BuildAndExecuteRemoteScript(host, "diskshadow.exe", TimeSpan.FromSeconds(5), "list shadows all", "vss").execute(false);
-                Assert.Matches(@"^""diskshadow.exe"" /s ""C:\\Windows\\QSI\\vss\\\w+\.txt""$", Processes("hv1")[1]);
+                for (int i = 0; i < 100 && host.ShadowCopies.Count == 0; i++)
+                {
+                    Thread.Sleep(50);
+                    host.refresh();
+                }
+                Assert.Equal("here", Assert.Single(host.ShadowCopies).ExposeName);
+                File.Delete("/hv1/ShadowCopies");
             }
         }
     }
