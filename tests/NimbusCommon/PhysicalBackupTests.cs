@@ -1,7 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using NimbusCommon;
+using NimbusCommon.Physical;
 using Xunit;
 
 namespace Tests.NimbusCommon
@@ -44,27 +46,68 @@ namespace Tests.NimbusCommon
         public void AMachineIsBackedUpVolumeByVolumeFromAShadowCopy()
         {
             WmiSamples.Use(WmiSamples.Folder);
+            // A script the user left to run after every backup (its mode set on the share's folder).
+            string post = @"\\phys1\admin$\QSI\UserScripts\PostAlways";
+            Directory.CreateDirectory(post);
+            File.WriteAllText(post + @"\post.sh", "#!/bin/sh\necho done > ran.txt\n");
+            Process.Start("chmod", "+x " + post.Substring(1).Replace('\\', '/') + "/post.sh").WaitForExit();
+            try
+            {
+                using (var db = new ProductDb())
+                {
+                    string output = Run(db, @"
+                        c.populateInfo();
+                        NimbusCommon.VMMetaInfo vmi = c.getMetaInfo();
+                        abm.executeBackup(c, c.getRequestedDriveLetters(new NimbusCommon.BackupOptions(), 0), vmi, false, true);
+                        foreach (var v in vmi.vbds) System.Console.Write(v.userdevice + "" "" + v.name + "","");");
+
+                    // A snapshot device is no file here, so the volumes read as empty.
+                    Assert.Equal("0 Local Volume,1 Data,", output);
+                    Assert.Equal(new[]
+                    {
+                        "ok Detected a System/Utility partition [ 100 MB ]  - 100%",
+                        "ok Creating a VSS snapshot for the selected volumes... Complete.",
+                        @"ok Processing drive C:\ [ 200 GB ]  - Progress: 100%  [0 bytes]",
+                        @"ok Processing drive D:\ [ 265.66 GB ]  - Progress: 100%  [0 bytes]",
+                        "ok Executing Post-script (final): post.sh, complete. (0)",
+                        "ok Processing complete.  Required an additional 0 bytes"
+                    }, Log(db));
+                    Assert.True(File.Exists(post + @"\ran.txt"));
+                    // The boot entry made for the system partition is rolled back; the snapshot is released as a success.
+                    Assert.Equal("added entry: 105906176\nremoved entry: 105906176\n", File.ReadAllText(@"\\phys1\admin$\QSI\logs\previous_BCDTool.log"));
+                    Assert.EndsWith("released, status 0\n", File.ReadAllText(@"\\phys1\admin$\QSI\logs\previous_vssTool.log"));
+                }
+            }
+            finally
+            {
+                Directory.Delete(@"\\phys1\admin$\QSI\UserScripts", true);
+            }
+        }
+
+        [Fact]
+        public void AScanCacheOfTheOtherFormatIsCleared()
+        {
             using (var db = new ProductDb())
             {
-                string output = Run(db, @"
-                    c.populateInfo();
-                    NimbusCommon.VMMetaInfo vmi = c.getMetaInfo();
-                    abm.executeBackup(c, c.getRequestedDriveLetters(new NimbusCommon.BackupOptions(), 0), vmi, false, true);
-                    foreach (var v in vmi.vbds) System.Console.Write(v.userdevice + "" "" + v.name + "","");");
+                new NativeImpl(db.BasePath);
+                string ds = Path.Combine(db.BasePath, "ds"), cache = Path.Combine(ds, "repCache", "42");
+                var opt = new mungeOptions { jobID = 7, vmID = 42 };
+                AgentBackupManager.checkForScanCache(false, true, opt, ds);
+                File.WriteAllText(Path.Combine(cache, "0.hcl"), "");
+                AgentBackupManager.checkForScanCache(false, true, opt, ds);
+                Assert.Empty(Directory.GetFiles(cache));
 
-                // A snapshot device is no file here, so the volumes read as empty.
-                Assert.Equal("0 Local Volume,1 Data,", output);
+                File.WriteAllText(Path.Combine(cache, "0.hcl"), "");
+                new AgentBackupManager(new ADSInfo(), 7).stampQHBScanCache(42, ds);
+                AgentBackupManager.checkForScanCache(false, true, opt, ds);
+                Assert.Equal(2, Directory.GetFiles(cache).Length);
+                AgentBackupManager.checkForScanCache(false, false, opt, ds);
+                Assert.Empty(Directory.GetFiles(cache));
                 Assert.Equal(new[]
                 {
-                    "ok Detected a System/Utility partition [ 100 MB ]  - 100%",
-                    "ok Creating a VSS snapshot for the selected volumes... Complete.",
-                    @"ok Processing drive C:\ [ 200 GB ]  - Progress: 100%  [0 bytes]",
-                    @"ok Processing drive D:\ [ 265.66 GB ]  - Progress: 100%  [0 bytes]",
-                    "ok Processing complete.  Required an additional 0 bytes"
+                    "warning Re-creating replication cache: Found an incompatible enhanced format cache (not QHB)",
+                    "warning Re-creating replication cache: Found an incompatible QHB format cache (not Enhanced)"
                 }, Log(db));
-                // The boot entry made for the system partition is rolled back; the snapshot is released as a success.
-                Assert.Equal("added entry: 105906176\nremoved entry: 105906176\n", File.ReadAllText(@"\\phys1\admin$\QSI\logs\previous_BCDTool.log"));
-                Assert.EndsWith("released, status 0\n", File.ReadAllText(@"\\phys1\admin$\QSI\logs\previous_vssTool.log"));
             }
         }
 
