@@ -16,7 +16,7 @@ namespace System.Management
 {
     internal static class Files
     {
-        public const uint PathNotFound = 9;
+        public const uint UnknownFailure = 8, PathNotFound = 9;
 
         /// <summary>The machine's shares that have a folder here: path (no trailing \) and folder, longest path first.</summary>
         static List<KeyValuePair<string, string>> Shares(Machine m)
@@ -70,7 +70,8 @@ namespace System.Management
             foreach (string sub in Directory.GetDirectories(folder).OrderBy(f => f, StringComparer.OrdinalIgnoreCase)) Add(ns, prefix + Path.GetFileName(sub), sub, d, seen);
         }
 
-        /// <summary>Win32_Process.Create: starts the named program and adds its instance; PathNotFound when it is not there.</summary>
+        /// <summary>Win32_Process.Create: starts the named program and adds its instance; PathNotFound when it is
+        /// not there, UnknownFailure when it does not start (not executable here).</summary>
         public static uint Start(WmiNamespace ns, string commandLine, string currentDirectory, out Instance process)
         {
             process = null;
@@ -91,7 +92,9 @@ namespace System.Management
                 RedirectStandardError = true
             };
             start.EnvironmentVariables["WMI_STANDIN_MAP"] = string.Join(";", Shares(ns.Machine).Select(s => s.Key + "|" + s.Value));
-            Process p = Process.Start(start);
+            Process p;
+            try { p = Process.Start(start); }
+            catch (ComponentModel.Win32Exception) { return UnknownFailure; }
             p.ErrorDataReceived += (o, e) => { if (e.Data != null) Console.Error.WriteLine(e.Data); };
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
