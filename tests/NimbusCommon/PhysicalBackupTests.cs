@@ -11,27 +11,41 @@ namespace Tests.NimbusCommon
     /// <summary>
     /// Backups of the sample machine phys1 through AgentBackupManager, in a program of its own whose
     /// folder holds the agent tools (stubs/AgentTools) in bin; the machine runs them through WMI.
+    /// Each test takes a VM id of its own and, as the Hyper-V jobs do, works in the admin share's
+    /// folder for it (QSI\id), so that runs side by side keep apart.
     /// </summary>
     [Collection(WmiSamples.Name)]
-    public class PhysicalBackupTests
+    public class PhysicalBackupTests : IDisposable
     {
-        const string Vhds = @"\\phys1\admin$\vhds";
+        readonly string Vm = new Random().Next(100, 1000000).ToString();
 
-        static string Run(ProductDb db, string body)
+        /// <summary>Disk files on phys1 (\\phys1\admin$\vhdsID) and hv1, as each machine names them.</summary>
+        string Vhds(string machine) { return @"\\" + machine + @"\admin$\vhds" + Vm; }
+        string Remote(string file) { return @"C:\Windows\vhds" + Vm + @"\" + file; }
+
+        string Run(ProductDb db, string body)
         {
             AgentTools.Install(db.BasePath);
             return db.Run(@"new NimbusCommon.NativeImpl(@""" + db.BasePath + @""");
                 var c = new NimbusCommon.Physical.Computer { ComputerName = ""phys1"" };
+                c.setAdminSubPath(""" + Vm + @""");
                 c.testConnections();
                 var abm = new NimbusCommon.Physical.AgentBackupManager(new NimbusCommon.Physical.ADSInfo(""dsuser"", ""dspw"", @""" + Path.Combine(db.BasePath, "ds") + @"""), 7);
                 " + body);
         }
 
-        static byte[] WriteDisk(string path, int seed)
+        /// <summary>executeVHDBackup's disks and sizes: phys1's d0.vhd.</summary>
+        string Disks()
+        {
+            return @"new System.Collections.Generic.List<string> { @""" + Remote("d0.vhd") + @""" }, new System.Collections.Generic.List<ulong> { 1572864 }";
+        }
+
+        byte[] WriteDisk(int seed)
         {
             byte[] disk = new byte[1536 * 1024];
             new Random(seed).NextBytes(disk);
-            File.WriteAllBytes(path, disk);
+            Directory.CreateDirectory(Vhds("phys1"));
+            File.WriteAllBytes(Vhds("phys1") + @"\d0.vhd", disk);
             return disk;
         }
 
@@ -42,45 +56,45 @@ namespace Tests.NimbusCommon
                 .Select(e => e.Status + " " + e.Description).ToArray();
         }
 
+        public void Dispose()
+        {
+            foreach (string machine in new[] { "phys1", "hv1" })
+                foreach (string dir in new[] { Vhds(machine), @"\\" + machine + @"\admin$\QSI\" + Vm })
+                    if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        }
+
         [Fact]
         public void AMachineIsBackedUpVolumeByVolumeFromAShadowCopy()
         {
             WmiSamples.Use(WmiSamples.Folder);
             // A script the user left to run after every backup (its mode set on the share's folder).
-            string post = @"\\phys1\admin$\QSI\UserScripts\PostAlways";
+            string share = @"\\phys1\admin$\QSI\" + Vm, post = share + @"\UserScripts\PostAlways";
             Directory.CreateDirectory(post);
             File.WriteAllText(post + @"\post.sh", "#!/bin/sh\necho done > ran.txt\n");
             Process.Start("chmod", "+x " + post.Substring(1).Replace('\\', '/') + "/post.sh").WaitForExit();
-            try
+            using (var db = new ProductDb())
             {
-                using (var db = new ProductDb())
-                {
-                    string output = Run(db, @"
-                        c.populateInfo();
-                        NimbusCommon.VMMetaInfo vmi = c.getMetaInfo();
-                        abm.executeBackup(c, c.getRequestedDriveLetters(new NimbusCommon.BackupOptions(), 0), vmi, false, true);
-                        foreach (var v in vmi.vbds) System.Console.Write(v.userdevice + "" "" + v.name + "","");");
+                string output = Run(db, @"
+                    c.populateInfo();
+                    NimbusCommon.VMMetaInfo vmi = c.getMetaInfo();
+                    abm.executeBackup(c, c.getRequestedDriveLetters(new NimbusCommon.BackupOptions(), 0), vmi, false, true);
+                    foreach (var v in vmi.vbds) System.Console.Write(v.userdevice + "" "" + v.name + "","");");
 
-                    // A snapshot device is no file here, so the volumes read as empty.
-                    Assert.Equal("0 Local Volume,1 Data,", output);
-                    Assert.Equal(new[]
-                    {
-                        "ok Detected a System/Utility partition [ 100 MB ]  - 100%",
-                        "ok Creating a VSS snapshot for the selected volumes... Complete.",
-                        @"ok Processing drive C:\ [ 200 GB ]  - Progress: 100%  [0 bytes]",
-                        @"ok Processing drive D:\ [ 265.66 GB ]  - Progress: 100%  [0 bytes]",
-                        "ok Executing Post-script (final): post.sh, complete. (0)",
-                        "ok Processing complete.  Required an additional 0 bytes"
-                    }, Log(db));
-                    Assert.True(File.Exists(post + @"\ran.txt"));
-                    // The boot entry made for the system partition is rolled back; the snapshot is released as a success.
-                    Assert.Equal("added entry: 105906176\nremoved entry: 105906176\n", File.ReadAllText(@"\\phys1\admin$\QSI\logs\previous_BCDTool.log"));
-                    Assert.EndsWith("released, status 0\n", File.ReadAllText(@"\\phys1\admin$\QSI\logs\previous_vssTool.log"));
-                }
-            }
-            finally
-            {
-                Directory.Delete(@"\\phys1\admin$\QSI\UserScripts", true);
+                // A snapshot device is no file here, so the volumes read as empty.
+                Assert.Equal("0 Local Volume,1 Data,", output);
+                Assert.Equal(new[]
+                {
+                    "ok Detected a System/Utility partition [ 100 MB ]  - 100%",
+                    "ok Creating a VSS snapshot for the selected volumes... Complete.",
+                    @"ok Processing drive C:\ [ 200 GB ]  - Progress: 100%  [0 bytes]",
+                    @"ok Processing drive D:\ [ 265.66 GB ]  - Progress: 100%  [0 bytes]",
+                    "ok Executing Post-script (final): post.sh, complete. (0)",
+                    "ok Processing complete.  Required an additional 0 bytes"
+                }, Log(db));
+                Assert.True(File.Exists(post + @"\ran.txt"));
+                // The boot entry made for the system partition is rolled back; the snapshot is released as a success.
+                Assert.Equal("added entry: 105906176\nremoved entry: 105906176\n", File.ReadAllText(share + @"\logs\previous_BCDTool.log"));
+                Assert.EndsWith("released, status 0\n", File.ReadAllText(share + @"\logs\previous_vssTool.log"));
             }
         }
 
@@ -115,28 +129,19 @@ namespace Tests.NimbusCommon
         public void AVhdBackedUpIntoTheDataStoreIsRestoredByteForByte()
         {
             WmiSamples.Use(WmiSamples.Folder);
-            Directory.CreateDirectory(Vhds);
-            byte[] disk = WriteDisk(Vhds + @"\d0.vhd", 5);
-            try
+            byte[] disk = WriteDisk(5);
+            using (var db = new ProductDb())
             {
-                using (var db = new ProductDb())
-                {
-                    string output = Run(db, @"
-                        var opt = abm.createMungeOptions(42, false);
-                        var br = abm.executeVHDBackup(c, new System.Collections.Generic.List<string> { @""C:\Windows\vhds\d0.vhd"" },
-                            new System.Collections.Generic.List<ulong> { 1572864 }, new NimbusCommon.VMMetaInfo(), opt);
-                        System.Console.Write(br.protectedAmount + "" "" + br.storedAmount);
-                        opt.diskPosition = 0;
-                        abm.restoreSingleVHD(@""C:\Windows\vhds\r0.vhd"", opt, c, new NimbusCommon.qVBD { size = 1572864 });");
+                string output = Run(db, @"
+                    var opt = abm.createMungeOptions(" + Vm + @", false);
+                    var br = abm.executeVHDBackup(c, " + Disks() + @", new NimbusCommon.VMMetaInfo(), opt);
+                    System.Console.Write(br.protectedAmount + "" "" + br.storedAmount);
+                    opt.diskPosition = 0;
+                    abm.restoreSingleVHD(@""" + Remote("r0.vhd") + @""", opt, c, new NimbusCommon.qVBD { size = 1572864 });");
 
-                    Assert.Equal("1572864 1572864", output);
-                    Assert.Equal(disk, File.ReadAllBytes(Vhds + @"\r0.vhd"));
-                    Assert.Equal(new[] { "ok Processing drive [ 1.5 MB ]  - Progress: 100%  [1.5 MB]", "ok Processing drive 0 [ 1.5 MB ]  - Progress: 100%  [1.5 MB]" }, Log(db));
-                }
-            }
-            finally
-            {
-                Directory.Delete(Vhds, true);
+                Assert.Equal("1572864 1572864", output);
+                Assert.Equal(disk, File.ReadAllBytes(Vhds("phys1") + @"\r0.vhd"));
+                Assert.Equal(new[] { "ok Processing drive [ 1.5 MB ]  - Progress: 100%  [1.5 MB]", "ok Processing drive 0 [ 1.5 MB ]  - Progress: 100%  [1.5 MB]" }, Log(db));
             }
         }
 
@@ -144,49 +149,39 @@ namespace Tests.NimbusCommon
         public void ReplicationCarriesAVhdIntoTheTargetHostsDisk()
         {
             WmiSamples.Use(WmiSamples.Folder);
-            const string target = @"\\hv1\admin$\vhds";
-            Directory.CreateDirectory(Vhds);
-            Directory.CreateDirectory(target);
-            byte[] disk = WriteDisk(Vhds + @"\d0.vhd", 6);
-            File.WriteAllBytes(target + @"\t0.vhd", new byte[disk.Length]);
-            try
+            byte[] disk = WriteDisk(6);
+            Directory.CreateDirectory(Vhds("hv1"));
+            File.WriteAllBytes(Vhds("hv1") + @"\t0.vhd", new byte[disk.Length]);
+            using (var db = new ProductDb())
             {
-                using (var db = new ProductDb())
-                {
-                    string bin = Path.Combine(db.BasePath, "bin");
-                    string output = Run(db, @"
-                        var hv = new NimbusCommon.Physical.Computer { ComputerName = ""hv1"" };
-                        hv.testConnections();
-                        var opt = abm.createMungeOptions(42, false);
-                        opt.jobID = 7;
-                        opt.doReplication = true;
-                        opt.targetAddress = ""127.0.0.1"";
-                        opt.tcpPort = " + StandIn.FreePort() + @";
-                        System.Console.Write(System.IO.File.ReadAllLines(abm.scanVHDFile(hv, @""C:\Windows\vhds\t0.vhd"", opt)).Length + "" "");
+                string bin = Path.Combine(db.BasePath, "bin");
+                string output = Run(db, @"
+                    var hv = new NimbusCommon.Physical.Computer { ComputerName = ""hv1"" };
+                    hv.setAdminSubPath(""" + Vm + @""");
+                    hv.testConnections();
+                    var opt = abm.createMungeOptions(" + Vm + @", false);
+                    opt.jobID = 7;
+                    opt.doReplication = true;
+                    opt.targetAddress = ""127.0.0.1"";
+                    opt.tcpPort = " + StandIn.FreePort() + @";
+                    System.Console.Write(System.IO.File.ReadAllLines(abm.scanVHDFile(hv, @""" + Remote("t0.vhd") + @""", opt)).Length + "" "");
 
-                        // A replication client that cannot be started is seen at once.
-                        System.IO.File.Move(@""" + bin + @"/Replication-client.exe"", @""" + bin + @"/off"");
-                        var rc = new NimbusCommon.Physical.RepClient();
-                        rc.startRemote(c, opt, 7);
-                        System.Console.Write(rc.isErrored + "" "");
-                        System.IO.File.Move(@""" + bin + @"/off"", @""" + bin + @"/Replication-client.exe"");
+                    // A replication client that cannot be started is seen at once.
+                    System.IO.File.Move(@""" + bin + @"/Replication-client.exe"", @""" + bin + @"/off"");
+                    var rc = new NimbusCommon.Physical.RepClient();
+                    rc.startRemote(c, opt, 7);
+                    System.Console.Write(rc.isErrored + "" "");
+                    System.IO.File.Move(@""" + bin + @"/off"", @""" + bin + @"/Replication-client.exe"");
 
-                        var nbd = abm.startNBDServer(hv, @""C:\Windows\vhds\t0.vhd"", opt);
-                        abm.executeVHDBackup(c, new System.Collections.Generic.List<string> { @""C:\Windows\vhds\d0.vhd"" },
-                            new System.Collections.Generic.List<ulong> { 1572864 }, new NimbusCommon.VMMetaInfo(), opt);
-                        System.IO.File.WriteAllText(hv.BrinodorSoftwareRemoteAdminShare + ""qsnbdbreaker"", """");
-                        for (int i = 0; i < 50 && nbd.isProcessRunning(); i++) System.Threading.Thread.Sleep(100);
-                        nbd.cancelProcess();");
+                    var nbd = abm.startNBDServer(hv, @""" + Remote("t0.vhd") + @""", opt);
+                    abm.executeVHDBackup(c, " + Disks() + @", new NimbusCommon.VMMetaInfo(), opt);
+                    System.IO.File.WriteAllText(hv.BrinodorSoftwareRemoteAdminShare + ""qsnbdbreaker"", """");
+                    for (int i = 0; i < 50 && nbd.isProcessRunning(); i++) System.Threading.Thread.Sleep(100);
+                    nbd.cancelProcess();");
 
-                    // The target's scan has one hash per 512 KB block.
-                    Assert.Equal("3 True ", output);
-                    Assert.Equal(disk, File.ReadAllBytes(target + @"\t0.vhd"));
-                }
-            }
-            finally
-            {
-                Directory.Delete(Vhds, true);
-                Directory.Delete(target, true);
+                // The target's scan has one hash per 512 KB block.
+                Assert.Equal("3 True ", output);
+                Assert.Equal(disk, File.ReadAllBytes(Vhds("hv1") + @"\t0.vhd"));
             }
         }
     }

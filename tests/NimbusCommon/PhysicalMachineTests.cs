@@ -52,7 +52,8 @@ namespace Tests.NimbusCommon
         public void TheMachinesFilesAreFoundByItsOwnPaths()
         {
             WmiSamples.Use(WmiSamples.Folder);
-            string share = @"\\phys1\admin$\rfs";
+            string id = Guid.NewGuid().ToString("N");
+            string share = @"\\phys1\admin$\" + id;
             Directory.CreateDirectory(share + @"\a");
             Directory.CreateDirectory(share + @"\b");
             File.WriteAllText(share + @"\f.txt", "x");
@@ -60,11 +61,12 @@ namespace Tests.NimbusCommon
             {
                 var c = new Computer { ComputerName = "phys1" };
                 c.testConnections();
-                Assert.True(c.remoteDirectoryExists(@"C:\Windows\rfs\"));
-                Assert.False(c.remoteDirectoryExists(@"C:\Windows\rfs\c"));
-                Assert.True(c.remoteFileExists(@"C:\Windows\rfs\f.txt"));
-                Assert.False(c.remoteFileExists(@"C:\Windows\rfs\g.txt"));
-                Assert.Equal(new[] { @"C:\Windows\rfs\a", @"C:\Windows\rfs\b" }, c.listDirectories(@"C:\Windows\rfs"));
+                string dir = @"C:\Windows\" + id;
+                Assert.True(c.remoteDirectoryExists(dir + @"\"));
+                Assert.False(c.remoteDirectoryExists(dir + @"\c"));
+                Assert.True(c.remoteFileExists(dir + @"\f.txt"));
+                Assert.False(c.remoteFileExists(dir + @"\g.txt"));
+                Assert.Equal(new[] { dir + @"\a", dir + @"\b" }, c.listDirectories(dir));
             }
             finally
             {
