@@ -62,6 +62,15 @@ namespace NimbusCommon
             while (iter < end)
             {
                 DateTime next = getNextRunTime(iter);
+                if (next >= end)
+                    break;
+                // A one-off schedule runs once, at its fixed time, when that falls in the window.
+                if (Type == ScheduleType.solo)
+                {
+                    if (next >= start)
+                        list.Add(next);
+                    break;
+                }
                 list.Add(next);
 
                 // When the next run lands on the same day as the cursor, the cursor jumps nearly a
@@ -109,7 +118,7 @@ namespace NimbusCommon
                 if (days[day])
                 {
                     //its going to run today
-                    int now2 = DateTime.Now.Hour * 60 + System.DateTime.Now.Minute;
+                    int now2 = now.Hour * 60 + now.Minute;
                     if (now2 < FirstOccuranceMin)
                     {
                         //its going to run today before now
@@ -156,8 +165,7 @@ namespace NimbusCommon
                 date = new DateTime(year, month, (int)MonthDay);
                 date = date.AddMinutes(FirstOccuranceMin);
 
-                // Like the daily branch, this compares with the wall clock, not the now argument.
-                if (DateTime.Now > date)
+                if (now >= date)
                     date = date.AddMonths(1);
             }
 

@@ -82,13 +82,12 @@ namespace NimbusCommon
         }
  
         /// <summary>
-        /// Shallow member-by-member copy; fields not listed in the initializer, such as justBorn,
-        /// keep the constructor defaults in the copy instead of the source values.
+        /// Shallow member-by-member copy.
         /// </summary>
         public object Clone() {
             return new mungeOptions() { vssTimeoutSec = this.vssTimeoutSec, forceRestore = this.forceRestore, doMunge = doMunge,
                 useComp = this.useComp, useEnc = this.useEnc, encPass = this.encPass, dsPass = dsPass, dsUser = dsUser, dsDomain = dsDomain, dsUNCPath = dsUNCPath,  diskPosition = diskPosition,
-                jobID = jobID, vmID = vmID, baseMsg = baseMsg, fileName = fileName, paranoid = paranoid, blockSize = blockSize, numThreads = numThreads,
+                jobID = jobID, vmID = vmID, baseMsg = baseMsg, fileName = fileName, justBorn = justBorn, paranoid = paranoid, blockSize = blockSize, numThreads = numThreads,
                 tcpPort = tcpPort, dismountVolumes = dismountVolumes, doReplication = doReplication, targetAddress = targetAddress, localMungerPath = localMungerPath,
                 dsLocalPath = dsLocalPath, forceQHBThrottle = forceQHBThrottle, localBinaryBasePath = localBinaryBasePath, skipBootVolume = skipBootVolume, 
                 skipMBR = skipMBR, requireSystemPartition = requireSystemPartition, validateUniversalRestore = validateUniversalRestore,

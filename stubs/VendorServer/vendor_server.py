@@ -8,18 +8,26 @@ proxyPort=<port>), so requests arrive with the vendor's absolute URL and are ans
   GET  .../checkVersion.php?prod=alike    <Alike><version>..</version><url>..</url></Alike>
   GET  .../checkVersion.php?prod=alike_abd2  the appliance version number as plain text
 Every request line is appended to <store>/requests.log. Prints "ready" once it listens.
-Usage: vendor_server.py PORT STORE_DIR [VERSION URL ABD_VERSION]
+Given TLS_PEM (a certificate for the vendor's host name and its key, both PEM), https requests
+through the proxy (CONNECT host:443) end here too: the tunnel is answered in TLS with that
+certificate and its requests are served as above.
+Usage: vendor_server.py PORT STORE_DIR [VERSION URL ABD_VERSION [TLS_PEM]]
 """
 import email.parser
 import email.policy
 import http.server
 import os
+import ssl
 import sys
 import urllib.parse
 
 PORT, STORE = int(sys.argv[1]), sys.argv[2]
 EXTRA = sys.argv[3:6]
 VERSION, URL, ABD_VERSION = EXTRA + ["0", "", "0"][len(EXTRA):]
+TLS = None
+if len(sys.argv) > 6:
+    TLS = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+    TLS.load_cert_chain(sys.argv[6])
 
 
 class Handler(http.server.BaseHTTPRequestHandler):
@@ -36,6 +44,17 @@ class Handler(http.server.BaseHTTPRequestHandler):
     def log_request_line(self):
         with open(os.path.join(STORE, "requests.log"), "a") as f:
             f.write("%s %s\n" % (self.command, self.path))
+
+    def do_CONNECT(self):
+        self.log_request_line()
+        if TLS is None:
+            return self.answer(501, "no https here")
+        self.send_response(200)
+        self.end_headers()
+        self.connection = TLS.wrap_socket(self.connection, server_side=True)
+        self.rfile = self.connection.makefile("rb")
+        self.wfile = self.connection.makefile("wb")
+        self.close_connection = False
 
     def do_GET(self):
         self.log_request_line()

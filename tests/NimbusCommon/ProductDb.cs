@@ -38,11 +38,12 @@ namespace Tests.NimbusCommon
         /// <summary>
         /// Runs body as a program of its own in the base folder, where DBManager looks for the DB
         /// (beside the entry assembly), with m = DBManager.Instance; answers what it writes.
+        /// env: NAME=value pairs set for that program only.
         /// </summary>
-        public string Run(string body)
+        public string Run(string body, params string[] env)
         {
             string bin = Path.GetDirectoryName(typeof(ProductDb).Assembly.Location);
-            var options = new CompilerParameters(new[] { Path.Combine(bin, "NimbusCommon.dll"), Path.Combine(bin, "Wmi.Standin.dll"), "System.Core.dll" },
+            var options = new CompilerParameters(new[] { Path.Combine(bin, "NimbusCommon.dll"), Path.Combine(bin, "Wmi.Standin.dll"), "System.dll", "System.Core.dll" },
                 Path.Combine(BasePath, "probe.exe")) { GenerateExecutable = true };
             CompilerResults built = new CSharpCodeProvider().CompileAssemblyFromSource(options,
                 "using System.Linq; class P { static void Main() { var m = NimbusCommon.DBManager.Instance; " + body + " } }");
@@ -50,6 +51,8 @@ namespace Tests.NimbusCommon
             var start = new ProcessStartInfo("mono", options.OutputAssembly)
                 { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             start.EnvironmentVariables["MONO_PATH"] = bin;
+            foreach (string e in env)
+                start.EnvironmentVariables[e.Substring(0, e.IndexOf('='))] = e.Substring(e.IndexOf('=') + 1);
             using (Process p = Process.Start(start))
             {
                 string output = p.StandardOutput.ReadToEnd(), errors = p.StandardError.ReadToEnd();
