@@ -87,7 +87,7 @@ namespace NimbusCommon
                 {
                     return OSVersion.Win7;
                 }
-                else if (sVersion.StartsWith("6.0"))
+                else if (sVersion.StartsWith("6.0") && scaption.ToUpperInvariant().Contains("SERVER"))
                 {
                     return OSVersion.Win2k8;
                 }

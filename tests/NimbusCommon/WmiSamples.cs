@@ -29,6 +29,16 @@ namespace Tests.NimbusCommon
             Environment.SetEnvironmentVariable("WMI_STANDIN_DIR", folder);
         }
 
+        /// <summary>Uses a new folder whose local machine (localhost.xml) holds the given root\cimv2
+        /// instances (description elements, as in the samples).</summary>
+        public static void UseLocal(string cimv2)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "wmi-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "localhost.xml"), @"<machine><namespace path=""root\cimv2"">" + cimv2 + "</namespace></machine>");
+            Use(folder);
+        }
+
         /// <summary>The id a machine keeps in its admin share (written on first use).</summary>
         public static string GuidOf(string machine)
         {

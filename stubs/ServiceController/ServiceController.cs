@@ -1,0 +1,81 @@
+// Stand-in for the Windows service manager behind System.ServiceProcess.ServiceController: the
+// members the code calls, on the services of the local machine as the WMI stand-in (stubs/Wmi)
+// describes them (Win32_Service, by Name; its State). Start and Stop set the State that Status
+// then reads; like other changes made through the WMI stand-in they stay in the running process.
+using System.Management;
+using System.Threading;
+
+namespace System.ServiceProcess
+{
+    public enum ServiceControllerStatus
+    {
+        Stopped = 1,
+        StartPending = 2,
+        StopPending = 3,
+        Running = 4,
+        ContinuePending = 5,
+        PausePending = 6,
+        Paused = 7
+    }
+
+    public class ServiceController
+    {
+        /// <summary>Names a service of the local machine without looking it up.</summary>
+        public ServiceController(string name)
+        {
+            ServiceName = name;
+        }
+
+        public string ServiceName { get; private set; }
+
+        /// <summary>The service's state; InvalidOperationException when the machine has no such service.</summary>
+        public ServiceControllerStatus Status
+        {
+            get
+            {
+                string state = Convert.ToString(service()["State"]).Replace(" ", "");
+                return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), state, true);
+            }
+        }
+
+        public void Start()
+        {
+            change("Running");
+        }
+
+        public void Stop()
+        {
+            change("Stopped");
+        }
+
+        /// <summary>Waits until the service is in the given state; TimeoutException after the timeout.</summary>
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
+        {
+            DateTime end = DateTime.Now + timeout;
+            while (Status != desiredStatus)
+            {
+                if (DateTime.Now >= end)
+                    throw new TimeoutException("Time out has expired and the operation has not been completed.");
+                Thread.Sleep(100);
+            }
+        }
+
+        private ManagementObject service()
+        {
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
+                "SELECT * FROM Win32_Service WHERE Name = '" + ServiceName.Replace("'", "\\'") + "'"))
+            {
+                foreach (ManagementObject s in searcher.Get())
+                    return s;
+            }
+            throw new InvalidOperationException("Service " + ServiceName + " was not found on computer '.'.");
+        }
+
+        private void change(string state)
+        {
+            ManagementObject s = service();
+            s["State"] = state;
+            s.Put();
+        }
+    }
+}
