@@ -462,7 +462,7 @@ namespace NimbusCommon {
         public static int testUNCCreds(string user, string pass, string path, bool leaveConnected) {
             // Only the root is tested, for example "\\srv\share" from "\\srv\share\a\b". Local
             // paths return success without any check.
-            path = Directory.GetDirectoryRoot(path);
+            path = getRootOf(path);
             if (isPathInUNCForm(path)) {
                 if (leaveConnected) {
                     return Interop.connectToShareWrapper(user, pass, path, true);
@@ -500,7 +500,7 @@ namespace NimbusCommon {
         }
 
         public static int connectToRemoteShare(string sharePath, string username, string password) {
-            string pathRoot = Directory.GetDirectoryRoot(sharePath);
+            string pathRoot = getRootOf(sharePath);
             if (isPathInUNCForm(pathRoot)) {
                 return Interop.connectToShareWrapper(username, password, pathRoot, true);
             }
@@ -508,7 +508,7 @@ namespace NimbusCommon {
         }
 
         public static int disconnectFromRemoteShare(string sharePath) {
-            string pathRoot = Directory.GetDirectoryRoot(sharePath);
+            string pathRoot = getRootOf(sharePath);
             if (isPathInUNCForm(pathRoot)) {
                 return Interop.closeConnectionToShareWrapper(pathRoot);
             }
@@ -544,9 +544,7 @@ namespace NimbusCommon {
                 info.ui2_password = Marshal.StringToHGlobalAuto(password);
                 info.ui2_username = user;
                 info.ui2_domainname = dir + "\0";
-                // The true argument frees an old structure at pBuf, but the block has just been
-                // allocated and was never initialized.
-                Marshal.StructureToPtr(info, pBuf, true);
+                Marshal.StructureToPtr(info, pBuf, false);
                 // Level 2 tells NetUseAdd that the buffer holds a USE_INFO_2 structure. The return
                 // value is a Win32 or NERR code, with 0 meaning success.
                 error = NetUseAdd(null, 2, pBuf, ref parmError);
@@ -914,6 +912,11 @@ namespace NimbusCommon {
             }
             shareInfo si = createDSShare(localPath, ip);
             return si;
+        }
+
+        /// <summary>The share (\\host\share) of a UNC path, else the root of the path's drive.</summary>
+        private static string getRootOf(string path) {
+            return isPathInUNCForm(path) ? @"\\" + getHostFromUNCPath(path) + @"\" + getShareNameFromUNC(path) : Directory.GetDirectoryRoot(path);
         }
 
         public static bool isPathInUNCForm(string path) {
