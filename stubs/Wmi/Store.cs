@@ -71,6 +71,8 @@ namespace System.Management
         public PropBag Props = new PropBag();
         public WmiNamespace Ns;
         public bool Deleted;
+        /// <summary>The program a Win32_Process instance stands for (see Files.cs); the instance is listed while it runs.</summary>
+        public Diagnostics.Process Process;
 
         public bool IsAssociation { get { return Props.Exists(p => p.Type == CimType.Reference); } }
         public string Path { get { return Ns.FullPath(this); } }
@@ -110,7 +112,9 @@ namespace System.Management
 
         public IEnumerable<Instance> Of(string cls)
         {
-            return Instances.Where(i => IsA(i.Class, cls)).ToList();
+            if (Shadows.Serves(cls)) Shadows.Refresh(this);
+            if (Files.Serves(cls)) Files.Refresh(this);
+            return Instances.Where(i => IsA(i.Class, cls) && (i.Process == null || !i.Process.HasExited)).ToList();
         }
 
         /// <summary>Key properties: declared for the class or a base; else an association's references;
@@ -281,8 +285,10 @@ namespace System.Management
             lock (Sync)
             {
                 string dir = Environment.GetEnvironmentVariable(DirVariable);
-                string file = string.IsNullOrEmpty(dir) || !Directory.Exists(dir) ? null : Directory.GetFiles(dir, "*.xml")
-                    .FirstOrDefault(f => WmiNamespace.Same(System.IO.Path.GetFileNameWithoutExtension(f), name));
+                // A machine also answers to its DNS name (host.domain): its file is named by the host part.
+                string[] files = string.IsNullOrEmpty(dir) || !Directory.Exists(dir) ? new string[0] : Directory.GetFiles(dir, "*.xml");
+                string file = files.FirstOrDefault(f => WmiNamespace.Same(System.IO.Path.GetFileNameWithoutExtension(f), name))
+                    ?? files.FirstOrDefault(f => WmiNamespace.Same(System.IO.Path.GetFileNameWithoutExtension(f) + ".", name.Substring(0, name.IndexOf('.') + 1)));
                 if (file == null)
                     throw new COMException("The RPC server is unavailable. (Exception from HRESULT: 0x800706BA)", unchecked((int)0x800706BA));
                 file = System.IO.Path.GetFullPath(file);
