@@ -211,7 +211,22 @@ namespace System.Management
             c.Ns.Link("Msvm_SettingsDefineState", "ManagedElement", cs, "SettingData", c.Ns.Add(vssd));
             if (global != null) c.Ns.Link("Msvm_ElementSettingData", "ManagedElement", cs, "SettingData", c.Ns.Add(global));
             foreach (string r in resources) AddResource(c.Ns, vssd, Cim.Read(r));
+            // The devices Hyper-V gives a new machine: memory, a processor and, in generation 1, two IDE controllers.
+            string sub = c.Ns.Path.EndsWith("v2", StringComparison.OrdinalIgnoreCase) ? "Microsoft:Hyper-V:" : "Microsoft ";
+            Device(c.Ns, vssd, "Msvm_MemorySettingData", 4, sub + (sub == "Microsoft " ? "Virtual Machine Memory" : "Memory"), "AllocationUnits", "MB", "VirtualQuantity", (ulong)512);
+            Device(c.Ns, vssd, "Msvm_ProcessorSettingData", 3, sub + "Processor", "VirtualQuantity", (ulong)1);
+            if (Cim.Text(vssd.Props.Get("VirtualSystemSubType")) != "Microsoft:Hyper-V:SubType:2")
+                for (int n = 0; n < 2; n++) Device(c.Ns, vssd, "Msvm_ResourceAllocationSettingData", 5, sub + "Emulated IDE Controller", "Address", n.ToString());
             return cs;
+        }
+
+        static void Device(WmiNamespace ns, Instance settings, string cls, int type, string subType, params object[] nameValues)
+        {
+            ManagementBaseObject d = new ManagementBaseObject(cls);
+            for (int n = 0; n + 1 < nameValues.Length; n += 2) d.props.Set((string)nameValues[n], nameValues[n + 1]);
+            d.props.Set("ResourceType", (ushort)type);
+            d.props.Set("ResourceSubType", subType);
+            AddResource(ns, settings, d);
         }
 
         /// <summary>The current settings of a computer system.</summary>
