@@ -837,7 +837,7 @@ namespace TalriRen.HyperV
                         abm.completeMunge(vmHost.host.Computer, 0, storedAmount, false, needToCleanup);
                         if (needToCleanup)
                         {
-                            Interop.saveJobEntryBad(this.JobID, this.JobID, "Cleaning up rep cache");
+                            Interop.saveJobEntryBad((long)this.JobID, 0, "Cleaning up rep cache");
                         }
                     }
                     catch (Exception ce)

@@ -42,7 +42,7 @@ namespace Tests.NimbusCommon
         public string Run(string body)
         {
             string bin = Path.GetDirectoryName(typeof(ProductDb).Assembly.Location);
-            var options = new CompilerParameters(new[] { Path.Combine(bin, "NimbusCommon.dll"), Path.Combine(bin, "Wmi.Standin.dll"), "System.Core.dll", "System.dll", "System.Windows.Forms.dll" },
+            var options = new CompilerParameters(new[] { Path.Combine(bin, "NimbusCommon.dll"), Path.Combine(bin, "Wmi.Standin.dll"), Path.Combine(bin, "TalriRen.HyperV.dll"), "System.Core.dll", "System.dll", "System.Windows.Forms.dll" },
                 Path.Combine(BasePath, "probe.exe")) { GenerateExecutable = true };
             CompilerResults built = new CSharpCodeProvider().CompileAssemblyFromSource(options,
                 "using System.Linq; class P { static void Main() { var m = NimbusCommon.DBManager.Instance; " + body + " } }");
