@@ -48,7 +48,6 @@ namespace NimbusCommon {
             "dataStoreShare=\"\r\n" +
             "dataStoreUser=\"\r\n" +
             "dataStorePass=\"\r\n" +
-            "blockPath=\"\r\n" +
             "processUser=\"\r\n" +
             "processPassword=\r\n" +
             "dataStorePass=\"\r\n" +
