@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using NimbusCommon.Physical;
+using Tests.TalriRenHyperV;
 using Xunit;
 
 namespace Tests.NimbusCommon
@@ -26,25 +27,17 @@ namespace Tests.NimbusCommon
         [Fact]
         public void ChecksRefuseAnUnreachableMachineAnOldServicePackAndADisabledShadowCopyService()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "samples-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            string phys1 = File.ReadAllText(Path.Combine(WmiSamples.Folder, "phys1.xml"));
-            File.WriteAllText(Path.Combine(folder, "phys1.xml"), phys1.Replace("Windows Server 2008 R2 Standard </Caption>", "Windows XP Professional</Caption>")
-                .Replace("<State>Stopped</State>\n      <StartMode>Manual</StartMode>", "<State>Stopped</State>\n      <StartMode>Disabled</StartMode>"));
-            try
+            using (var samples = new FreshSamples())
             {
-                WmiSamples.Use(folder);
+                string phys1 = File.ReadAllText(Path.Combine(WmiSamples.Folder, "phys1.xml"));
+                File.WriteAllText(Path.Combine(samples.Folder, "phys1.xml"), phys1.Replace("Windows Server 2008 R2 Standard </Caption>", "Windows XP Professional</Caption>")
+                    .Replace("<State>Stopped</State>\n      <StartMode>Manual</StartMode>", "<State>Stopped</State>\n      <StartMode>Disabled</StartMode>"));
                 Assert.Equal("Failed to connect due to network or firewall error",
                     Assert.Throws<Exception>(() => new Computer { ComputerName = "nosuch" }.testConnections()).Message);
                 var c = new Computer { ComputerName = "phys1" };
                 c.populateInfo();
                 Assert.Equal("Operating System service pack level (1) is unsupported", Assert.Throws<Exception>(() => c.isOSSupported()).Message);
                 Assert.Equal("Volume Shadow Copy service is not enabled", Assert.Throws<Exception>(() => c.checkRequiredServices()).Message);
-            }
-            finally
-            {
-                WmiSamples.Use(WmiSamples.Folder);
-                Directory.Delete(folder, true);
             }
         }
 

@@ -48,16 +48,13 @@ namespace Tests.TalriRenHyperV
         public void TheVMListHoldsEveryGuestWithItsDisksAndNICsWhereverTheHostIsListed()
         {
             // WMI promises no order: here the host's own computer system comes after its guests.
-            string dir = Path.Combine(Path.GetTempPath(), "wmi-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            try
+            using (var samples = new FreshSamples())
             {
                 XmlDocument doc = new XmlDocument();
                 doc.Load(Path.Combine(WmiSamples.Folder, "hv1.xml"));
                 XmlNode hostSystem = doc.SelectSingleNode("//Msvm_ComputerSystem[@id='host']");
                 hostSystem.ParentNode.AppendChild(hostSystem);
-                doc.Save(Path.Combine(dir, "hv1.xml"));
-                WmiSamples.Use(dir);
+                doc.Save(Path.Combine(samples.Folder, "hv1.xml"));
 
                 HyperVWrapper hw = new HyperVWrapper(new HostServer(1, "hv1", "administrator", "pw", VirtType.HyperV, true));
                 VMInfo[] vms = hw.getAllVMs().ToArray();
@@ -77,10 +74,6 @@ namespace Tests.TalriRenHyperV
                 Assert.Equal("Microsoft:B2D4F6A8-1C3E-4A5B-8D7F-9E0A1B2C3D4E\\83F8638B-8DCA-4152-9EDA-2CA8B33039B4\\0\\0\\L",
                     Assert.Single(db.Disks).vdiUUID);
                 Assert.Equal("Legacy Network Adapter 00155D010A02", string.Join(",", db.NICs.Select(n => n.name + " " + n.mac)));
-            }
-            finally
-            {
-                Directory.Delete(dir, true);
             }
         }
 
