@@ -5,7 +5,8 @@
 // program the command line names there (a bare name in the current directory or the system32
 // folder), with the command line's arguments (split at blanks, quotes grouping, backslashes as they
 // are) and the environment variable WMI_STANDIN_MAP ("P|folder;…") for mapping the machine's paths;
-// its Win32_Process instance is listed while it runs.
+// its Win32_Process instance is listed while it runs. It runs from a copy of its file taken at the
+// start, so removing that file (which Windows refuses while the program runs) does not end it.
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -84,7 +85,9 @@ namespace System.Management
                 : new[] { cwd, system32 }.Where(d => d != null && exe != "").Select(d => Path.Combine(d, exe)).FirstOrDefault(File.Exists);
             if (file == null || !File.Exists(file)) return PathNotFound;
 
-            ProcessStartInfo start = new ProcessStartInfo(file, string.Join(" ", args.Skip(1).Select(a => "'" + a.Replace("'", @"'\''") + "'")))
+            string image = Path.Combine(Path.GetTempPath(), "wmi-standin-" + Guid.NewGuid().ToString("N") + "-" + Path.GetFileName(file));
+            File.Copy(file, image);
+            ProcessStartInfo start = new ProcessStartInfo(image, string.Join(" ", args.Skip(1).Select(a => "'" + a.Replace("'", @"'\''") + "'")))
             {
                 UseShellExecute = false,
                 WorkingDirectory = cwd ?? Path.GetDirectoryName(file),
@@ -94,7 +97,13 @@ namespace System.Management
             start.EnvironmentVariables["WMI_STANDIN_MAP"] = string.Join(";", Shares(ns.Machine).Select(s => s.Key + "|" + s.Value));
             Process p;
             try { p = Process.Start(start); }
-            catch (ComponentModel.Win32Exception) { return UnknownFailure; }
+            catch (ComponentModel.Win32Exception)
+            {
+                File.Delete(image);
+                return UnknownFailure;
+            }
+            p.EnableRaisingEvents = true;
+            p.Exited += (o, e) => File.Delete(image);
             p.ErrorDataReceived += (o, e) => { if (e.Data != null) Console.Error.WriteLine(e.Data); };
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();

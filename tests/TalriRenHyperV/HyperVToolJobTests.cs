@@ -121,12 +121,19 @@ namespace Tests.TalriRenHyperV
         {
             using (var db = new ProductDb())
             {
+                // A second pass, the source disk changed since, updates the replica (source and target share one admin share folder).
+                byte[] changed = (byte[])disk.Clone();
+                changed[700000] ^= 1;
+                File.WriteAllBytes(Path.Combine(db.BasePath, "changed.vhd"), changed);
                 string[] made = Run(db, "db01", @"
+                    init(NimbusCommon.JobType.REPLICATE);
+                    tool.replicateVM(new System.Collections.Generic.List<string>());
+                    System.IO.File.Copy(@""" + Path.Combine(db.BasePath, "changed.vhd") + @""", @""" + Disks + @"\db01.vhd"", true);
                     init(NimbusCommon.JobType.REPLICATE);
                     tool.replicateVM(new System.Collections.Generic.List<string>());");
 
                 Assert.Equal(new[] { @"db01-Alike Replica Disabled 1 0 512 D:\VMs\db01-" + Vm + @"\db01-Alike_Replica-0.vhd" }, made);
-                Assert.Equal(disk, File.ReadAllBytes(Disks + @"\db01-Alike_Replica-0.vhd"));
+                Assert.Equal(changed, File.ReadAllBytes(Disks + @"\db01-Alike_Replica-0.vhd"));
                 Assert.True(File.Exists(Path.Combine(db.BasePath, "ds", "repCache", Vm, "0.hcl")));
                 Assert.Equal(new[]
                 {
@@ -135,6 +142,13 @@ namespace Tests.TalriRenHyperV
                     "ok Taking snapshot of VM...  Complete.",
                     "ok Establishing data connection to remote device on 127.0.0.1:2812",
                     "ok Scanning device for changes...  Complete.",
+                    "ok Processing drive [ 60 GB ]  - Progress: 100%  [0 bytes]",
+                    "ok Processing complete.  Required an additional 0 bytes",
+                    "ok Replicating db01 => hv1 [Agentless]",
+                    "ok Found existing VM to replicate",
+                    "ok Taking snapshot of VM...  Complete.",
+                    "ok Establishing data connection to remote device on 127.0.0.1:2812",
+                    "ok Found existing cache for this device.  No device scan required.",
                     "ok Processing drive [ 60 GB ]  - Progress: 100%  [0 bytes]",
                     "ok Processing complete.  Required an additional 0 bytes"
                 }, Log(db));
