@@ -8,7 +8,9 @@ copy it in the program's folder):
   xentool.py -p|-P -h HOST         the appliance diagnostic, full (-p) or quick (-P): reaches the
                                    SSH port of the appliance in the host's pool (22, or
                                    SSH_STANDIN_PORT as stubs/SharpSsh takes it)
-Errors are printed on standard output with exit code 1, as the callers read them.
+A failure ends it with exit code 1 and its message where the caller reads it: the diagnostic's on
+standard error (the diagnostic window judges failure from it), the image commands' on standard
+output (ABDDeploymentManager's error text).
 """
 import getopt
 import os
@@ -19,7 +21,7 @@ import uuid
 
 
 def fail(message):
-    print(message)
+    print(message, file=sys.stdout if "-a" in sys.argv else sys.stderr)
     sys.exit(1)
 
 

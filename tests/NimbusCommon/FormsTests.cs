@@ -86,7 +86,7 @@ namespace Tests.NimbusCommon
         }
 
         [Fact]
-        public void PerformanceWindowShowsTheFiguresWithHintsAndFailsWithoutTheTool()
+        public void PerformanceWindowShowsTheFiguresWithHintsAndFailsWithoutTheToolOrOnItsError()
         {
             string dir = Path.Combine(Path.GetTempPath(), "diag-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
@@ -104,6 +104,14 @@ namespace Tests.NimbusCommon
 
                 shown = runDiagnostic(Path.Combine(dir, "missing"), 1);
                 Assert.Equal("ABD Diagnostic failed", shown[0]);
+
+                // XenTool writes its failure (here: no host 7 in its DB) on standard error.
+                using (var db = new ProductDb())
+                {
+                    shown = runDiagnostic(ABDDeploymentManagerTests.XenTool(db), 3);
+                    Assert.Equal("ABD Diagnostic failed", shown[0]);
+                    Assert.Contains("Host 7 not found", shown[1]);
+                }
             }
             finally
             {
