@@ -8,7 +8,7 @@ set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 bin=$root/examples/bin/Debug/net48
 
-dotnet build "$root/examples/Examples.csproj" -v q -nologo > /dev/null
+dotnet build "$root/examples/Examples.csproj" -v q -nologo
 rm -rf "$bin/DBs" "$bin/ds"
 mkdir -p "$bin/DBs" "$bin/ds" "$bin/bin"
 sqlite3 "$bin/DBs/nimbusdb.db" < "$root/003_NimbusCommon/nimbusdb.sql"
