@@ -1,7 +1,9 @@
 // Stand-in for a described machine's files and the programs it runs. Its files are those in the
 // folders of its shares: share NAME with path P is the folder /machine/NAME (\\machine\NAME under
 // MONO_IOMAP=all; the name matched whatever its case), so P\x is /machine/NAME/x. Win32_Directory,
-// CIM_DataFile and Win32_Subdirectory answer from these folders. Win32_Process.Create runs the
+// CIM_DataFile, Win32_Subdirectory and CIM_DirectoryContainsFile answer from these folders, and
+// Win32_MountPoint links each described Win32_Volume to the directory of its Name (D:\ is the
+// folder of the share with path D:\). Win32_Process.Create runs the
 // program the command line names there (a bare name in the current directory or the system32
 // folder), with the command line's arguments (split at blanks, quotes grouping, backslashes as they
 // are) and the environment variable WMI_STANDIN_MAP ("P|folder;…") for mapping the machine's paths;
@@ -48,7 +50,7 @@ namespace System.Management
 
         public static bool Serves(string cls)
         {
-            return new[] { "Win32_Directory", "CIM_DataFile", "Win32_Subdirectory" }.Any(c => WmiNamespace.Same(c, cls));
+            return new[] { "Win32_Directory", "CIM_DataFile", "Win32_Subdirectory", "CIM_DirectoryContainsFile", "Win32_MountPoint" }.Any(c => WmiNamespace.Same(c, cls));
         }
 
         /// <summary>Replaces the directories, files and subdirectory links of the namespace by those the share folders hold now.</summary>
@@ -57,6 +59,11 @@ namespace System.Management
             foreach (Instance old in ns.Instances.Where(i => Serves(i.Class)).ToList()) old.Deleted = ns.Instances.Remove(old);
             HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (KeyValuePair<string, string> s in Shares(ns.Machine)) Add(ns, s.Key.Length == 2 ? s.Key + "\\" : s.Key, s.Value, null, seen);
+            foreach (Instance v in ns.Of("Win32_Volume"))
+            {
+                Instance d = ns.Instances.FirstOrDefault(i => WmiNamespace.Same(i.Class, "Win32_Directory") && WmiNamespace.Same(i.Text("Name").TrimEnd('\\'), v.Text("Name").TrimEnd('\\')));
+                if (d != null) ns.Link("Win32_MountPoint", "Volume", v, "Directory", d);
+            }
         }
 
         static void Add(WmiNamespace ns, string name, string folder, Instance parent, HashSet<string> seen)
@@ -66,7 +73,8 @@ namespace System.Management
             if (parent != null) ns.Link("Win32_Subdirectory", "GroupComponent", parent, "PartComponent", d);
             string prefix = name.TrimEnd('\\') + "\\";
             foreach (string f in Directory.GetFiles(folder).OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
-                ns.New("CIM_DataFile", "Name", prefix + Path.GetFileName(f), "FileSize", (ulong)new FileInfo(f).Length);
+                ns.Link("CIM_DirectoryContainsFile", "GroupComponent", d, "PartComponent",
+                    ns.New("CIM_DataFile", "Name", prefix + Path.GetFileName(f), "FileSize", (ulong)new FileInfo(f).Length));
             foreach (string sub in Directory.GetDirectories(folder).OrderBy(f => f, StringComparer.OrdinalIgnoreCase)) Add(ns, prefix + Path.GetFileName(sub), sub, d, seen);
         }
 
