@@ -1,7 +1,11 @@
 // Stand-in for the Windows service manager behind System.ServiceProcess.ServiceController: the
 // members the code calls, on the services of the local machine as the WMI stand-in (stubs/Wmi)
-// describes them (Win32_Service, by Name; its State). Start and Stop set the State that Status
-// then reads; like other changes made through the WMI stand-in they stay in the running process.
+// describes them (Win32_Service, by Name; its State, PathName and ProcessId). Start runs the
+// service's program (PathName) through the WMI stand-in's Win32_Process.Create and records its
+// ProcessId; a program that is not there fails the start as Windows does. Stop ends that process.
+// Both set the State that Status then reads; like other changes made through the WMI stand-in they
+// stay in the running process.
+using System.ComponentModel;
 using System.Management;
 using System.Threading;
 
@@ -40,12 +44,27 @@ namespace System.ServiceProcess
 
         public void Start()
         {
-            change("Running");
+            ManagementObject s = service();
+            object[] args = { s["PathName"], null, null, null };
+            uint result = Convert.ToUInt32(new ManagementClass("Win32_Process").InvokeMethod("Create", args));
+            if (result != 0)
+            {
+                // 9: the program is not there (ERROR_FILE_NOT_FOUND); else it does not run here (ERROR_BAD_EXE_FORMAT).
+                throw new InvalidOperationException("Cannot start service " + ServiceName + " on computer '.'.", new Win32Exception(result == 9 ? 2 : 193));
+            }
+            change(s, "Running", args[3]);
         }
 
         public void Stop()
         {
-            change("Stopped");
+            ManagementObject s = service();
+            using (ManagementObjectSearcher processes = new ManagementObjectSearcher(
+                "SELECT * FROM Win32_Process WHERE ProcessId = " + Convert.ToUInt32(s["ProcessId"])))
+            {
+                foreach (ManagementObject p in processes.Get())
+                    p.InvokeMethod("Terminate", null);
+            }
+            change(s, "Stopped", 0u);
         }
 
         /// <summary>Waits until the service is in the given state; TimeoutException after the timeout.</summary>
@@ -71,10 +90,10 @@ namespace System.ServiceProcess
             throw new InvalidOperationException("Service " + ServiceName + " was not found on computer '.'.");
         }
 
-        private void change(string state)
+        private void change(ManagementObject s, string state, object processId)
         {
-            ManagementObject s = service();
             s["State"] = state;
+            s["ProcessId"] = processId;
             s.Put();
         }
     }

@@ -1,6 +1,6 @@
 using System.Diagnostics;
-using System.Threading;
-using System.Threading.Tasks;
+using System.IO;
+using System.Management;
 using NimbusCommon;
 using Xunit;
 
@@ -10,46 +10,61 @@ namespace Tests.NimbusCommon
     [Collection(WmiSamples.Name)]
     public class ServiceUtilTests
     {
-        private static string service(string name, string state, int processId)
+        private static string service(string name, string program)
         {
-            return "<Win32_Service><Name>" + name + "</Name><State>" + state + "</State><StartName>.\\alike</StartName>"
-                + "<ProcessId type=\"uint32\">" + processId + "</ProcessId></Win32_Service>";
+            return "<Win32_Service><Name>" + name + "</Name><State>Stopped</State><StartName>.\\alike</StartName>"
+                + "<PathName>C:\\Windows\\alike\\" + program + "</PathName><ProcessId type=\"uint32\">0</ProcessId></Win32_Service>";
+        }
+
+        // The local machine's admin share (\\localhost\admin$) holds the services' program.
+        private static void useServices(string scheduler, string vaulter)
+        {
+            WmiSamples.UseLocal("<Win32_Share><Name>ADMIN$</Name><Path>C:\\Windows</Path></Win32_Share>"
+                + service(ServiceUtil.scheduler, scheduler) + service(ServiceUtil.vaulter, vaulter));
+            Directory.CreateDirectory(@"\\localhost\admin$\alike");
+            File.WriteAllText(@"\\localhost\admin$\alike\service.exe", "#!/bin/sh\nexec sleep 600\n");
+            Process.Start("chmod", "+x /localhost/admin$/alike/service.exe").WaitForExit();
+        }
+
+        private static Process process(string service)
+        {
+            return Process.GetProcessById((int)(uint)new ManagementObject("Win32_Service.Name='" + service + "'")["ProcessId"]);
         }
 
         [Fact]
-        public void SchedulerStopsWithItsProcessAndVaulterStarts()
+        public void ServicesStartTheirProgramAndStopWithIt()
         {
-            var start = new ProcessStartInfo("cat") { UseShellExecute = false, RedirectStandardInput = true };
-            using (Process scheduler = Process.Start(start))
-            {
-                WmiSamples.UseLocal(service(ServiceUtil.scheduler, "Running", scheduler.Id) + service(ServiceUtil.vaulter, "Stopped", 0));
-                Assert.Equal(".\\alike", ServiceUtil.getServiceAccount());
-                Assert.True(ServiceUtil.isBackupSchedulerServiceRunning());
-                Assert.False(ServiceUtil.areAllAlikeServicesRunning());
+            useServices("service.exe", "service.exe");
+            Assert.Equal(".\\alike", ServiceUtil.getServiceAccount());
+            Assert.False(ServiceUtil.isBackupSchedulerServiceRunning());
 
-                Assert.True(ServiceUtil.startVaulterService());
-                Assert.True(ServiceUtil.areAllAlikeServicesRunning());
+            Assert.True(ServiceUtil.startBackupSchedulerService());
+            Assert.True(ServiceUtil.startVaulterService());
+            Assert.True(ServiceUtil.areAllAlikeServicesRunning());
+            Process scheduler = process(ServiceUtil.scheduler);
+            Process vaulter = process(ServiceUtil.vaulter);
+            Assert.NotEqual(scheduler.Id, vaulter.Id);
 
-                // The scheduler's process ends once the service is told to stop; stopping waits for it.
-                Task.Run(() =>
-                {
-                    while (ServiceUtil.isBackupSchedulerServiceRunning())
-                        Thread.Sleep(20);
-                    scheduler.StandardInput.Close();
-                });
-                Assert.True(ServiceUtil.stopBackupSchedulerService());
-                Assert.True(scheduler.HasExited);
-                Assert.False(ServiceUtil.isBackupSchedulerServiceRunning());
-            }
+            // Stopping ends the service's process and waits for it.
+            Assert.True(ServiceUtil.stopBackupSchedulerService());
+            Assert.True(scheduler.HasExited);
+            Assert.False(vaulter.HasExited);
+            Assert.True(ServiceUtil.stopVaulterService());
+            Assert.True(vaulter.HasExited);
+            Assert.False(ServiceUtil.isVaulterServiceRunning());
         }
 
         [Fact]
-        public void MissingServicesAreNotRunningAndDoNotStart()
+        public void MissingServicesAndProgramsDoNotStart()
         {
             WmiSamples.UseLocal("");
             Assert.Equal("unknown", ServiceUtil.getServiceAccount());
             Assert.False(ServiceUtil.isVaulterServiceRunning());
             Assert.False(ServiceUtil.startBackupSchedulerService());
+
+            useServices("missing.exe", "service.exe");
+            Assert.False(ServiceUtil.startBackupSchedulerService());
+            Assert.False(ServiceUtil.isBackupSchedulerServiceRunning());
         }
     }
 }
