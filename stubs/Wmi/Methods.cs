@@ -1,10 +1,13 @@
 // Stand-in for the WMI providers' methods that the code calls: the Hyper-V virtual system, snapshot
-// and image management services and their jobs, RequestStateChange, Win32_Share, Win32_Process and
-// StdRegProv (Win32_Process.Create runs a program: see Files.cs). Each is answered plainly on the
-// described machine: a return value, the out-parameters callers read, a completed job (JobState 7)
-// where callers wait on one, and the instances it adds, changes or removes. Other methods return 0.
+// and image management services and their jobs, RequestStateChange, Win32_Share, Win32_Process,
+// StdRegProv (Win32_Process.Create runs a program: see Files.cs) and the failover cluster's groups,
+// resources, shared volumes and available disks. Each is answered plainly on the described machine: a
+// return value, the out-parameters callers read, a completed job (JobState 7) where callers wait on
+// one, and the instances, associations and files it adds, changes or removes. A method it does not
+// answer fails as WMI does for a method the class lacks (Invalid method).
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 
 namespace System.Management
@@ -59,6 +62,7 @@ namespace System.Management
             else if (Is(cls, "Win32_Share") || Is(cls, "Win32_Process")) Windows(c);
             else if (Is(method, "RequestStateChange")) StateChange(c, caller);
             else if (cls.IndexOf("ImageManagement", StringComparison.OrdinalIgnoreCase) >= 0 || Is(method, "Unplug")) Image(c);
+            else if (Is(ns.Path, @"root\mscluster")) Cluster(c);
             else Virtualization(c);
             return c.Out;
         }
@@ -119,6 +123,9 @@ namespace System.Management
                 case "modifysystemsettings":
                     x = Apply(c, c.Strs(c.Arg("SystemSettings") != null ? "SystemSettings" : "SystemSettingData").FirstOrDefault());
                     if (x == null) { c.Ret = InvalidParameter; return; }
+                    // The machine is named by its settings.
+                    foreach (Instance cs in c.Ns.Machine.Related(x, "Msvm_ComputerSystem", "Msvm_SettingsDefineState", null, null))
+                        cs.Props.Set("ElementName", x.Props.Get("ElementName"));
                     c.Set("ModifiedSettingData", new ManagementPath(x.Path));
                     Job(c);
                     break;
@@ -179,13 +186,40 @@ namespace System.Management
                     m.props.Set("Message", error);
                     c.Set("Errors", error == "" ? new string[0] : new[] { Cim.Write(m) });
                     break;
-                case "exportvirtualsystem":
                 case "exportvirtualsystemex":
-                case "importvirtualsystem":
-                case "importvirtualsystemex":
+                    x = c.At(c.Str("ComputerSystem"));
+                    if (x == null || Current(x) == null) { c.Ret = InvalidParameter; return; }
+                    if (!Export(c, x)) { c.Ret = Failed; return; }
                     Job(c);
                     break;
+                default:
+                    throw new ManagementException(ManagementStatus.InvalidMethod);
             }
+        }
+
+        /// <summary>Export: the machine's settings and resources (CIM-XML) in "Virtual Machines\&lt;id&gt;.exp" and,
+        /// when the export settings copy storage, its disk files in "Virtual Hard Disks", in the export
+        /// folder or a folder named after the machine there; false when that folder or a disk file is
+        /// not in the machine's shares.</summary>
+        static bool Export(Call c, Instance cs)
+        {
+            string text = c.Str("ExportSettingData");
+            ManagementBaseObject options = text == "" ? new ManagementBaseObject("Msvm_VirtualSystemExportSettingData") : Cim.Read(text);
+            string folder = Files.Local(c.Ns.Machine, c.Str("ExportDirectory"));
+            List<Instance> settings = new List<Instance> { cs, Current(cs) };
+            settings.AddRange(Components(settings[1]));
+            List<string> disks = settings.Where(r => r.Text("ResourceType") == "21" && r.Props.Get("Connection") is string[])
+                .SelectMany(r => (string[])r.Props.Get("Connection")).Select(d => Files.Local(c.Ns.Machine, d)).ToList();
+            bool storage = Convert.ToBoolean(options.props.Get("CopyVmStorage"));
+            if (folder == null || (storage && disks.Any(d => d == null || !File.Exists(d)))) return false;
+            if (Convert.ToBoolean(options.props.Get("CreateVmExportSubdirectory"))) folder = Path.Combine(folder, cs.Text("ElementName"));
+            Directory.CreateDirectory(Path.Combine(folder, "Virtual Machines"));
+            File.WriteAllText(Path.Combine(folder, "Virtual Machines", cs.Text("Name") + ".exp"),
+                "<DECLARATIONS>" + string.Concat(settings.Select(i => Cim.Write(new ManagementBaseObject(i.Class) { props = i.Props }))) + "</DECLARATIONS>");
+            if (!storage) return true;
+            Directory.CreateDirectory(Path.Combine(folder, "Virtual Hard Disks"));
+            foreach (string d in disks) File.Copy(d, Path.Combine(folder, "Virtual Hard Disks", Path.GetFileName(d)), true);
+            return true;
         }
 
         /// <summary>A new virtual machine: its computer system, current settings (from the given
@@ -352,6 +386,8 @@ namespace System.Management
                     c.Ns.Machine.Remove(image);
                     if (!Is(c.Method, "Unplug")) Job(c);
                     break;
+                default:
+                    throw new ManagementException(ManagementStatus.InvalidMethod);
             }
         }
 
@@ -368,6 +404,118 @@ namespace System.Management
                 "Caption", "Msft Virtual Disk SCSI Disk Device", "InterfaceType", "SCSI", "MediaType", "Fixed hard disk media",
                 "SCSIBus", (uint)0, "SCSIPort", (ushort)1, "SCSITargetId", (ushort)target, "SCSILogicalUnit", (ushort)0,
                 "Size", Convert.ToUInt64(disk.Props.Get("MaxInternalSize") ?? 0));
+        }
+
+        /// <summary>The failover cluster's methods, each on its class. A group moves with its resources
+        /// to another node (and a virtual machine among them with it, see MoveMachine), as does a live
+        /// migration (resource control 0x1600004, the node's name in UTF-16); a shared volume moves and
+        /// changes mode; an available disk becomes a cluster disk with its resource; groups are made and
+        /// typed. Failures throw, as the cluster provider's do.</summary>
+        static void Cluster(Call c)
+        {
+            Instance cluster = c.Ns.Of("MSCluster_Cluster").First();
+            switch ((c.Class + "." + c.Method).ToLowerInvariant())
+            {
+                case "mscluster_resourcegroup.creategroup":
+                    string name = c.Str("GroupName");
+                    if (name == "" || c.Ns.Of("MSCluster_ResourceGroup").Any(g => Is(g.Text("Name"), name)))
+                        throw new ManagementException("The cluster group '" + name + "' already exists.");
+                    c.Ns.Link("MSCluster_ClusterToResourceGroup", "GroupComponent", cluster, "PartComponent",
+                        c.Ns.New("MSCluster_ResourceGroup", "Name", name, "GroupType", 9999u, "State", 1u));
+                    break;
+                case "mscluster_resourcegroup.setgrouptype":
+                    c.Target.Props.Set("GroupType", Convert.ToUInt32(c.Arg("GroupType")));
+                    break;
+                case "mscluster_resourcegroup.movetonewnode":
+                    MoveGroup(c, c.Target, c.Str("NodeName"));
+                    break;
+                case "mscluster_resource.executeresourcecontrol":
+                    if (Convert.ToUInt32(c.Arg("ControlCode")) != 0x1600004 || c.Target.Text("Type") != "Virtual Machine")
+                        throw new ManagementException("Incorrect function.");
+                    MoveGroup(c, c.Ns.Machine.Related(c.Target, "MSCluster_ResourceGroup", "MSCluster_ResourceGroupToResource", null, null).First(),
+                        Text.Encoding.Unicode.GetString((byte[])c.Arg("InputBuffer")));
+                    break;
+                case "mscluster_clustersharedvolume.movetonewhost":
+                    Instance node = Node(c, c.Str("HostName"));
+                    foreach (Instance r in c.Ns.Machine.Related(c.Target, "MSCluster_Resource", "MSCluster_ClusterSharedVolumeToResource", null, null))
+                        Activate(c, r, "MSCluster_NodeToActiveResource", node);
+                    break;
+                case "mscluster_clustersharedvolume.turnonmaintenance":
+                case "mscluster_clustersharedvolume.turnoffmaintenance":
+                    c.Target.Props.Set("MaintenanceMode", c.Method.StartsWith("TurnOn", StringComparison.OrdinalIgnoreCase));
+                    break;
+                case "mscluster_clustersharedvolume.turnonredirectedaccess":
+                case "mscluster_clustersharedvolume.turnoffredirectedaccess":
+                    c.Target.Props.Set("RedirectedAccess", c.Method.StartsWith("TurnOn", StringComparison.OrdinalIgnoreCase));
+                    break;
+                case "mscluster_availabledisk.addtocluster":
+                    Instance disk = c.Ns.New("MSCluster_Disk", "Id", c.Target.Text("Id"), "Name", c.Target.Text("Name"));
+                    Instance resource = c.Ns.New("MSCluster_Resource", "Name", "Cluster Disk " + (c.Ns.Of("MSCluster_Resource").Count(r => r.Text("Type") == "Physical Disk") + 1),
+                        "Type", "Physical Disk", "State", 2u);
+                    c.Ns.Link("MSCluster_ResourceToDisk", "GroupComponent", resource, "PartComponent", disk);
+                    c.Ns.Link("MSCluster_ClusterToResource", "GroupComponent", cluster, "PartComponent", resource);
+                    c.Ns.Machine.Remove(c.Target);
+                    c.Set("Path", disk.Path);
+                    break;
+                default:
+                    throw new ManagementException(ManagementStatus.InvalidMethod);
+            }
+        }
+
+        static Instance Node(Call c, string name)
+        {
+            Instance node = c.Ns.Of("MSCluster_Node").FirstOrDefault(n => Is(n.Text("Name"), name));
+            if (node == null) throw new ManagementException("The cluster node '" + name + "' was not found.");
+            return node;
+        }
+
+        // The node becomes the one the group or resource is active on.
+        static void Activate(Call c, Instance x, string assoc, Instance node)
+        {
+            foreach (Instance old in c.Ns.Machine.Relationships(x, assoc, null)) c.Ns.Machine.Remove(old);
+            c.Ns.Link(assoc, "GroupComponent", node, "PartComponent", x);
+        }
+
+        static void MoveGroup(Call c, Instance group, string nodeName)
+        {
+            Instance node = Node(c, nodeName);
+            Activate(c, group, "MSCluster_NodeToActiveGroup", node);
+            foreach (Instance r in c.Ns.Machine.Related(group, "MSCluster_Resource", "MSCluster_ResourceGroupToResource", "PartComponent", "GroupComponent"))
+            {
+                Activate(c, r, "MSCluster_NodeToActiveResource", node);
+                if (r.Text("Type") == "Virtual Machine") MoveMachine(c, r, node);
+            }
+        }
+
+        /// <summary>A clustered virtual machine (the VmID of its resource) is in the Hyper-V namespace of the
+        /// node that runs it: its instances there (those naming its id and their settings' components) and
+        /// the links among them move to the node's Hyper-V namespace, their paths with them; links to what
+        /// stays behind go.</summary>
+        static void MoveMachine(Call c, Instance resource, Instance node)
+        {
+            ManagementBaseObject vm = resource.Props.Get("PrivateProperties") as ManagementBaseObject;
+            string id = vm == null ? "" : Cim.Text(vm.props.Get("VmID"));
+            WmiNamespace from = c.Ns.Of("MSCluster_Node").SelectMany(n => Machines.Get(n.Text("Name")).Namespaces.Values).FirstOrDefault(n =>
+                n.Path.StartsWith(@"root\virtualization", StringComparison.OrdinalIgnoreCase) && n.Of("Msvm_ComputerSystem").Any(s => Is(s.Text("Name"), id)));
+            Machine target = Machines.Get(node.Text("Name"));
+            WmiNamespace to;
+            if (from == null || from.Machine == target) return;
+            if (!target.Namespaces.TryGetValue(from.Path, out to))
+                to = target.Namespaces.Values.First(n => n.Path.StartsWith(@"root\virtualization", StringComparison.OrdinalIgnoreCase));
+            List<Instance> own = from.Instances.Where(i => new[] { "Name", "SystemName", "InstanceID", "DeviceID" }.Any(p => i.Text(p).IndexOf(id, StringComparison.OrdinalIgnoreCase) >= 0)).ToList();
+            own = own.Concat(own.Where(i => i.Class.EndsWith("SettingData", StringComparison.OrdinalIgnoreCase)).SelectMany(Components)).Distinct().ToList();
+            List<Instance> links = from.Instances.Where(a => a.IsAssociation && !own.Contains(a)).ToList();
+            List<Instance> stay = links.Where(a => a.Props.Any(p => p.Type == CimType.Reference && !own.Contains(from.Machine.Resolve(p)))).ToList();
+            own.AddRange(links.Except(stay));
+            foreach (Instance a in stay.Where(a => a.Props.Any(p => p.Type == CimType.Reference && own.Contains(p.Target)))) from.Machine.Remove(a);
+            string before = @"\\" + from.Machine.Name + @"\" + from.Path + ":";
+            foreach (Instance i in own)
+            {
+                from.Instances.Remove(i);
+                to.Add(i);
+                foreach (Prop p in i.Props.Where(p => p.Value is string && ((string)p.Value).StartsWith(before, StringComparison.OrdinalIgnoreCase)))
+                    p.Value = @"\\" + target.Name + @"\" + to.Path + ":" + ((string)p.Value).Substring(before.Length);
+            }
         }
 
         static void Windows(Call c)
@@ -396,6 +544,7 @@ namespace System.Management
             else if (Is(c.Method, "SetShareInfo"))
                 foreach (string p in new[] { "MaximumAllowed", "Description" })
                     if (c.Arg(p) != null) c.Target.Props.Set(p, c.Arg(p));
+            else throw new ManagementException(ManagementStatus.InvalidMethod);
         }
 
         /// <summary>StdRegProv over the machine's described registry (hDefKey defaults to HKLM).</summary>
@@ -443,6 +592,8 @@ namespace System.Management
                 case "deletevalue":
                     c.Ret = values != null && values.Remove(value) ? 0 : NotFound;
                     return;
+                default:
+                    throw new ManagementException(ManagementStatus.InvalidMethod);
             }
             c.Ret = values == null ? NotFound : 0;
         }

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Management;
 using NimbusCommon;
 using TalriRen.HyperV;
 using TalriRen.HyperV.ActiveDirectory;
@@ -32,19 +33,24 @@ namespace Tests.TalriRenHyperV
             }
         }
 
+        // The cluster of hv1, with hv1 and hv2 members of the domain.
+        private static Cluster Clustered(DomainController dc, FreshSamples samples)
+        {
+            foreach (string host in new[] { "hv1", "hv2" })
+            {
+                string file = Path.Combine(samples.Folder, host + ".xml");
+                File.WriteAllText(file, File.ReadAllText(file).Replace("<Domain>WORKGROUP</Domain>", "<Domain>" + dc.Domain + "</Domain>"));
+            }
+            return ClusterFinder.getClusterForHost(new Host(new ConnectionContext("hv1", DomainController.Admin, DomainController.Password)));
+        }
+
         [Fact]
         public void AClusteredHostIsReadWithItsClusterNodesAndMachines()
         {
             using (DomainController dc = new DomainController())
             using (FreshSamples samples = new FreshSamples())
             {
-                // hv1 and hv2 are members of the domain.
-                foreach (string host in new[] { "hv1", "hv2" })
-                {
-                    string file = Path.Combine(samples.Folder, host + ".xml");
-                    File.WriteAllText(file, File.ReadAllText(file).Replace("<Domain>WORKGROUP</Domain>", "<Domain>" + dc.Domain + "</Domain>"));
-                }
-                Cluster cluster = ClusterFinder.getClusterForHost(new Host(new ConnectionContext("hv1", DomainController.Admin, DomainController.Password)));
+                Cluster cluster = Clustered(dc, samples);
 
                 FailoverCluster fc = cluster.FailoverCluster;
                 Assert.Equal(new object[] { "HVCLUSTER", DomainController.Sid("HVCLUSTER"), "Cluster Disk 1" }, new object[] { fc.Name, fc.ID, fc.Quorum.Name });
@@ -60,6 +66,50 @@ namespace Tests.TalriRenHyperV
                 XenPool pool = new HyperVWrapper(server).getPool();
                 Assert.Equal(new object[] { fc.ID, fc.ID, "HVCLUSTER", "HV1", "Cluster Disk 1", true },
                     new object[] { server.PoolID, pool.UUID, pool.Name, pool.MasterHost, pool.DefaultSR, pool.HaEnabled });
+            }
+        }
+
+        [Fact]
+        public void MachinesGroupsAndVolumesAreMovedAndChangedInTheCluster()
+        {
+            using (DomainController dc = new DomainController())
+            using (FreshSamples samples = new FreshSamples())
+            {
+                Cluster cluster = Clustered(dc, samples);
+                FailoverCluster fc = cluster.FailoverCluster;
+                FailoverClusterVirtualMachine web = Assert.Single(cluster.VMs);
+                Node hv1 = fc.Nodes[0];
+                Node hv2 = fc.Nodes[1];
+
+                // A group moved to another node takes its machine to that node's Hyper-V; a live
+                // migration brings it back.
+                web.quickMigrate(hv2);
+                Cluster moved = Clustered(dc, samples);
+                Assert.Equal("HV2", moved.getHostForVMID(web.VM.ID).Node.Name);
+                Assert.Equal("web01", Assert.Single(moved.VMs).VM.Name);
+                moved.VMs[0].liveMigrate(hv1);
+                Assert.Equal("HV1", Clustered(dc, samples).getHostForVMID(web.VM.ID).Node.Name);
+
+                ClusteredSharedVolume csv = Assert.Single(fc.CSVs);
+                Assert.Equal("HV1", csv.OwnerNode.Name);
+                csv.moveToNewHost(hv2);
+                csv.turnOnMaintenance();
+                csv.refresh();
+                Assert.Equal(new object[] { "HV2", true }, new object[] { csv.OwnerNode.Name, csv.MSCluster_Resource.GetRelated("MSCluster_ClusterSharedVolume").Cast<ManagementObject>().Single()["MaintenanceMode"] });
+
+                // A new group takes a free name; an available disk becomes a cluster disk.
+                ResourceGroup group = ResourceGroup.CreateGroup(fc, "web01");
+                group.setGroupType(ResourceGroup.VirtualMachineGroupType);
+                Disk disk = Assert.Single(fc.AvailableDisk).addToCluster();
+                fc.refresh();
+                Assert.Equal(new[] { "web01 111", group.Name + " 111" }, fc.ResourceGroups.Select(g => g.Name + " " + g.GroupType));
+                Assert.Equal("Cluster Disk 3", disk.Name);
+                Assert.Empty(fc.AvailableDisk);
+
+                // Nothing moves to a node outside the cluster.
+                ManagementObject hv3 = new ManagementObject();
+                hv3["Name"] = "HV3";
+                Assert.Throws<ManagementException>(() => web.quickMigrate(new Node(hv3)));
             }
         }
     }

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using NimbusCommon;
 using TalriRen.HyperV;
@@ -49,11 +51,13 @@ namespace Tests.TalriRenHyperV
             using (new FreshSamples())
             {
                 VirtualMachine db = Hv1().findVMByName("db01");
+                db.rename("db02");
                 db.setStaticMemoryMB(2048);
                 db.setProcessorCount(2);
                 db.addNIC();
 
-                VirtualMachine after = Hv1().findVMByName("db01");
+                VirtualMachine after = Hv1().findVMByName("db02");
+                Assert.Equal(db.ID, after.ID);
                 Assert.Equal(new object[] { 2048UL, 2 }, new object[] { after.Memory.Settings.VirtualQuantity, after.Processors.Count });
                 Assert.Equal(new[] { "Legacy Network Adapter", "New Virtual NIC" }, after.NICs.Select(n => n.Name));
             }
@@ -69,9 +73,25 @@ namespace Tests.TalriRenHyperV
                 Assert.Equal(new object[] { "new01", VirtualComputer.State.Disabled }, new object[] { vm.Name, vm.CurrentState });
                 Assert.Equal(vm.ID, Hv1().findVMByName("new01").ID);
 
-                VirtualMachine.ExportVM(vm, @"D:\Export", true, false, true, 0, null);
+                // An export holds the machine's settings and, with its storage, copies of its disk files.
+                Directory.CreateDirectory(@"\\hv1\D$\VMs\web01");
+                File.WriteAllText(@"\\hv1\D$\VMs\web01\web01.vhd", "system");
+                File.WriteAllText(@"\\hv1\D$\VMs\web01\web01-data.vhd", "data");
+                VirtualMachine web = host.findVMByName("web01");
+                VirtualMachine.ExportVM(web, @"D:\Export", true, false, true, 0, null);
+                VirtualMachine.ExportVM(vm, @"D:\Export", false, false, true, 0, null);
+                Assert.Contains(@"D:\VMs\web01\web01-data.vhd", File.ReadAllText(@"\\hv1\D$\Export\web01\Virtual Machines\" + web.ID + ".exp"));
+                Assert.Equal(new[] { "system", "data" }, web.VHDs.Select(v => File.ReadAllText(@"\\hv1\D$\Export\web01\Virtual Hard Disks\" + Path.GetFileName(v.Path))));
+                Assert.Equal(new[] { "Virtual Machines" }, Directory.GetDirectories(@"\\hv1\D$\Export\new01").Select(Path.GetFileName));
+
                 VirtualMachine.DeleteVM(vm);
                 Assert.Equal(new[] { "web01", "db01" }, Hv1().VMs.Select(v => v.Name));
+                // Neither a machine that is gone (32773) nor one whose disk file is missing (32768) is exported.
+                Assert.EndsWith("32773", Assert.Throws<Exception>(() => VirtualMachine.ExportVM(vm, @"D:\Export", false, false, true, 0, null)).Message);
+                File.Delete(@"\\hv1\D$\VMs\web01\web01.vhd");
+                Assert.EndsWith("32768", Assert.Throws<Exception>(() => VirtualMachine.ExportVM(web, @"D:\Export", true, false, true, 0, null)).Message);
+                Directory.Delete(@"\\hv1\D$\Export", true);
+                Directory.Delete(@"\\hv1\D$\VMs\web01", true);
             }
         }
 
