@@ -1,7 +1,10 @@
 #!/usr/bin/env python3
 r"""Stand-in for the product's munger (munger.exe; copied to a machine it runs as QHybridAgent.exe).
-It reads the device -d, a file here (a snapshot device that is no file here reads as empty), in
-blocks of -k KB, and
+It reads the device -d in blocks of -k KB: a file (a disk), a volume (\\?\Volume{...}) or a shadow
+copy (a bare device name, HarddiskVolumeShadowCopyN, as vssTool names it); a volume or shadow copy
+is the image of its files (a tar archive: a volume's files are those in its drive share's folder,
+C:\ in C$, none when it has none; a shadow copy's those vssTool copied into the temp folder's
+Device/NAME). A device that is not there fails the run. Then
   by default   writes <ds>/jobs/<j>/<v>/<D>.meta: "D,bytes read,bytes stored" (ds: -p, j: -j, v: -v);
   with -m      stores the device as <ds>/<v>/<D>.disk (stored: the blocks that differ from before);
   with -s PIPE sends its blocks (offset, length, data) through the replication client's pipe PIPE
@@ -11,7 +14,7 @@ blocks of -k KB, and
 It writes progress to job.<j>.<D>, the outcome to result.<D> ("0:" done, "1:" and the error) and
 its log to QHB.log, in its working folder. Paths of the machine are mapped as the WMI stand-in says
 (WMI_STANDIN_MAP); \\host\share\x is /host/share/x."""
-import getopt, hashlib, os, re, struct, sys, tempfile, time
+import getopt, hashlib, io, os, re, struct, sys, tarfile, tempfile, time
 
 
 def local(path):
@@ -19,6 +22,28 @@ def local(path):
     pairs = [pair.split('|') for pair in os.environ.get('WMI_STANDIN_MAP', '').split(';') if pair]
     path = next((here + '\\' + path[len(win):] for win, here in pairs if path.lower().startswith(win.lower())), path)
     return re.sub(r'[\\/]+', '/', path)
+
+
+def read(device):
+    """The device's content (see above); the machine's volumes are those WMI_STANDIN_VOLUMES lists ("device ID|name;...")."""
+    volumes = {}
+    for ident, name in (v.split('|') for v in os.environ.get('WMI_STANDIN_VOLUMES', '').split(';') if v):
+        volumes[ident.rstrip('\\').lower()] = volumes[name.rstrip('\\').lower()] = name
+    if not re.search(r'[\\/:]', device):
+        folder = os.path.join(tempfile.gettempdir(), 'Device', device)
+        if not os.path.isdir(folder):
+            raise Exception('Cannot open device %s: no such shadow copy' % device)
+    elif device.rstrip('\\').lower() in volumes:
+        folder = local(volumes[device.rstrip('\\').lower()])
+    elif os.path.isfile(local(device)):
+        return open(local(device), 'rb').read()
+    else:
+        raise Exception('Cannot open device %s: not found' % device)
+    image = io.BytesIO()
+    with tarfile.open(fileobj=image, mode='w', format=tarfile.GNU_FORMAT) as tar:
+        for name in sorted(os.listdir(folder)) if os.path.isdir(folder) else []:
+            tar.add(os.path.join(folder, name), name)
+    return image.getvalue()
 
 
 def write(name, text):
@@ -34,7 +59,7 @@ def blocks(data, size):
 def main(o):
     size = int(o.get('-k', '512')) * 1024
     device = local(o['-d'])
-    data = open(device, 'rb').read() if os.path.isfile(device) else b''
+    data = b'' if '-r' in o else read(o['-d'])
     disk, vm = o.get('-D', '0'), o.get('-v', '0')
     if '-o' in o:
         write(disk + '.hcl', ''.join('%d,%s\n' % (off, hashlib.md5(b).hexdigest()) for off, b in blocks(data, size)))

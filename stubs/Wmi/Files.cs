@@ -6,7 +6,8 @@
 // folder of the share with path D:\). Win32_Process.Create runs the
 // program the command line names there (a bare name in the current directory or the system32
 // folder), with the command line's arguments (split at blanks, quotes grouping, backslashes as they
-// are) and the environment variable WMI_STANDIN_MAP ("P|folder;…") for mapping the machine's paths;
+// are) and the environment variables WMI_STANDIN_MAP ("P|folder;…") for mapping the machine's paths
+// and WMI_STANDIN_VOLUMES ("Win32_Volume DeviceID|Name;…") naming its volumes;
 // its Win32_Process instance is listed while it runs. It runs from a copy of its file taken at the
 // start, so removing that file (which Windows refuses while the program runs) does not end it.
 using System.Collections.Generic;
@@ -103,6 +104,7 @@ namespace System.Management
                 RedirectStandardError = true
             };
             start.EnvironmentVariables["WMI_STANDIN_MAP"] = string.Join(";", Shares(ns.Machine).Select(s => s.Key + "|" + s.Value));
+            start.EnvironmentVariables["WMI_STANDIN_VOLUMES"] = string.Join(";", ns.Of("Win32_Volume").Select(v => v.Text("DeviceID") + "|" + v.Text("Name")));
             Process p;
             try { p = Process.Start(start); }
             catch (ComponentModel.Win32Exception)

@@ -335,7 +335,8 @@ namespace System.Management
         }
 
         /// <summary>Virtual hard disks are the described Msvm_VirtualHardDiskInfo instances, found by
-        /// their Path.</summary>
+        /// their Path; a new disk's file (holding the data written to it: none yet) is made in its
+        /// folder when that is in the machine's shares.</summary>
         static Instance Disk(Call c, string path)
         {
             return c.Ns.Of("Msvm_VirtualHardDiskInfo").FirstOrDefault(i => Is(i.Text("Path"), path));
@@ -361,6 +362,8 @@ namespace System.Management
                     object size = parentDisk != null ? parentDisk.Props.Get("MaxInternalSize") : given.props.Get("MaxInternalSize");
                     c.Ns.New("Msvm_VirtualHardDiskInfo", "Path", path, "Type", type, "MaxInternalSize", Convert.ToUInt64(size ?? 0),
                         "FileSize", (ulong)(type == 2 ? Convert.ToUInt64(size ?? 0) : 4096), "ParentPath", parent == "" ? null : parent, "InUse", false);
+                    string file = Files.Local(c.Ns.Machine, path);
+                    if (file != null && Directory.Exists(Path.GetDirectoryName(file))) File.WriteAllBytes(file, new byte[0]);
                     Job(c);
                     break;
                 case "getvirtualharddiskinfo":

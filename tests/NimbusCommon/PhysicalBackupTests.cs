@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using NimbusCommon;
 using NimbusCommon.Physical;
 using Xunit;
@@ -59,7 +60,7 @@ namespace Tests.NimbusCommon
         public void Dispose()
         {
             foreach (string machine in new[] { "phys1", "hv1" })
-                foreach (string dir in new[] { Vhds(machine), @"\\" + machine + @"\admin$\QSI\" + Vm })
+                foreach (string dir in new[] { Vhds(machine), @"\\" + machine + @"\admin$\QSI\" + Vm, @"\\" + machine + @"\C$\" + Vm })
                     if (Directory.Exists(dir)) Directory.Delete(dir, true);
         }
 
@@ -72,6 +73,10 @@ namespace Tests.NimbusCommon
             Directory.CreateDirectory(post);
             File.WriteAllText(post + @"\post.sh", "#!/bin/sh\necho done > ran.txt\n");
             Process.Start("chmod", "+x " + post.Substring(1).Replace('\\', '/') + "/post.sh").WaitForExit();
+            // A file on C: (the machine's files are those in its drive share's folder).
+            string file = "notes of " + Guid.NewGuid();
+            Directory.CreateDirectory(@"\\phys1\C$\" + Vm);
+            File.WriteAllText(@"\\phys1\C$\" + Vm + @"\notes.txt", file);
             using (var db = new ProductDb())
             {
                 string output = Run(db, @"
@@ -80,14 +85,18 @@ namespace Tests.NimbusCommon
                     abm.executeBackup(c, c.getRequestedDriveLetters(new NimbusCommon.BackupOptions(), 0), vmi, false, true);
                     foreach (var v in vmi.vbds) System.Console.Write(v.userdevice + "" "" + v.name + "","");");
 
-                // A snapshot device is no file here, so the volumes read as empty.
                 Assert.Equal("0 Local Volume,1 Data,", output);
+                // Each volume is stored as the image of its files in the shadow copy; D: has no files here.
+                string[] disks = Directory.GetFiles(Path.Combine(db.BasePath, "ds", "0"), "*.disk").OrderBy(f => f).ToArray();
+                Assert.Contains(Vm + "/notes.txt", Encoding.ASCII.GetString(File.ReadAllBytes(disks[0])));
+                Assert.Contains(file, Encoding.ASCII.GetString(File.ReadAllBytes(disks[0])));
+                Assert.Equal(new byte[10240], File.ReadAllBytes(disks[1]));
                 Assert.Equal(new[]
                 {
                     "ok Detected a System/Utility partition [ 100 MB ]  - 100%",
                     "ok Creating a VSS snapshot for the selected volumes... Complete.",
-                    @"ok Processing drive C:\ [ 200 GB ]  - Progress: 100%  [0 bytes]",
-                    @"ok Processing drive D:\ [ 265.66 GB ]  - Progress: 100%  [0 bytes]",
+                    @"ok Processing drive C:\ [ 200 GB ]  - Progress: 100%  [" + DiskUtil.bytesToString(new FileInfo(disks[0]).Length) + "]",
+                    @"ok Processing drive D:\ [ 265.66 GB ]  - Progress: 100%  [10 KB]",
                     "ok Executing Post-script (final): post.sh, complete. (0)",
                     "ok Processing complete.  Required an additional 0 bytes"
                 }, Log(db));
@@ -95,6 +104,24 @@ namespace Tests.NimbusCommon
                 // The boot entry made for the system partition is rolled back; the snapshot is released as a success.
                 Assert.Equal("added entry: 105906176\nremoved entry: 105906176\n", File.ReadAllText(share + @"\logs\previous_BCDTool.log"));
                 Assert.EndsWith("released, status 0\n", File.ReadAllText(share + @"\logs\previous_vssTool.log"));
+            }
+        }
+
+        [Fact]
+        public void AVolumeOrDiskThatIsNotThereFailsItsBackup()
+        {
+            WmiSamples.Use(WmiSamples.Folder);
+            using (var db = new ProductDb())
+            {
+                string output = Run(db, @"
+                    c.populateInfo();
+                    try { abm.executeBackup(c, new System.Collections.Generic.List<string> { @""Q:\"" }, c.getMetaInfo(), false, true); }
+                    catch (System.Exception e) { System.Console.WriteLine(e.Message); }
+                    try { abm.executeVHDBackup(c, new System.Collections.Generic.List<string> { @""" + Remote("d9.vhd") + @""" }, new System.Collections.Generic.List<ulong> { 1 }, new NimbusCommon.VMMetaInfo(), abm.createMungeOptions(" + Vm + @", false)); }
+                    catch (System.Exception e) { System.Console.WriteLine(e.Message); }");
+
+                // The shadow copy tool's and the munger's failure results.
+                Assert.Equal(new[] { @"Volume Q:\ not found", @"Cannot open device C:\Windows\vhds" + Vm + @"\d9.vhd: not found" }, output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
             }
         }
 

@@ -83,7 +83,7 @@ namespace Tests.TalriRenHyperV
 
         public void Dispose()
         {
-            foreach (string dir in new[] { Disks, @"\\hv1\admin$\QSI\" + Vm })
+            foreach (string dir in new[] { Disks, @"\\hv1\admin$\QSI\" + Vm, @"\\phys1\C$\" + Vm })
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
             samples.Dispose();
         }
@@ -158,14 +158,20 @@ namespace Tests.TalriRenHyperV
         [Fact]
         public void ARunningVmIsBackedUpThroughItsGuest()
         {
+            // A file on the guest's C: (its drive share's folder).
+            Directory.CreateDirectory(@"\\phys1\C$\" + Vm);
+            File.WriteAllBytes(@"\\phys1\C$\" + Vm + @"\db01.vhd", disk);
             using (var db = new ProductDb())
             {
                 Run(db, "web01", @"
                     init(NimbusCommon.JobType.QUORUMHYBRIDBACKUP);
                     tool.performEnhancedBackup();");
 
-                // A snapshot device is no file here, so the guest's volumes read as empty.
+                // Each volume is stored as the image of its files in the shadow copy (D: has none here).
                 Assert.Equal(new[] { "0.disk", "1.disk" }, Directory.GetFiles(Path.Combine(db.BasePath, "ds", Vm)).Select(Path.GetFileName).OrderBy(f => f));
+                byte[] c = File.ReadAllBytes(Path.Combine(db.BasePath, "ds", Vm, "0.disk"));
+                Assert.Equal(disk, c.Skip(1024).Take(disk.Length)); // after the headers of the folder and the file
+                Assert.Equal(new byte[10240], File.ReadAllBytes(Path.Combine(db.BasePath, "ds", Vm, "1.disk")));
                 VMMetaInfo meta = SerializerHelper.Deserialize<VMMetaInfo>((string)db.Exec("SELECT metaInfo FROM vm"));
                 Assert.Equal("web01 Local Volume,Data", meta.Name + " " + string.Join(",", meta.vbds.Select(v => v.name)));
                 Assert.Equal(new[]
@@ -173,8 +179,8 @@ namespace Tests.TalriRenHyperV
                     "ok Q-Hybrid Backup of web01 (phys1)",
                     "ok Detected a System/Utility partition [ 100 MB ]  - 100%",
                     "ok Creating a VSS snapshot for the selected volumes... Complete.",
-                    @"ok Processing drive C:\ [ 200 GB ]  - Progress: 100%  [0 bytes]",
-                    @"ok Processing drive D:\ [ 265.66 GB ]  - Progress: 100%  [0 bytes]",
+                    @"ok Processing drive C:\ [ 200 GB ]  - Progress: 100%  [" + DiskUtil.bytesToString(c.Length) + "]",
+                    @"ok Processing drive D:\ [ 265.66 GB ]  - Progress: 100%  [10 KB]",
                     "ok Processing complete.  Required an additional 0 bytes"
                 }, Log(db));
             }
