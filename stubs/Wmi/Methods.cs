@@ -53,6 +53,7 @@ namespace System.Management
 
         public static ManagementBaseObject Invoke(WmiNamespace ns, string cls, Instance target, string method, ManagementBaseObject inParams, ManagementObject caller)
         {
+            if (ns.Lacks(method)) throw new ManagementException(ManagementStatus.InvalidMethod);
             Call c = new Call { Ns = ns, Class = cls, Method = method, Target = target, In = inParams, Out = new ManagementBaseObject("__PARAMETERS") };
             c.Ret = 0;
             if (Is(cls, "StdRegProv")) Registry(c);
@@ -207,17 +208,24 @@ namespace System.Management
                 s.Props.Set("SystemName", guid);
                 s.Props.Set("ElementName", name);
             }
-            vssd.Props.Set("SettingType", (ushort)3);
+            if (!V2(c.Ns)) vssd.Props.Set("SettingType", (ushort)3);
             c.Ns.Link("Msvm_SettingsDefineState", "ManagedElement", cs, "SettingData", c.Ns.Add(vssd));
             if (global != null) c.Ns.Link("Msvm_ElementSettingData", "ManagedElement", cs, "SettingData", c.Ns.Add(global));
             foreach (string r in resources) AddResource(c.Ns, vssd, Cim.Read(r));
             // The devices Hyper-V gives a new machine: memory, a processor and, in generation 1, two IDE controllers.
-            string sub = c.Ns.Path.EndsWith("v2", StringComparison.OrdinalIgnoreCase) ? "Microsoft:Hyper-V:" : "Microsoft ";
+            string sub = V2(c.Ns) ? "Microsoft:Hyper-V:" : "Microsoft ";
             Device(c.Ns, vssd, "Msvm_MemorySettingData", 4, sub + (sub == "Microsoft " ? "Virtual Machine Memory" : "Memory"), "AllocationUnits", "MB", "VirtualQuantity", (ulong)512);
             Device(c.Ns, vssd, "Msvm_ProcessorSettingData", 3, sub + "Processor", "VirtualQuantity", (ulong)1);
             if (Cim.Text(vssd.Props.Get("VirtualSystemSubType")) != "Microsoft:Hyper-V:SubType:2")
                 for (int n = 0; n < 2; n++) Device(c.Ns, vssd, "Msvm_ResourceAllocationSettingData", 5, sub + "Emulated IDE Controller", "Address", n.ToString());
             return cs;
+        }
+
+        /// <summary>Hyper-V's v2 namespace (2012 on): current settings and snapshots told apart by
+        /// VirtualSystemType, not SettingType; snapshots linked to their system by Msvm_SnapshotOfVirtualSystem.</summary>
+        static bool V2(WmiNamespace ns)
+        {
+            return ns.Path.EndsWith("v2", StringComparison.OrdinalIgnoreCase);
         }
 
         static void Device(WmiNamespace ns, Instance settings, string cls, int type, string subType, params object[] nameValues)
@@ -268,7 +276,8 @@ namespace System.Management
             Instance current = Current(cs);
             Instance snap = c.Ns.Add(new Instance { Class = current.Class, Props = current.Props.Copy() });
             snap.Props.Set("InstanceID", "Microsoft:" + Guid.NewGuid().ToString().ToUpperInvariant());
-            snap.Props.Set("SettingType", (ushort)5);
+            if (V2(c.Ns)) snap.Props.Set("VirtualSystemType", "Microsoft:Hyper-V:Snapshot:Realized");
+            else snap.Props.Set("SettingType", (ushort)5);
             snap.Props.Set("ElementName", cs.Text("ElementName") + " - (" + DateTime.Now.ToString("M/d/yyyy - h:mm:ss tt", Globalization.CultureInfo.InvariantCulture) + ")");
             snap.Props.Set("CreationTime", DateTime.Now);
             foreach (Instance r in Components(current)) AddResource(c.Ns, snap, new ManagementBaseObject(r.Class) { props = r.Props });
@@ -276,7 +285,8 @@ namespace System.Management
             if (before != null) c.Ns.Link("Msvm_ParentChildSettingData", "Antecedent", before, "Dependent", snap);
             foreach (Instance old in c.Ns.Machine.Relationships(cs, "Msvm_MostCurrentSnapshotInBranch", null)) c.Ns.Machine.Remove(old);
             c.Ns.Link("Msvm_MostCurrentSnapshotInBranch", "Antecedent", cs, "Dependent", snap);
-            c.Ns.Link("Msvm_ElementSettingData", "ManagedElement", cs, "SettingData", snap);
+            if (V2(c.Ns)) c.Ns.Link("Msvm_SnapshotOfVirtualSystem", "Antecedent", cs, "Dependent", snap);
+            else c.Ns.Link("Msvm_ElementSettingData", "ManagedElement", cs, "SettingData", snap);
             return snap;
         }
 
@@ -330,8 +340,10 @@ namespace System.Management
                     Job(c);
                     break;
                 case "getvirtualharddiskinfo":
+                case "getvirtualharddisksettingdata":
                     if (disk == null) { c.Ret = Failed; return; }
-                    c.Set("Info", Cim.Write(new ManagementBaseObject("Msvm_VirtualHardDiskInfo") { props = disk.Props }));
+                    bool v2 = Is(c.Method, "GetVirtualHardDiskSettingData");
+                    c.Set(v2 ? "SettingData" : "Info", Cim.Write(new ManagementBaseObject(v2 ? "Msvm_VirtualHardDiskSettingData" : "Msvm_VirtualHardDiskInfo") { props = disk.Props }));
                     Job(c);
                     c.Ret = 0;
                     break;

@@ -112,9 +112,35 @@ namespace System.Management
 
         public IEnumerable<Instance> Of(string cls)
         {
+            if (Lacks(cls)) throw new ManagementException(ManagementStatus.InvalidClass);
             if (Shadows.Serves(cls)) Shadows.Refresh(this);
             if (Files.Serves(cls)) Files.Refresh(this);
             return Instances.Where(i => IsA(i.Class, cls) && (i.Process == null || !i.Process.HasExited)).ToList();
+        }
+
+        /// <summary>Hyper-V's classes and methods (of the ones the code names) that only its v1 namespace
+        /// root\virtualization (up to 2008 R2) has, and those that only root\virtualization\v2 (from 2012 on) has.</summary>
+        static readonly string[] V1Only =
+        {
+            "Msvm_VirtualSystemGlobalSettingData", "DefineVirtualSystem", "DestroyVirtualSystem", "ModifyVirtualSystem",
+            "ModifyVirtualSystemResources", "AddVirtualSystemResources", "RemoveVirtualSystemResources", "CreateVirtualSystemSnapshot",
+            "RemoveVirtualSystemSnapshot", "RemoveVirtualSystemSnapshotTree", "GetVirtualSystemImportSettingData", "ExportVirtualSystem",
+            "ExportVirtualSystemEx", "ImportVirtualSystem", "ImportVirtualSystemEx", "CreateDynamicVirtualHardDisk",
+            "CreateFixedVirtualHardDisk", "CreateDifferencingVirtualHardDisk", "GetVirtualHardDiskInfo", "Mount"
+        };
+        static readonly string[] V2Only =
+        {
+            "Msvm_StorageAllocationSettingData", "Msvm_VirtualSystemSnapshotService", "Msvm_SnapshotOfVirtualSystem",
+            "Msvm_VirtualHardDiskSettingData", "DefineSystem", "DestroySystem", "ModifySystemSettings", "ModifyResourceSettings",
+            "AddResourceSettings", "RemoveResourceSettings", "CreateSnapshot", "DestroySnapshot", "DestroySnapshotTree",
+            "CreateVirtualHardDisk", "GetVirtualHardDiskSettingData", "AttachVirtualHardDisk"
+        };
+
+        /// <summary>Whether this is one of Hyper-V's namespaces and the class or method belongs to the other one only.</summary>
+        public bool Lacks(string name)
+        {
+            string[] other = Same(Path, @"root\virtualization") ? V2Only : Same(Path, @"root\virtualization\v2") ? V1Only : new string[0];
+            return other.Any(n => Same(n, name));
         }
 
         /// <summary>Key properties: declared for the class or a base; else an association's references;

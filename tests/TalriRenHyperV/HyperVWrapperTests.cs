@@ -78,15 +78,21 @@ namespace Tests.TalriRenHyperV
         }
 
         [Fact]
-        public void AWindowsServer2016HostIsReadThroughTheV2Namespace()
+        public void AWindowsServer2012R2HostAndItsGuestAreReadThroughTheV2Namespace()
         {
             WmiSamples.Use(WmiSamples.Folder);
             HyperVWrapper hw;
             HostServer host = populated("hv2", out hw);
 
-            Assert.Equal(new object[] { WmiSamples.GuidOf("hv2"), "10.0.14393", 10, 0, 2, 32 },
+            Assert.Equal(new object[] { WmiSamples.GuidOf("hv2"), "6.3.9600", 6, 3, 2, 32 },
                 new object[] { host.UUID, host.SoftwareInfo, host.VersionMajor, host.VersionMinor, host.socketNum, host.CpuNum });
-            Assert.Empty(host.guests);
+            VMInfo app = Assert.Single(host.guests);
+            Assert.Equal(new object[] { "app01", "C3E5A7B9-2D4F-4B6A-9C8E-0F1A2B3C4D5E", VMState.Running, 4096L, 2L, "127.0.0.1" },
+                new object[] { app.Name, app.Guid, app.State, app.Memory, app.CpuNum, string.Join(",", app.Ips) });
+            // The VHDX disk by its IDE controller's number and the size its file holds.
+            Assert.Equal("0 137438953472 Hard Disk Image", string.Join(",", app.Disks.Select(d => d.position + " " + d.size + " " + d.label)));
+            Assert.Equal(137438953472L, app.Size);
+            Assert.Equal("Network Adapter 00155D020B01", string.Join(",", app.NICs.Select(n => n.name + " " + n.mac)));
         }
     }
 }

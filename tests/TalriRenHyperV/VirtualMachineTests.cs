@@ -2,12 +2,14 @@ using System.Linq;
 using NimbusCommon;
 using TalriRen.HyperV;
 using TalriRen.HyperV.Computer;
+using TalriRen.HyperV.WMI;
 using Tests.NimbusCommon;
 using Xunit;
 
 namespace Tests.TalriRenHyperV
 {
-    /// <summary>The virtual machine jobs on hv1 (Hyper-V on 2008 R2), each on a fresh copy of the samples.</summary>
+    /// <summary>The virtual machine jobs on hv1 (Hyper-V on 2008 R2, the v1 namespace) and hv2 (2012 R2,
+    /// v2), each on a fresh copy of the samples.</summary>
     [Collection(WmiSamples.Name)]
     public class VirtualMachineTests
     {
@@ -40,6 +42,29 @@ namespace Tests.TalriRenHyperV
                 // The VM list reports the virtual processors, not the settings objects holding them.
                 VMInfo db = new HyperVWrapper(again).convertVirtualMachineToVMInfo(again.findVMByName("db01"), true);
                 Assert.Equal(new object[] { VMState.Running, 4L }, new object[] { db.State, db.CpuNum });
+            }
+        }
+
+        private static Host Hv2()
+        {
+            return new Host(new ConnectionContext("hv2", "administrator", "pw"));
+        }
+
+        [Fact]
+        public void A2012R2MachineIsInspectedAndItsMemoryAndProcessorsChanged()
+        {
+            using (new FreshSamples())
+            {
+                VirtualMachine app = Hv2().findVMByName("app01");
+                Assert.Equal(new object[] { VirtualComputer.State.Enabled, false, 4096UL, 2, "Network Adapter" },
+                    new object[] { app.CurrentState, app.isGen2(), app.Memory.Settings.VirtualQuantity, app.Processors.Count, Assert.Single(app.NICs).Name });
+                Assert.Equal(new[] { @"D:\VMs\app01\app01.vhdx Dynamic IDE 137438953472" },
+                    app.VHDs.Select(v => v.Path + " " + v.VHDType + " " + v.Controller.Type + " " + v.Size));
+
+                app.setStaticMemoryMB(8192);
+                app.setProcessorCount(4);
+                VirtualMachine after = Hv2().findVMByName("app01");
+                Assert.Equal(new object[] { 8192UL, 4 }, new object[] { after.Memory.Settings.VirtualQuantity, after.Processors.Count });
             }
         }
 
@@ -76,6 +101,17 @@ namespace Tests.TalriRenHyperV
         }
 
         [Fact]
+        public void AGeneration2MachineIsCreatedOnA2012R2Host()
+        {
+            using (new FreshSamples())
+            {
+                VirtualMachine vm = VirtualMachine.CreateVM(Hv2(), "new02", null, null, 2);
+                VirtualMachine found = Hv2().findVMByName("new02");
+                Assert.Equal(new object[] { vm.ID, true, 0 }, new object[] { found.ID, found.isGen2(), found.IDEControllers.Count });
+            }
+        }
+
+        [Fact]
         public void SnapshotsAreTakenListedAndDeleted()
         {
             using (new FreshSamples())
@@ -87,9 +123,28 @@ namespace Tests.TalriRenHyperV
 
                 VirtualMachine again = Hv1().findVMByName("web01");
                 Assert.Equal(new[] { first, second }, again.Snapshots.Select(s => s.Settings.InstanceID));
+                // A snapshot holds the machine's disks and follows the one before it.
+                Assert.Equal(new[] { @"D:\VMs\web01\web01.vhd", @"D:\VMs\web01\web01-data.vhd" }, again.Snapshots[1].VHDs.Select(v => v.Path));
+                Assert.Equal(new[] { first, second }, new[] { again.Snapshots[1].Parent.InstanceID, again.Snapshots[0].Child.InstanceID });
                 again.deleteVMSnapshot(again.Snapshots[0], false);
                 again.refresh();
                 Assert.Equal(second, Assert.Single(again.Snapshots).Settings.InstanceID);
+            }
+        }
+
+        [Fact]
+        public void A2012R2SnapshotIsTakenAndFoundAsTheLastOne()
+        {
+            using (new FreshSamples())
+            {
+                VirtualMachine app = Hv2().findVMByName("app01");
+                string first = app.snapshotVM().InstanceID;
+                VirtualSystemSettingData second = app.snapshotVM();
+                Assert.NotEqual(first, second.InstanceID);
+                Assert.Equal("Microsoft:Hyper-V:Snapshot:Realized", second.LateBoundObject["VirtualSystemType"]);
+
+                app.deleteVMSnapshot(new Snapshot(app, second), false);
+                Assert.Equal(first, HVWmiUtils.GetLastSnapshot(app.ComputerSystem.LateBoundObject)["InstanceID"]);
             }
         }
     }

@@ -537,7 +537,7 @@ namespace TalriRen.HyperV.Computer
             {
                 if (string.IsNullOrEmpty(m_is2012))
                 {
-                    if (OSMajorVersion > 6 || OSMajorVersion == 6 && OSMinorVersion >= 2)
+                    if (this.Host.OSName.Contains("2012"))
                     {
                         m_is2012 = "true";
                     }

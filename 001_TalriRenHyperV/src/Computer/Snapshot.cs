@@ -40,8 +40,8 @@ namespace TalriRen.HyperV.Computer
             if (m_vhds == null || m_vhds.Count == 0)
             {
               m_vhds = new List<VHD>();
-              // Both branches keep the same rule: only resources whose subtype is the Hyper-V
-              // virtual hard disk string become VHD entries.
+              // Only resources whose subtype is the virtual hard disk of the host's namespace
+              // become VHD entries.
               if (m_vm.Host.OSName.Contains("2012"))
               {
                 foreach (var res in Resources)
@@ -51,7 +51,7 @@ namespace TalriRen.HyperV.Computer
               else
               {
                 foreach (var res in Resources)
-                  if (res.ResourceSubType == "Microsoft:Hyper-V:Virtual Hard Disk")
+                  if (res.ResourceSubType == "Microsoft Virtual Hard Disk")
                     m_vhds.Add(new VHD(m_vm, res));
               }
             }
@@ -68,7 +68,7 @@ namespace TalriRen.HyperV.Computer
                 {
                     // Follows the parent-child association from this settings object toward
                     // related settings; only the first result is kept.
-                    ManagementObjectCollection resources = this.Settings.LateBoundObject.GetRelated("Msvm_VirtualSettingData", "Msvm_ParentChildSettingData", null, null, "Dependent", "Antecendent", false, null);
+                    ManagementObjectCollection resources = this.Settings.LateBoundObject.GetRelated("Msvm_VirtualSystemSettingData", "Msvm_ParentChildSettingData", null, null, "Dependent", "Antecedent", false, null);
                     foreach (ManagementObject resource in resources)
                     {
                         //Should only be 1, but doing it right in case MS decides to have more than one down the road
@@ -91,7 +91,7 @@ namespace TalriRen.HyperV.Computer
                 {
                     // Same association as the child lookup with the two roles swapped, so it
                     // returns the other end of the parent-child link.
-                    ManagementObjectCollection resources = this.Settings.LateBoundObject.GetRelated("Msvm_VirtualSettingData", "Msvm_ParentChildSettingData", null, null, "Antecendent", "Dependent", false, null);
+                    ManagementObjectCollection resources = this.Settings.LateBoundObject.GetRelated("Msvm_VirtualSystemSettingData", "Msvm_ParentChildSettingData", null, null, "Antecedent", "Dependent", false, null);
                     foreach (ManagementObject resource in resources)
                     {
                         //Should only be 1, but doing it right in case MS decides to have more than one down the road

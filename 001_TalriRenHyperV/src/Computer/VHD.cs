@@ -131,7 +131,12 @@ namespace TalriRen.HyperV.Computer
         {
             get
             {
-                // Uses only the first Connection entry; an empty Connection array throws here.
+                // Uses only the first Connection entry (HostResource on v2 hosts); an empty array
+                // throws here.
+                if (Host.is2012())
+                {
+                    return Settings.HostResource[0];
+                }
                 return Settings.Connection[0].ToString();
             }
         }
@@ -169,6 +174,11 @@ namespace TalriRen.HyperV.Computer
         {
             if (type == VHD_TYPE.Differencing)
             {
+                // v2 hosts lack the v1 method; Host.createAVHD makes the disk through the v2 one.
+                if (host.is2012())
+                {
+                    return host.createAVHD(parentPath, path);
+                }
                 ManagementPath job;
                 uint job1 = host.ManagementServices.ImageManagementService.CreateDifferencingVirtualHardDisk(parentPath, path, out job);
                 // Completed (0) or Started (4096): the method blocks until the job finishes. Any

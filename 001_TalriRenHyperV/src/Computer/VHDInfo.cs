@@ -13,8 +13,9 @@ namespace TalriRen.HyperV.Computer
         private Host Host { get { return m_host; } set { m_host = value; } }
         public string Path { get { return m_path; } set { m_path = value;}}
         /// <summary>
-        /// The first access calls GetVirtualHardDiskInfo and blocks on the job; the parsed XML is
-        /// cached, so later reads never see changes to the file.
+        /// The first access calls GetVirtualHardDiskInfo (GetVirtualHardDiskSettingData on v2
+        /// hosts) and blocks on the job; the parsed XML is cached, so later reads never see changes
+        /// to the file.
         /// </summary>
         protected XmlDocument VHDInfoDocument
         {
@@ -25,7 +26,15 @@ namespace TalriRen.HyperV.Computer
                     string vhdInfo;
                     ManagementPath jobPath;
 
-                    uint returnValue = this.Host.ManagementServices.ImageManagementService.GetVirtualHardDiskInfo(this.Path, out vhdInfo, out jobPath);
+                    uint returnValue = 0;
+                    if (this.Host.is2012())
+                    {
+                        returnValue = this.Host.ManagementServices.ImageManagementService.GetVirtualHardDiskSettingData(this.Path, out vhdInfo, out jobPath);
+                    }
+                    else
+                    {
+                        returnValue = this.Host.ManagementServices.ImageManagementService.GetVirtualHardDiskInfo(this.Path, out vhdInfo, out jobPath);
+                    }
                     Job job = new Job(this.Host);
                     bool res = job.WaitOnJob(jobPath);
                     // A failed job throws before vhdInfo is parsed.

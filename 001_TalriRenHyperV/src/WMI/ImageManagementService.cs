@@ -30,6 +30,18 @@ namespace TalriRen.HyperV.WMI
             return ReturnValue(o);
         }
 
+        /// <summary>
+        /// v2: the file's Msvm_VirtualHardDiskSettingData as text, holding Type, ParentPath and
+        /// MaxInternalSize as the v1 info does.
+        /// </summary>
+        public uint GetVirtualHardDiskSettingData(string path, out string settingData, out ManagementPath job)
+        {
+            ManagementBaseObject o = Invoke("GetVirtualHardDiskSettingData", "Path", path);
+            settingData = o["SettingData"] as string;
+            job = OutPath(o, "Job");
+            return ReturnValue(o);
+        }
+
         public uint Mount(string path, out ManagementPath job)
         {
             return JobCall("Mount", out job, "Path", path);

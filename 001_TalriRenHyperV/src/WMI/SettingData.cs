@@ -43,6 +43,7 @@ namespace TalriRen.HyperV.WMI
         public string Address { get { return Get<string>("Address"); } }
         public string Parent { get { return Get<string>("Parent"); } }
         public string[] Connection { get { return Get<string[]>("Connection"); } }
+        public string[] HostResource { get { return Get<string[]>("HostResource"); } }
         public string Caption { get { return Get<string>("Caption"); } }
         public string ElementName { get { return Get<string>("ElementName"); } }
         public string InstanceID { get { return Get<string>("InstanceID"); } }
