@@ -2,7 +2,8 @@
 // machine is one description file <name>.xml in the folder named by the environment variable
 // WMI_STANDIN_DIR (see samples/ and README.md); the local machine ("." or "localhost") is the file
 // named by WMI_STANDIN_LOCAL, "localhost" by default. A description is read once per process and
-// changes made through methods, Put and Delete stay in this process.
+// changes made through methods, Put and Delete stay in this process. Hyper-V's two namespaces (v1
+// root\virtualization, v2 root\virtualization\v2) answer only their own classes and methods.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

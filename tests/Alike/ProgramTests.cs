@@ -87,7 +87,9 @@ namespace Tests.Alike
                 Assert.Equal("host:0|xen-b|b2e1d4c3-7f5a-4e2b-9d0e-1c2f3a4b5c6d|5e4c1c7a-0b6d-4d7e-9a51-3f2a8c0d1e01|" + xenType
                     + "|XenServer 6.2.0|1|4|AMD Opteron(tm) Processor 4284|3000", lines[3]);
                 Assert.StartsWith("host:1|hv1|" + WmiSamples.GuidOf("hv1") + "|", lines[4], StringComparison.OrdinalIgnoreCase);
-                Assert.Equal(5, lines.Length);
+                Assert.Equal("host:1|hv2|" + WmiSamples.GuidOf("hv2") + "|hv2|" + VirtType.HyperV
+                    + "|6.3.9600|2|32|Intel64 Family 6 Model 85 Stepping 4|2095", lines[5]);
+                Assert.Equal(6, lines.Length);
 
                 string upload = Path.Combine(m_db.BasePath, "uploads", "upload-0");
                 Assert.Equal("true", File.ReadAllText(Path.Combine(upload, "licenseReport")));

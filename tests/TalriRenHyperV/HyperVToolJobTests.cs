@@ -8,10 +8,10 @@ using Xunit;
 namespace Tests.TalriRenHyperV
 {
     /// <summary>
-    /// HyperVTool's backups, restore and replications of the VMs of hv1, each job set up as its caller
-    /// does (Init with VisorOptions), in a program of its own whose folder holds the DB and the agent
-    /// tools (stubs/AgentTools). Each test takes a VM id of its own, and its copy of the samples keeps
-    /// db01's disks in a folder of that id (\\hv1\D$\VMs\db01-id).
+    /// HyperVTool's backups, restore and replications of the VMs of hv1 (and a backup and restore on
+    /// hv2), each job set up as its caller does (Init with VisorOptions), in a program of its own whose
+    /// folder holds the DB and the agent tools (stubs/AgentTools). Each test takes a VM id of its own,
+    /// and its copy of the samples keeps the VM's disks in a folder of that id (\\hv1\D$\VMs\db01-id).
     /// </summary>
     [Collection(WmiSamples.Name)]
     public class HyperVToolJobTests : IDisposable
@@ -33,27 +33,28 @@ namespace Tests.TalriRenHyperV
 
         /// <summary>
         /// Runs body with init(jobType) making `tool` for the job on VM vmName (db01 or web01, the
-        /// guest phys1 its access IP) of host hv1, then lists the VMs made on hv1 (name, state, CPUs,
-        /// NICs, MB, disks).
+        /// guest phys1 its access IP, of host hv1; app01 of host hv2), then lists the VMs made on that
+        /// host (name, state, CPUs, NICs, MB, disks).
         /// </summary>
-        string[] Run(ProductDb db, string vmName, string body)
+        string[] Run(ProductDb db, string vmName, string body, string host = "hv1")
         {
             AgentTools.Install(db.BasePath);
-            db.Exec("INSERT INTO host (hostID, hostName, virtType, username, password, uuid) VALUES (1, 'hv1', 3, 'administrator', 'pw', 'hv1-uuid')");
+            db.Exec("INSERT INTO host (hostID, hostName, virtType, username, password, uuid) VALUES (1, @p0, 3, 'administrator', 'pw', 'host-uuid')", host);
             db.Exec("INSERT INTO AUTHPROFILE (id, name, username, password, context) VALUES (2, 'guest', 'administrator', 'pw', 'WORKGROUP')");
             db.Exec("INSERT INTO job (jobID) VALUES (7)");
             db.Exec("INSERT INTO vm (VMID, hostID, VMName, UUID, authProfile, accessIP) VALUES (@p0, 1, @p1, @p2, 2, @p3)", Vm, vmName,
-                vmName == "db01" ? "B2D4F6A8-1C3E-4A5B-8D7F-9E0A1B2C3D4E" : "6A1C5B9E-3F2D-4E8A-9B7C-1D2E3F4A5B6C", vmName == "db01" ? "" : "phys1");
+                vmName == "db01" ? "B2D4F6A8-1C3E-4A5B-8D7F-9E0A1B2C3D4E" : vmName == "web01" ? "6A1C5B9E-3F2D-4E8A-9B7C-1D2E3F4A5B6C" : "C3E5A7B9-2D4F-4B6A-9C8E-0F1A2B3C4D5E",
+                vmName == "web01" ? "phys1" : "");
             // The hosts resolve to this machine (Debian's libnss-wrapper), as a replication's target address must.
-            File.WriteAllText(Path.Combine(db.BasePath, "hosts"), "127.0.0.1 hv1\n");
+            File.WriteAllText(Path.Combine(db.BasePath, "hosts"), "127.0.0.1 " + host + "\n");
             Environment.SetEnvironmentVariable("NSS_WRAPPER_HOSTS", Path.Combine(db.BasePath, "hosts"));
             Environment.SetEnvironmentVariable("LD_PRELOAD", Directory.GetDirectories("/usr/lib", "*-linux-gnu").Select(d => d + "/libnss_wrapper.so").First(File.Exists));
             try
             {
                 return db.Run(@"var native = new NimbusCommon.NativeImpl(@""" + db.BasePath + @""");
                     var settings = new System.Collections.Generic.Dictionary<string, string> { { ""dataStoreShare"", @""" + Path.Combine(db.BasePath, "ds") + @""" }, { ""dataStoreUser"", ""u"" }, { ""dataStorePass"", ""p"" } };
-                    var hv1 = native.getHostByGuid(""hv1-uuid"");
-                    var ro = new NimbusCommon.RestoreOptions { host = hv1, sr_name = @""D:\VMs\db01-" + Vm + @""" };
+                    var hv1 = native.getHostByGuid(""host-uuid"");
+                    var ro = new NimbusCommon.RestoreOptions { host = hv1, sr_name = @""D:\VMs\" + (host == "hv1" ? "db01" : vmName) + "-" + Vm + @""" };
                     NimbusCommon.VisorInterface tool = null;
                     System.Action<NimbusCommon.JobType> init = t =>
                     {
@@ -64,7 +65,7 @@ namespace Tests.TalriRenHyperV
                         tool.Init(vo);
                     };
                     " + body + @"
-                    foreach (var vm in new TalriRen.HyperV.Computer.Host(new TalriRen.HyperV.ConnectionContext(""hv1"", ""administrator"", ""pw"")).VMs.Where(v => v.Name.Contains(""Alike"")))
+                    foreach (var vm in new TalriRen.HyperV.Computer.Host(new TalriRen.HyperV.ConnectionContext(""" + host + @""", ""administrator"", ""pw"")).VMs.Where(v => v.Name.Contains(""Alike"")))
                         System.Console.WriteLine(string.Join("" "", vm.Name, vm.CurrentState, vm.Processors.Count, vm.NICs.Count, vm.Memory.Settings.VirtualQuantity, string.Join("","", vm.VHDs.Select(x => x.Path))));")
                     .Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
             }
@@ -83,7 +84,7 @@ namespace Tests.TalriRenHyperV
 
         public void Dispose()
         {
-            foreach (string dir in new[] { Disks, @"\\hv1\admin$\QSI\" + Vm })
+            foreach (string dir in new[] { Disks, @"\\hv1\admin$\QSI\" + Vm, @"\\hv2\D$\VMs\app01-" + Vm, @"\\hv2\admin$\QSI\" + Vm })
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
             samples.Dispose();
         }
@@ -112,6 +113,39 @@ namespace Tests.TalriRenHyperV
                     "ok Processing complete.  Required an additional 1.5 MB",
                     "ok Cleaning up rep cache",
                     "ok Processing drive 0 [ 60 GB ]  - Progress: 100%  [60 GB]"
+                }, Log(db));
+            }
+        }
+
+        [Fact]
+        public void AVmOnA2012R2HostIsBackedUpFromASnapshotAndRestoredAsANewVm()
+        {
+            string hv2 = Path.Combine(samples.Folder, "hv2.xml");
+            File.WriteAllText(hv2, File.ReadAllText(hv2).Replace(@"D:\VMs\app01\", @"D:\VMs\app01-" + Vm + @"\"));
+            string disks = @"\\hv2\D$\VMs\app01-" + Vm;
+            Directory.CreateDirectory(disks);
+            File.WriteAllBytes(disks + @"\app01.vhdx", disk);
+            using (var db = new ProductDb())
+            {
+                string[] made = Run(db, "app01", @"
+                    init(NimbusCommon.JobType.BACKUP);
+                    tool.performEnhancedBackup();
+                    ro.overwriteTarget = false;
+                    init(NimbusCommon.JobType.restore);
+                    tool.performEnhancedRestore();", "hv2");
+
+                Assert.Equal(disk, File.ReadAllBytes(Path.Combine(db.BasePath, "ds", Vm, "0.disk")));
+                // A generation 1 VM with app01's processors, NIC and memory, and a VHDX disk.
+                Assert.Equal(new[] { @"app01-Alike Restore Disabled 2 1 4096 D:\VMs\app01-" + Vm + @"\app01_0.vhdx" }, made);
+                Assert.Equal(disk, File.ReadAllBytes(disks + @"\app01_0.vhdx"));
+                // The snapshot is removed again without a warning.
+                Assert.Equal(new[]
+                {
+                    "ok Taking snapshot of VM...  Complete.",
+                    "ok Processing drive [ 128 GB ]  - Progress: 100%  [1.5 MB]",
+                    "ok Processing complete.  Required an additional 1.5 MB",
+                    "ok Cleaning up rep cache",
+                    "ok Processing drive 0 [ 128 GB ]  - Progress: 100%  [128 GB]"
                 }, Log(db));
             }
         }

@@ -21,6 +21,9 @@ namespace Tests.TalriRenHyperV
             Assert.Equal("127.0.0.1", new HyperVTool().getAccessIP(hv1, "6A1C5B9E-3F2D-4E8A-9B7C-1D2E3F4A5B6C"));
             Assert.Equal("Q-Hybrid unavailable, VM is not online.",
                 Assert.Throws<Exception>(() => new HyperVTool().getAccessIP(hv1, "B2D4F6A8-1C3E-4A5B-8D7F-9E0A1B2C3D4E")).Message);
+            // A VM on a 2012 R2 host (the v2 namespace).
+            HostServer hv2 = new HostServer(1, "hv2", "administrator", "pw", VirtType.HyperV, true);
+            Assert.Equal("127.0.0.1", new HyperVTool().getAccessIP(hv2, "C3E5A7B9-2D4F-4B6A-9C8E-0F1A2B3C4D5E"));
         }
 
         /// <summary>A job on VM db01 of the given host, as its caller sets it up.</summary>

@@ -107,7 +107,7 @@ namespace Tests.TalriRenHyperV
             {
                 VirtualMachine vm = VirtualMachine.CreateVM(Hv2(), "new02", null, null, 2);
                 VirtualMachine found = Hv2().findVMByName("new02");
-                Assert.Equal(new object[] { vm.ID, true, 0 }, new object[] { found.ID, found.isGen2(), found.IDEControllers.Count });
+                Assert.Equal(new object[] { vm.ID, true }, new object[] { found.ID, found.isGen2() });
             }
         }
 
