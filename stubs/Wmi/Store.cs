@@ -125,16 +125,14 @@ namespace System.Management
         {
             "Msvm_VirtualSystemGlobalSettingData", "DefineVirtualSystem", "DestroyVirtualSystem", "ModifyVirtualSystem",
             "ModifyVirtualSystemResources", "AddVirtualSystemResources", "RemoveVirtualSystemResources", "CreateVirtualSystemSnapshot",
-            "RemoveVirtualSystemSnapshot", "RemoveVirtualSystemSnapshotTree", "GetVirtualSystemImportSettingData", "ExportVirtualSystem",
-            "ExportVirtualSystemEx", "ImportVirtualSystem", "ImportVirtualSystemEx", "CreateDynamicVirtualHardDisk",
-            "CreateFixedVirtualHardDisk", "CreateDifferencingVirtualHardDisk", "GetVirtualHardDiskInfo", "Mount"
+            "RemoveVirtualSystemSnapshot", "RemoveVirtualSystemSnapshotTree", "GetVirtualSystemImportSettingData", "ExportVirtualSystemEx",
+            "CreateDynamicVirtualHardDisk", "CreateDifferencingVirtualHardDisk", "GetVirtualHardDiskInfo", "Mount"
         };
         static readonly string[] V2Only =
         {
             "Msvm_StorageAllocationSettingData", "Msvm_VirtualSystemSnapshotService", "Msvm_SnapshotOfVirtualSystem",
-            "Msvm_VirtualHardDiskSettingData", "DefineSystem", "DestroySystem", "ModifySystemSettings", "ModifyResourceSettings",
-            "AddResourceSettings", "RemoveResourceSettings", "CreateSnapshot", "DestroySnapshot", "DestroySnapshotTree",
-            "CreateVirtualHardDisk", "GetVirtualHardDiskSettingData", "AttachVirtualHardDisk"
+            "Msvm_VirtualHardDiskSettingData", "DefineSystem", "ModifySystemSettings", "ModifyResourceSettings", "AddResourceSettings",
+            "CreateSnapshot", "DestroySnapshot", "CreateVirtualHardDisk", "GetVirtualHardDiskSettingData", "AttachVirtualHardDisk"
         };
 
         /// <summary>Whether this is one of Hyper-V's namespaces and the class or method belongs to the other one only.</summary>
