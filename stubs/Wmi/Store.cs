@@ -2,7 +2,8 @@
 // machine is one description file <name>.xml in the folder named by the environment variable
 // WMI_STANDIN_DIR (see samples/ and README.md); the local machine ("." or "localhost") is the file
 // named by WMI_STANDIN_LOCAL, "localhost" by default. A description is read once per process and
-// changes made through methods, Put and Delete stay in this process.
+// changes made through methods, Put and Delete stay in this process. Hyper-V's two namespaces (v1
+// root\virtualization, v2 root\virtualization\v2) answer only their own classes and methods.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -112,9 +113,33 @@ namespace System.Management
 
         public IEnumerable<Instance> Of(string cls)
         {
+            if (Lacks(cls)) throw new ManagementException(ManagementStatus.InvalidClass);
             if (Shadows.Serves(cls)) Shadows.Refresh(this);
             if (Files.Serves(cls)) Files.Refresh(this);
             return Instances.Where(i => IsA(i.Class, cls) && (i.Process == null || !i.Process.HasExited)).ToList();
+        }
+
+        /// <summary>Hyper-V's classes and methods (of the ones the code names) that only its v1 namespace
+        /// root\virtualization (up to 2008 R2) has, and those that only root\virtualization\v2 (from 2012 on) has.</summary>
+        static readonly string[] V1Only =
+        {
+            "Msvm_VirtualSystemGlobalSettingData", "DefineVirtualSystem", "DestroyVirtualSystem", "ModifyVirtualSystem",
+            "ModifyVirtualSystemResources", "AddVirtualSystemResources", "RemoveVirtualSystemResources", "CreateVirtualSystemSnapshot",
+            "RemoveVirtualSystemSnapshot", "RemoveVirtualSystemSnapshotTree", "GetVirtualSystemImportSettingData", "ExportVirtualSystemEx",
+            "CreateDynamicVirtualHardDisk", "CreateDifferencingVirtualHardDisk", "GetVirtualHardDiskInfo", "Mount"
+        };
+        static readonly string[] V2Only =
+        {
+            "Msvm_StorageAllocationSettingData", "Msvm_VirtualSystemSnapshotService", "Msvm_SnapshotOfVirtualSystem",
+            "Msvm_VirtualHardDiskSettingData", "DefineSystem", "ModifySystemSettings", "ModifyResourceSettings", "AddResourceSettings",
+            "CreateSnapshot", "DestroySnapshot", "CreateVirtualHardDisk", "GetVirtualHardDiskSettingData", "AttachVirtualHardDisk"
+        };
+
+        /// <summary>Whether this is one of Hyper-V's namespaces and the class or method belongs to the other one only.</summary>
+        public bool Lacks(string name)
+        {
+            string[] other = Same(Path, @"root\virtualization") ? V2Only : Same(Path, @"root\virtualization\v2") ? V1Only : new string[0];
+            return other.Any(n => Same(n, name));
         }
 
         /// <summary>Key properties: declared for the class or a base; else an association's references;
