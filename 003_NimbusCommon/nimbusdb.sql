@@ -18,7 +18,7 @@ CREATE TABLE AUTHPROFILE (id INTEGER PRIMARY KEY, name TEXT DEFAULT '', username
 CREATE TABLE vm (VMID INTEGER PRIMARY KEY, hostID INTEGER, VMName TEXT DEFAULT '', UUID TEXT DEFAULT '',
   metaInfo TEXT DEFAULT '', poolID TEXT DEFAULT '', virtTech INTEGER DEFAULT 0, authProfile INTEGER DEFAULT 0,
   accessIP TEXT DEFAULT '', maxVersions INTEGER DEFAULT 0, maxVersionsOffsite INTEGER DEFAULT 0,
-  timestamp INTEGER DEFAULT 0, deleteFlag INTEGER);
+  deleteFlag INTEGER);
 -- committed: VaultStatus; action: VmAction; vmType: format; timestamp in epoch seconds.
 CREATE TABLE vm_version (VMID INTEGER NOT NULL, VMVersion INTEGER NOT NULL, timestamp INTEGER DEFAULT 0,
   size INTEGER DEFAULT 0, vmType INTEGER DEFAULT 1, action INTEGER DEFAULT 0, committed INTEGER DEFAULT 0,

@@ -316,6 +316,8 @@ namespace NimbusCommon
             SQLiteDataReader r = cmd.ExecuteReader();
             r.Read();
             Boolean corruptionExists = Convert.ToBoolean(r["num"]);
+            r.Close();
+            cmd.Dispose();
             return corruptionExists;
         }
 

@@ -555,13 +555,12 @@ EXPORT int saveVm(int64_t id, int64_t hostId, const char *name, const char *uuid
 {
     int64_t vmid = id;
     int rc = insert(&vmid,
-                    "INSERT INTO vm (VMID, hostID, VMName, UUID, metaInfo, maxVersions, maxVersionsOffsite, poolID, timestamp, virtTech)"
-                    " VALUES (NULLIF(?, 0), ?, ?, ?, ?, ?, ?, ?, ?, ?) ON CONFLICT (VMID) DO UPDATE SET hostID = excluded.hostID,"
+                    "INSERT INTO vm (VMID, hostID, VMName, UUID, metaInfo, maxVersions, maxVersionsOffsite, poolID, virtTech)"
+                    " VALUES (NULLIF(?, 0), ?, ?, ?, ?, ?, ?, ?, ?) ON CONFLICT (VMID) DO UPDATE SET hostID = excluded.hostID,"
                     " VMName = excluded.VMName, UUID = excluded.UUID, metaInfo = excluded.metaInfo, maxVersions = excluded.maxVersions,"
-                    " maxVersionsOffsite = excluded.maxVersionsOffsite, poolID = excluded.poolID, timestamp = excluded.timestamp,"
-                    " virtTech = excluded.virtTech",
-                    "llsssiisli", id > 0 ? id : 0, hostId, name, uuid, metaInfo, maxVersionsOnsite, maxVersionsOffsite,
-                    poolID, timestamp, virtType);
+                    " maxVersionsOffsite = excluded.maxVersionsOffsite, poolID = excluded.poolID, virtTech = excluded.virtTech",
+                    "llsssiisi", id > 0 ? id : 0, hostId, name, uuid, metaInfo, maxVersionsOnsite, maxVersionsOffsite,
+                    poolID, virtType);
     if (id > 0) vmid = id;
     if (rc == OK && !quickSave && version > 0)
         rc = exec("INSERT INTO vm_version (VMID, VMVersion, timestamp, vmType, action) VALUES (?, ?, ?, ?, ?)"
@@ -572,7 +571,7 @@ EXPORT int saveVm(int64_t id, int64_t hostId, const char *name, const char *uuid
 
 #define VM_COLS "SELECT v.VMID, v.hostID, v.VMName, v.UUID, v.metaInfo, IFNULL(vv.VMVersion, 0), v.maxVersions," \
     " v.maxVersionsOffsite, IFNULL(vv.committed, 0), IFNULL((SELECT MIN(committed) FROM vm_files f WHERE f.VMID = v.VMID" \
-    " AND f.VMVersion = vv.VMVersion), -1), 0, IFNULL(vv.timestamp, v.timestamp), IFNULL(vv.size, 0), IFNULL(vv.vmType, 1)," \
+    " AND f.VMVersion = vv.VMVersion), -1), 0, IFNULL(vv.timestamp, 0), IFNULL(vv.size, 0), IFNULL(vv.vmType, 1)," \
     " IFNULL(vv.action, 0), v.poolID, v.authProfile, v.accessIP, v.virtTech FROM vm v LEFT JOIN vm_version vv ON vv.VMID = v.VMID AND "
 #define NEWEST "vv.VMVersion = (SELECT MAX(VMVersion) FROM vm_version WHERE VMID = v.VMID)"
 

@@ -101,9 +101,14 @@ namespace Tests.NimbusCommon
                 Assert.Equal(new[] { 2, 1 }, native.getAllVmVersions("vm-1").Select(v => v.Version));
                 Assert.Equal("127.0.0.1", native.getVm("vm-1").AccessIP);
 
-                Assert.Equal("2,1|127.0.0.1", db.Run("System.Console.Write(string.Join(\",\", m.getAllVmVersions(\"vm-1\")"
-                    + ".Select(v => v.Version)) + \"|\" + m.getVM(\"vm-1\").AccessIP); m.deleteSingleVMVersion(" + vm.VmId + ", 1, 2);"));
+                // Each version keeps its own time; a corruption check leaves the DB free for the native DAO's writes.
+                Assert.Equal("2@2000,1@1000|127.0.0.1", db.Run("System.Console.Write(string.Join(\",\", m.getAllVmVersions(\"vm-1\")"
+                    + ".Select(v => v.Version + \"@\" + NimbusCommon.MiscUtil.toEpoch(System.DateTime.FromFileTimeUtc(v.Timestamp))))"
+                    + " + \"|\" + m.getVM(\"vm-1\").AccessIP); m.doesVMHaveCorruption(\"vm-1\");"
+                    + " new NimbusCommon.NativeImpl(@\"" + db.BasePath + "\").setVmAccessIP(" + vm.VmId + ", \"localhost\");"
+                    + " m.deleteSingleVMVersion(" + vm.VmId + ", 1, 2);"));
                 Assert.Equal(new[] { 2 }, native.getAllVmVersions("vm-1").Select(v => v.Version));
+                Assert.Equal("localhost", native.getVm("vm-1").AccessIP);
             }
         }
 
