@@ -33,6 +33,7 @@ namespace NimbusCommon
             webRequest.Proxy = getProxySettings();
 
             XmlTextReader reader = new XmlTextReader(webRequest.GetResponse().GetResponseStream());
+            reader.Close();
         }
 
         static System.Net.Security.RemoteCertificateValidationCallback foo;
@@ -116,6 +117,7 @@ namespace NimbusCommon
                         }
                     }
                 }
+                reader.Close();
             }
             catch (Exception ex)
             {
@@ -137,6 +139,7 @@ namespace NimbusCommon
                 request.Proxy = getProxySettings();
                 StreamReader reader = new StreamReader(request.GetResponse().GetResponseStream());
                 string val = reader.ReadToEnd();
+                reader.Close();
 
                 Int32.TryParse(val, out ver);
 
@@ -164,7 +167,7 @@ namespace NimbusCommon
             webRequest.Proxy = getProxySettings();
 
             XmlTextReader reader = new XmlTextReader(webRequest.GetResponse().GetResponseStream());
-
+            reader.Close();
         }
 
 

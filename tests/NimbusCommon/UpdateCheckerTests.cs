@@ -49,10 +49,8 @@ namespace Tests.NimbusCommon
                 using (var vendor = new StandIn("stubs/VendorServer/vendor_server.py", store + " 7 http://www.vendor.example/alike.exe 3 " + Path.Combine(db.BasePath, "tls.pem")))
                 {
                     db.Exec("INSERT INTO settings (name, value) VALUES ('installID', 'INSTALL-1'), ('useManualProxy', 'true'), ('proxyHost', '127.0.0.1'), ('proxyPort', @p0)", vendor.Port.ToString());
-                    // Mono frees a connection when its response is closed, not when it is read to
-                    // the end, and these calls close none: more than two per host in one program.
-                    string output = db.Run(@"System.Net.ServicePointManager.DefaultConnectionLimit = 8;
-                        string url = """"; int v = 1;
+                    // Four calls in one program: more than the two connections a host gets, each freed when its response closes.
+                    string output = db.Run(@"string url = """"; int v = 1;
                         NimbusCommon.UpdateChecker.getCurrentAppVersion(ref url, ref v, new System.Collections.Generic.List<int> { 3, 5 });
                         string abdUrl = """";
                         int abd = NimbusCommon.UpdateChecker.getCurrentABDVersion(ref abdUrl, 0);
