@@ -70,19 +70,21 @@ namespace Tests.NimbusCommon
             // A script the user left to run after every backup (its mode set on the share's folder).
             string share = @"\\phys1\admin$\QSI\" + Vm, post = share + @"\UserScripts\PostAlways";
             Directory.CreateDirectory(post);
-            File.WriteAllText(post + @"\post.sh", "#!/bin/sh\necho done > ran.txt\n");
+            File.WriteAllText(post + @"\post.sh", "#!/bin/sh\necho done >> ../ran.txt\n");
             Process.Start("chmod", "+x " + post.Substring(1).Replace('\\', '/') + "/post.sh").WaitForExit();
             using (var db = new ProductDb())
             {
+                // Backed up twice on one Computer: the second finds the admin share's free space too.
                 string output = Run(db, @"
                     c.populateInfo();
+                    abm.executeBackup(c, c.getRequestedDriveLetters(new NimbusCommon.BackupOptions(), 0), c.getMetaInfo(), false, true);
                     NimbusCommon.VMMetaInfo vmi = c.getMetaInfo();
                     abm.executeBackup(c, c.getRequestedDriveLetters(new NimbusCommon.BackupOptions(), 0), vmi, false, true);
                     foreach (var v in vmi.vbds) System.Console.Write(v.userdevice + "" "" + v.name + "","");");
 
                 // A snapshot device is no file here, so the volumes read as empty.
                 Assert.Equal("0 Local Volume,1 Data,", output);
-                Assert.Equal(new[]
+                string[] run = new[]
                 {
                     "ok Detected a System/Utility partition [ 100 MB ]  - 100%",
                     "ok Creating a VSS snapshot for the selected volumes... Complete.",
@@ -90,8 +92,9 @@ namespace Tests.NimbusCommon
                     @"ok Processing drive D:\ [ 265.66 GB ]  - Progress: 100%  [0 bytes]",
                     "ok Executing Post-script (final): post.sh, complete. (0)",
                     "ok Processing complete.  Required an additional 0 bytes"
-                }, Log(db));
-                Assert.True(File.Exists(post + @"\ran.txt"));
+                };
+                Assert.Equal(run.Concat(run), Log(db));
+                Assert.Equal("done\ndone\n", File.ReadAllText(share + @"\UserScripts\ran.txt"));
                 // The boot entry made for the system partition is rolled back; the snapshot is released as a success.
                 Assert.Equal("added entry: 105906176\nremoved entry: 105906176\n", File.ReadAllText(share + @"\logs\previous_BCDTool.log"));
                 Assert.EndsWith("released, status 0\n", File.ReadAllText(share + @"\logs\previous_vssTool.log"));

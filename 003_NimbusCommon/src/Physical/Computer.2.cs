@@ -466,8 +466,6 @@ namespace NimbusCommon.Physical
 		{
 		long size = 0;
 		// Only the first ADMIN$ share is used; returns 0 when no share is found.
-		if (m_adminSharePath == null)
-		{
 		//get the path of the admin share
 		ObjectQuery wquery = new ObjectQuery("select * from Win32_Share where Name=\'ADMIN$\'");
 		foreach(ManagementObject basep in new ManagementObjectSearcher(CimV2Scope, wquery).Get())
@@ -478,8 +476,6 @@ namespace NimbusCommon.Physical
 		string drive = sadminpath.Split('\\')[0];
 		Volume v = getVolumeByDriveLetter(drive);
 		return (long)v.free;
-		}
-
 		}
 
 		return size;
@@ -885,7 +881,6 @@ namespace NimbusCommon.Physical
 		vdisk.label = v.driveLetter;
 
 		vmi.Disks.Add(vdisk);
-		vmi.Size+= (long)v.size;
 		position++;
 		}
 
