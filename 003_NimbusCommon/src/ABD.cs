@@ -222,6 +222,7 @@ namespace NimbusCommon
                     catch (Exception e) { string res = e.Message; return; }
                 } 
             });
+            thgKeepAlive.IsBackground = true;
             thgKeepAlive.Start();
 
             int retries = 2;
@@ -641,7 +642,7 @@ namespace NimbusCommon
                     }
                     throw new Exception(filterRes);
                 }
-                execute("/bin/ln -s '" + dsMountPath + "' /mnt/ADS", ref mungeExec);
+                execute("/bin/ln -sfn '" + dsMountPath + "' /mnt/ADS", ref mungeExec);
 
                 //turn off oplocks
                 execute("/bin/echo 0 > /proc/fs/cifs/OplockEnabled", ref mungeExec);
@@ -776,18 +777,19 @@ namespace NimbusCommon
         public string replicateDeviceInterABD(string targetDevice, mungeOptions opt, ABD otherABD, string tcpPort, bool isPull, ref bool hasFail)
         {
             string msg = "";
+            bool inProgress = true;
+            Thread thgMungeProgress = null;
             try
             {
                 // First Execute the nbd-server on the remote ABD
                 string rawQHBout = executeReplicateInterABDHost(otherABD, targetDevice, tcpPort);
                 // Sleep for a second to allow remote to setup
                 Thread.Sleep(1000);
-                bool inProgress = true;
                 // Thread for the size
                 if (opt.numThreads > 6) { opt.numThreads = 6; }
                 ThreadStart mi = null;
                 mi = delegate() { mungeProgress(opt.jobID, opt.diskPosition.ToString(), ref inProgress, opt.baseMsg, false); };
-                Thread thgMungeProgress = new Thread(mi);
+                thgMungeProgress = new Thread(mi);
                 thgMungeProgress.Start();
 
                 // Start local nbd-client on nbd0 using TCP port
@@ -840,9 +842,6 @@ namespace NimbusCommon
                 execute("killall nbd-client", ref mungeExec);
                 Thread.Sleep(1000);
                 closeNBDServer(otherABD);
-
-                inProgress = false;
-                thgMungeProgress.Join();
             }
             catch (Exception e)
             {
@@ -860,6 +859,11 @@ namespace NimbusCommon
                     Interop.saveJobEntryBad(opt.jobID, 1, e.Message);
                 }
                 hasFail = true;
+            }
+            finally
+            {
+                inProgress = false;
+                if (thgMungeProgress != null) thgMungeProgress.Join();
             }
             return msg;
         }

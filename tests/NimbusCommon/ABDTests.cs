@@ -54,6 +54,22 @@ namespace Tests.NimbusCommon
             Assert.True(m_abd.Logged(4701, "Restore Progress: 100%"));
             string drive = m_abd.File("/share/samba/alike/drive0_partition1/");
             Assert.Equal(new[] { "notes.txt", "report.doc" }, Directory.GetFiles(drive).Select(Path.GetFileName).OrderBy(n => n));
+
+            // A later job, in a program of its own, munges into its own data store, and that program ends.
+            string weekly = Path.Combine(m_abd.Dir, "net", "127.0.0.1", "ads", "weekly");
+            Directory.CreateDirectory(weekly);
+            Assert.Equal("False", m_abd.Db.Run(@"new NimbusCommon.NativeImpl(@""" + m_abd.Db.BasePath + @""");
+                var abd = new NimbusCommon.ABD { Uuid = """ + m_abd.VmUuid + @""", PrivateIP = ""127.0.0.1"" };
+                abd.connect(""root"", """ + ABDAppliance.Password + @""");
+                var opt = new NimbusCommon.mungeOptions { dsUNCPath = @""\\127.0.0.1\ads\weekly"", dsUser = ""alike"", dsPass = ""secret"",
+                    jobID = 4706, vmID = 3, fileName = ""/share/devices/xvdb"", blockSize = 4, numThreads = 2 };
+                bool failed = false;
+                abd.mungeDisk(opt, ref failed);
+                abd.Dispose();
+                System.Console.Write(failed);
+                new System.Threading.Thread(() => { System.Threading.Thread.Sleep(40000); System.Environment.Exit(3); }) { IsBackground = true }.Start();"));
+            Assert.True(File.Exists(Path.Combine(weekly, "jobs/4706/3/0.rl")));
+            Assert.False(Directory.Exists(m_abd.Store("jobs/4706")));
         }
 
         [Fact]
@@ -88,6 +104,13 @@ namespace Tests.NimbusCommon
                     abd.prepareSyncCacheQHB("/dev/xvdd", opt, cache);
                 abd.replicateDeviceIntraABD("/dev/xvdc", opt, ref failed);
                 Assert.Equal("", abd.replicateDeviceInterABD("xvdd", opt, other, StandIn.FreePort().ToString(), false, ref failed));
+
+                // A copy to an appliance that cannot be reached fails, and its progress thread ends with it.
+                bool lost = false;
+                abd.replicateDeviceInterABD("xvdd", m_abd.Options(4707, "/share/devices/xvdb"), new ABD { PrivateIP = "127.0.0.1" },
+                    StandIn.FreePort().ToString(), false, ref lost);
+                Assert.True(lost);
+                Assert.True(m_abd.Logged(4707, "Job 4707 Progress: 100%"));
             }
             Assert.False(failed);
             Assert.True(m_abd.Logged(4704, "Job 4704 Progress: 100%"));
