@@ -108,10 +108,9 @@ namespace NimbusCommon
                         }
                     }
 
-                    if (abdHost == null)
-                        return buildResult(false, "Could not find host");
-
-                    ABDDeploymentResult r = updateABDImage(exePath, abdVersion, abdHost, i.poolID, manager);
+                    ABDDeploymentResult r = buildResult(false, "Could not find host");
+                    if (abdHost != null)
+                        r = updateABDImage(exePath, abdVersion, abdHost, i.poolID, manager);
                     if (!r.worked)
                     {
                         result = false;

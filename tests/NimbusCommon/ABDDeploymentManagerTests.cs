@@ -44,7 +44,7 @@ namespace Tests.NimbusCommon
         }
 
         [Fact]
-        public void AFailedImportLeavesNoImageAndAnImageWithoutAHostIsNotUpdated()
+        public void AFailedImportLeavesNoImageAndAnImageWithoutAHostIsNotUpdatedButTheNextIs()
         {
             using (var db = new ProductDb())
             {
@@ -57,9 +57,10 @@ namespace Tests.NimbusCommon
                 Assert.Empty(native.getAllAbdImages());
 
                 native.setAbdImage(new ABDImage { poolID = "pool-2", version = "7.1" });
-                host(native, "xen1");
+                ABDDeploymentManager.importABDImage(tool, "7.1", host(native, "xen1"), "sr-1", "pool-1", native);
                 r = ABDDeploymentManager.updateAllABDImages(tool, "7.2", native);
                 Assert.Equal(new object[] { false, "Could not find host" }, new object[] { r.worked, r.error });
+                Assert.Equal("7.2", native.getAbdImageByPool("pool-1").version);
             }
         }
     }
