@@ -119,6 +119,12 @@ namespace Tests.NimbusCommon
             {
                 ComboBox list = selector.Controls.OfType<ComboBox>().Single();
                 Assert.Equal(ips, list.Items.Cast<string>());
+                // The whole prompt shows, wrapped to the label's width.
+                Label prompt = selector.Controls.OfType<Label>().Single();
+                using (System.Drawing.Graphics g = prompt.CreateGraphics())
+                {
+                    Assert.True(g.MeasureString(prompt.Text, prompt.Font, prompt.Width).Height <= prompt.Height);
+                }
                 Assert.Equal(ips[0], selector.SelectedIP);
                 selector.Shown += (s, e) =>
                 {

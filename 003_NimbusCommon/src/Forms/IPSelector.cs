@@ -10,30 +10,76 @@ namespace NimbusCommon.Forms
     /// </summary>
     public class IPSelector : Form
     {
-        private readonly ComboBox ipList = new ComboBox();
+        private System.ComponentModel.IContainer components = null;
+        private System.Windows.Forms.Label lblPrompt;
+        private System.Windows.Forms.ComboBox ipList;
+        private System.Windows.Forms.Button btnOK;
 
         public IPSelector()
         {
-            Text = "Select an IP address";
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            StartPosition = FormStartPosition.CenterScreen;
-            MaximizeBox = false;
-            MinimizeBox = false;
-            ClientSize = new Size(300, 100);
-
-            Label prompt = new Label();
-            prompt.Text = "This host has several addresses. Share the Data Store on:";
-            prompt.SetBounds(10, 10, 280, 20);
-            ipList.DropDownStyle = ComboBoxStyle.DropDownList;
-            ipList.SetBounds(10, 35, 280, 21);
+            InitializeComponent();
             ipList.Items.AddRange(MiscUtil.getAllValidLocalIPs().ToArray());
-            if (ipList.Items.Count > 0) { ipList.SelectedIndex = 0; }
-            Button ok = new Button();
-            ok.Text = "OK";
-            ok.DialogResult = DialogResult.OK;
-            ok.SetBounds(215, 65, 75, 23);
-            AcceptButton = ok;
-            Controls.AddRange(new Control[] { prompt, ipList, ok });
+            if (ipList.Items.Count > 0)
+            {
+                ipList.SelectedIndex = 0;
+            }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            this.lblPrompt = new System.Windows.Forms.Label();
+            this.ipList = new System.Windows.Forms.ComboBox();
+            this.btnOK = new System.Windows.Forms.Button();
+            this.SuspendLayout();
+            // 
+            // lblPrompt
+            // 
+            this.lblPrompt.Location = new System.Drawing.Point(10, 10);
+            this.lblPrompt.Name = "lblPrompt";
+            this.lblPrompt.Size = new System.Drawing.Size(280, 30);
+            this.lblPrompt.TabIndex = 0;
+            this.lblPrompt.Text = "This host has several addresses. Share the Data Store on:";
+            // 
+            // ipList
+            // 
+            this.ipList.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
+            this.ipList.Location = new System.Drawing.Point(10, 45);
+            this.ipList.Name = "ipList";
+            this.ipList.Size = new System.Drawing.Size(280, 21);
+            this.ipList.TabIndex = 1;
+            // 
+            // btnOK
+            // 
+            this.btnOK.DialogResult = System.Windows.Forms.DialogResult.OK;
+            this.btnOK.Location = new System.Drawing.Point(215, 75);
+            this.btnOK.Name = "btnOK";
+            this.btnOK.Size = new System.Drawing.Size(75, 23);
+            this.btnOK.TabIndex = 2;
+            this.btnOK.Text = "OK";
+            // 
+            // IPSelector
+            // 
+            this.AcceptButton = this.btnOK;
+            this.ClientSize = new System.Drawing.Size(300, 110);
+            this.Controls.Add(this.lblPrompt);
+            this.Controls.Add(this.ipList);
+            this.Controls.Add(this.btnOK);
+            this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
+            this.MaximizeBox = false;
+            this.MinimizeBox = false;
+            this.Name = "IPSelector";
+            this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
+            this.Text = "Select an IP address";
+            this.ResumeLayout(false);
         }
 
         public string SelectedIP
