@@ -1803,6 +1803,8 @@ namespace TalriRen.HyperV
                             Interop.saveJobEntryBadDebug((long)JobID, "DEBUG: NBD Server started for: " + vhd.Path);
                         }
 
+                        opt.diskPosition = curIndex;
+
                         abm.mungeVolume(srcVM, xinfo, curIndex, pair.Key, pair.Value, protectedAmount, result, opt);
 
                         // don't apply the sysVol offset for the remaining drives

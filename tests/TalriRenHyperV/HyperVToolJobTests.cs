@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using NimbusCommon;
 using Tests.NimbusCommon;
 using Xunit;
@@ -169,16 +170,21 @@ namespace Tests.TalriRenHyperV
         [Fact]
         public void ARunningVmIsReplicatedThroughItsGuestIntoAReplica()
         {
+            // The guest boots from its disk 2: the replica's disks are numbered 0 and 1 all the same.
+            string phys1 = Path.Combine(samples.Folder, "phys1.xml");
+            File.WriteAllText(phys1, Regex.Replace(File.ReadAllText(phys1), @"(PHYSICALDRIVE0</Name>\s*<Index type=""uint32"">|<DiskIndex type=""uint32"">)0", "${1}2"));
             using (var db = new ProductDb())
             {
                 string[] made = Run(db, "web01", @"
                     ro.replicationType = (int)NimbusCommon.ReplicationType.QHB_REP;
                     init(NimbusCommon.JobType.REPLICATE);
-                    tool.replicateVM(new System.Collections.Generic.List<string> { @""D:\"" });");
+                    tool.replicateVM(new System.Collections.Generic.List<string> { @""C:\"", @""D:\"" });");
 
-                // One disk for the one volume, the system partition ahead of it.
-                Assert.Equal(new[] { @"web01-Alike Replica Disabled 1 0 512 D:\VMs\db01-" + Vm + @"\web01-Alike_Replica-0.vhd" }, made);
-                Assert.True(File.Exists(Path.Combine(db.BasePath, "ds", "repCache", Vm, "format.qhb")));
+                // One disk a volume, the system partition ahead of the first.
+                Assert.Equal(new[] { @"web01-Alike Replica Disabled 1 0 512 D:\VMs\db01-" + Vm + @"\web01-Alike_Replica-0.vhd,D:\VMs\db01-" + Vm
+                    + @"\web01-Alike_Replica-1.vhd" }, made);
+                Assert.Equal(new[] { "0.hcl", "1.hcl", "format.qhb" },
+                    Directory.GetFiles(Path.Combine(db.BasePath, "ds", "repCache", Vm)).Select(Path.GetFileName).OrderBy(f => f));
                 Assert.Equal(new[]
                 {
                     "ok Replicating web01 => hv1",
@@ -187,6 +193,8 @@ namespace Tests.TalriRenHyperV
                     "ok Scanning device for changes...  Complete.",
                     "ok Creating a VSS snapshot for the selected volumes... Complete.",
                     "ok Detected a System/Utility partition [ 100 MB ]  - 100%",
+                    @"ok Processing drive C:\ [ 200 GB ]  - Progress: 100%  [0 bytes]",
+                    "ok Scanning device for changes...  Complete.",
                     @"ok Processing drive D:\ [ 265.66 GB ]  - Progress: 100%  [0 bytes]",
                     "ok Processing complete.  Required an additional 0 bytes"
                 }, Log(db));
