@@ -55,7 +55,7 @@ namespace Tests.NimbusCommon
             string drive = m_abd.File("/share/samba/alike/drive0_partition1/");
             Assert.Equal(new[] { "notes.txt", "report.doc" }, Directory.GetFiles(drive).Select(Path.GetFileName).OrderBy(n => n));
 
-            // A later job, in a program of its own, munges into its own data store, and that program ends.
+            // A later job, in a program of its own, munges into its own data store, and that program ends (one still running 40 s on exits 3).
             string weekly = Path.Combine(m_abd.Dir, "net", "127.0.0.1", "ads", "weekly");
             Directory.CreateDirectory(weekly);
             Assert.Equal("False", m_abd.Db.Run(@"new NimbusCommon.NativeImpl(@""" + m_abd.Db.BasePath + @""");
