@@ -10,7 +10,7 @@ namespace XenServer
     /// storage repositories, networks and VMs mapped onto the NimbusCommon model. Every call
     /// answered with a failure throws with the error it names.
     /// </summary>
-    public class XenWrapper : TargetManager
+    public class XenWrapper
     {
         private XenRpc m_rpc;
         private string m_session;
@@ -21,29 +21,13 @@ namespace XenServer
 
         /// <summary>
         /// Logs in to the host named by host.Name on host.Port (443 when unset: https; any other
-        /// port plain http). A pool member answers HOST_IS_SLAVE with its master's address, and
-        /// the login goes there instead.
+        /// port plain http).
         /// </summary>
         public void connect(ref HostServer host)
         {
             int port = host.Port > 0 ? host.Port : 443;
-            string address = host.Name;
-            while (true)
-            {
-                m_rpc = new XenRpc((port == 443 ? "https://" : "http://") + address + ":" + port + "/");
-                Dictionary<string, object> answer = (Dictionary<string, object>)m_rpc.invoke("session.login_with_password", host.Username, host.Password);
-                if ((string)answer["Status"] == "Success")
-                {
-                    m_session = (string)answer["Value"];
-                    return;
-                }
-                object[] error = (object[])answer["ErrorDescription"];
-                if (error.Length < 2 || (string)error[0] != "HOST_IS_SLAVE" || (string)error[1] == address)
-                {
-                    throw new Exception(string.Join(" ", error));
-                }
-                address = (string)error[1];
-            }
+            m_rpc = new XenRpc((port == 443 ? "https://" : "http://") + host.Name + ":" + port + "/");
+            m_session = (string)value(m_rpc.invoke("session.login_with_password", host.Username, host.Password));
         }
 
         /// <summary>
@@ -63,46 +47,8 @@ namespace XenServer
             return list;
         }
 
-        public List<VMInfo> listTargets(HostServer source)
+        private List<vNetwork> networks()
         {
-            open(source);
-            List<VMInfo> all = new List<VMInfo>();
-            foreach (List<VMInfo> l in vmsByHost().Values)
-            {
-                all.AddRange(l);
-            }
-            return all;
-        }
-
-        /// <summary>
-        /// The VMs of the connected pool whose name holds the searched text (any case).
-        /// </summary>
-        public List<VMInfo> findTargets(String searcher)
-        {
-            return listTargets(null).FindAll(v => v.Name.IndexOf(searcher, StringComparison.OrdinalIgnoreCase) >= 0);
-        }
-
-        public List<HostServer> listHostsInPool(HostServer source)
-        {
-            open(source);
-            return getHostVMDetailsForTargetManager();
-        }
-
-        public List<StorageRepo> listHostSRs(HostServer source)
-        {
-            open(source);
-            return srsOf(hostRef(source));
-        }
-
-        public StorageRepo getSRByUUID(String uuid)
-        {
-            string sr = (string)call("SR.get_by_uuid", uuid);
-            return toSR((Dictionary<string, object>)call("SR.get_record", sr));
-        }
-
-        public List<vNetwork> listNetworks(HostServer host)
-        {
-            open(host);
             List<vNetwork> list = new List<vNetwork>();
             foreach (object o in records("network").Values)
             {
@@ -110,84 +56,13 @@ namespace XenServer
                 vNetwork n = new vNetwork();
                 n.uuid = (string)r["uuid"];
                 n.name = (string)r["name_label"];
-                n.Tags.AddRange(Array.ConvertAll((object[])r["tags"], t => (string)t));
+                foreach (object t in (object[])r["tags"])
+                {
+                    n.Tags.Add((string)t);
+                }
                 list.Add(n);
             }
             return list;
-        }
-
-        /// <summary>
-        /// Fills the given host (found in the pool by UUID, name label or address) from its
-        /// record; its Name, the address it is reached at, stays.
-        /// </summary>
-        public void populateHostDetails(ref HostServer host)
-        {
-            open(host);
-            fill(host, hostRef(host));
-        }
-
-        public void updateHostInformation(HostServer host)
-        {
-            populateHostDetails(ref host);
-        }
-
-        public HostServer addNewHost(HostServer host)
-        {
-            connect(ref host);
-            populateHostDetails(ref host);
-            return host;
-        }
-
-        /// <summary>
-        /// True when a login succeeds; the host's details are filled in then.
-        /// </summary>
-        public bool testConnection(ref HostServer host)
-        {
-            try
-            {
-                connect(ref host);
-                populateHostDetails(ref host);
-                return true;
-            }
-            catch (Exception)
-            {
-                return false;
-            }
-        }
-
-        /// <summary>
-        /// The pool with the given uuid (the connected pool when uuid is empty).
-        /// </summary>
-        public XenPool getPoolInfo(ref HostServer host, String uuid)
-        {
-            open(host);
-            Dictionary<string, object> hosts = records("host");
-            Dictionary<string, object> srs = records("SR");
-            foreach (object o in records("pool").Values)
-            {
-                Dictionary<string, object> r = (Dictionary<string, object>)o;
-                if (!string.IsNullOrEmpty(uuid) && (string)r["uuid"] != uuid)
-                {
-                    continue;
-                }
-                XenPool pool = new XenPool();
-                pool.UUID = (string)r["uuid"];
-                pool.Name = (string)r["name_label"];
-                pool.Description = (string)r["name_description"];
-                pool.MasterHost = (string)field(hosts, (string)r["master"], "name_label");
-                pool.DefaultSR = (string)field(srs, (string)r["default_SR"], "uuid");
-                pool.HaEnabled = (bool)r["ha_enabled"];
-                return pool;
-            }
-            throw new Exception("Pool " + uuid + " not found");
-        }
-
-        private void open(HostServer source)
-        {
-            if (m_session == null)
-            {
-                connect(ref source);
-            }
         }
 
         /// <summary>
@@ -198,12 +73,20 @@ namespace XenServer
             string[] withSession = new string[args.Length + 1];
             withSession[0] = m_session;
             args.CopyTo(withSession, 1);
-            Dictionary<string, object> answer = (Dictionary<string, object>)m_rpc.invoke(method, withSession);
-            if ((string)answer["Status"] != "Success")
+            return value(m_rpc.invoke(method, withSession));
+        }
+
+        /// <summary>
+        /// The value of an answer; an answer with a failure throws with the error it names.
+        /// </summary>
+        private static object value(object answer)
+        {
+            Dictionary<string, object> a = (Dictionary<string, object>)answer;
+            if ((string)a["Status"] != "Success")
             {
-                throw new Exception(string.Join(" ", (object[])answer["ErrorDescription"]));
+                throw new Exception(string.Join(" ", (object[])a["ErrorDescription"]));
             }
-            return answer["Value"];
+            return a["Value"];
         }
 
         /// <summary>
@@ -259,24 +142,8 @@ namespace XenServer
 
             List<VMInfo> guests;
             host.guests = vmsByHost().TryGetValue(reference, out guests) ? guests : new List<VMInfo>();
-            host.networks = listNetworks(host);
+            host.networks = networks();
             host.SRs = srsOf(reference);
-        }
-
-        /// <summary>
-        /// The pool's host whose UUID, name label or address is the given host's.
-        /// </summary>
-        private string hostRef(HostServer host)
-        {
-            foreach (KeyValuePair<string, object> h in records("host"))
-            {
-                Dictionary<string, object> r = (Dictionary<string, object>)h.Value;
-                if ((string)r["uuid"] == host.UUID || (string)r["name_label"] == host.Name || (string)r["address"] == host.Name)
-                {
-                    return h.Key;
-                }
-            }
-            throw new Exception("Host " + host.Name + " is not in the pool");
         }
 
         /// <summary>

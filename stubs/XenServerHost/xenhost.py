@@ -4,8 +4,8 @@
 Usage: xenhost.py PORT [DATA.json]   (listens on 127.0.0.1:PORT; data defaults to pool.json here)
 
 Answers what XenWrapper (004_XenServer) calls, from the data file's objects:
-session.login_with_password (refusing a user/password not in "users"), and CLASS.get_all_records,
-get_record and get_by_uuid for every class the file holds. Answers take XenServer's form,
+session.login_with_password (refusing a user/password not in "users"), and CLASS.get_all_records
+for every class the file holds. Answers take XenServer's form,
 {Status: Success, Value: ...} or {Status: Failure, ErrorDescription: [code, ...]}.
 Prints "ready" once it listens.
 """
@@ -46,15 +46,6 @@ class Host:
             return fail("MESSAGE_METHOD_UNKNOWN", method)
         if call == "get_all_records":
             return ok(objects)
-        if call == "get_record" and len(params) > 1:
-            if params[1] in objects:
-                return ok(objects[params[1]])
-            return fail("HANDLE_INVALID", cls, params[1])
-        if call == "get_by_uuid" and len(params) > 1:
-            for ref, record in objects.items():
-                if record.get("uuid") == params[1]:
-                    return ok(ref)
-            return fail("UUID_INVALID", cls, params[1])
         return fail("MESSAGE_METHOD_UNKNOWN", method)
 
 

@@ -24,7 +24,7 @@ namespace Tests.XenServer
         }
 
         [Fact]
-        public void PoolHostsAreReadFromTheConnectedHost()
+        public void PoolHostsAreReadFromTheConnectedHostWithTheirGuestsAndPluggedSRs()
         {
             HostServer h = master("xenpass", m_fixture.Port);
             XenWrapper xw = new XenWrapper();
@@ -48,14 +48,6 @@ namespace Tests.XenServer
             Assert.Equal(a.PoolID, b.PoolID);
             Assert.Equal(new[] { 1, 4, 3000 }, new[] { b.socketNum, b.CpuNum, b.CpuSpeed });
             Assert.False(b.isMaster);
-        }
-
-        [Fact]
-        public void HostsCarryTheirGuestsAndPluggedSRs()
-        {
-            List<HostServer> hosts = new XenWrapper().listHostsInPool(master("xenpass", m_fixture.Port));
-            HostServer a = hosts.Single(x => x.Name == "xen-a");
-            HostServer b = hosts.Single(x => x.Name == "xen-b");
 
             // Templates and control domains are left out; a halted VM stands under its affinity host.
             VMInfo web = Assert.Single(a.guests);
