@@ -8,17 +8,18 @@ namespace NimbusCommon
     /// <summary>
     /// A lock known by name to every process on the machine: the holder keeps a lock file in the
     /// temp folder open and locked, and the lock goes when the holder is disposed (or its process
-    /// ends). A lock that is not global is known inside this process only.
+    /// ends).
     /// </summary>
     public class NamedLock : IDisposable
     {
         private const int RETRY_MS = 100;
         private FileStream m_file;
 
-        /// <summary>Waits up to timeoutMs for the lock; isAcquired tells whether it was had.</summary>
+        /// <summary>
+        /// Waits up to timeoutMs for the lock; isAcquired tells whether it was had.
+        /// </summary>
         public NamedLock(String name, int timeoutMs, bool global)
         {
-            if (!global) { name += "." + Process.GetCurrentProcess().Id; }
             String path = Path.Combine(Path.GetTempPath(), name + ".lock");
             Stopwatch waited = Stopwatch.StartNew();
             while (!tryLock(path) && waited.ElapsedMilliseconds < timeoutMs)
@@ -43,14 +44,20 @@ namespace NimbusCommon
             }
             catch (IOException)
             {
-                if (fs != null) { fs.Dispose(); }
+                if (fs != null)
+                {
+                    fs.Dispose();
+                }
                 return false;
             }
         }
 
         public void Dispose()
         {
-            if (m_file == null) { return; }
+            if (m_file == null)
+            {
+                return;
+            }
             m_file.Unlock(0, 1);
             m_file.Dispose();
             m_file = null;

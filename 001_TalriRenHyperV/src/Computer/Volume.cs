@@ -7,23 +7,20 @@ namespace TalriRen.HyperV.Computer
     /// </summary>
     public class Volume
     {
-        private Host m_host;
         private ManagementObject m_win32_Volume;
 
-        public Host Host { get { return m_host; } }
         public ManagementObject Win32_Volume { get { return m_win32_Volume; } }
 
         /// <summary>
         /// The volume's GUID path (DeviceID), e.g. \\?\Volume{guid}\.
         /// </summary>
-        public virtual string ID
+        public string ID
         {
             get { return (string)Win32_Volume["DeviceID"]; }
         }
 
         public Volume(Host host, ManagementObject win32_Volume)
         {
-            m_host = host;
             m_win32_Volume = win32_Volume;
         }
     }

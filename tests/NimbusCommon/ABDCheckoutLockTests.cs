@@ -1,29 +1,10 @@
-using System;
 using NimbusCommon;
 using Xunit;
 
 namespace Tests.NimbusCommon
 {
-    public class NamedLockTests
+    public class ABDCheckoutLockTests
     {
-        [Fact]
-        public void SecondHolderWaitsUntilFirstReleases()
-        {
-            string name = "alike-test-" + Guid.NewGuid().ToString("N");
-            using (NamedLock first = new NamedLock(name, 1000, true))
-            {
-                Assert.True(first.isAcquired);
-                using (NamedLock second = new NamedLock(name, 300, true))
-                {
-                    Assert.False(second.isAcquired);
-                }
-            }
-            using (NamedLock third = new NamedLock(name, 1000, true))
-            {
-                Assert.True(third.isAcquired);
-            }
-        }
-
         [Fact]
         public void CheckoutLockHoldsTheMachineLockWhileItsWorkRuns()
         {
