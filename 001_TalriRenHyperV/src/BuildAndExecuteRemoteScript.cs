@@ -58,7 +58,10 @@ namespace TalriRen.HyperV
             }
             // The program reads the script (/s, as diskshadow and diskpart take it) from its path
             // on the host, which the host's WMI tells.
-            if (base.Computer.CimV2Scope == null) base.Computer.testWMI();
+            if (base.Computer.CimV2Scope == null)
+            {
+                base.Computer.testWMI();
+            }
             Arguments = "/s \"" + base.Computer.BrinodorSoftwareRemoteAdminPath + m_subDir + @"\" + targetBasename + "\"";
         }
 

@@ -837,7 +837,7 @@ namespace TalriRen.HyperV
                         abm.completeMunge(vmHost.host.Computer, 0, storedAmount, false, needToCleanup);
                         if (needToCleanup)
                         {
-                            Interop.saveJobEntryBad((long)this.JobID, 0, "Cleaning up rep cache");
+                            Interop.saveJobEntryBad(this.JobID, 0, "Cleaning up rep cache");
                         }
                     }
                     catch (Exception ce)

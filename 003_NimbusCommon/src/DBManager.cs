@@ -26,7 +26,7 @@ namespace NimbusCommon
                 Assembly SampleAssembly = Assembly.GetEntryAssembly();
                 databaseDir = Path.GetDirectoryName(SampleAssembly.Location);
             }
-            databaseDir = Path.Combine(databaseDir, "DBs", "nimbusdb.db");
+            databaseDir = databaseDir + @"\DBs\nimbusdb.db";
             m_connection = new SQLiteConnection("Data Source=" + databaseDir + ";Version=3;");
             m_connection.Open();
             m_queries = new SqlQueries.NimbusQueries();

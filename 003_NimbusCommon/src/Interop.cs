@@ -27,7 +27,9 @@ namespace NimbusCommon
         /// as an error. A loop that reads records one by one has to test for this value on its own.
         /// </summary>
         public const int N_UIDAO_OBJECTS_EXHUASTED = -5;
-        /// <summary>Job log entry statuses (JobEntryStatus): information, error, warning.</summary>
+        /// <summary>
+        /// Job log entry statuses (JobEntryStatus): information, error, warning.
+        /// </summary>
         public const int LOG_INFO = 0;
         public const int LOG_ERROR = 1;
         public const int LOG_WARN = 2;

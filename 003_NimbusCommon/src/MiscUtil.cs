@@ -914,7 +914,9 @@ namespace NimbusCommon {
             return si;
         }
 
-        /// <summary>The share (\\host\share) of a UNC path, else the root of the path's drive.</summary>
+        /// <summary>
+        /// The share (\\host\share) of a UNC path, else the root of the path's drive.
+        /// </summary>
         private static string getRootOf(string path) {
             return isPathInUNCForm(path) ? @"\\" + getHostFromUNCPath(path) + @"\" + getShareNameFromUNC(path) : Directory.GetDirectoryRoot(path);
         }

@@ -6,7 +6,10 @@ namespace NimbusCommon
     [Serializable()]
     public class qVBD : ISerializable 
     {
-        /// <summary>Kind of virtual drive, stored as "devicetype" (1 disk, 2 CD/ISO, as the restore reads it); kept inside qVBD so it does not hide System.IO.DriveType.</summary>
+        /// <summary>
+        /// Kind of virtual drive, stored as "devicetype" (1 disk, 2 CD/ISO, as the restore reads
+        /// it); kept inside qVBD so it does not hide System.IO.DriveType.
+        /// </summary>
         public enum DriveType { disk = 1 }
 
         public string name;

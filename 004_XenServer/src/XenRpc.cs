@@ -15,7 +15,7 @@ namespace XenServer
     /// </summary>
     public class XenRpc
     {
-        private readonly string m_url;
+        private string m_url;
 
         public XenRpc(string url)
         {

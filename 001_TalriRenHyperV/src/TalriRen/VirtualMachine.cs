@@ -319,7 +319,9 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                     foreach(ManagementObject processor in processors) {
                         // One settings object holds the machine's virtual processor count.
                         for (ulong n = 0; n < Convert.ToUInt64(processor["VirtualQuantity"]); n++)
-                        m_processors.Add(new Processor(this,new ProcessorSettingData(processor),null));
+                        {
+                            m_processors.Add(new Processor(this,new ProcessorSettingData(processor),null));
+                        }
                     }
                 }
                 return m_processors;

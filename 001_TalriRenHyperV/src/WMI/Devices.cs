@@ -171,7 +171,7 @@ namespace TalriRen.HyperV.WMI
     /// </summary>
     public class SummaryInformation
     {
-        private readonly ManagementBaseObject m_object;
+        private ManagementBaseObject m_object;
 
         public SummaryInformation(ManagementBaseObject obj)
         {

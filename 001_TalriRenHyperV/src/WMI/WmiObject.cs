@@ -10,7 +10,7 @@ namespace TalriRen.HyperV.WMI
     /// </summary>
     public abstract class WmiObject
     {
-        private readonly ManagementObject m_object;
+        private ManagementObject m_object;
 
         protected WmiObject(ManagementObject obj)
         {

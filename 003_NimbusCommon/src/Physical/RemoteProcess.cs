@@ -13,9 +13,9 @@ namespace NimbusCommon.Physical
     public class RemoteProcess
     {
         private const int POLL_MS = 1000;
-        private readonly Computer m_puter;
+        private Computer m_puter;
         private String m_arguments;
-        private readonly TimeSpan m_maxWaitTime;
+        private TimeSpan m_maxWaitTime;
         private uint m_processId = 0;
 
         public RemoteProcess(Computer puter, String commandLine, TimeSpan maxWaitTime)
@@ -25,27 +25,50 @@ namespace NimbusCommon.Physical
             m_maxWaitTime = maxWaitTime;
         }
 
-        /// <summary>The executable as the remote machine sees it (null: the arguments are the whole command line).</summary>
+        /// <summary>
+        /// The executable as the remote machine sees it (null: the arguments are the whole command
+        /// line).
+        /// </summary>
         protected String RemoteExecutablePath { get; set; }
-        /// <summary>The executable as seen from here, through the machine's admin share.</summary>
+        /// <summary>
+        /// The executable as seen from here, through the machine's admin share.
+        /// </summary>
         protected String RemoteExecutableSharePath { get; set; }
         protected String RemoteExecutableName { get; set; }
-        /// <summary>The remote working folder (null: the WMI default).</summary>
+        /// <summary>
+        /// The remote working folder (null: the WMI default).
+        /// </summary>
         protected String RemoteStorageFolder { get; set; }
 
         protected Computer Computer { get { return m_puter; } }
-        /// <summary>The arguments after the executable (or the whole command line).</summary>
-        protected String Arguments { get { return m_arguments; } set { m_arguments = value; } }
+        /// <summary>
+        /// The arguments after the executable (or the whole command line).
+        /// </summary>
+        protected String Arguments
+        {
+            get { return m_arguments; }
+            set { m_arguments = value; }
+        }
 
-        /// <summary>Run by execute before the process starts and after it ends (or fails).</summary>
-        protected virtual void PreRemoteExecution() { }
-        protected virtual void PostRemoteExecution() { }
+        /// <summary>
+        /// Run by execute before the process starts and after it ends (or fails).
+        /// </summary>
+        protected virtual void PreRemoteExecution()
+        {
+        }
+
+        protected virtual void PostRemoteExecution()
+        {
+        }
 
         private ManagementScope Scope
         {
             get
             {
-                if (m_puter.CimV2Scope == null || !m_puter.CimV2Scope.IsConnected) { m_puter.testWMI(); }
+                if (m_puter.CimV2Scope == null || !m_puter.CimV2Scope.IsConnected)
+                {
+                    m_puter.testWMI();
+                }
                 return m_puter.CimV2Scope;
             }
         }
@@ -57,19 +80,31 @@ namespace NimbusCommon.Physical
         public virtual int execute(bool waitForExit)
         {
             PreRemoteExecution();
-            try { return run(waitForExit); }
-            finally { PostRemoteExecution(); }
+            try
+            {
+                return run(waitForExit);
+            }
+            finally
+            {
+                PostRemoteExecution();
+            }
         }
 
         private int run(bool waitForExit)
         {
             String commandLine = m_arguments;
-            if (RemoteExecutablePath != null) { commandLine = "\"" + RemoteExecutablePath + "\" " + m_arguments; }
+            if (RemoteExecutablePath != null)
+            {
+                commandLine = "\"" + RemoteExecutablePath + "\" " + m_arguments;
+            }
 
             ManagementClass processes = new ManagementClass(Scope, new ManagementPath("Win32_Process"), null);
             ManagementBaseObject inParams = processes.GetMethodParameters("Create");
             inParams["CommandLine"] = commandLine;
-            if (RemoteStorageFolder != null) { inParams["CurrentDirectory"] = RemoteStorageFolder; }
+            if (RemoteStorageFolder != null)
+            {
+                inParams["CurrentDirectory"] = RemoteStorageFolder;
+            }
             ManagementBaseObject outParams = processes.InvokeMethod("Create", inParams, null);
             int result = Convert.ToInt32(outParams["ReturnValue"]);
             if (result != 0)
@@ -104,10 +139,15 @@ namespace NimbusCommon.Physical
             return m_processId != 0 && findProcess().Count > 0;
         }
 
-        /// <summary>Ends the remote process if it still runs.</summary>
+        /// <summary>
+        /// Ends the remote process if it still runs.
+        /// </summary>
         public void cancelProcess()
         {
-            if (m_processId == 0) { return; }
+            if (m_processId == 0)
+            {
+                return;
+            }
             foreach (ManagementObject process in findProcess())
             {
                 process.InvokeMethod("Terminate", new object[] { 0 });
@@ -120,14 +160,16 @@ namespace NimbusCommon.Physical
     /// </summary>
     public class CopyAndExecuteRemoteProcess : RemoteProcess
     {
-        private readonly String m_localExecutablePath;
+        private String m_localExecutablePath;
 
         public CopyAndExecuteRemoteProcess(Computer puter, String commandLineArguments, TimeSpan maxWaitTime, String localExecutablePath)
             : this(puter, commandLineArguments, maxWaitTime, localExecutablePath, Path.GetFileName(localExecutablePath))
         {
         }
 
-        /// <summary>remoteName: the name the executable takes on the remote machine.</summary>
+        /// <summary>
+        /// remoteName: the name the executable takes on the remote machine.
+        /// </summary>
         public CopyAndExecuteRemoteProcess(Computer puter, String commandLineArguments, TimeSpan maxWaitTime, String localExecutablePath, String remoteName)
             : base(puter, commandLineArguments, maxWaitTime)
         {

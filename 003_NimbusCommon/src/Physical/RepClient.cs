@@ -18,7 +18,7 @@ namespace NimbusCommon.Physical
         private ThreadStart repClientTS = null;
         private string m_remoteAdminSharePath = null;
         private int m_jobID = 0;
-        private readonly ManualResetEvent m_started = new ManualResetEvent(false);
+        private ManualResetEvent m_started = new ManualResetEvent(false);
 
         public bool isErrored;
 
@@ -203,12 +203,15 @@ namespace NimbusCommon.Physical
                 Interop.saveJobEntryBadDebug(m_jobID, "Starting repClient: " + args);
 
 
+                // The timeout is 90 hours and 10 minutes.
                 CopyAndExecuteRemoteProcess cep = new CopyAndExecuteRemoteProcess(puter, args, new TimeSpan(90, 10, 0), fullPath, "CALRERIA.exe");
                 cep.execute(false);
                 isErrored = false;
                 m_started.Set();
                 while (cep.isProcessRunning())
+                {
                     Thread.Sleep(1000);
+                }
             }
             catch (Exception ex)
             {

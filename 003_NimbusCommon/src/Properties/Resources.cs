@@ -3,7 +3,9 @@ using System.Resources;
 
 namespace NimbusCommon.Properties
 {
-    /// <summary>The images the forms show, from Resources.resx (blank placeholders in this tree).</summary>
+    /// <summary>
+    /// The images the forms show, from Resources.resx (blank placeholders in this tree).
+    /// </summary>
     internal class Resources
     {
         private static ResourceManager resourceMan;

@@ -11,7 +11,7 @@ namespace TalriRen.WMI
     public class Share
     {
         private const String CLASS_NAME = "Win32_Share";
-        private readonly ManagementObject m_share;
+        private ManagementObject m_share;
 
         public Share(ManagementObject share)
         {
@@ -20,16 +20,23 @@ namespace TalriRen.WMI
 
         public String Name { get { return (String)m_share["Name"]; } }
 
-        /// <summary>The folder on the machine that the share publishes (the WMI "Path" property).</summary>
+        /// <summary>
+        /// The folder on the machine that the share publishes (the WMI "Path" property).
+        /// </summary>
         public String Path0 { get { return (String)m_share["Path"]; } }
 
-        /// <summary>Stops sharing the folder; returns the WMI return value (0 is success).</summary>
+        /// <summary>
+        /// Stops sharing the folder; returns the WMI return value (0 is success).
+        /// </summary>
         public UInt32 Delete()
         {
             return Convert.ToUInt32(m_share.InvokeMethod("Delete", null, null)["ReturnValue"]);
         }
 
-        /// <summary>Sets who may use the share, its description and connection limit; returns the WMI return value.</summary>
+        /// <summary>
+        /// Sets who may use the share, its description and connection limit; returns the WMI
+        /// return value.
+        /// </summary>
         public UInt32 SetShareInfo(ManagementBaseObject access, String description, UInt32 maximumAllowed)
         {
             ManagementBaseObject inParams = m_share.GetMethodParameters("SetShareInfo");
@@ -66,7 +73,7 @@ namespace TalriRen.WMI
 
         public class ShareCollection : IEnumerable<Share>
         {
-            private readonly ManagementObjectCollection m_shares;
+            private ManagementObjectCollection m_shares;
 
             internal ShareCollection(ManagementObjectCollection shares) { m_shares = shares; }
 
