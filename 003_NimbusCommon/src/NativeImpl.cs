@@ -1,6 +1,6 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 
 namespace NimbusCommon
@@ -12,11 +12,13 @@ namespace NimbusCommon
     /// </summary>
     public class NativeImpl : ScheduleJobManager
     {
-        /// <summary>Room of the VM and target arrays handed to loadSchedule and loadJob.</summary>
+        /// <summary>
+        /// Room of the VM and target arrays handed to loadSchedule and loadJob.
+        /// </summary>
         private const int MAX_ITEMS = 128;
         private static readonly Object s_lock = new Object();
+        private static readonly DateTime EPOCH = new DateTime(1970, 1, 1);
 
-        private delegate int Loader<T>(int baton, out T item);
         private delegate int StringsCall(String[] items, ref int max);
 
         public NativeImpl(String basePath)
@@ -24,19 +26,30 @@ namespace NimbusCommon
             check(Interop.connect_db(basePath));
         }
 
-        public long toEpoch(DateTime dt) { return MiscUtil.toEpoch(dt); }
+        public long toEpoch(DateTime dt)
+        {
+            return MiscUtil.toEpoch(dt);
+        }
 
         #region native call helpers
-        private static StringBuilder sb(int len = Interop.STR_LEN) { return new StringBuilder(len); }
+        private static StringBuilder text()
+        {
+            return new StringBuilder(Interop.STR_LEN);
+        }
 
         private static String[] blank(int count)
         {
-            return Enumerable.Repeat(new String(' ', Interop.STR_LEN), count).ToArray();
+            String[] items = new String[count];
+            for (int i = 0; i < count; i++)
+            {
+                items[i] = new String(' ', Interop.STR_LEN);
+            }
+            return items;
         }
 
         private static String lastError()
         {
-            StringBuilder msg = sb();
+            StringBuilder msg = text();
             Interop.lastError(msg, Interop.STR_LEN);
             return msg.ToString();
         }
@@ -44,76 +57,115 @@ namespace NimbusCommon
         private static int check(int rc)
         {
             if (rc < 0)
+            {
                 throw new DaoException(lastError());
+            }
             return rc;
         }
 
-        /// <summary>Reads every record of a baton and frees it.</summary>
-        private static List<T> all<T>(int baton, Loader<T> load)
+        /// <summary>
+        /// Tells whether the load call that answered rc read a record from the baton. After the
+        /// last record the baton is freed; a failure frees it too, and throws.
+        /// </summary>
+        private static bool next(int baton, int rc)
         {
-            check(baton);
-            List<T> list = new List<T>();
+            if (rc == Interop.N_UIDAO_OK)
+            {
+                return true;
+            }
             try
             {
-                T item;
-                int rc;
-                while ((rc = load(baton, out item)) == Interop.N_UIDAO_OK)
-                    list.Add(item);
                 if (rc != Interop.N_UIDAO_OBJECTS_EXHUASTED)
+                {
                     check(rc);
+                }
             }
             finally
             {
                 Interop.freeBaton(baton);
             }
-            return list;
+            return false;
         }
 
-        private static T first<T>(int baton, Loader<T> load) where T : class
+        private static object first(IList list)
         {
-            return all(baton, load).FirstOrDefault();
+            if (list.Count == 0)
+            {
+                return null;
+            }
+            return list[0];
         }
 
-        /// <summary>A string list call, asked again with more room while it fills all it is given.</summary>
+        /// <summary>
+        /// A string list call, asked again with more room while it fills all it is given.
+        /// </summary>
         private static List<String> strings(StringsCall call)
         {
-            for (int room = 64; ; room *= 4)
+            int room = 64;
+            while (true)
             {
                 String[] items = blank(room);
-                int n = room;
-                check(call(items, ref n));
-                if (n < room)
-                    return items.Take(n).ToList();
+                int count = room;
+                check(call(items, ref count));
+                if (count < room)
+                {
+                    List<String> list = new List<String>();
+                    for (int i = 0; i < count; i++)
+                    {
+                        list.Add(items[i]);
+                    }
+                    return list;
+                }
+                room *= 4;
             }
         }
         #endregion
 
         #region licences
-        /// <summary>The stored keys that decode; a key that does not decode is left out.</summary>
+        /// <summary>
+        /// The stored keys that decode; a key that does not decode is left out.
+        /// </summary>
         public List<ProductLicense> getLicenses()
         {
             List<ProductLicense> licenses = new List<ProductLicense>();
-            foreach (String key in strings((String[] keys, ref int max) => Interop.getAllProductKeys(keys, ref max)))
+            foreach (String key in strings(Interop.getAllProductKeys))
             {
-                try { licenses.Add(loadLicenseKey(key)); }
-                catch (DaoException) { }
+                try
+                {
+                    licenses.Add(loadLicenseKey(key));
+                }
+                catch (DaoException)
+                {
+                }
             }
             return licenses;
         }
 
-        /// <summary>Decodes a product key; throws DaoException for a key that does not decode.</summary>
+        /// <summary>
+        /// Decodes a product key; throws DaoException for a key that does not decode.
+        /// </summary>
         public ProductLicense loadLicenseKey(String key)
         {
-            int product = 0, edition = 0, flavor = 0, quantity = 0, lifespan = 0, uid = 0, activation = 0;
+            int product = 0;
+            int edition = 0;
+            int flavor = 0;
+            int quantity = 0;
+            int lifespan = 0;
+            int uid = 0;
+            int activation = 0;
             ulong installTime = 0;
             check(Interop.getProductFeatures(key, ref product, ref edition, ref flavor, ref quantity, ref lifespan, ref uid,
                 ref activation, ref installTime));
-            return new ProductLicense
-            {
-                Key = key, Product = (ProductType)product, Edition = (EditionType)edition, Flavor = (FlavorType)flavor,
-                Quantity = quantity, Lifespan = lifespan, IsActivated = activation != 0,
-                InstallTime = MiscUtil.fromEpoch((long)installTime)
-            };
+            ProductLicense license = new ProductLicense();
+            license.Key = key;
+            license.Product = (ProductType)product;
+            license.Edition = (EditionType)edition;
+            license.Flavor = (FlavorType)flavor;
+            license.Quantity = quantity;
+            license.Lifespan = lifespan;
+            license.IsActivated = activation != 0;
+            license.InstallTime = MiscUtil.fromEpoch((long)installTime);
+            return license;
         }
 
         /// <summary>
@@ -124,25 +176,62 @@ namespace NimbusCommon
         {
             int result = 0;
             if (Interop.addProductKey(key, "", ref result) < 0)
+            {
                 throw new LicenseException(lastError());
+            }
             if (result != 0)
+            {
                 throw new ActivationException(lastError());
+            }
         }
         #endregion
 
         #region hosts
-        private static int loadHost(int baton, out HostServer h)
+        private static List<HostServer> readHosts(int baton)
         {
-            long id = 0;
-            int type = 0, master = 0, licensed = 0, port = 0;
-            StringBuilder name = sb(), user = sb(), pass = sb(), uuid = sb(), pool = sb();
-            int rc = Interop.loadHost(baton, Interop.STR_LEN, ref id, ref type, name, user, pass, uuid, pool, ref master,
-                ref licensed, ref port);
-            h = new HostServer((int)id, name.ToString(), user.ToString(), pass.ToString(), (VirtType)type, master != 0)
+            List<HostServer> hosts = new List<HostServer>();
+            check(baton);
+            while (true)
             {
-                UUID = uuid.ToString(), PoolID = pool.ToString(), IsLicensed = licensed != 0, Port = port
-            };
-            return rc;
+                long id = 0;
+                int type = 0;
+                int master = 0;
+                int licensed = 0;
+                int port = 0;
+                StringBuilder name = text();
+                StringBuilder user = text();
+                StringBuilder pass = text();
+                StringBuilder uuid = text();
+                StringBuilder pool = text();
+                int rc = Interop.loadHost(baton, Interop.STR_LEN, ref id, ref type, name, user, pass, uuid, pool, ref master,
+                    ref licensed, ref port);
+                if (!next(baton, rc))
+                {
+                    return hosts;
+                }
+                HostServer h = new HostServer((int)id, name.ToString(), user.ToString(), pass.ToString(), (VirtType)type, master != 0);
+                h.UUID = uuid.ToString();
+                h.PoolID = pool.ToString();
+                h.IsLicensed = licensed != 0;
+                h.Port = port;
+                hosts.Add(h);
+            }
+        }
+
+        /// <summary>
+        /// The licensed (or unlicensed) hosts, of the given pool only unless poolID is null.
+        /// </summary>
+        private List<HostServer> hostsLicensed(bool licensed, String poolID)
+        {
+            List<HostServer> hosts = new List<HostServer>();
+            foreach (HostServer h in getAllHosts())
+            {
+                if (h.IsLicensed == licensed && (poolID == null || h.PoolID == poolID))
+                {
+                    hosts.Add(h);
+                }
+            }
+            return hosts;
         }
 
         public void setHost(ref HostServer host)
@@ -153,33 +242,92 @@ namespace NimbusCommon
             host.Id = (int)id;
         }
 
-        public void deleteHost(HostServer host) { check(Interop.delHost(host.Id)); }
-        public HostServer getHost(String hostId) { return first<HostServer>(Interop.getOneHost(long.Parse(hostId)), loadHost); }
-        public HostServer getHostByGuid(String hostGuid) { return getAllHosts().Find(h => h.UUID == hostGuid); }
-        public List<HostServer> getLicensedHosts() { return getAllHosts().FindAll(h => h.IsLicensed); }
-        public List<HostServer> getLicensedHostsForPool(String poolID) { return getLicensedHosts().FindAll(h => h.PoolID == poolID); }
-        public List<HostServer> getUnlicensedHosts() { return getAllHosts().FindAll(h => !h.IsLicensed); }
-        public List<HostServer> getAllHosts() { return all<HostServer>(Interop.getAllHosts(), loadHost); }
+        public void deleteHost(HostServer host)
+        {
+            check(Interop.delHost(host.Id));
+        }
+
+        public HostServer getHost(String hostId)
+        {
+            return (HostServer)first(readHosts(Interop.getOneHost(long.Parse(hostId))));
+        }
+
+        public HostServer getHostByGuid(String hostGuid)
+        {
+            foreach (HostServer h in getAllHosts())
+            {
+                if (h.UUID == hostGuid)
+                {
+                    return h;
+                }
+            }
+            return null;
+        }
+
+        public List<HostServer> getLicensedHosts()
+        {
+            return hostsLicensed(true, null);
+        }
+
+        public List<HostServer> getLicensedHostsForPool(String poolID)
+        {
+            return hostsLicensed(true, poolID);
+        }
+
+        public List<HostServer> getUnlicensedHosts()
+        {
+            return hostsLicensed(false, null);
+        }
+
+        public List<HostServer> getAllHosts()
+        {
+            return readHosts(Interop.getAllHosts());
+        }
         #endregion
 
         #region VMs
-        private static int loadVm(int baton, out JobVmDetail vm) { return loadVm(baton, Interop.STR_LEN, out vm); }
-
-        /// <summary>Timestamps are epoch seconds, as setVm stores them.</summary>
-        private static int loadVm(int baton, int len, out JobVmDetail vm)
+        /// <summary>
+        /// len is the room for each text field. Timestamps are epoch seconds, as setVm stores them.
+        /// </summary>
+        private static List<JobVmDetail> readVms(int baton, int len)
         {
-            long id = 0, hostId = 0, timestamp = 0;
-            ulong size = 0;
-            int version = 0, onsite = 0, offsite = 0, committed = 0, fileStatus = 0, dirty = 0, format = 0, action = 0, auth = 0, virt = 0;
-            StringBuilder name = sb(len), uuid = sb(len), meta = sb(len), pool = sb(len), ip = sb(len);
-            int rc = Interop.loadVm(baton, len, ref id, ref hostId, name, uuid, meta, ref version, ref onsite, ref offsite,
-                ref committed, ref fileStatus, ref dirty, ref timestamp, ref size, ref format, ref action, pool, ref auth, ip, ref virt);
-            vm = new JobVmDetail(name.ToString(), uuid.ToString(), meta.ToString(), id, hostId, version, onsite, offsite, true,
-                fileStatus, size, timestamp, (VaultStatus)committed, (VmAction)action, pool.ToString(), auth, ip.ToString())
+            List<JobVmDetail> vms = new List<JobVmDetail>();
+            check(baton);
+            while (true)
             {
-                Format = format, VirtType = (VirtType)virt
-            };
-            return rc;
+                long id = 0;
+                long hostId = 0;
+                long timestamp = 0;
+                ulong size = 0;
+                int version = 0;
+                int onsite = 0;
+                int offsite = 0;
+                int committed = 0;
+                int fileStatus = 0;
+                int dirty = 0;
+                int format = 0;
+                int action = 0;
+                int auth = 0;
+                int virt = 0;
+                StringBuilder name = new StringBuilder(len);
+                StringBuilder uuid = new StringBuilder(len);
+                StringBuilder meta = new StringBuilder(len);
+                StringBuilder pool = new StringBuilder(len);
+                StringBuilder ip = new StringBuilder(len);
+                int rc = Interop.loadVm(baton, len, ref id, ref hostId, name, uuid, meta, ref version, ref onsite, ref offsite,
+                    ref committed, ref fileStatus, ref dirty, ref timestamp, ref size, ref format, ref action, pool, ref auth, ip,
+                    ref virt);
+                if (!next(baton, rc))
+                {
+                    return vms;
+                }
+                JobVmDetail vm = new JobVmDetail(name.ToString(), uuid.ToString(), meta.ToString(), id, hostId, version, onsite,
+                    offsite, true, fileStatus, size, timestamp, (VaultStatus)committed, (VmAction)action, pool.ToString(), auth,
+                    ip.ToString());
+                vm.Format = format;
+                vm.VirtType = (VirtType)virt;
+                vms.Add(vm);
+            }
         }
 
         private static void saveVm(JobVmDetail vm, bool quick)
@@ -188,22 +336,46 @@ namespace NimbusCommon
                 vm.MaxOnsiteVersions, vm.MaxOffsiteVersions, (int)vm.Action, vm.PoolID, vm.Timestamp, (int)vm.VirtType, quick));
         }
 
-        public JobVmDetail getVm(String vmname, long hostID)
+        private static int allVmGuids(String[] guids, ref int max)
         {
-            return getAllBackupVms(false).Find(v => v.Name == vmname && v.HostId == hostID);
+            return Interop.getAllVmGuids(guids, ref max, Interop.STR_LEN);
         }
 
-        public JobVmDetail getVm(String guid) { return getAllBackupVms(false).Find(v => v.Uuid == guid); }
+        public JobVmDetail getVm(String vmname, long hostID)
+        {
+            foreach (JobVmDetail vm in getAllBackupVms(false))
+            {
+                if (vm.Name == vmname && vm.HostId == hostID)
+                {
+                    return vm;
+                }
+            }
+            return null;
+        }
+
+        public JobVmDetail getVm(String guid)
+        {
+            foreach (JobVmDetail vm in getAllBackupVms(false))
+            {
+                if (vm.Uuid == guid)
+                {
+                    return vm;
+                }
+            }
+            return null;
+        }
 
         public List<String> getAllVMGuids()
         {
-            return strings((String[] guids, ref int max) => Interop.getAllVmGuids(guids, ref max, Interop.STR_LEN));
+            return strings(allVmGuids);
         }
 
-        /// <summary>maxStrLen is the room for each text field, the meta info above all.</summary>
+        /// <summary>
+        /// maxStrLen is the room for each text field, the meta info above all.
+        /// </summary>
         public JobVmDetail getVm(long vmId, int maxStrLen)
         {
-            return first(Interop.getOneVm(vmId), (int b, out JobVmDetail vm) => loadVm(b, maxStrLen, out vm));
+            return (JobVmDetail)first(readVms(Interop.getOneVm(vmId), maxStrLen));
         }
 
         public void setVmRetention(long viId, int maxVersionsOnsite, int maxVersionsOffsite)
@@ -211,180 +383,419 @@ namespace NimbusCommon
             check(Interop.updateVmRetention(viId, maxVersionsOnsite, maxVersionsOffsite));
         }
 
-        /// <summary>Writes the VM and its version; a new VM gets its id.</summary>
-        public void setVm(JobVmDetail vm) { saveVm(vm, false); }
-        /// <summary>Writes the VM alone, not its version.</summary>
-        public void quickSetVM(JobVmDetail vm) { saveVm(vm, true); }
+        /// <summary>
+        /// Writes the VM and its version; a new VM gets its id.
+        /// </summary>
+        public void setVm(JobVmDetail vm)
+        {
+            saveVm(vm, false);
+        }
+
+        /// <summary>
+        /// Writes the VM alone, not its version.
+        /// </summary>
+        public void quickSetVM(JobVmDetail vm)
+        {
+            saveVm(vm, true);
+        }
 
         public void setVmVersionAction(long vmId, int vmVersion, VmAction action)
         {
             check(Interop.updateVmVersionAction(vmId, vmVersion, (int)action));
         }
 
-        /// <summary>Every VM with its newest version; filterResults leaves out those without a version.</summary>
+        /// <summary>
+        /// Every VM with its newest version; filterResults leaves out those without a version.
+        /// </summary>
         public List<JobVmDetail> getAllBackupVms(bool filterResults)
         {
-            return getAllBackupVms(v => filterResults && v.Version == 0);
+            List<JobVmDetail> vms = new List<JobVmDetail>();
+            foreach (JobVmDetail vm in readVms(Interop.getAllVms(), Interop.STR_LEN))
+            {
+                if (!filterResults || vm.Version != 0)
+                {
+                    vms.Add(vm);
+                }
+            }
+            return vms;
         }
 
         public List<JobVmDetail> getAllBackupVms(Predicate<JobVmDetail> ignoreCriteria)
         {
-            List<JobVmDetail> vms = all<JobVmDetail>(Interop.getAllVms(), loadVm);
+            List<JobVmDetail> vms = readVms(Interop.getAllVms(), Interop.STR_LEN);
             vms.RemoveAll(ignoreCriteria);
             return vms;
         }
 
-        /// <summary>The VM's versions, newest first.</summary>
-        public List<JobVmDetail> getAllVmVersions(String guid) { return all<JobVmDetail>(Interop.getAllVmVersions(guid), loadVm); }
-        public bool doesVMHaveCorruption(String guid) { return check(Interop.vmCorruptionCount(guid)) > 0; }
-        public int getVMCounts(bool prot, bool temp) { return check(Interop.getVMCounts(prot, temp)); }
-        public void setVmAuthProfile(long vmid, int apID) { check(Interop.updateVmAuthProfile(vmid, apID)); }
-        public void setVmAccessIP(long vmid, String ip) { check(Interop.updateVmAccessIP(vmid, ip)); }
+        /// <summary>
+        /// The VM's versions, newest first.
+        /// </summary>
+        public List<JobVmDetail> getAllVmVersions(String guid)
+        {
+            return readVms(Interop.getAllVmVersions(guid), Interop.STR_LEN);
+        }
+
+        public bool doesVMHaveCorruption(String guid)
+        {
+            return check(Interop.vmCorruptionCount(guid)) > 0;
+        }
+
+        public int getVMCounts(bool prot, bool temp)
+        {
+            return check(Interop.getVMCounts(prot, temp));
+        }
+
+        public void setVmAuthProfile(long vmid, int apID)
+        {
+            check(Interop.updateVmAuthProfile(vmid, apID));
+        }
+
+        public void setVmAccessIP(long vmid, String ip)
+        {
+            check(Interop.updateVmAccessIP(vmid, ip));
+        }
         #endregion
 
         #region locking, statistics, volumes
-        /// <summary>One object for every NativeImpl: the native DAO has one connection.</summary>
-        public Object getLock() { return s_lock; }
-        public void beginTX() { Interop.beginTX(); }
-        public void commitTX() { Interop.commitTX(); }
-        /// <summary>Forgets every VM version the data store held.</summary>
-        public void resetADSData() { check(Interop.wipeoutADS()); }
+        /// <summary>
+        /// One object for every NativeImpl: the native DAO has one connection.
+        /// </summary>
+        public Object getLock()
+        {
+            return s_lock;
+        }
 
-        /// <summary>The statistic's value, or null when the data store has not written it.</summary>
+        public void beginTX()
+        {
+            Interop.beginTX();
+        }
+
+        public void commitTX()
+        {
+            Interop.commitTX();
+        }
+
+        /// <summary>
+        /// Forgets every VM version the data store held.
+        /// </summary>
+        public void resetADSData()
+        {
+            check(Interop.wipeoutADS());
+        }
+
+        /// <summary>
+        /// The statistic's value, or null when the data store has not written it.
+        /// </summary>
         public String getStatistic(String stat)
         {
-            StringBuilder value = sb();
+            StringBuilder value = text();
             int rc = Interop.getStatistic(stat, value, Interop.STR_LEN);
             if (rc == Interop.N_UIDAO_OBJECT_NOT_FOUND)
+            {
                 return null;
+            }
             check(rc);
             return value.ToString();
         }
 
         public List<String> getVolumeGuids()
         {
-            return strings((String[] guids, ref int max) => Interop.getVolumeGuids(guids, ref max));
+            return strings(Interop.getVolumeGuids);
         }
         #endregion
 
         #region schedules
-        private static readonly DateTime EPOCH = new DateTime(1970, 1, 1);
-
         /// <summary>
         /// A schedule's timestamp is its first run as epoch seconds of the wall-clock time: its date
         /// (Year, Month, MonthDay) when it has a year, else MonthDay days, plus FirstOccuranceMin.
         /// </summary>
         private static long scheduleTime(Schedule s)
         {
-            DateTime day = s.Year > 0 ? new DateTime((int)s.Year, (int)s.Month, (int)s.MonthDay) : EPOCH.AddDays(s.MonthDay);
+            DateTime day;
+            if (s.Year > 0)
+            {
+                day = new DateTime((int)s.Year, (int)s.Month, (int)s.MonthDay);
+            }
+            else
+            {
+                day = EPOCH.AddDays(s.MonthDay);
+            }
             return (long)(day - EPOCH).TotalSeconds + s.FirstOccuranceMin * 60L;
         }
 
-        private static int loadSchedule(int baton, out Schedule s)
+        private static List<Schedule> readSchedules(int baton)
         {
-            long id = 0, timestamp = 0;
-            int jobType = 0, type = 0, interval = 0, occurances = 0, virt = 0, targets = MAX_ITEMS, runBase = 0;
-            int extCount = MAX_ITEMS, active = 0;
-            int[] days = new int[7], vmIds = new int[MAX_ITEMS], types = new int[MAX_ITEMS], versions = new int[MAX_ITEMS];
-            int[] extensions = new int[MAX_ITEMS];
-            String[] names = blank(MAX_ITEMS), guids = blank(MAX_ITEMS);
-            StringBuilder name = sb(), options = sb(), restore = sb(), path = sb();
-            int rc = Interop.loadSchedule(baton, Interop.STR_LEN, ref id, name, ref jobType, ref timestamp, ref type, ref interval,
-                ref occurances, ref virt, days, options, restore, path, names, guids, vmIds, types, versions, ref targets,
-                ref runBase, extensions, ref extCount, ref active);
-            DateTime first = EPOCH.AddSeconds(timestamp);
-            s = new Schedule
+            List<Schedule> schedules = new List<Schedule>();
+            check(baton);
+            while (true)
             {
-                ScheduleId = id.ToString(), Name = name.ToString(), JobType = (JobType)jobType, Type = (ScheduleType)type,
-                Period = interval, Occurances = occurances, VirtType = virt, JobOptions = options.ToString(),
-                RestoreOptions = restore.ToString(), TargetPath = path.ToString(), RunBase = runBase, ActiveState = active,
-                Extensions = extensions.Take(extCount).ToList(), FirstOccuranceMin = first.Hour * 60 + first.Minute,
-                MonthDay = first.Year > 1970 ? (uint)first.Day : (uint)(timestamp / 86400)
-            };
-            if (first.Year > 1970)
-            {
-                s.Year = (uint)first.Year;
-                s.Month = (uint)first.Month;
+                long id = 0;
+                long timestamp = 0;
+                int jobType = 0;
+                int type = 0;
+                int interval = 0;
+                int occurances = 0;
+                int virt = 0;
+                int targets = MAX_ITEMS;
+                int runBase = 0;
+                int extCount = MAX_ITEMS;
+                int active = 0;
+                int[] days = new int[7];
+                int[] vmIds = new int[MAX_ITEMS];
+                int[] types = new int[MAX_ITEMS];
+                int[] versions = new int[MAX_ITEMS];
+                int[] extensions = new int[MAX_ITEMS];
+                String[] names = blank(MAX_ITEMS);
+                String[] guids = blank(MAX_ITEMS);
+                StringBuilder name = text();
+                StringBuilder options = text();
+                StringBuilder restore = text();
+                StringBuilder path = text();
+                int rc = Interop.loadSchedule(baton, Interop.STR_LEN, ref id, name, ref jobType, ref timestamp, ref type,
+                    ref interval, ref occurances, ref virt, days, options, restore, path, names, guids, vmIds, types, versions,
+                    ref targets, ref runBase, extensions, ref extCount, ref active);
+                if (!next(baton, rc))
+                {
+                    return schedules;
+                }
+                DateTime firstRun = EPOCH.AddSeconds(timestamp);
+                Schedule s = new Schedule();
+                s.ScheduleId = id.ToString();
+                s.Name = name.ToString();
+                s.JobType = (JobType)jobType;
+                s.Type = (ScheduleType)type;
+                s.Period = interval;
+                s.Occurances = occurances;
+                s.VirtType = virt;
+                s.JobOptions = options.ToString();
+                s.RestoreOptions = restore.ToString();
+                s.TargetPath = path.ToString();
+                s.RunBase = runBase;
+                s.ActiveState = active;
+                s.Extensions = new List<int>();
+                for (int i = 0; i < extCount; i++)
+                {
+                    s.Extensions.Add(extensions[i]);
+                }
+                s.FirstOccuranceMin = firstRun.Hour * 60 + firstRun.Minute;
+                if (firstRun.Year > 1970)
+                {
+                    s.MonthDay = (uint)firstRun.Day;
+                    s.Year = (uint)firstRun.Year;
+                    s.Month = (uint)firstRun.Month;
+                }
+                else
+                {
+                    s.MonthDay = (uint)(timestamp / 86400);
+                }
+                if (s.Type == ScheduleType.daily)
+                {
+                    s.Days = new bool[days.Length];
+                    for (int i = 0; i < days.Length; i++)
+                    {
+                        s.Days[i] = days[i] != 0;
+                    }
+                }
+                for (int i = 0; i < targets; i++)
+                {
+                    JobVmDetail vm = new JobVmDetail();
+                    vm.Name = names[i];
+                    vm.Uuid = guids[i];
+                    vm.VmId = vmIds[i];
+                    vm.VirtType = (VirtType)types[i];
+                    vm.Version = versions[i];
+                    s.Vms.Add(vm);
+                }
+                schedules.Add(s);
             }
-            if (s.Type == ScheduleType.daily)
-                s.Days = days.Select(d => d != 0).ToArray();
-            for (int i = 0; i < targets; i++)
-                s.Vms.Add(new JobVmDetail { Name = names[i], Uuid = guids[i], VmId = vmIds[i], VirtType = (VirtType)types[i], Version = versions[i] });
-            return rc;
         }
 
-        /// <summary>Writes the schedule with its VMs; a new schedule gets its id.</summary>
+        /// <summary>
+        /// Writes the schedule with its VMs; a new schedule gets its id.
+        /// </summary>
         public void setSchedule(Schedule sched)
         {
             long id = long.Parse(sched.ScheduleId);
             List<JobVmDetail> vms = sched.Vms;
+            int[] days = new int[sched.Days.Length];
+            for (int i = 0; i < days.Length; i++)
+            {
+                days[i] = sched.Days[i] ? 1 : 0;
+            }
+            String[] names = new String[vms.Count];
+            String[] guids = new String[vms.Count];
+            int[] versions = new int[vms.Count];
+            for (int i = 0; i < vms.Count; i++)
+            {
+                names[i] = vms[i].Name;
+                guids[i] = vms[i].Uuid;
+                versions[i] = vms[i].Version;
+            }
             check(Interop.saveSchedule(ref id, sched.Name, (int)sched.JobType, scheduleTime(sched), (int)sched.Type, sched.Period,
-                sched.Occurances, sched.Days.Select(d => d ? 1 : 0).ToArray(), sched.JobOptions, sched.RestoreOptions,
-                sched.TargetPath, vms.Select(v => v.Name).ToArray(), vms.Select(v => v.Uuid).ToArray(),
-                vms.Select(v => v.Version).ToArray(), sched.VirtType, vms.Count, sched.RunBase, sched.Extensions.ToArray(),
-                sched.Extensions.Count, sched.ActiveState));
+                sched.Occurances, days, sched.JobOptions, sched.RestoreOptions, sched.TargetPath, names, guids, versions,
+                sched.VirtType, vms.Count, sched.RunBase, sched.Extensions.ToArray(), sched.Extensions.Count, sched.ActiveState));
             sched.ScheduleId = id.ToString();
         }
 
-        public void deleteSchedule(Schedule sched) { check(Interop.destroySchedule(int.Parse(sched.ScheduleId))); }
-        public Schedule getSchedule(int id) { return first<Schedule>(Interop.getOneSchedule(id), loadSchedule); }
+        public void deleteSchedule(Schedule sched)
+        {
+            check(Interop.destroySchedule(int.Parse(sched.ScheduleId)));
+        }
 
-        /// <summary>restoresOrScheds true takes the restore entries, false the other schedules.</summary>
+        public Schedule getSchedule(int id)
+        {
+            return (Schedule)first(readSchedules(Interop.getOneSchedule(id)));
+        }
+
+        /// <summary>
+        /// restores true takes the restore entries, false the other schedules.
+        /// </summary>
         private static List<Schedule> ofKind(List<Schedule> list, bool restores)
         {
-            return list.FindAll(s => (s.Type == ScheduleType.restore) == restores);
+            List<Schedule> schedules = new List<Schedule>();
+            foreach (Schedule s in list)
+            {
+                if ((s.Type == ScheduleType.restore) == restores)
+                {
+                    schedules.Add(s);
+                }
+            }
+            return schedules;
         }
 
         public List<Schedule> getSchedulesByVm(String vmName, bool restoresOrScheds)
         {
-            return ofKind(all<Schedule>(Interop.getSchedulesByVm(vmName), loadSchedule), restoresOrScheds);
+            return ofKind(readSchedules(Interop.getSchedulesByVm(vmName)), restoresOrScheds);
         }
 
-        public List<Schedule> getSchedulesByName(String vmName) { return all<Schedule>(Interop.getSchedulesByName(vmName), loadSchedule); }
-        public List<Schedule> getSchedules(bool restoresOrScheds) { return ofKind(all<Schedule>(Interop.getSchedules(), loadSchedule), restoresOrScheds); }
+        public List<Schedule> getSchedulesByName(String vmName)
+        {
+            return readSchedules(Interop.getSchedulesByName(vmName));
+        }
+
+        public List<Schedule> getSchedules(bool restoresOrScheds)
+        {
+            return ofKind(readSchedules(Interop.getSchedules()), restoresOrScheds);
+        }
         #endregion
 
         #region jobs
-        private static int loadJob(int baton, out Job j)
+        private static List<Job> readJobs(int baton)
         {
-            long id = 0, sched = 0, begin = 0, end = 0, original = 0, onDisk = 0, sent = 0;
-            int jobType = 0, restoreType = 0, status = 0, stage = 0, vms = MAX_ITEMS, virt = 0, targets = MAX_ITEMS, active = 0;
-            int[] versions = new int[MAX_ITEMS], success = new int[MAX_ITEMS], vmIds = new int[MAX_ITEMS], hostIds = new int[MAX_ITEMS];
-            ulong[] sizes = new ulong[MAX_ITEMS];
-            String[] uuids = blank(MAX_ITEMS), names = blank(MAX_ITEMS);
-            StringBuilder name = sb(), path = sb(), options = sb(), restore = sb();
-            int rc = Interop.loadJob(baton, Interop.STR_LEN, ref id, name, ref sched, ref jobType, ref begin, ref end, ref original,
-                ref onDisk, ref sent, ref restoreType, ref status, ref stage, versions, success, sizes, vmIds, uuids, hostIds,
-                ref vms, names, ref virt, path, ref targets, options, restore, ref active);
-            j = new Job
+            List<Job> jobs = new List<Job>();
+            check(baton);
+            while (true)
             {
-                JobId = id.ToString(), Name = name.ToString(), ScheduleId = sched.ToString(), JobType = (JobType)jobType,
-                BeginTime = begin, EndTime = end, OriginalSize = original, ImageSize = onDisk, WireSize = sent, Status = status,
-                Stage = stage, TargetPath = path.ToString(), JobOptions = options.ToString(), RestoreOptions = restore.ToString(),
-                ActiveState = active
-            };
-            for (int i = 0; i < vms; i++)
-                j.VmDetails[uuids[i]] = new JobVmDetail { Name = i < targets ? names[i] : "", Uuid = uuids[i], VmId = vmIds[i],
-                    HostId = hostIds[i], Version = versions[i], IsSuccess = success[i] != 0, DiskSize = sizes[i], VirtType = (VirtType)virt };
-            return rc;
+                long id = 0;
+                long sched = 0;
+                long begin = 0;
+                long end = 0;
+                long original = 0;
+                long onDisk = 0;
+                long sent = 0;
+                int jobType = 0;
+                int restoreType = 0;
+                int status = 0;
+                int stage = 0;
+                int vms = MAX_ITEMS;
+                int virt = 0;
+                int targets = MAX_ITEMS;
+                int active = 0;
+                int[] versions = new int[MAX_ITEMS];
+                int[] success = new int[MAX_ITEMS];
+                int[] vmIds = new int[MAX_ITEMS];
+                int[] hostIds = new int[MAX_ITEMS];
+                ulong[] sizes = new ulong[MAX_ITEMS];
+                String[] uuids = blank(MAX_ITEMS);
+                String[] names = blank(MAX_ITEMS);
+                StringBuilder name = text();
+                StringBuilder path = text();
+                StringBuilder options = text();
+                StringBuilder restore = text();
+                int rc = Interop.loadJob(baton, Interop.STR_LEN, ref id, name, ref sched, ref jobType, ref begin, ref end,
+                    ref original, ref onDisk, ref sent, ref restoreType, ref status, ref stage, versions, success, sizes, vmIds, uuids,
+                    hostIds, ref vms, names, ref virt, path, ref targets, options, restore, ref active);
+                if (!next(baton, rc))
+                {
+                    return jobs;
+                }
+                Job j = new Job();
+                j.JobId = id.ToString();
+                j.Name = name.ToString();
+                j.ScheduleId = sched.ToString();
+                j.JobType = (JobType)jobType;
+                j.BeginTime = begin;
+                j.EndTime = end;
+                j.OriginalSize = original;
+                j.ImageSize = onDisk;
+                j.WireSize = sent;
+                j.Status = status;
+                j.Stage = stage;
+                j.TargetPath = path.ToString();
+                j.JobOptions = options.ToString();
+                j.RestoreOptions = restore.ToString();
+                j.ActiveState = active;
+                for (int i = 0; i < vms; i++)
+                {
+                    JobVmDetail vm = new JobVmDetail();
+                    vm.Name = i < targets ? names[i] : "";
+                    vm.Uuid = uuids[i];
+                    vm.VmId = vmIds[i];
+                    vm.HostId = hostIds[i];
+                    vm.Version = versions[i];
+                    vm.IsSuccess = success[i] != 0;
+                    vm.DiskSize = sizes[i];
+                    vm.VirtType = (VirtType)virt;
+                    j.VmDetails[uuids[i]] = vm;
+                }
+                jobs.Add(j);
+            }
         }
 
-        private static List<Job> last(List<Job> jobs, int count) { return jobs.Skip(Math.Max(0, jobs.Count - count)).ToList(); }
+        private static List<Job> last(List<Job> jobs, int count)
+        {
+            List<Job> tail = new List<Job>();
+            for (int i = Math.Max(0, jobs.Count - count); i < jobs.Count; i++)
+            {
+                tail.Add(jobs[i]);
+            }
+            return tail;
+        }
 
-        public List<Job> tailJobs(int maxJobs) { return last(all<Job>(Interop.getAllJobs(false), loadJob), maxJobs); }
+        public List<Job> tailJobs(int maxJobs)
+        {
+            return last(readJobs(Interop.getAllJobs(false)), maxJobs);
+        }
 
-        /// <summary>A page of jobs, newest first; a type below 0 takes every job type.</summary>
+        /// <summary>
+        /// A page of jobs, newest first; a type below 0 takes every job type.
+        /// </summary>
         public List<Job> tailJobsChunk(int offset, int type, int chunkSize)
         {
-            return all<Job>(Interop.getSomeJobs(offset, type, chunkSize), loadJob);
+            return readJobs(Interop.getSomeJobs(offset, type, chunkSize));
         }
 
-        /// <summary>The jobs begun in the last fromTime days.</summary>
-        public List<Job> tailJobsByDay(int fromTime) { return all<Job>(Interop.getAllJobsByDay(false, fromTime), loadJob); }
-        public List<Job> jobsBySchedule(int schedID, int days) { return all<Job>(Interop.getAllJobsBySchedule(schedID, days), loadJob); }
-        public Job getJob(String rezId) { return first<Job>(Interop.getOneJob(long.Parse(rezId)), loadJob); }
+        /// <summary>
+        /// The jobs begun in the last fromTime days.
+        /// </summary>
+        public List<Job> tailJobsByDay(int fromTime)
+        {
+            return readJobs(Interop.getAllJobsByDay(false, fromTime));
+        }
 
-        /// <summary>Writes the job's target path and options; a new job (id -1) gets its id.</summary>
+        public List<Job> jobsBySchedule(int schedID, int days)
+        {
+            return readJobs(Interop.getAllJobsBySchedule(schedID, days));
+        }
+
+        public Job getJob(String rezId)
+        {
+            return (Job)first(readJobs(Interop.getOneJob(long.Parse(rezId))));
+        }
+
+        /// <summary>
+        /// Writes the job's target path and options; a new job (id -1) gets its id.
+        /// </summary>
         public void setJob(Job j)
         {
             long id = long.Parse(j.JobId);
@@ -392,63 +803,145 @@ namespace NimbusCommon
             j.JobId = id.ToString();
         }
 
-        /// <summary>The VM's last maxJobs jobs, only completed ones with showOnlySucceeded.</summary>
+        /// <summary>
+        /// The VM's last maxJobs jobs, only completed ones with showOnlySucceeded.
+        /// </summary>
         public List<Job> jobsByVm(String rezId, int maxJobs, bool showOnlySucceeded)
         {
-            List<Job> jobs = all<Job>(Interop.getJobsByVm(rezId), loadJob);
-            return last(jobs.FindAll(j => !showOnlySucceeded || j.Status == (int)JobStatus.complete), maxJobs);
+            List<Job> jobs = new List<Job>();
+            foreach (Job j in readJobs(Interop.getJobsByVm(rezId)))
+            {
+                if (!showOnlySucceeded || j.Status == (int)JobStatus.complete)
+                {
+                    jobs.Add(j);
+                }
+            }
+            return last(jobs, maxJobs);
         }
 
-        /// <summary>The job's log; timestamps as UTC FILETIME counts, as JobEntry keeps them.</summary>
+        /// <summary>
+        /// The job's log; timestamps as UTC FILETIME counts, as JobEntry keeps them.
+        /// </summary>
         public List<JobEntry> jobEntriesByJob(Job job)
         {
             long jobId = long.Parse(job.JobId);
-            return all(Interop.getJobEntriesByJobId(jobId), (int b, out JobEntry e) =>
+            int baton = check(Interop.getJobEntriesByJobId(jobId));
+            List<JobEntry> entries = new List<JobEntry>();
+            while (true)
             {
-                long id = 0, timestamp = 0, messageId = 0;
+                long id = 0;
+                long timestamp = 0;
+                long messageId = 0;
                 int status = 0;
-                StringBuilder paramz = sb();
-                int rc = Interop.loadJobEntry(b, Interop.STR_LEN, ref id, ref status, ref timestamp, ref messageId, paramz);
-                e = new JobEntry
+                StringBuilder paramz = text();
+                int rc = Interop.loadJobEntry(baton, Interop.STR_LEN, ref id, ref status, ref timestamp, ref messageId, paramz);
+                if (!next(baton, rc))
                 {
-                    EntryId = id, JobId = jobId, Status = (JobEntryStatus)status, MessageId = messageId, Description = paramz.ToString(),
-                    Timestamp = MiscUtil.fromEpoch(timestamp).ToFileTimeUtc()
-                };
-                return rc;
-            });
+                    return entries;
+                }
+                JobEntry e = new JobEntry();
+                e.EntryId = id;
+                e.JobId = jobId;
+                e.Status = (JobEntryStatus)status;
+                e.MessageId = messageId;
+                e.Description = paramz.ToString();
+                e.Timestamp = MiscUtil.fromEpoch(timestamp).ToFileTimeUtc();
+                entries.Add(e);
+            }
         }
 
-        /// <summary>Marks the job deleted.</summary>
-        public void deleteJobEntry(long jobid) { check(Interop.destroyJobEntry(jobid)); }
-        public void deleteJobLogEntry(long entryid) { check(Interop.destroyJobLogEntry(entryid)); }
+        /// <summary>
+        /// Marks the job deleted.
+        /// </summary>
+        public void deleteJobEntry(long jobid)
+        {
+            check(Interop.destroyJobEntry(jobid));
+        }
 
-        /// <summary>Nothing to do: NativeImpl keeps no copy of a job; getJob reads it anew.</summary>
-        public void reloadJob(String jobId) { }
+        public void deleteJobLogEntry(long entryid)
+        {
+            check(Interop.destroyJobLogEntry(entryid));
+        }
+
+        /// <summary>
+        /// Nothing to do: NativeImpl keeps no copy of a job; getJob reads it anew.
+        /// </summary>
+        public void reloadJob(String jobId)
+        {
+        }
         #endregion
 
         #region appliances (ABD), their networks and images
-        private static int loadAppliance(int baton, out ABD a)
+        private static List<ABD> readAppliances(int baton)
         {
-            long id = 0;
-            bool motion = false;
-            int owner = 0;
-            StringBuilder name = sb(), uuid = sb(), pool = sb(), net = sb(), version = sb(), ip = sb(), mask = sb(), gw = sb(),
-                dns = sb(), sr = sb(), parent = sb(), publicIP = sb(), mac = sb();
-            int rc = Interop.loadAppliance(baton, Interop.STR_LEN, ref id, name, uuid, pool, net, version, ip, mask, gw, dns, sr,
-                parent, ref motion, ref owner, publicIP, mac);
-            a = new ABD
+            List<ABD> appliances = new List<ABD>();
+            check(baton);
+            while (true)
             {
-                Id = (int)id, Name = name.ToString(), Uuid = uuid.ToString(), PoolID = pool.ToString(), NetID = net.ToString(),
-                Version = version.ToString(), PrivateIP = ip.ToString(), Netmask = mask.ToString(), Gateway = gw.ToString(),
-                Dns = dns.ToString(), SRuuid = sr.ToString(), ParentUUID = parent.ToString(), Motion = motion, vmOwner = owner,
-                PublicIP = publicIP.ToString(), MAC = mac.ToString()
-            };
-            return rc;
+                long id = 0;
+                bool motion = false;
+                int owner = 0;
+                StringBuilder name = text();
+                StringBuilder uuid = text();
+                StringBuilder pool = text();
+                StringBuilder net = text();
+                StringBuilder version = text();
+                StringBuilder ip = text();
+                StringBuilder mask = text();
+                StringBuilder gw = text();
+                StringBuilder dns = text();
+                StringBuilder sr = text();
+                StringBuilder parent = text();
+                StringBuilder publicIP = text();
+                StringBuilder mac = text();
+                int rc = Interop.loadAppliance(baton, Interop.STR_LEN, ref id, name, uuid, pool, net, version, ip, mask, gw, dns, sr,
+                    parent, ref motion, ref owner, publicIP, mac);
+                if (!next(baton, rc))
+                {
+                    return appliances;
+                }
+                ABD a = new ABD();
+                a.Id = (int)id;
+                a.Name = name.ToString();
+                a.Uuid = uuid.ToString();
+                a.PoolID = pool.ToString();
+                a.NetID = net.ToString();
+                a.Version = version.ToString();
+                a.PrivateIP = ip.ToString();
+                a.Netmask = mask.ToString();
+                a.Gateway = gw.ToString();
+                a.Dns = dns.ToString();
+                a.SRuuid = sr.ToString();
+                a.ParentUUID = parent.ToString();
+                a.Motion = motion;
+                a.vmOwner = owner;
+                a.PublicIP = publicIP.ToString();
+                a.MAC = mac.ToString();
+                appliances.Add(a);
+            }
         }
 
-        public List<ABD> getAllAppliances() { return all<ABD>(Interop.getAppliances(), loadAppliance); }
-        public ABD getApplianceByPool(String poolUUID) { return getAllAppliances().Find(a => a.PoolID == poolUUID); }
-        public ABD getApplianceByID(long ID) { return first<ABD>(Interop.getOneAppliance(ID), loadAppliance); }
+        public List<ABD> getAllAppliances()
+        {
+            return readAppliances(Interop.getAppliances());
+        }
+
+        public ABD getApplianceByPool(String poolUUID)
+        {
+            foreach (ABD a in getAllAppliances())
+            {
+                if (a.PoolID == poolUUID)
+                {
+                    return a;
+                }
+            }
+            return null;
+        }
+
+        public ABD getApplianceByID(long ID)
+        {
+            return (ABD)first(readAppliances(Interop.getOneAppliance(ID)));
+        }
 
         public void setAppliance(ABD app)
         {
@@ -458,24 +951,59 @@ namespace NimbusCommon
             app.Id = (int)id;
         }
 
-        public void deleteABD(ABD app) { check(Interop.delAppliance(app.Id)); }
-
-        private static int loadAbdNet(int baton, out ABDNet n)
+        public void deleteABD(ABD app)
         {
-            long id = 0;
-            int checkedOut = 0;
-            StringBuilder pool = sb(), ip = sb(), mask = sb(), gw = sb(), dns = sb(), pub = sb(), net = sb(), mac = sb();
-            int rc = Interop.loadAbdNet(baton, Interop.STR_LEN, ref id, pool, ip, mask, gw, dns, pub, net, mac, ref checkedOut);
-            n = new ABDNet
-            {
-                id = (int)id, poolID = pool.ToString(), IP = ip.ToString(), netmask = mask.ToString(), gateway = gw.ToString(),
-                dns = dns.ToString(), publicIP = pub.ToString(), netID = net.ToString(), MAC = mac.ToString(), checkedOut = checkedOut != 0
-            };
-            return rc;
+            check(Interop.delAppliance(app.Id));
         }
 
-        public List<ABDNet> getAllAbdNets() { return all<ABDNet>(Interop.getAbdNets(), loadAbdNet); }
-        public List<ABDNet> getAbdNetsByPool(String poolUUID) { return getAllAbdNets().FindAll(n => n.poolID == poolUUID); }
+        public List<ABDNet> getAllAbdNets()
+        {
+            int baton = check(Interop.getAbdNets());
+            List<ABDNet> nets = new List<ABDNet>();
+            while (true)
+            {
+                long id = 0;
+                int checkedOut = 0;
+                StringBuilder pool = text();
+                StringBuilder ip = text();
+                StringBuilder mask = text();
+                StringBuilder gw = text();
+                StringBuilder dns = text();
+                StringBuilder pub = text();
+                StringBuilder net = text();
+                StringBuilder mac = text();
+                int rc = Interop.loadAbdNet(baton, Interop.STR_LEN, ref id, pool, ip, mask, gw, dns, pub, net, mac, ref checkedOut);
+                if (!next(baton, rc))
+                {
+                    return nets;
+                }
+                ABDNet n = new ABDNet();
+                n.id = (int)id;
+                n.poolID = pool.ToString();
+                n.IP = ip.ToString();
+                n.netmask = mask.ToString();
+                n.gateway = gw.ToString();
+                n.dns = dns.ToString();
+                n.publicIP = pub.ToString();
+                n.netID = net.ToString();
+                n.MAC = mac.ToString();
+                n.checkedOut = checkedOut != 0;
+                nets.Add(n);
+            }
+        }
+
+        public List<ABDNet> getAbdNetsByPool(String poolUUID)
+        {
+            List<ABDNet> nets = new List<ABDNet>();
+            foreach (ABDNet n in getAllAbdNets())
+            {
+                if (n.poolID == poolUUID)
+                {
+                    nets.Add(n);
+                }
+            }
+            return nets;
+        }
 
         public void setAbdNet(ABDNet app)
         {
@@ -485,23 +1013,51 @@ namespace NimbusCommon
             app.id = (int)id;
         }
 
-        public void deleteABDNet(ABDNet app) { check(Interop.delAbdNet(app.id)); }
-
-        private static int loadAbdImage(int baton, out ABDImage image)
+        public void deleteABDNet(ABDNet app)
         {
-            long id = 0;
-            StringBuilder pool = sb(), uuid = sb(), sr = sb(), version = sb();
-            int rc = Interop.loadAbdImage(baton, Interop.STR_LEN, ref id, pool, uuid, sr, version);
-            image = new ABDImage { id = (int)id, poolID = pool.ToString(), UUID = uuid.ToString(), SRID = sr.ToString(), version = version.ToString() };
-            return rc;
+            check(Interop.delAbdNet(app.id));
         }
 
-        public List<ABDImage> getAllAbdImages() { return all<ABDImage>(Interop.getAbdImages(), loadAbdImage); }
+        public List<ABDImage> getAllAbdImages()
+        {
+            int baton = check(Interop.getAbdImages());
+            List<ABDImage> images = new List<ABDImage>();
+            while (true)
+            {
+                long id = 0;
+                StringBuilder pool = text();
+                StringBuilder uuid = text();
+                StringBuilder sr = text();
+                StringBuilder version = text();
+                int rc = Interop.loadAbdImage(baton, Interop.STR_LEN, ref id, pool, uuid, sr, version);
+                if (!next(baton, rc))
+                {
+                    return images;
+                }
+                ABDImage image = new ABDImage();
+                image.id = (int)id;
+                image.poolID = pool.ToString();
+                image.UUID = uuid.ToString();
+                image.SRID = sr.ToString();
+                image.version = version.ToString();
+                images.Add(image);
+            }
+        }
 
-        /// <summary>The pool's image, or a new unsaved one (id -1) for a pool without one, for the caller to fill in and save.</summary>
+        /// <summary>
+        /// The pool's image, or a new unsaved one (id -1) for a pool without one, for the caller
+        /// to fill in and save.
+        /// </summary>
         public ABDImage getAbdImageByPool(String poolUUID)
         {
-            return getAllAbdImages().Find(i => i.poolID == poolUUID) ?? new ABDImage();
+            foreach (ABDImage image in getAllAbdImages())
+            {
+                if (image.poolID == poolUUID)
+                {
+                    return image;
+                }
+            }
+            return new ABDImage();
         }
 
         public void setAbdImage(ABDImage app)
@@ -511,34 +1067,57 @@ namespace NimbusCommon
             app.id = (int)id;
         }
 
-        /// <summary>An image already gone is no error: the deployment manager deletes before it re-imports, and again after a failed import.</summary>
+        /// <summary>
+        /// An image already gone is no error: the deployment manager deletes before it
+        /// re-imports, and again after a failed import.
+        /// </summary>
         public void deleteABDImage(ABDImage app, bool alsoNets)
         {
             int rc = Interop.delAbdImage(app.id, alsoNets);
             if (rc != Interop.N_UIDAO_OBJECT_NOT_FOUND)
+            {
                 check(rc);
+            }
         }
 
-        /// <summary>Checks out ABD network ID of the pool: N_UIDAO_OK, or N_UIDAO_OBJECT_NOT_FOUND when it is not free.</summary>
-        public int checkoutABD(String poolid, long ID) { return Interop.checkoutABD(poolid, ID); }
+        /// <summary>
+        /// Checks out ABD network ID of the pool: N_UIDAO_OK, or N_UIDAO_OBJECT_NOT_FOUND when it
+        /// is not free.
+        /// </summary>
+        public int checkoutABD(String poolid, long ID)
+        {
+            return Interop.checkoutABD(poolid, ID);
+        }
         #endregion
 
         #region auth profiles
-        private static int loadAuth(int baton, out AuthProfile ap)
+        public List<AuthProfile> getAllAuths()
         {
-            long id = 0;
-            int isDefault = 0;
-            StringBuilder name = sb(), user = sb(), pass = sb(), context = sb();
-            int rc = Interop.loadAuth(baton, Interop.STR_LEN, ref id, name, user, pass, context, ref isDefault);
-            ap = new AuthProfile
+            int baton = check(Interop.getAllAuths());
+            List<AuthProfile> auths = new List<AuthProfile>();
+            while (true)
             {
-                ID = (int)id, ProfileName = name.ToString(), Username = user.ToString(), Password = pass.ToString(),
-                Context = context.ToString(), isDefault = isDefault != 0
-            };
-            return rc;
+                long id = 0;
+                int isDefault = 0;
+                StringBuilder name = text();
+                StringBuilder user = text();
+                StringBuilder pass = text();
+                StringBuilder context = text();
+                int rc = Interop.loadAuth(baton, Interop.STR_LEN, ref id, name, user, pass, context, ref isDefault);
+                if (!next(baton, rc))
+                {
+                    return auths;
+                }
+                AuthProfile ap = new AuthProfile();
+                ap.ID = (int)id;
+                ap.ProfileName = name.ToString();
+                ap.Username = user.ToString();
+                ap.Password = pass.ToString();
+                ap.Context = context.ToString();
+                ap.isDefault = isDefault != 0;
+                auths.Add(ap);
+            }
         }
-
-        public List<AuthProfile> getAllAuths() { return all<AuthProfile>(Interop.getAllAuths(), loadAuth); }
 
         public void setAuth(AuthProfile ap)
         {
@@ -547,7 +1126,10 @@ namespace NimbusCommon
             ap.ID = (int)id;
         }
 
-        public void deleteAuth(AuthProfile ap) { check(Interop.delAuth(ap.ID)); }
+        public void deleteAuth(AuthProfile ap)
+        {
+            check(Interop.delAuth(ap.ID));
+        }
         #endregion
     }
 }
