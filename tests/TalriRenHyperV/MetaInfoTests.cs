@@ -20,33 +20,19 @@ namespace Tests.TalriRenHyperV
         }
 
         [Fact]
-        public void VMMetaInfoKeepsItsDescription()
+        public void MetaInfoKeepsWhatItsStoredFormWrites()
         {
-            HyperVVMMetaInfo meta = Blank<HyperVVMMetaInfo>();
-            meta.Description = "sql01";
+            HyperVVMMetaInfo vm = Blank<HyperVVMMetaInfo>();
+            vm.Description = "sql01";
+            VHDMetaInfo vhd = Blank<VHDMetaInfo>();
+            vhd.Path = @"D:\VMs\sql01.vhdx";
+            NetworkMetaInfo network = Blank<NetworkMetaInfo>();
+            network.Uuid = "{5a1c}";
+            network.Name = "External";
 
-            Assert.Equal("sql01", RoundTrip(meta).Description);
-        }
-
-        [Fact]
-        public void VHDMetaInfoKeepsItsPath()
-        {
-            VHDMetaInfo meta = Blank<VHDMetaInfo>();
-            meta.Path = @"D:\VMs\sql01.vhdx";
-
-            Assert.Equal(@"D:\VMs\sql01.vhdx", RoundTrip(meta).Path);
-        }
-
-        [Fact]
-        public void NetworkMetaInfoKeepsItsIdAndName()
-        {
-            NetworkMetaInfo meta = Blank<NetworkMetaInfo>();
-            meta.Uuid = "{5a1c}";
-            meta.Name = "External";
-
-            NetworkMetaInfo back = RoundTrip(meta);
-            Assert.Equal("{5a1c}", back.Uuid);
-            Assert.Equal("External", back.Name);
+            NetworkMetaInfo back = RoundTrip(network);
+            Assert.Equal(new[] { "sql01", @"D:\VMs\sql01.vhdx", "{5a1c}", "External" },
+                new[] { RoundTrip(vm).Description, RoundTrip(vhd).Path, back.Uuid, back.Name });
         }
     }
 }
