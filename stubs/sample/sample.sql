@@ -18,7 +18,7 @@ INSERT INTO host (hostName, virtType, username, password, uuid, poolID, role, li
   ('hv1', 3, 'administrator', 'hvpass', '', '', 1, 1, 0),
   ('hv2', 3, 'administrator', 'hvpass', '', '', 1, 1, 0),
   ('hv-offline', 3, 'administrator', 'hvpass', '', '', 1, 0, 0),
-  ('phys1', 10, 'administrator', 'physpass', '', '', 0, 0, 0),
+  ('phys1', 10, 'administrator', 'physpass', '7c2e9d41-3b8a-4f6e-a0d5-1e9c8b7a6f52', '', 0, 0, 0),
   ('phys-offline', 10, 'administrator', 'physpass', '', '', 0, 0, 0);
 
 -- A stored key; it does not decode, so the report lists no key line for it.
