@@ -1,5 +1,5 @@
 // Stand-in for WMI's typed values and instance text: CIM types and their .NET values, and
-// ManagementBaseObject.GetText as CIM-XML (the DMTF DTD form: INSTANCE, PROPERTY, VALUE) or MOF,
+// ManagementBaseObject.GetText as CIM-XML (the DMTF DTD form: INSTANCE, PROPERTY, VALUE),
 // read back where methods take embedded instances as text.
 using System.Collections;
 using System.Collections.Generic;
@@ -173,15 +173,6 @@ namespace System.Management
                 o.props.Add(p);
             }
             return o;
-        }
-
-        public static string Mof(ManagementBaseObject o)
-        {
-            StringBuilder sb = new StringBuilder("\ninstance of " + o.className + "\n{\n");
-            Func<object, string> text = v => v is string ? "\"" + ((string)v).Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"" : ValueText(v);
-            foreach (Prop p in o.props.Where(x => x.Value != null))
-                sb.Append("\t" + p.Name + " = " + (p.IsArray ? "{" + string.Join(", ", ((Array)p.Value).Cast<object>().Select(text)) + "}" : text(p.Value)) + ";\n");
-            return sb.Append("};\n").ToString();
         }
     }
 }

@@ -34,17 +34,7 @@ namespace System.Management
             set { SetPropertyValue(propertyName, value); }
         }
 
-        public PropertyDataCollection Properties { get { return new PropertyDataCollection(this, false); } }
-        public PropertyDataCollection SystemProperties { get { return new PropertyDataCollection(this, true); } }
-
-        public ManagementPath ClassPath
-        {
-            get
-            {
-                Load();
-                return new ManagementPath(ns == null ? className : @"\\" + ns.Machine.Name + @"\" + ns.Path + ":" + className);
-            }
-        }
+        public PropertyDataCollection Properties { get { return new PropertyDataCollection(this); } }
 
         public object GetPropertyValue(string propertyName)
         {
@@ -64,7 +54,7 @@ namespace System.Management
         public string GetText(TextFormat format)
         {
             Load();
-            return format == TextFormat.Mof ? Cim.Mof(this) : Cim.Write(this);
+            return Cim.Write(this);
         }
 
         public virtual object Clone()
@@ -110,16 +100,14 @@ namespace System.Management
     {
         readonly ManagementBaseObject owner;
         readonly string name;
-        readonly bool system;
 
-        internal PropertyData(ManagementBaseObject owner, string name, bool system)
+        internal PropertyData(ManagementBaseObject owner, string name)
         {
             this.owner = owner;
             this.name = name;
-            this.system = system;
         }
 
-        Prop Prop { get { return system ? null : owner.props.Find(name); } }
+        Prop Prop { get { return owner.props.Find(name); } }
 
         public string Name { get { return Prop == null ? name : Prop.Name; } }
 
@@ -128,26 +116,15 @@ namespace System.Management
             get { return owner.GetPropertyValue(name); }
             set { owner.SetPropertyValue(name, value); }
         }
-
-        public CimType Type
-        {
-            get { return Prop != null ? Prop.Type : name == "__GENUS" || name == "__PROPERTY_COUNT" ? CimType.SInt32 : CimType.String; }
-        }
-
-        public bool IsArray { get { return Prop != null ? Prop.IsArray : name == "__DERIVATION"; } }
-        public bool IsLocal { get { return true; } }
-        public string Origin { get { return owner.className; } }
     }
 
     public class PropertyDataCollection : ICollection, IEnumerable
     {
         readonly ManagementBaseObject owner;
-        readonly bool system;
 
-        internal PropertyDataCollection(ManagementBaseObject owner, bool system)
+        internal PropertyDataCollection(ManagementBaseObject owner)
         {
             this.owner = owner;
-            this.system = system;
         }
 
         IEnumerable<string> Names
@@ -155,7 +132,7 @@ namespace System.Management
             get
             {
                 owner.Load();
-                return system ? ManagementBaseObject.SystemNames : owner.props.Select(p => p.Name).ToArray();
+                return owner.props.Select(p => p.Name).ToArray();
             }
         }
 
@@ -164,44 +141,14 @@ namespace System.Management
             get
             {
                 owner.Load();
-                if (system ? !ManagementBaseObject.SystemNames.Contains(propertyName.ToUpperInvariant()) : owner.props.Find(propertyName) == null)
-                {
-                    if (system) throw new ManagementException(ManagementStatus.NotFound);
-                    owner.CheckKnown(propertyName);
-                }
-                return new PropertyData(owner, propertyName, system);
+                if (owner.props.Find(propertyName) == null) owner.CheckKnown(propertyName);
+                return new PropertyData(owner, propertyName);
             }
         }
 
         public int Count { get { return Names.Count(); } }
         public bool IsSynchronized { get { return false; } }
         public object SyncRoot { get { return this; } }
-
-        public virtual void Add(string propertyName, object propertyValue)
-        {
-            owner.SetPropertyValue(propertyName, propertyValue);
-        }
-
-        public void Add(string propertyName, object propertyValue, CimType propertyType)
-        {
-            owner.Load();
-            bool isArray = propertyValue is Array;
-            owner.props.RemoveAll(p => string.Equals(p.Name, propertyName, StringComparison.OrdinalIgnoreCase));
-            owner.props.Add(new Prop { Name = propertyName, Type = propertyType, IsArray = isArray, Value = Cim.Convert(propertyValue, propertyType, isArray) });
-        }
-
-        public void Add(string propertyName, CimType propertyType, bool isArray)
-        {
-            owner.Load();
-            owner.props.RemoveAll(p => string.Equals(p.Name, propertyName, StringComparison.OrdinalIgnoreCase));
-            owner.props.Add(new Prop { Name = propertyName, Type = propertyType, IsArray = isArray });
-        }
-
-        public virtual void Remove(string propertyName)
-        {
-            owner.Load();
-            owner.props.RemoveAll(p => string.Equals(p.Name, propertyName, StringComparison.OrdinalIgnoreCase));
-        }
 
         public void CopyTo(Array array, int index)
         {
@@ -215,7 +162,7 @@ namespace System.Management
 
         public IEnumerator GetEnumerator()
         {
-            return Names.Select(n => new PropertyData(owner, n, system)).ToList().GetEnumerator();
+            return Names.Select(n => new PropertyData(owner, n)).ToList().GetEnumerator();
         }
     }
 }

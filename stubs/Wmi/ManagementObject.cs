@@ -11,19 +11,12 @@ namespace System.Management
         ManagementScope scope;
         ManagementPath path;
 
-        public ManagementObject() : this((ManagementScope)null, (ManagementPath)null, null) { }
-        public ManagementObject(ManagementPath path) : this(null, path, null) { }
         public ManagementObject(string path) : this(null, new ManagementPath(path), null) { }
-        public ManagementObject(ManagementPath path, ObjectGetOptions options) : this(null, path, options) { }
-        public ManagementObject(string path, ObjectGetOptions options) : this(null, new ManagementPath(path), options) { }
-        public ManagementObject(string scopeString, string pathString, ObjectGetOptions options)
-            : this(new ManagementScope(scopeString), new ManagementPath(pathString), options) { }
 
         public ManagementObject(ManagementScope scope, ManagementPath path, ObjectGetOptions options)
         {
             this.scope = scope ?? new ManagementScope();
             Path = path;
-            Options = options ?? new ObjectGetOptions();
         }
 
         /// <summary>An object for a described instance, as queries and associations return it.</summary>
@@ -55,8 +48,6 @@ namespace System.Management
                 if (path.ClassName != "") className = path.ClassName;
             }
         }
-
-        public ObjectGetOptions Options { get; set; }
 
         internal override void Load()
         {
@@ -108,25 +99,10 @@ namespace System.Management
             }
         }
 
-        public ManagementPath Put(PutOptions options)
-        {
-            return Put();
-        }
-
         public void Delete()
         {
             Instance i = Source();
             lock (Machines.Sync) i.Ns.Machine.Remove(i);
-        }
-
-        public void Delete(DeleteOptions options)
-        {
-            Delete();
-        }
-
-        public ManagementObjectCollection GetRelated()
-        {
-            return GetRelated(null);
         }
 
         public ManagementObjectCollection GetRelated(string relatedClass)
@@ -144,22 +120,11 @@ namespace System.Management
                 return Found(me.Ns.Machine.Related(me, relatedClass, relationshipClass, relatedRole, thisRole));
         }
 
-        public ManagementObjectCollection GetRelationships()
-        {
-            return GetRelationships(null);
-        }
-
         public ManagementObjectCollection GetRelationships(string relationshipClass)
-        {
-            return GetRelationships(relationshipClass, null, null, false, null);
-        }
-
-        public ManagementObjectCollection GetRelationships(string relationshipClass, string relationshipQualifier, string thisRole,
-            bool classDefinitionsOnly, EnumerationOptions options)
         {
             Instance me = Source();
             lock (Machines.Sync)
-                return Found(me.Ns.Machine.Relationships(me, relationshipClass, thisRole));
+                return Found(me.Ns.Machine.Relationships(me, relationshipClass, null));
         }
 
         internal ManagementObjectCollection Found(IEnumerable<Instance> found)
@@ -208,13 +173,9 @@ namespace System.Management
 
     public class ManagementClass : ManagementObject
     {
-        public ManagementClass() { }
         public ManagementClass(string path) : base(path) { }
-        public ManagementClass(ManagementPath path) : base(path) { }
-        public ManagementClass(string path, ObjectGetOptions options) : base(path, options) { }
-        public ManagementClass(ManagementPath path, ObjectGetOptions options) : base(path, options) { }
+        public ManagementClass(ManagementPath path, ObjectGetOptions options) : base(null, path, options) { }
         public ManagementClass(ManagementScope scope, ManagementPath path, ObjectGetOptions options) : base(scope, path, options) { }
-        public ManagementClass(string scope, string path, ObjectGetOptions options) : base(scope, path, options) { }
 
         public ManagementObjectCollection GetInstances()
         {

@@ -6,7 +6,7 @@ using System.Text;
 
 namespace System.Management
 {
-    public class ManagementPath : ICloneable
+    public class ManagementPath
     {
         string server = "", nsPath = "", className = "";
         bool singleton;
@@ -19,8 +19,6 @@ namespace System.Management
         {
             Path = path;
         }
-
-        public static ManagementPath DefaultPath { get; set; } = new ManagementPath(@"\\.\root\cimv2");
 
         public string Path
         {
@@ -84,7 +82,6 @@ namespace System.Management
             set { server = value ?? ""; }
         }
 
-        public bool IsClass { get { return className != "" && keys.Count == 0 && !singleton; } }
         public bool IsInstance { get { return keys.Count > 0 || singleton; } }
         public bool IsSingleton { get { return singleton; } }
 
@@ -95,12 +92,6 @@ namespace System.Management
             singleton = false;
         }
 
-        public void SetAsSingleton()
-        {
-            SetAsClass();
-            singleton = true;
-        }
-
         public override string ToString()
         {
             return Path;
@@ -109,11 +100,6 @@ namespace System.Management
         public ManagementPath Clone()
         {
             return new ManagementPath(Path);
-        }
-
-        object ICloneable.Clone()
-        {
-            return Clone();
         }
 
         /// <summary>Key names and unescaped values; a key written without its name has name "".</summary>

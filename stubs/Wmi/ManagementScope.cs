@@ -2,19 +2,17 @@
 // description (a machine without one fails as an unreachable host, an absent namespace as invalid).
 namespace System.Management
 {
-    public class ManagementScope : ICloneable
+    public class ManagementScope
     {
         ManagementPath path;
 
-        public ManagementScope() : this(new ManagementPath(@"\\.\root\cimv2")) { }
-        public ManagementScope(string path) : this(new ManagementPath(path)) { }
-        public ManagementScope(ManagementPath path) : this(path, null) { }
+        public ManagementScope() : this(new ManagementPath(@"\\.\root\cimv2"), null) { }
+        public ManagementScope(string path) : this(new ManagementPath(path), null) { }
         public ManagementScope(string path, ConnectionOptions options) : this(new ManagementPath(path), options) { }
 
         public ManagementScope(ManagementPath path, ConnectionOptions options)
         {
             Path = path;
-            Options = options ?? new ConnectionOptions();
         }
 
         public ManagementPath Path
@@ -27,8 +25,6 @@ namespace System.Management
             }
         }
 
-        public ConnectionOptions Options { get; set; }
-
         public bool IsConnected { get; private set; }
 
         public void Connect()
@@ -39,12 +35,7 @@ namespace System.Management
 
         public ManagementScope Clone()
         {
-            return new ManagementScope(path.Clone(), Options);
-        }
-
-        object ICloneable.Clone()
-        {
-            return Clone();
+            return new ManagementScope(path.Clone(), null);
         }
 
         /// <summary>The described namespace of this scope, or the one an object path names itself.</summary>
@@ -59,7 +50,7 @@ namespace System.Management
         /// <summary>A scope for objects found in ns, reaching the machine by the name this scope uses.</summary>
         internal ManagementScope For(WmiNamespace ns)
         {
-            return new ManagementScope(new ManagementPath(@"\\" + (path.Server == "" ? "." : path.Server) + @"\" + ns.Path), Options) { IsConnected = true };
+            return new ManagementScope(new ManagementPath(@"\\" + (path.Server == "" ? "." : path.Server) + @"\" + ns.Path), null) { IsConnected = true };
         }
     }
 }

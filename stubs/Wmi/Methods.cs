@@ -50,7 +50,6 @@ namespace System.Management
         public static string[] ParameterNames(string cls, string method)
         {
             if (Is(cls, "Win32_Process") && Is(method, "Create")) return new[] { "CommandLine", "CurrentDirectory", "ProcessStartupInformation", "ProcessId" };
-            if (Is(cls, "Win32_Share") && Is(method, "Create")) return new[] { "Path", "Name", "Type", "MaximumAllowed", "Description", "Password", "Access" };
             return new string[0];
         }
 
@@ -107,13 +106,12 @@ namespace System.Management
                 case "definevirtualsystem":
                 case "definesystem":
                     string[] settings = c.Strs(c.Arg("SystemSettings") != null ? "SystemSettings" : "SystemSettingData");
-                    x = Define(c, settings.FirstOrDefault(), c.Strs(c.Arg("ResourceSettings") != null ? "ResourceSettings" : "ResourceSettingData"));
+                    x = Define(c, settings.FirstOrDefault(), c.Strs("ResourceSettingData"));
                     c.Set(Is(c.Method, "DefineSystem") ? "ResultingSystem" : "DefinedSystem", new ManagementPath(x.Path));
                     Job(c);
                     break;
                 case "destroyvirtualsystem":
-                case "destroysystem":
-                    x = c.At(c.Str(c.Arg("AffectedSystem") != null ? "AffectedSystem" : "ComputerSystem"));
+                    x = c.At(c.Str("ComputerSystem"));
                     if (x == null) { c.Ret = InvalidParameter; return; }
                     foreach (Instance s in c.Ns.Machine.Related(x, null, null, null, null).Where(s => s.Class.EndsWith("SettingData", StringComparison.OrdinalIgnoreCase)))
                         RemoveSettings(c, s, false);
@@ -148,8 +146,7 @@ namespace System.Management
                     Job(c);
                     break;
                 case "removevirtualsystemresources":
-                case "removeresourcesettings":
-                    foreach (string p in c.Strs(c.Arg("ResourceSettings") != null ? "ResourceSettings" : "ResourceSettingData"))
+                    foreach (string p in c.Strs("ResourceSettingData"))
                         if ((x = c.At(p)) != null) c.Ns.Machine.Remove(x);
                     Job(c);
                     break;
@@ -163,7 +160,6 @@ namespace System.Management
                 case "removevirtualsystemsnapshot":
                 case "removevirtualsystemsnapshottree":
                 case "destroysnapshot":
-                case "destroysnapshottree":
                     x = c.At(c.Str(c.Arg("AffectedSnapshot") != null ? "AffectedSnapshot" : "SnapshotSettingData"));
                     if (x == null) { c.Ret = InvalidParameter; return; }
                     RemoveSettings(c, x, c.Method.EndsWith("Tree", StringComparison.OrdinalIgnoreCase));
@@ -359,7 +355,6 @@ namespace System.Management
             switch (c.Method.ToLowerInvariant())
             {
                 case "createdynamicvirtualharddisk":
-                case "createfixedvirtualharddisk":
                 case "createdifferencingvirtualharddisk":
                 case "createvirtualharddisk":
                     ManagementBaseObject given = c.Arg("VirtualDiskSettingData") != null ? Cim.Read(c.Str("VirtualDiskSettingData")) : c.In;
@@ -367,8 +362,7 @@ namespace System.Management
                     string parent = Cim.Text(given.props.Get("ParentPath"));
                     Instance parentDisk = Disk(c, parent);
                     if (Disk(c, path) != null || path == "" || (parent != "" && parentDisk == null)) { c.Ret = Failed; return; }
-                    ushort type = c.Method.IndexOf("Fixed", StringComparison.OrdinalIgnoreCase) >= 0 ? (ushort)2
-                        : parent != "" ? (ushort)4 : given.props.Get("Type") != null ? Convert.ToUInt16(given.props.Get("Type")) : (ushort)3;
+                    ushort type = parent != "" ? (ushort)4 : given.props.Get("Type") != null ? Convert.ToUInt16(given.props.Get("Type")) : (ushort)3;
                     object size = parentDisk != null ? parentDisk.Props.Get("MaxInternalSize") : given.props.Get("MaxInternalSize");
                     c.Ns.New("Msvm_VirtualHardDiskInfo", "Path", path, "Type", type, "MaxInternalSize", Convert.ToUInt64(size ?? 0),
                         "FileSize", (ulong)(type == 2 ? Convert.ToUInt64(size ?? 0) : 4096), "ParentPath", parent == "" ? null : parent, "InUse", false);
@@ -390,16 +384,13 @@ namespace System.Management
                     Mount(c, disk, Job(c));
                     break;
                 case "unplug":
-                case "detachvirtualharddisk":
-                    Instance image = c.Target != null && Is(c.Method, "Unplug") ? c.Target
-                        : c.Ns.Of("Msvm_MountedStorageImage").FirstOrDefault(i => Is(i.Text("Name"), path));
+                    Instance image = c.Target;
                     if (image == null) { c.Ret = InvalidParameter; return; }
                     WmiNamespace cim = c.Ns.Machine.Namespace(@"root\cimv2");
                     foreach (Instance d in cim.Of("Win32_DiskDrive").Where(d => Is(d.Text("Model"), "Msft Virtual Disk SCSI Disk Device") &&
                         d.Text("SCSITargetId") == image.Text("TargetId") && d.Text("SCSILogicalUnit") == image.Text("Lun") && d.Text("SCSIPort") == image.Text("PortNumber")))
                         cim.Machine.Remove(d);
                     c.Ns.Machine.Remove(image);
-                    if (!Is(c.Method, "Unplug")) Job(c);
                     break;
                 default:
                     throw new ManagementException(ManagementStatus.InvalidMethod);
@@ -562,13 +553,11 @@ namespace System.Management
             else throw new ManagementException(ManagementStatus.InvalidMethod);
         }
 
-        /// <summary>StdRegProv over the machine's described registry (hDefKey defaults to HKLM).</summary>
+        /// <summary>StdRegProv over the machine's described registry, in its default hive HKLM (the code names no hDefKey).</summary>
         static void Registry(Call c)
         {
             Dictionary<string, PropBag> reg = c.Ns.Machine.Registry;
-            uint hive = c.Arg("hDefKey") == null ? 0x80000002 : unchecked((uint)Convert.ToInt64(c.Arg("hDefKey")));
-            string root = hive == 0x80000000 ? "HKCR" : hive == 0x80000001 ? "HKCU" : hive == 0x80000003 ? "HKU" : hive == 0x80000005 ? "HKCC" : "HKLM";
-            string key = (root + "\\" + c.Str("sSubKeyName")).Trim('\\');
+            string key = ("HKLM\\" + c.Str("sSubKeyName")).Trim('\\');
             PropBag values;
             reg.TryGetValue(key, out values);
             Prop value = values == null ? null : values.Find(c.Str("sValueName"));
@@ -593,11 +582,9 @@ namespace System.Management
                     if (values != null) reg.Remove(key);
                     break;
                 case "setstringvalue":
-                case "setdwordvalue":
                     if (values == null) break;
                     values.RemoveAll(v => Is(v.Name, c.Str("sValueName")));
-                    values.Add(new Prop { Name = c.Str("sValueName"), Type = Is(c.Method, "SetStringValue") ? CimType.String : CimType.UInt32 });
-                    values[values.Count - 1].Value = Cim.Convert(c.Arg(Is(c.Method, "SetStringValue") ? "sValue" : "uValue"), values[values.Count - 1].Type, false);
+                    values.Add(new Prop { Name = c.Str("sValueName"), Type = CimType.String, Value = Cim.Convert(c.Arg("sValue"), CimType.String, false) });
                     return;
                 case "getstringvalue":
                 case "getdwordvalue":

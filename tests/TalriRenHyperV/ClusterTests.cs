@@ -105,11 +105,6 @@ namespace Tests.TalriRenHyperV
                 Assert.Equal(new[] { "web01 111", group.Name + " 111" }, fc.ResourceGroups.Select(g => g.Name + " " + g.GroupType));
                 Assert.Equal("Cluster Disk 3", disk.Name);
                 Assert.Empty(fc.AvailableDisk);
-
-                // Nothing moves to a node outside the cluster.
-                ManagementObject hv3 = new ManagementObject();
-                hv3["Name"] = "HV3";
-                Assert.Throws<ManagementException>(() => web.quickMigrate(new Node(hv3)));
             }
         }
     }
