@@ -379,12 +379,12 @@ namespace Alike
 
 
         /// <summary>
-        /// Places a database copy at DBs\nimbusdb.db under the current directory, taking it from
-        /// the installed product when the registry names one.
+        /// Places a database copy at DBs\nimbusdb.db beside the executable, where the collection
+        /// reads it, taking it from the installed product when the registry names one.
         /// </summary>
         public static void findOrAskForDB()
         {
-            string pr =  Directory.GetCurrentDirectory()+"\\DBs";
+            string pr =  new FileInfo(Application.ExecutablePath).DirectoryName+"\\DBs";
             string pr2 = pr+"\\nimbusdb.db";
             if (!Directory.Exists(pr))
             {
@@ -394,11 +394,15 @@ namespace Alike
 
             string confs = "";
 
-            // CreateSubKey opens the key, creating it when absent, so the lookup below works on
-            // machines without an install.
-            RegistryKey rk = Registry.LocalMachine.CreateSubKey("Software\\Quorum Software\\Nimbus");
-            object o = rk.GetValue("InstallPath");
-            rk.Close();
+            // The key is only read, which needs no administrator rights; it is absent on machines
+            // without an install.
+            RegistryKey rk = Registry.LocalMachine.OpenSubKey("Software\\Quorum Software\\Nimbus");
+            object o = null;
+            if (rk != null)
+            {
+                o = rk.GetValue("InstallPath");
+                rk.Close();
+            }
             if (o == null)
             {
                 confs = "";

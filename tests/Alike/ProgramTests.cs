@@ -35,11 +35,18 @@ namespace Tests.Alike
             m_db.Exec("UPDATE settings SET value = @p0 WHERE name = 'proxyPort'", vendorPort.ToString());
         }
 
-        /// <summary>Runs the program with the keys typed ahead; returns its exit code.</summary>
-        private int run(string keys, out string output)
+        /// <summary>
+        /// Runs the program with the keys typed ahead, from its folder or the one given; returns
+        /// its exit code. registry: the folder of Mono's machine-wide registry (HKLM), if not its own.
+        /// </summary>
+        private int run(string keys, out string output, string folder = null, string registry = null)
         {
-            ProcessStartInfo start = new ProcessStartInfo("script", "-qec \"mono Alike.exe\" /dev/null");
-            start.WorkingDirectory = m_db.BasePath;
+            ProcessStartInfo start = new ProcessStartInfo("script", "-qec \"mono " + Path.Combine(m_db.BasePath, "Alike.exe") + "\" /dev/null");
+            start.WorkingDirectory = folder ?? m_db.BasePath;
+            if (registry != null)
+            {
+                start.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
+            }
             start.UseShellExecute = false;
             start.RedirectStandardInput = true;
             start.RedirectStandardOutput = true;
@@ -129,6 +136,21 @@ namespace Tests.Alike
             Assert.Equal(0, run("e", out output));
             Assert.Contains("Exiting", output);
             Assert.DoesNotContain("Proceed?", output);
+        }
+
+        [Fact]
+        public void StartedFromAnotherFolderWithoutRightsToTheRegistryItUsesTheDatabaseBesideIt()
+        {
+            loadSample(StandIn.FreePort(), StandIn.FreePort());
+            string other = Directory.CreateDirectory(Path.Combine(m_db.BasePath, "other")).FullName;
+            // A file where HKLM\Software would be: no key can be made there, as without administrator rights.
+            string registry = Directory.CreateDirectory(Path.Combine(m_db.BasePath, "registry", "LocalMachine")).Parent.FullName;
+            File.WriteAllText(Path.Combine(registry, "LocalMachine", "software"), "");
+            string output;
+            Assert.Equal(0, run("yn e", out output, other, registry));
+            Assert.Contains("Found existing DB in local folder.", output);
+            Assert.Contains("File not submitted.", output);
+            Assert.True(File.Exists(Path.Combine(other, "AlikeLicenseReport.dat")));
         }
 
         public void Dispose()
