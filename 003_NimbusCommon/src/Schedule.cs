@@ -161,12 +161,15 @@ namespace NimbusCommon
             else //monthly
             {
                 // Uses the current year and month with the stored day; a day past the month's end,
-                // including LAST_DAY_OF_MONTH, makes the DateTime constructor throw.
-                date = new DateTime(year, month, (int)MonthDay);
+                // including LAST_DAY_OF_MONTH, runs on the month's last day.
+                date = new DateTime(year, month, Math.Min((int)MonthDay, DateTime.DaysInMonth(year, month)));
                 date = date.AddMinutes(FirstOccuranceMin);
 
                 if (now >= date)
+                {
                     date = date.AddMonths(1);
+                    date = date.AddDays(Math.Min((int)MonthDay, DateTime.DaysInMonth(date.Year, date.Month)) - date.Day);
+                }
             }
 
             return date;

@@ -35,6 +35,8 @@ namespace Tests.NimbusCommon
         {
             var monthly = new Schedule { Type = ScheduleType.monthly, MonthDay = 15, FirstOccuranceMin = 60 };
             Assert.Equal(new[] { at(1, 15, 1), at(2, 15, 1), at(3, 15, 1) }, monthly.getRunTimes(at(1, 1), at(3, 20)));
+            monthly.MonthDay = Schedule.LAST_DAY_OF_MONTH;
+            Assert.Equal(new[] { at(1, 31, 1), at(2, 28, 1), at(3, 31, 1), at(4, 30, 1) }, monthly.getRunTimes(at(1, 1), at(5, 1)));
         }
     }
 }
