@@ -31,9 +31,10 @@ namespace NimbusCommon
         {
             try
             {
-                // Builds a controller without touching the service, so this may return true for
-                // any name.
+                // The constructor does not look the service up; reading Status throws when no
+                // service of that name is installed.
                 ServiceController controller = new ServiceController(vaulter);
+                ServiceControllerStatus status = controller.Status;
                 return true;
             }
             catch
@@ -102,9 +103,10 @@ namespace NimbusCommon
                     {
                         try
                         {
-                            // Waits up to 60 seconds for the process to exit. Kill runs only if
-                            // the wait throws, not when it times out.
-                            p.WaitForExit(60000);
+                            // Waits up to 60 seconds for the process to exit and kills it if it
+                            // has not.
+                            if (!p.WaitForExit(60000))
+                                p.Kill();
                         }
                         catch
                         {
@@ -148,6 +150,7 @@ namespace NimbusCommon
             try
             {
                 ServiceController controller = new ServiceController(scheduler);
+                ServiceControllerStatus status = controller.Status;
                 return true;
             }
             catch

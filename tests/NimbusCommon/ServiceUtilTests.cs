@@ -37,6 +37,7 @@ namespace Tests.NimbusCommon
             useServices("service.exe", "service.exe");
             Assert.Equal(".\\alike", ServiceUtil.getServiceAccount());
             Assert.False(ServiceUtil.isBackupSchedulerServiceRunning());
+            Assert.True(ServiceUtil.isBackupSchedulerServiceInstalled() && ServiceUtil.isVaulterServiceInstalled());
 
             Assert.True(ServiceUtil.startBackupSchedulerService());
             Assert.True(ServiceUtil.startVaulterService());
@@ -59,6 +60,8 @@ namespace Tests.NimbusCommon
         {
             WmiSamples.UseLocal("");
             Assert.Equal("unknown", ServiceUtil.getServiceAccount());
+            Assert.False(ServiceUtil.isBackupSchedulerServiceInstalled());
+            Assert.False(ServiceUtil.isVaulterServiceInstalled());
             Assert.False(ServiceUtil.isVaulterServiceRunning());
             Assert.False(ServiceUtil.startBackupSchedulerService());
 
