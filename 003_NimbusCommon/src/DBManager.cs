@@ -333,7 +333,9 @@ namespace NimbusCommon
                 p.Value = hostID;
                 using (SQLiteDataReader r = cmd.ExecuteReader())
                 {
-                    r.Read();
+                    // With no matching row the host keeps its default field values.
+                    if (!r.Read())
+                        return hs;
                     hs.UUID = (String)r["uuid"];
                     hs.Id = Convert.ToInt32(r["hostID"]);
                     hs.Type = (VirtType)Convert.ToInt32(r["virtType"]);

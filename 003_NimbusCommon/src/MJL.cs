@@ -129,8 +129,6 @@ namespace NimbusCommon
             int iLen = 512;
             System.Text.StringBuilder buffer = new System.Text.StringBuilder(iLen);
 
-            // buffer.Equals("") compares a StringBuilder to a string, and this comparison is never
-            // true.
             if (
                     Interop.getNativeLocalizedString(
                         messageId,
@@ -138,7 +136,7 @@ namespace NimbusCommon
                         "us",
                         buffer,
                         ref iLen)!=0
-                        || buffer.Equals("")
+                        || buffer.Length == 0
                     )
             {
                 throw new Exception("Localized message " + messageId + " not found");

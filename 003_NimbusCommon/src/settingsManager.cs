@@ -8,8 +8,7 @@ using System.Text;
 namespace NimbusCommon
 {
     /// <summary>
-    /// Settings are cached per name in memory; loads and saves take lockMe, but plain reads of the
-    /// cache do not.
+    /// Settings are cached per name in memory; loads, saves and reads of the cache take lockMe.
     /// </summary>
     public class SettingsManager
     {
@@ -50,10 +49,8 @@ namespace NimbusCommon
             lock (lockMe)
             {
                 cache[name] = loadSettingsFromDisk(name);
+                return cache[name];
             }
-            // This read happens outside the lock, so a concurrent reload may have already replaced
-            // the entry.
-            return cache[name];
         }
 
         /// <summary>
@@ -156,12 +153,15 @@ namespace NimbusCommon
         /// </summary>
         public Dictionary<String, String> getSettings(String settingsName)
         {
-            if (!cache.ContainsKey(settingsName))
+            lock (lockMe)
             {
-                 loadSettings(settingsName);
-            }
+                if (!cache.ContainsKey(settingsName))
+                {
+                     loadSettings(settingsName);
+                }
 
-            return cache[settingsName];
+                return cache[settingsName];
+            }
         }
 
         /// <summary>
