@@ -67,8 +67,8 @@ namespace NimbusCommon
         }
 
         /// <summary>
-        /// Sends the stream as one HTTP PUT body of exactly streamSize bytes; the returned status
-        /// is always "200" when no exception occurs.
+        /// Sends the stream as one HTTP PUT body of exactly streamSize bytes and returns the status
+        /// the server answers; a refused or failed upload throws.
         /// </summary>
         public static string uploadStreamToLocation(String url, String user, String pass, Stream sourceStream, long streamSize, ref bool keepRunning)
         {
@@ -130,6 +130,10 @@ namespace NimbusCommon
 
                 binreader.Close();
                 stream.Close();
+
+                // The server's answer: a refused or failed upload throws here.
+                response = post.GetResponse() as System.Net.HttpWebResponse;
+                status = ((int)response.StatusCode).ToString();
 
                 // Logging success is best effort; a failure to write the log does not fail the
                 // upload.

@@ -22,8 +22,9 @@ namespace Tests.NimbusCommon
             return listener;
         }
 
+        /// <summary>The second upload is refused by the server (507: no room for it).</summary>
         [Fact]
-        public void FileIsUploadedAsTheBodyOfAPut()
+        public void FileIsUploadedAsTheBodyOfAPutAndARefusedUploadFails()
         {
             string url;
             using (var db = new ProductDb())
@@ -31,19 +32,27 @@ namespace Tests.NimbusCommon
             {
                 string source = Path.Combine(db.BasePath, "disk.vhd");
                 File.WriteAllBytes(source, data);
+                Directory.CreateDirectory(Path.Combine(db.BasePath, "logs"));
                 Task<string> received = Task.Run(() =>
                 {
-                    HttpListenerContext c = server.GetContext();
-                    var body = new MemoryStream();
-                    c.Request.InputStream.CopyTo(body);
-                    c.Response.Close();
-                    return c.Request.HttpMethod + " " + c.Request.RawUrl + " " + Convert.ToBase64String(body.ToArray());
+                    string first = null;
+                    for (int i = 0; i < 2; i++)
+                    {
+                        HttpListenerContext c = server.GetContext();
+                        var body = new MemoryStream();
+                        c.Request.InputStream.CopyTo(body);
+                        c.Response.StatusCode = i == 0 ? 200 : 507;
+                        c.Response.Close();
+                        first = first ?? c.Request.HttpMethod + " " + c.Request.RawUrl + " " + Convert.ToBase64String(body.ToArray());
+                    }
+                    return first;
                 });
 
-                string status = db.Run("bool run = true; System.Console.Write(NimbusCommon.HTTPTool.uploadToLocation(\"" + url
-                    + "import?sr=1\", \"root\", \"pw\", @\"" + source + "\", ref run));");
+                string upload = "NimbusCommon.HTTPTool.uploadToLocation(\"" + url + "import?sr=1\", \"root\", \"pw\", @\"" + source + "\", ref run)";
+                string status = db.Run("bool run = true; System.Console.Write(" + upload + "); try { " + upload
+                    + "; } catch (System.Exception e) { System.Console.Write(\"|\" + e.Message); }");
 
-                Assert.Equal("200", status);
+                Assert.Equal("200|XenServer returned a Web error during upload: The remote server returned an error: (507) Insufficient Storage.", status);
                 Assert.Equal("PUT /import?sr=1 " + Convert.ToBase64String(data), received.Result);
             }
         }
