@@ -143,7 +143,7 @@ namespace NimbusCommon
 
                 Int32.TryParse(val, out ver);
 
-                url = "http://www.vendor.example/download/addons/alikeAgent2.current";
+                url = "https://www.vendor.example/download/addons/alikeAgent2.current";
             
             }
             catch { }

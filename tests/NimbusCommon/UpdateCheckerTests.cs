@@ -56,9 +56,10 @@ namespace Tests.NimbusCommon
                         int abd = NimbusCommon.UpdateChecker.getCurrentABDVersion(ref abdUrl, 0);
                         NimbusCommon.UpdateChecker.submitStats(new NimbusCommon.AlikeStats(), 7);
                         NimbusCommon.UpdateChecker.submitUninstallNotice();
-                        System.Console.Write(v + ""|"" + url + ""|"" + abd);", "XDG_CONFIG_HOME=" + config);
+                        System.Console.Write(v + ""|"" + url + ""|"" + abd + ""|"" + abdUrl);", "XDG_CONFIG_HOME=" + config);
 
-                    Assert.Equal("7|http://www.vendor.example/alike.exe|3", output);
+                    // The agent update is fetched over https, as the checks are.
+                    Assert.Equal("7|http://www.vendor.example/alike.exe|3|https://www.vendor.example/download/addons/alikeAgent2.current", output);
                     string[] log = File.ReadAllLines(Path.Combine(store, "requests.log"));
                     Assert.Contains("CONNECT www.vendor.example:443", log);
                     string[] gets = log.Where(l => l.StartsWith("GET ")).ToArray();
