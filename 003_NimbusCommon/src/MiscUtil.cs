@@ -259,7 +259,8 @@ namespace NimbusCommon {
         }
 
         public static void deleteAlikeUser() {
-            deleteLocalUser(getAlikeUsername());
+            // The account is made under its bare name (createDSShare), and found by it here.
+            deleteLocalUser(usernameValue);
         }
 
         public static string getAlikeUsername() {
@@ -532,7 +533,6 @@ namespace NimbusCommon {
             info.ui2_password = IntPtr.Zero;
             try
             {
-                string dir = Directory.GetDirectoryRoot(resource);
                 // The buffer is sized from the structure and both native allocations are freed in
                 // finally. FreeHGlobal ignores IntPtr.Zero if an allocation never happened.
                 pBuf = Marshal.AllocHGlobal(Marshal.SizeOf(info));
@@ -543,7 +543,8 @@ namespace NimbusCommon {
                 info.ui2_remote = resource;
                 info.ui2_password = Marshal.StringToHGlobalAuto(password);
                 info.ui2_username = user;
-                info.ui2_domainname = dir + "\0";
+                // The default logon domain (null), not the share's path.
+                info.ui2_domainname = null;
                 Marshal.StructureToPtr(info, pBuf, false);
                 // Level 2 tells NetUseAdd that the buffer holds a USE_INFO_2 structure. The return
                 // value is a Win32 or NERR code, with 0 meaning success.
@@ -661,10 +662,12 @@ namespace NimbusCommon {
                     continue; //Skip hidden shares c$, d$, ipc$, admin$
                 }
 
-                relPath = share["Path"].ToString();
-                searchInput = path.ToUpper();
+                // A share's folder (C:\data, or C:\ for a whole drive) is compared with its
+                // separator, so a sibling such as C:\data2 is not taken for a folder in it.
+                relPath = share["Path"].ToString().TrimEnd('\\');
+                searchInput = path.ToUpper() + "\\";
                 // test if this share matchs the arg path input
-                if (searchInput.StartsWith(relPath.ToUpper())) {
+                if (searchInput.StartsWith(relPath.ToUpper() + "\\")) {
                     shareName = share["Name"].ToString();
 
                     // test if the input is more than an exact match; that is if the input

@@ -13,6 +13,7 @@ namespace Tests.NimbusCommon
         {
             string ads = Path.Combine(Path.GetTempPath(), "ads-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(ads, "jobs", "4"));
+            Directory.CreateDirectory(ads + "-2");
             string folder = ads.Replace('/', '\\');
             try
             {
@@ -21,6 +22,8 @@ namespace Tests.NimbusCommon
                     + "<Win32_Share><Name>QSDS</Name><Path>" + folder + "</Path></Win32_Share>");
 
                 Assert.Equal(@"\\" + Environment.MachineName + @"\QSDS\jobs\4", MiscUtil.getShareFromLocalPath(folder + @"\jobs\4"));
+                // A folder beside the share's, its name beginning with the share's folder name, is not in it.
+                Assert.Equal("No share found", Assert.Throws<Exception>(() => MiscUtil.getShareFromLocalPath(folder + "-2")).Message);
                 Assert.Equal(folder + @"\jobs\4", MiscUtil.getLocalPathFromUNC(@"\\127.0.0.1\QSDS\jobs\4"));
                 Assert.Equal(folder, MiscUtil.getLocalShareByName("qsds").Path0);
 
@@ -31,6 +34,7 @@ namespace Tests.NimbusCommon
             finally
             {
                 Directory.Delete(ads, true);
+                Directory.Delete(ads + "-2");
             }
         }
 
