@@ -43,8 +43,10 @@ namespace NimbusCommon
 			
 			Dictionary<string, string > poolsById = new Dictionary<string, string>();
 			
-			foreach (HostServer host in hosts) {
-				poolsById[host.PoolID] = host.PoolID;
+			if (hosts != null) {
+				foreach (HostServer host in hosts) {
+					poolsById[host.PoolID] = host.PoolID;
+				}
 			}
 			
 			numPools = poolsById.Count;

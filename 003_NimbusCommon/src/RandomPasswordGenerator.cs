@@ -28,11 +28,14 @@ namespace NimbusCommon
             String lower = "abcdefghijklmnopqrstuvwxyz";
             String upper = "ABCDEFGHIJKLMNOPQRSTUVWXYZ";
             String number = "1234567890";
+            String any = lower + upper + number;
             using (var random = new RNGCryptoServiceProvider())
             {
-                // Fixed ten-character layout with literal symbols at set positions, so each output
-                // has upper, lower, digit and symbol characters.
-                return new string(new char[] 
+                // A fixed ten-character layout with literal symbols at set positions, so each output
+                // has upper, lower, digit and symbol characters, then ten more drawn from all
+                // letters and digits: the symbols stay those that the share's command lines and
+                // mount options take as they are.
+                String pw = new string(new char[] 
                 { 
                     upper[Next(random, upper.Length)], 
                     upper[Next(random, upper.Length)],
@@ -45,6 +48,11 @@ namespace NimbusCommon
                     ']',
                     lower[Next(random, lower.Length)]
                 });
+                for (int i = 0; i < 10; i++)
+                {
+                    pw += any[Next(random, any.Length)];
+                }
+                return pw;
             }
         }
         public static String NewRandomPassword()
