@@ -49,7 +49,7 @@ namespace NimbusCommon
             }
             else if (bytes >= Math.Pow(1024, 1))
             {
-                fmt = bytes / 1024;
+                fmt = bytes / 1024f;
                 type = "KB";
             }
             else
@@ -65,7 +65,7 @@ namespace NimbusCommon
 
         public static long getDirectorySize(string p, string filter)
         {
-            long size = 1;
+            long size = 0;
 
             if (p.Substring(0,2) == @"\\")
                 return size;

@@ -79,7 +79,9 @@ namespace NimbusCommon
             }
             else if (e.msg.ContainsKey("serviceShutdown"))
             {
-                visor.abortOperations();
+                if(visor != null){
+                    visor.abortOperations();
+                }
                 System.Environment.Exit(XTException.ABORTED);
             }
             else if(e.msg.ContainsKey("stopBenchmark")){

@@ -165,11 +165,16 @@ namespace NimbusCommon
                         {
                             try
                             {
-                                // The topics dictionary is read here and modified on caller
-                                // threads without a lock.
-                                if (topics.ContainsKey(topic))
+                                // The topics dictionary is changed on caller threads, so it is
+                                // read under its lock; the message is fired outside it.
+                                Topic target = null;
+                                lock (topics)
                                 {
-                                    topics[topic].fire(parse(retMsg.ToString()));
+                                    topics.TryGetValue(topic, out target);
+                                }
+                                if (target != null)
+                                {
+                                    target.fire(parse(retMsg.ToString()));
                                 }
                             }
                             catch
@@ -194,7 +199,10 @@ namespace NimbusCommon
             if (InterprocConnection.subscribe(topicNo) != 0) throw new Exception("Subscribe failed");
 
             Topic topic = new Topic(topicNo, this);
-            topics[topicNo] = topic;
+            lock (topics)
+            {
+                topics[topicNo] = topic;
+            }
 
             return topic;
         }
@@ -205,7 +213,10 @@ namespace NimbusCommon
 
             unsubscribe(topicNo);
             
-            topics.Remove(topicNo);
+            lock (topics)
+            {
+                topics.Remove(topicNo);
+            }
         }
 
         public void send(Dictionary<String, String> msg, int topic)

@@ -137,7 +137,7 @@ namespace NimbusCommon
             impersonatedUser.Undo();
             connected = false;
 
-            bool bRet = CloseHandle(token);
+            bool bRet = CloseHandle(token) && CloseHandle(dupToken);
             if (!bRet)
             {
                 int err = Marshal.GetLastWin32Error();
