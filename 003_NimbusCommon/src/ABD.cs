@@ -18,8 +18,8 @@ namespace NimbusCommon
         string mac, publicIP, name, parentUUID;
         int vmowner;
         object dslock;
-        static bool isSRmounted;
-        static string mountedPath;
+        bool isSRmounted;
+        string mountedPath;
         private object lockMe = new object();
         private object tamirLock = new object();
         ABDConfigOptions m_conf;
@@ -245,6 +245,8 @@ namespace NimbusCommon
                 } 
                 break; 
             }
+            // the command has ended: wake the keep-alive thread from its sleep so that it ends
+            thgKeepAlive.Interrupt();
             stdOut = output;
             return exit;
         }
@@ -346,7 +348,7 @@ namespace NimbusCommon
             lock (tamirLock)
             {
                 mungeExec = new SshExec(this.IP, m_user);
-                dsPath = mountDataStore(opt, mungeExec);
+                dsPath = mountDataStore(opt, ref mungeExec);
             }
 
             if(!keepRunning) return;
@@ -361,7 +363,7 @@ namespace NimbusCommon
             Console.WriteLine("Executing diagnostic tests, please wait...");
             string output = string.Empty;
             // Execute Bench Copy Command
-            Thread thgBench = new Thread(delegate(object b) { output = execute(go, ref mungeExec); });
+            Thread thgBench = new Thread(delegate(object b) { output = execute(go, ref mungeExec); mungeExec.Close(); });
             if(!keepRunning) return;
             thgBench.Start();
 
@@ -382,6 +384,7 @@ namespace NimbusCommon
             bool inProgress = true;
             ThreadStart mi = null;
             Thread thgMungeProgress = null;
+            SshExec mungeExec = null;
 
             try
             {
@@ -389,13 +392,12 @@ namespace NimbusCommon
                 if (opt.numThreads < 5) { heartbeatMs = 5; }
                 if (opt.numThreads > 6) { opt.numThreads = 6; }//cut down on disk IO contention
 
-                SshExec mungeExec = null;
                 // Var to init the DataStore
                 string dsPath = "";
                 lock (tamirLock)
                 {
                     mungeExec = new SshExec(this.IP, m_user);
-                    dsPath = mountDataStore(opt, mungeExec);
+                    dsPath = mountDataStore(opt, ref mungeExec);
                     // Path to data store isn't terminated with slash
                     if (!dsPath.EndsWith("/")) { dsPath += "/"; }
                 }
@@ -463,6 +465,7 @@ namespace NimbusCommon
             {
                 inProgress = false;
                 if (thgMungeProgress != null) thgMungeProgress.Join();
+                if (mungeExec != null) { mungeExec.Close(); }
             }
         }
         private bool checkMungerExitCode(int exitCode)
@@ -477,7 +480,7 @@ namespace NimbusCommon
             lock (tamirLock)
             {
                 mungeExec = new SshExec(this.IP, m_user);
-                dsPath = mountDataStore(opt, mungeExec);
+                dsPath = mountDataStore(opt, ref mungeExec);
             }
 
             string mkRepCacheDir = "/bin/mkdir -p \"" + dsPath + "repCache/" + opt.vmID + "\"";
@@ -499,20 +502,21 @@ namespace NimbusCommon
             {
                 throw new Exception("Failed to scan target for existing state. Error code: " + exitCode);
             }
+            mungeExec.Close();
 
         }
         public void mergeDisk(string deviceName, mungeOptions opt, string baseMsg, ref bool hasFail)
         {
+            bool inProgress = false;
+            Thread thgMungeProgress = null;
+            SshExec mungeExec = null;
             try
             {
-                bool inProgress = false;
-
                 string dsPath = "";
-                SshExec mungeExec = null;
                 lock (tamirLock)
                 {
                     mungeExec = new SshExec(this.IP, m_user);
-                    dsPath = mountDataStore(opt, mungeExec);
+                    dsPath = mountDataStore(opt, ref mungeExec);
                 }
                 string encString = "";
                 if (!String.IsNullOrEmpty(opt.encPass) && opt.encPass != "NULL") { encString = " -e " + opt.encPass + " "; }
@@ -526,7 +530,7 @@ namespace NimbusCommon
                 // Thread
                 inProgress = true;
                 ThreadStart mi = delegate() { mungeProgress(opt.jobID, opt.diskPosition.ToString(), ref inProgress, baseMsg, true); };
-                Thread thgMungeProgress = new Thread(mi);
+                thgMungeProgress = new Thread(mi);
                 thgMungeProgress.Start();
 
                 string output = "";
@@ -568,6 +572,12 @@ namespace NimbusCommon
                     Interop.saveJobEntryBad(opt.jobID, 1, e.Message);
                 }
             }
+            finally
+            {
+                inProgress = false;
+                if (thgMungeProgress != null) thgMungeProgress.Join();
+                if (mungeExec != null) { mungeExec.Close(); }
+            }
         }
 
         private static string escapeSingleQuotes(string value)
@@ -576,7 +586,7 @@ namespace NimbusCommon
             return value.Replace("'", "'\\''");
         }
 
-        private string mountDataStore(mungeOptions opt, SshExec mungeExec)
+        private string mountDataStore(mungeOptions opt, ref SshExec mungeExec)
         {
             string returnPath = @"/mnt/ADS/";
             string dsMountPath = @"/mnt/datastore/";
@@ -663,7 +673,7 @@ namespace NimbusCommon
             lock (tamirLock)
             {
                 mungeExec = new SshExec(this.IP, m_user);
-                dsPath = mountDataStore(opt, mungeExec);
+                dsPath = mountDataStore(opt, ref mungeExec);
             }
 
             string mkRepCacheDir = "/bin/mkdir -p \"" + dsPath + "/repCache/" + opt.vmID + "\"";
@@ -694,19 +704,22 @@ namespace NimbusCommon
             {
                 throw new Exception("ABD RepCache command failed with code: " + exitCode);
             }
+            mungeExec.Close();
         }
 
         public void replicateDeviceIntraABD(string targetDevice, mungeOptions opt, ref bool hasFail)
         {
+            bool inProgress = true;
+            Thread thgMungeProgress = null;
+            SshExec mungeExec = null;
             try
             {
-                SshExec mungeExec = null;
                 //need to figure out the DS to connect to
                 string dsPath = "";
                 lock (tamirLock)
                 {
                     mungeExec = new SshExec(this.IP, m_user);
-                    dsPath = mountDataStore(opt, mungeExec);
+                    dsPath = mountDataStore(opt, ref mungeExec);
                 }
 
                 string go = "/usr/sbin/munger -d " + opt.fileName + " -s " + targetDevice + " -j " + opt.jobID + " -v " + opt.vmID + " -w 12 -H 12" + " -q" + " -p \"" + dsPath + "\"";
@@ -718,9 +731,8 @@ namespace NimbusCommon
                 go += " -k " + opt.blockSize;
                 go += " -D " + opt.diskPosition;
                 // Thread
-                bool inProgress = true;
                 ThreadStart mi = delegate() { mungeProgress(opt.jobID, opt.diskPosition.ToString(), ref inProgress, opt.baseMsg, false); };
-                Thread thgMungeProgress = new Thread(mi);
+                thgMungeProgress = new Thread(mi);
                 thgMungeProgress.Start();
                 string logCmd = (opt.useEnc && !string.IsNullOrEmpty(opt.encPass)) ? go.Replace(" -e " + opt.encPass, " -e ****") : go;
                 Interop.saveJobEntryBadDebug(opt.jobID, "DEBUG: issuing command: " + logCmd);
@@ -758,6 +770,12 @@ namespace NimbusCommon
                 }
                 hasFail = true;
             }
+            finally
+            {
+                inProgress = false;
+                if (thgMungeProgress != null) thgMungeProgress.Join();
+                if (mungeExec != null) { mungeExec.Close(); }
+            }
         }
 
         public string executeReplicateInterABDHost(ABD dstABD, string dstFile, string tcpPort)
@@ -779,6 +797,7 @@ namespace NimbusCommon
             string msg = "";
             bool inProgress = true;
             Thread thgMungeProgress = null;
+            SshExec mungeExec = null;
             try
             {
                 // First Execute the nbd-server on the remote ABD
@@ -793,7 +812,6 @@ namespace NimbusCommon
                 thgMungeProgress.Start();
 
                 // Start local nbd-client on nbd0 using TCP port
-                SshExec mungeExec = null;
                 string cmd = "";
                 string response = "";
                 lock (tamirLock)
@@ -810,7 +828,7 @@ namespace NimbusCommon
                 int pidVal = 0;
                 if (string.IsNullOrEmpty(response) || !Int32.TryParse(response, out pidVal)) { throw new Exception("Failed to connect to remote ABD on port " + tcpPort + ", no pid returned."); }
                 // Mount the data store
-                string dsPath = mountDataStore(opt, mungeExec);
+                string dsPath = mountDataStore(opt, ref mungeExec);
 
                 // Send backup data to remote ABD
                 string go = "/usr/sbin/munger -d " + opt.fileName + " -s nbd0 -j " + opt.jobID + " -v " + opt.vmID + " -w " + opt.numThreads + " -H 12 -q -p \"" + dsPath + "\"";
@@ -859,11 +877,20 @@ namespace NimbusCommon
                     Interop.saveJobEntryBad(opt.jobID, 1, e.Message);
                 }
                 hasFail = true;
+                // Cleanup connections after a failure too, so that neither end keeps its device and port
+                try
+                {
+                    execute("killall nbd-client", ref mungeExec);
+                    Thread.Sleep(1000);
+                    closeNBDServer(otherABD);
+                }
+                catch { }
             }
             finally
             {
                 inProgress = false;
                 if (thgMungeProgress != null) thgMungeProgress.Join();
+                if (mungeExec != null) { mungeExec.Close(); }
             }
             return msg;
         }
@@ -884,7 +911,7 @@ namespace NimbusCommon
             {
                 mungeExec = new SshExec(this.IP, m_user);
                 // Var to init the DataStore
-                dsPath = mountDataStore(opt, mungeExec);
+                dsPath = mountDataStore(opt, ref mungeExec);
             }
             size = size + 1024 * 1024;
             size = size + 4096;
@@ -944,6 +971,7 @@ namespace NimbusCommon
 
             string enableSMB = "/etc/init.disabled/M30-smb";
             execute(enableSMB);
+            mungeExec.Close();
         }
 
         private int getLastCommandStatus(ref SshExec mungeExec)
@@ -956,6 +984,7 @@ namespace NimbusCommon
             try
             {
                 execute("/bin/umount /mnt/datastore");
+                isSRmounted = false;
             }
             catch { } //dont care if this fails
         }
@@ -996,6 +1025,8 @@ namespace NimbusCommon
                 totalcount = totalcount + count;
             }
             channel.disconnect();
+            session.disconnect();
+            mungeExec.Close();
         }
         public void mungeProgress(long jobID, string device, ref bool go, string baseMsg, bool isMerge)
         {

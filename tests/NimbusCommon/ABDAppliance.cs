@@ -26,8 +26,23 @@ namespace Tests.NimbusCommon
         {
             Directory.CreateDirectory(Path.Combine(Dir, "net", "127.0.0.1", "ads", "nimbus"));
             m_server = new StandIn("stubs/ABD/appliance.py", Dir + " " + Password + " " + VmUuid);
-            Environment.SetEnvironmentVariable("SSH_STANDIN_PORT", m_server.Port.ToString());
             Native = new NativeImpl(Db.BasePath);
+            Use();
+        }
+
+        /// <summary>Makes this the appliance that port 22 reaches, and its DB the one the job log goes to.</summary>
+        public void Use()
+        {
+            Environment.SetEnvironmentVariable("SSH_STANDIN_PORT", m_server.Port.ToString());
+            new NativeImpl(Db.BasePath);
+        }
+
+        /// <summary>The SSH connections open to the appliance.</summary>
+        public int Sessions()
+        {
+            string port = ":" + m_server.Port.ToString("X4");
+            return System.IO.File.ReadAllLines("/proc/net/tcp").Concat(System.IO.File.ReadAllLines("/proc/net/tcp6")).Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                .Count(f => f[2].EndsWith(port) && f[3] == "01");
         }
 
         /// <summary>A path on the appliance (e.g. /share/devices/xvdb) as the local file that stands for it.</summary>

@@ -38,6 +38,7 @@ namespace Tests.NimbusCommon
             bool failed = false;
             using (ABD abd = m_abd.Connect())
             {
+                int open = m_abd.Sessions();
                 abd.mungeDisk(opt, ref failed);
                 Assert.False(failed);
                 Assert.True(m_abd.Logged(4701, "Job 4701 Progress: 100%"));
@@ -48,6 +49,7 @@ namespace Tests.NimbusCommon
                 Assert.Equal(3, File.ReadAllLines(m_abd.Store("jobs/4701/3/0.HCA")).Length);
                 abd.mergeDisk("/share/devices/xvdc", opt, "Restore ", ref failed);
                 abd.fileRestore(opt, new FileInfo(m_abd.File("/share/devices/xvdb")).Length);
+                Assert.Equal(open, m_abd.Sessions()); // each job closed the connection it opened
             }
             Assert.False(failed);
             Assert.Equal(read("/share/devices/xvdb"), read("/share/devices/xvdc"));
@@ -70,6 +72,36 @@ namespace Tests.NimbusCommon
                 new System.Threading.Thread(() => { System.Threading.Thread.Sleep(40000); System.Environment.Exit(3); }) { IsBackground = true }.Start();"));
             Assert.True(File.Exists(Path.Combine(weekly, "jobs/4706/3/0.rl")));
             Assert.False(Directory.Exists(m_abd.Store("jobs/4706")));
+        }
+
+        [Fact]
+        public void EachJobRunsOnTheDataStoreMountedOnItsOwnAppliance()
+        {
+            m_abd.Device("/share/devices/xvdb", "a.txt");
+            bool failed = false, lost = false;
+            using (ABD abd = m_abd.Connect())
+            using (var second = new ABDAppliance())
+            using (ABD other = second.Connect())
+            {
+                second.Device("/share/devices/xvdb", "b.txt");
+                m_abd.Use();
+                abd.mungeDisk(m_abd.Options(4708, "/share/devices/xvdb"), ref failed);
+                second.Use();
+                other.mungeDisk(second.Options(4709, "/share/devices/xvdb"), ref failed);
+                Assert.True(File.Exists(second.Store("jobs/4709/3/0.rl")));
+
+                // A restore whose connection reaches another appliance fails, and its progress thread ends with it.
+                abd.mergeDisk("/dev/xvde", m_abd.Options(4708, ""), "Restore ", ref lost);
+                Assert.True(lost);
+                Assert.True(second.Logged(4708, "Restore Progress: 100%"));
+
+                // A job after the data store was put away mounts it again.
+                m_abd.Use();
+                abd.putAwayWet();
+                abd.mungeDisk(m_abd.Options(4710, "/share/devices/xvdb"), ref failed);
+            }
+            Assert.False(failed);
+            Assert.True(File.Exists(m_abd.Store("jobs/4710/3/0.rl")));
         }
 
         [Fact]
@@ -111,6 +143,12 @@ namespace Tests.NimbusCommon
                     StandIn.FreePort().ToString(), false, ref lost);
                 Assert.True(lost);
                 Assert.True(m_abd.Logged(4707, "Job 4707 Progress: 100%"));
+
+                // A copy whose source cannot be read fails, and neither end of the link is left running.
+                string port = StandIn.FreePort().ToString();
+                abd.replicateDeviceInterABD("xvdd", m_abd.Options(4711, "/share/devices/gone"), other, port, false, ref lost);
+                Assert.False(File.Exists(m_abd.File("/run/nbd-client.nbd0.pid")));
+                Assert.False(File.Exists(m_abd.File("/run/nbd-server." + port + ".pid")));
             }
             Assert.False(failed);
             Assert.True(m_abd.Logged(4704, "Job 4704 Progress: 100%"));
