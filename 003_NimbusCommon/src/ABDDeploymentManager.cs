@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 
 
 namespace NimbusCommon
@@ -14,27 +15,26 @@ namespace NimbusCommon
     public static class ABDDeploymentManager
     {
         /// <summary>
-        /// Returns stdout, not stderr, as the error text, and only when the exit code is non-zero.
-        /// A zero exit gives an empty string, which callers treat as success.
+        /// Returns stdout and then stderr as the error text, and only when the exit code is non-zero;
+        /// a failure that wrote neither still gives a text. A zero exit gives an empty string, which
+        /// callers treat as success.
         /// </summary>
-        private static string processError(Process proc)
+        private static string processError(Process proc, string output, string errors)
         {
             string error = string.Empty;
 
             if (proc.ExitCode != 0)
             {
-                using (StreamReader errorStream = proc.StandardOutput)
-                {
-                    error = errorStream.ReadToEnd();
-                }
+                error = output + errors;
+                if (string.IsNullOrEmpty(error))
+                    error = "XenTool failed with exit code " + proc.ExitCode;
             }
 
             return error;
         }
 
         /// <summary>
-        /// Both streams are redirected, yet only stdout is ever read. Heavy stderr output could
-        /// fill its pipe before the exit wait ends.
+        /// Both streams are redirected; runProcess reads both while the tool runs.
         /// </summary>
         private static Process getNewXenToolProcesses(string args, string exe)
         {
@@ -60,6 +60,9 @@ namespace NimbusCommon
         {
 
             proc.Start();
+            // Both streams are read while the tool runs, so that neither pipe fills and blocks it.
+            Task<string> output = proc.StandardOutput.ReadToEndAsync();
+            Task<string> errors = proc.StandardError.ReadToEndAsync();
             // The wait is 2,000,000 ms, roughly 33 minutes. If the tool is still running after
             // that, it is killed.
             proc.WaitForExit(2000000);
@@ -74,11 +77,13 @@ namespace NimbusCommon
                     proc.Kill();
                 }
                 catch { }
+                // Kill does not wait for the exit, which ExitCode needs.
+                proc.WaitForExit();
             }
 
             // After a kill, ExitCode reads the kill status, so a timed-out run is reported with
-            // whatever stdout contained.
-            string error = processError(proc);
+            // whatever the tool wrote, or its exit code.
+            string error = processError(proc, output.Result, errors.Result);
             proc.Close();
             return error;
         }

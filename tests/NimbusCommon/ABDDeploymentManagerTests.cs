@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using NimbusCommon;
 using Xunit;
 
@@ -61,6 +63,24 @@ namespace Tests.NimbusCommon
                 r = ABDDeploymentManager.updateAllABDImages(tool, "7.2", native);
                 Assert.Equal(new object[] { false, "Could not find host" }, new object[] { r.worked, r.error });
                 Assert.Equal("7.2", native.getAbdImageByPool("pool-1").version);
+            }
+        }
+
+        [Fact]
+        public void AToolThatWritesMuchSucceedsAndOneThatFailsOnStandardErrorFails()
+        {
+            using (var db = new ProductDb())
+            {
+                var native = new NativeImpl(db.BasePath);
+                string tool = Path.Combine(db.BasePath, "tool.sh");
+                File.WriteAllText(tool, "#!/bin/sh\ncase \"$*\" in *-d) echo \"The image is in use\" >&2; exit 1;; esac\nseq 100000\n");
+                Process.Start("chmod", "+x " + tool).WaitForExit();
+                Task<ABDDeploymentResult> import = Task.Run(() => ABDDeploymentManager.importABDImage(tool, "7.1", host(native, "xen1"), "sr-1", "pool-1", native));
+                Assert.True(import.Wait(30000));
+                Assert.True(import.Result.worked, import.Result.error);
+
+                ABDDeploymentResult r = ABDDeploymentManager.deleteABDImage(tool, "pool-1", 1, native, false, false);
+                Assert.Equal(new object[] { false, "The image is in use\n" }, new object[] { r.worked, r.error });
             }
         }
     }
