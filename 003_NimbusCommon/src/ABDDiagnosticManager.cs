@@ -106,9 +106,11 @@ namespace NimbusCommon
                         }
                     }
 
-                    // Redirected-output events can still arrive after completion, so handlers may
-                    // see lines after DiagnosticJobCompleted.
+                    // The process has exited; the wait without a limit returns once its output's
+                    // last lines have been relayed, so that none comes after DiagnosticJobCompleted.
+                    Process.WaitForExit();
                     this.onCompleted();
+                    Process.Close();
                 }
                 catch (Exception ex)
                 {

@@ -200,7 +200,7 @@ namespace Tests.NimbusCommon
 
             diag.start(true);
             Assert.True(done.WaitOne(10000));
-            SpinWait.SpinUntil(() => ends == 2, 5000); // the output's last lines may come after completion
+            Assert.Equal(2, ends); // the output's last lines came before completion
             Assert.True(diag.IsDone);
             Assert.Equal(new[] { "Quick ABD diagnostic for host xen1", "ABD abd1 (127.0.0.1) connection tested OK." }, lines);
         }

@@ -105,6 +105,11 @@ namespace Tests.NimbusCommon
                 shown = runDiagnostic(Path.Combine(dir, "missing"), 1);
                 Assert.Equal("ABD Diagnostic failed", shown[0]);
 
+                // An error that the tool's own child writes after the tool has exited fails the run too.
+                File.WriteAllText(tool, "#!/bin/sh\n(sleep 1; echo \"No route to host\" >&2) &\n");
+                shown = runDiagnostic(tool, 3);
+                Assert.Equal("ABD Diagnostic failed", shown[0]);
+
                 // XenTool writes its failure (here: no host 7 in its DB) on standard error.
                 using (var db = new ProductDb())
                 {
