@@ -1,4 +1,7 @@
+using System.IO;
 using NimbusCommon;
+using NimbusCommon.Physical;
+using Tests.TalriRenHyperV;
 using Xunit;
 
 namespace Tests.NimbusCommon
@@ -34,6 +37,22 @@ namespace Tests.NimbusCommon
                     @"C:/214748360704,D:/285250973696 \\?\Volume{2a4c6e81-1b3d-11e1-8f2a-806e6f6e6963}\",
                     "00:1B:21:3C:4D:5E/{3F2504E0-4F89-41D3-9A0C-0305E82C3301} 500105249280/True"
                 }, lines);
+            }
+        }
+
+        [Fact]
+        public void AWindows8MachineThatBootsByBiosKeepsItsSystemVolume()
+        {
+            using (var samples = new FreshSamples())
+            {
+                string phys1 = File.ReadAllText(Path.Combine(WmiSamples.Folder, "phys1.xml"));
+                File.WriteAllText(Path.Combine(samples.Folder, "phys1.xml"), phys1.Replace("Windows Server 2008 R2 Standard </Caption>", "Windows 8 Pro</Caption>").Replace("6.1.7601<", "6.2.9200<"));
+                var c = new Computer { ComputerName = "phys1" };
+                c.populateInfo();
+                // Its reserved boot partition has no letter, but it is the system volume that WMI names.
+                Assert.Equal(OSDetection.OSVersion.Win8, c.OS);
+                Assert.Equal(BootType.BIOS, c.BootMode);
+                Assert.Equal(@"\\?\Volume{2a4c6e80-1b3d-11e1-8f2a-806e6f6e6963}", c.getSystemVolumeString());
             }
         }
     }

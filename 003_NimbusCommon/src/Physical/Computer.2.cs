@@ -1213,9 +1213,8 @@ namespace NimbusCommon.Physical
 
 		sysdisk.hasUtilityPartition = true;
 
-		// The && binds tighter than ||, so Win8 always takes this branch while Win2012 takes it
-		// only when no system volume was found earlier.
-		if (OS == OSDetection.OSVersion.Win8 || OS == OSDetection.OSVersion.Win2012 && String.IsNullOrEmpty(bootVolumeString))
+		// Win8 and Win2012 take this branch only when no system volume was found earlier.
+		if ((OS == OSDetection.OSVersion.Win8 || OS == OSDetection.OSVersion.Win2012) && String.IsNullOrEmpty(bootVolumeString))
 		{
 		bootVolumeString = @"\\?\GLOBALROOT\Device\Harddisk"+sysdisk.index.ToString()+@"\Partition"+sysdisk.bootPartitionIndex.ToString();
 		m_bootType = BootType.UEFI;
