@@ -130,6 +130,17 @@ namespace Tests.NimbusCommon
         }
 
         [Fact]
+        public void TheShadowCopyListIsLetGoOnceRead()
+        {
+            string dat = Path.Combine(Path.GetTempPath(), Vm + "vssTool.dat");
+            File.WriteAllText(dat, @"C:\,\\?\GLOBALROOT\Device\HarddiskVolumeShadowCopy1" + "\n");
+            Assert.Equal("HarddiskVolumeShadowCopy1", new AgentBackupManager(new ADSInfo(), 7).parseVssDat(dat)[@"C:\"]);
+            // The next snapshot writes its list over it.
+            File.WriteAllText(dat, "");
+            File.Delete(dat);
+        }
+
+        [Fact]
         public void AScanCacheOfTheOtherFormatIsCleared()
         {
             using (var db = new ProductDb())
@@ -167,6 +178,7 @@ namespace Tests.NimbusCommon
                     var opt = abm.createMungeOptions(" + Vm + @", false);
                     var br = abm.executeVHDBackup(c, " + Disks() + @", new NimbusCommon.VMMetaInfo(), opt);
                     System.Console.Write(br.protectedAmount + "" "" + br.storedAmount);
+                    System.IO.File.AppendAllText(opt.dsLocalPath + @""\jobs\7\" + Vm + @"\0.meta"", """"); // let go: the next munge writes it
                     opt.diskPosition = 0;
                     abm.restoreSingleVHD(@""" + Remote("r0.vhd") + @""", opt, c, new NimbusCommon.qVBD { size = 1572864 });");
 

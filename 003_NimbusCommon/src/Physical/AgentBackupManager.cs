@@ -1202,7 +1202,7 @@ namespace NimbusCommon.Physical
             {
                 string[] blocks = line.Split(new char[] { ',' });
                 if (blocks.Length < 3)
-                    return br;
+                    break;
                 ulong p = 0;
                 ulong s = 0;
                 ulong.TryParse(blocks[1], out p);
@@ -1212,6 +1212,7 @@ namespace NimbusCommon.Physical
                 br.protectedAmount = p;
                 br.storedAmount = s;
             }
+            sr.Close();
             return br;
         }
 
@@ -1238,6 +1239,7 @@ namespace NimbusCommon.Physical
                 string[] ary = line.Split(new char[] { ',' });
                 output[ary[0]] = ary[1].Substring(ary[1].LastIndexOf("\\") + 1);
             }
+            file.Close();
             return output;
         }
 
