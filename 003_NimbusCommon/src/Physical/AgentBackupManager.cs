@@ -1658,6 +1658,9 @@ namespace NimbusCommon.Physical
             mungerProcess.StartInfo.CreateNoWindow = true;
 
             mungerProcess.Start();
+            //read its output as it comes, or a full pipe stops the munger
+            System.Threading.Tasks.Task<string> mungerOutput = mungerProcess.StandardOutput.ReadToEndAsync();
+            mungerProcess.StandardError.ReadToEndAsync();
 
             //wait, updating statuses.
             while (!mungerProcess.HasExited)
@@ -1675,7 +1678,7 @@ namespace NimbusCommon.Physical
             }
             else
             {
-                execRes = mungerProcess.StandardOutput.ReadToEnd();
+                execRes = mungerOutput.Result;
                 Status = "Transfer failed.  Output: " + execRes;
                 Thread.Sleep(600);
             }
@@ -1768,6 +1771,8 @@ namespace NimbusCommon.Physical
                 p.StartInfo.CreateNoWindow = true;
 
                 p.Start();
+                p.StandardError.ReadToEndAsync();
+                p.StandardOutput.ReadToEnd();
 
                 p.WaitForExit();
 
