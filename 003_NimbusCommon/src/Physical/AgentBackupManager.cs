@@ -1690,7 +1690,7 @@ namespace NimbusCommon.Physical
                 System.IO.StreamWriter clientnbdbreaker = new System.IO.StreamWriter(InternalsManager.getBasePath() + "\\bin\\repbreaker");
                 clientnbdbreaker.WriteLine("Wakey wakey, eggs and bacey");
                 clientnbdbreaker.Close();
-                File.Delete(Path.GetFileName(repCacheFile));
+                File.Delete(localCacheFile);
             }
             catch { }
         }

@@ -149,9 +149,11 @@ namespace NimbusCommon.Physical
 		}
 		catch
 		{
+		sr.Close();
 		throw new Exception("System GUID file is malformed");
 		}
 		}
+		sr.Close();
 
 		return m_guid;
 		}

@@ -63,7 +63,7 @@ namespace NimbusCommon.Physical
             RemoteProcess proc = new RemoteProcess(Computer, "cmd.exe /C rmdir \"" + directoryPath.Replace("\"", "") + "\"", new TimeSpan(0, 0, 5));
             int i = proc.execute(true);
 
-            return true;
+            return !directoryExists(directoryPath);
 
         }
 

@@ -50,7 +50,7 @@ namespace NimbusCommon.Physical
 
             // in case let's give repclient a chance to
             // shutdown normally.
-            if (repClientThread != null && repClientThread.ThreadState == ThreadState.Running)
+            if (repClientThread != null && repClientThread.IsAlive)
             {
                 // Join blocks for up to 10 seconds, so the client can see the breaker file and
                 // return on its own; only a thread still alive after that is aborted.
