@@ -1202,7 +1202,7 @@ namespace NimbusCommon.Physical
             {
                 string[] blocks = line.Split(new char[] { ',' });
                 if (blocks.Length < 3)
-                    return br;
+                    break;
                 ulong p = 0;
                 ulong s = 0;
                 ulong.TryParse(blocks[1], out p);
@@ -1212,6 +1212,7 @@ namespace NimbusCommon.Physical
                 br.protectedAmount = p;
                 br.storedAmount = s;
             }
+            sr.Close();
             return br;
         }
 
@@ -1238,6 +1239,7 @@ namespace NimbusCommon.Physical
                 string[] ary = line.Split(new char[] { ',' });
                 output[ary[0]] = ary[1].Substring(ary[1].LastIndexOf("\\") + 1);
             }
+            file.Close();
             return output;
         }
 
@@ -1656,6 +1658,9 @@ namespace NimbusCommon.Physical
             mungerProcess.StartInfo.CreateNoWindow = true;
 
             mungerProcess.Start();
+            //read its output as it comes, or a full pipe stops the munger
+            System.Threading.Tasks.Task<string> mungerOutput = mungerProcess.StandardOutput.ReadToEndAsync();
+            mungerProcess.StandardError.ReadToEndAsync();
 
             //wait, updating statuses.
             while (!mungerProcess.HasExited)
@@ -1673,7 +1678,7 @@ namespace NimbusCommon.Physical
             }
             else
             {
-                execRes = mungerProcess.StandardOutput.ReadToEnd();
+                execRes = mungerOutput.Result;
                 Status = "Transfer failed.  Output: " + execRes;
                 Thread.Sleep(600);
             }
@@ -1685,7 +1690,7 @@ namespace NimbusCommon.Physical
                 System.IO.StreamWriter clientnbdbreaker = new System.IO.StreamWriter(InternalsManager.getBasePath() + "\\bin\\repbreaker");
                 clientnbdbreaker.WriteLine("Wakey wakey, eggs and bacey");
                 clientnbdbreaker.Close();
-                File.Delete(Path.GetFileName(repCacheFile));
+                File.Delete(localCacheFile);
             }
             catch { }
         }
@@ -1766,6 +1771,8 @@ namespace NimbusCommon.Physical
                 p.StartInfo.CreateNoWindow = true;
 
                 p.Start();
+                p.StandardError.ReadToEndAsync();
+                p.StandardOutput.ReadToEnd();
 
                 p.WaitForExit();
 
