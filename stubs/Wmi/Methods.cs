@@ -130,7 +130,12 @@ namespace System.Management
                     break;
                 case "modifyvirtualsystemresources":
                 case "modifyresourcesettings":
-                    List<Instance> changed = c.Strs(c.Arg("ResourceSettings") != null ? "ResourceSettings" : "ResourceSettingData").Select(t => Apply(c, t)).ToList();
+                    string[] texts = c.Strs(c.Arg("ResourceSettings") != null ? "ResourceSettings" : "ResourceSettingData");
+                    // A machine gets no more virtual processors than the host has logical ones.
+                    object logical = c.Ns.Machine.Namespace(@"root\cimv2").Of("Win32_ComputerSystem").Select(h => h.Props.Get("NumberOfLogicalProcessors")).FirstOrDefault();
+                    if (logical != null && texts.Select(Cim.Read).Any(r => r.className.EndsWith("ProcessorSettingData", StringComparison.OrdinalIgnoreCase)
+                        && Convert.ToUInt64(r.props.Get("VirtualQuantity")) > Convert.ToUInt64(logical))) { c.Ret = InvalidParameter; return; }
+                    List<Instance> changed = texts.Select(t => Apply(c, t)).ToList();
                     if (changed.Contains(null)) { c.Ret = InvalidParameter; return; }
                     c.Set("ResultingResourceSettings", changed.Select(i => new ManagementPath(i.Path)).ToArray());
                     Job(c);
@@ -162,8 +167,10 @@ namespace System.Management
                 case "destroysnapshot":
                     x = c.At(c.Str(c.Arg("AffectedSnapshot") != null ? "AffectedSnapshot" : "SnapshotSettingData"));
                     if (x == null) { c.Ret = InvalidParameter; return; }
+                    // Only a snapshot's disks are merged in the background: one without any is removed at once (0, no job).
+                    bool merge = Components(x).Any(r => r.Text("ResourceType") == "21" || r.Text("ResourceType") == "31");
                     RemoveSettings(c, x, c.Method.EndsWith("Tree", StringComparison.OrdinalIgnoreCase));
-                    Job(c);
+                    if (merge) Job(c);
                     break;
                 case "getsummaryinformation":
                     c.Set("SummaryInformation", c.Strs("SettingData").Select(p => Summary(c, c.At(p))).ToArray());

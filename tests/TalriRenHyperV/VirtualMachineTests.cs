@@ -80,6 +80,8 @@ namespace Tests.TalriRenHyperV
                 db.setStaticMemoryMB(2048);
                 db.setProcessorCount(2);
                 db.addNIC();
+                // hv1 has 8 logical processors: Hyper-V refuses a ninth virtual one (32773).
+                Assert.EndsWith("32773", Assert.Throws<Exception>(() => db.setProcessorCount(9)).Message);
 
                 VirtualMachine after = Hv1().findVMByName("db02");
                 Assert.Equal(db.ID, after.ID);
@@ -97,6 +99,10 @@ namespace Tests.TalriRenHyperV
                 VirtualMachine vm = VirtualMachine.CreateVM(host, "new01", null, null, 1);
                 Assert.Equal(new object[] { "new01", VirtualComputer.State.Disabled }, new object[] { vm.Name, vm.CurrentState });
                 Assert.Equal(vm.ID, Hv1().findVMByName("new01").ID);
+                // A snapshot without disks has nothing to merge: Hyper-V removes it at once, with no job.
+                vm.deleteVMSnapshot(new Snapshot(vm, vm.snapshotVM()), false);
+                vm.refresh();
+                Assert.Empty(vm.Snapshots);
 
                 // An export holds the machine's settings and, with its storage, copies of its disk files.
                 Directory.CreateDirectory(@"\\hv1\D$\VMs\web01");

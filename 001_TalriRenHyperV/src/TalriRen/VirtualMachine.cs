@@ -845,8 +845,8 @@ namespace TalriRen {namespace HyperV { namespace Computer {
             {
                 result = this.Host.ManagementServices.VirtualSystemManagementService.RemoveVirtualSystemSnapshot(snapshotsettings.Path,out job);
             }
-            //If fired successfully then watch the job
-            if(result != ReturnCode.Completed)
+            //If fired successfully then watch the job (none when the removal completed at once)
+            if(result == ReturnCode.Completed || result == ReturnCode.Started)
             {
                 Job jobObject = new Job(this.Host);
                 if(!jobObject.WaitOnJob(job)) {
@@ -1019,16 +1019,14 @@ namespace TalriRen {namespace HyperV { namespace Computer {
         private UInt32 modifyVirtualSystemResourcesBase(string[] resourcesToModifyString)
         {
             ManagementPath job = new ManagementPath();
-            // result stays 0 and the return values of the modify calls are never stored, so the
-            // branch below depends on how ReturnCode defines Completed and Started.
             UInt32 result = 0;
             if (this.Host.OSName.Contains("2012"))
             {
-                this.Host.ManagementServices.VirtualSystemManagementService.ModifyResourceSettings(this.ComputerSystem.Path, resourcesToModifyString, out job);
+                result = this.Host.ManagementServices.VirtualSystemManagementService.ModifyResourceSettings(this.ComputerSystem.Path, resourcesToModifyString, out job);
             }
             else
             {
-                this.Host.ManagementServices.VirtualSystemManagementService.ModifyVirtualSystemResources(this.ComputerSystem.Path, resourcesToModifyString, out job);
+                result = this.Host.ManagementServices.VirtualSystemManagementService.ModifyVirtualSystemResources(this.ComputerSystem.Path, resourcesToModifyString, out job);
             }
             if (result == ReturnCode.Completed || result == ReturnCode.Started)
             {
