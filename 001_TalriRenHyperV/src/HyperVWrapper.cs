@@ -128,7 +128,8 @@ namespace TalriRen.HyperV
             // Get the context from the host, assign host
             this.m_context = host.Context;
             // Reuses the given host and its context without opening a new connection and without
-            // cluster discovery; getHostsInPool builds one of these per cluster node.
+            // cluster discovery; getHostsInPool builds one of these per cluster node and gives it
+            // the cluster.
             this.m_host = host;
 
         }
@@ -183,8 +184,9 @@ namespace TalriRen.HyperV
                 foreach (TalriRen.HyperV.FailoverClustering.FailoverClusterHost fHost in cluster.FailoverHosts)
                 {
                     // Each node gets its own wrapper, so every server's VM list comes from its own
-                    // host and cache.
+                    // host and cache; it shares this cluster, whose ID is the pool of each.
                     HyperVWrapper tmpWrapper = new HyperVWrapper(fHost.Host);
+                    tmpWrapper.m_cluster = cluster;
                     NimbusCommon.HostServer server = new NimbusCommon.HostServer();
                     tmpWrapper.populateHostServer(ref server);
                     hostServerList.Add(server);

@@ -33,9 +33,8 @@ namespace TalriRen.HyperV
             {
                 foreach (Computer.Volume tmpVolume in host.Volumes)
                 {
-                    // Matching uses ID equality only; the srUUID argument plays no part in the
-                    // match.
-                    if (tmpVolume.ID == storageRepo.Id)
+                    // Only the repository with the given UUID is matched, by its volume ID.
+                    if (storageRepo.Uuid == srUUID && tmpVolume.ID == storageRepo.Id)
                     {
                         volume = tmpVolume;
                         break;

@@ -66,6 +66,9 @@ namespace Tests.TalriRenHyperV
                 XenPool pool = new HyperVWrapper(server).getPool();
                 Assert.Equal(new object[] { fc.ID, fc.ID, "HVCLUSTER", "HV1", "Cluster Disk 1", true },
                     new object[] { server.PoolID, pool.UUID, pool.Name, pool.MasterHost, pool.DefaultSR, pool.HaEnabled });
+                // So do its nodes, each with its machines.
+                Assert.Equal(new[] { fc.ID + " " + fc.ID + "," + fc.ID, fc.ID + " " + fc.ID },
+                    new HyperVWrapper(server).getHostsInPool().Select(h => h.PoolID + " " + string.Join(",", h.guests.Select(g => g.PoolID))));
             }
         }
 
