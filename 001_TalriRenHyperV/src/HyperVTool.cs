@@ -2424,15 +2424,10 @@ namespace TalriRen.HyperV
             BackupResults result = new BackupResults();
             BackupOptions bo = new BackupOptions();
 
-            // The job and VM records are always updated, even if the backup throws. On failure the
-            // job options come from an empty BackupOptions, because deserialization only runs
-            // after a successful backup.
+            // The job and VM records are always updated, even if the backup throws. The job
+            // options are read before the backup, so a failure writes them back as they were.
             try
             {
-                result = abm.executeVHDBackup(pair.host.Computer, disksToMunge, diskSizes, meta, opt);
-                // serialize the VM's info back up to VMMetaInfo
-                this.JVD.MetaInfo = SerializerHelper.Serialize<VMMetaInfo>(meta);
-
                 // Get the bounds, if they exist
                 if (this.Job.JobOptions != "")
                 {
@@ -2442,6 +2437,10 @@ namespace TalriRen.HyperV
                     }
                     catch { }
                 }
+
+                result = abm.executeVHDBackup(pair.host.Computer, disksToMunge, diskSizes, meta, opt);
+                // serialize the VM's info back up to VMMetaInfo
+                this.JVD.MetaInfo = SerializerHelper.Serialize<VMMetaInfo>(meta);
             }
             finally
             {

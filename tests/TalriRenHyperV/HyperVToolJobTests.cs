@@ -37,7 +37,7 @@ namespace Tests.TalriRenHyperV
         /// guest phys1 its access IP, of host hv1; app01 of host hv2), then lists the VMs made on that
         /// host (name, state, CPUs, NICs, MB, disks).
         /// </summary>
-        string[] Run(ProductDb db, string vmName, string body, string host = "hv1")
+        string[] Run(ProductDb db, string vmName, string body, string host = "hv1", string options = "")
         {
             AgentTools.Install(db.BasePath);
             db.Exec("INSERT INTO host (hostID, hostName, virtType, username, password, uuid) VALUES (1, @p0, 3, 'administrator', 'pw', 'host-uuid')", host);
@@ -59,7 +59,7 @@ namespace Tests.TalriRenHyperV
                     NimbusCommon.VisorInterface tool = null;
                     System.Action<NimbusCommon.JobType> init = t =>
                     {
-                        var vo = new NimbusCommon.VisorOptions(settings, new NimbusCommon.Job { JobId = ""7"", JobType = t, JobOptions = """" }, native, null,
+                        var vo = new NimbusCommon.VisorOptions(settings, new NimbusCommon.Job { JobId = ""7"", JobType = t, JobOptions = @""" + options + @""" }, native, null,
                             native.getVm(" + Vm + @", 1 << 20), hv1, ro, null, null);
                         vo.repSourceHost = hv1;
                         tool = new TalriRen.HyperV.HyperVTool();
@@ -115,6 +115,21 @@ namespace Tests.TalriRenHyperV
                     "ok Cleaning up rep cache",
                     "ok Processing drive 0 [ 60 GB ]  - Progress: 100%  [60 GB]"
                 }, Log(db));
+            }
+        }
+
+        [Fact]
+        public void AFailedBackupKeepsTheJobsOptions()
+        {
+            string options = new BackupOptions { EmailErrorsOnly = true }.serialize();
+            File.Delete(Disks + @"\db01.vhd");
+            using (var db = new ProductDb())
+            {
+                Run(db, "db01", @"
+                    init(NimbusCommon.JobType.BACKUP);
+                    try { tool.performEnhancedBackup(); } catch (System.Exception e) { System.Console.WriteLine(e.Message); }", "hv1", options);
+
+                Assert.Equal(options, db.Exec("SELECT options FROM job"));
             }
         }
 
