@@ -1764,9 +1764,12 @@ namespace TalriRen.HyperV
             }
             catch (Exception e)
             {
-                // The server for disk 0 is only closed here on failure. On success the first loop
-                // pass closes it in its finally block.
+                // The server for disk 0 is only closed here on failure, and the replication client
+                // stopped and the munge completed. On success the first loop pass closes the server
+                // in its finally block, and the finally below does the rest.
                 closeNBD(ce, targetPuter, opt);
+                client.stopRepClientRemote();
+                abm.completeMunge(srcVM, 1, result.storedAmount, true, false);
                 throw new Exception(e.Message);
             }
 

@@ -237,6 +237,26 @@ namespace Tests.TalriRenHyperV
         }
 
         [Fact]
+        public void AReplicationThroughTheGuestThatFailsBeforeItsVolumesStopsItsClient()
+        {
+            using (var db = new ProductDb())
+            {
+                // The second pass names a volume the guest does not have: its shadow copy fails. The
+                // program then lists the guest's processes and ends (a client left running would keep it).
+                string[] output = Run(db, "web01", @"
+                    ro.replicationType = (int)NimbusCommon.ReplicationType.QHB_REP;
+                    init(NimbusCommon.JobType.REPLICATE);
+                    tool.replicateVM(new System.Collections.Generic.List<string> { @""C:\"" });
+                    init(NimbusCommon.JobType.REPLICATE);
+                    try { tool.replicateVM(new System.Collections.Generic.List<string> { @""C:\"", @""F:\"" }); } catch (System.Exception e) { System.Console.WriteLine(e.Message); }
+                    foreach (var p in new System.Management.ManagementObjectSearcher(new System.Management.ManagementScope(@""\\phys1\root\cimv2""), new System.Management.ObjectQuery(""select * from Win32_Process"")).Get()) System.Console.WriteLine(p[""CommandLine""]);
+                    System.Environment.Exit(0);");
+
+                Assert.Equal(new[] { @"Volume F:\ not found" }, output);
+            }
+        }
+
+        [Fact]
         public void ARunningVmIsReplicatedThroughItsGuestIntoAReplica()
         {
             // The guest boots from its disk 2: the replica's disks are numbered 0 and 1 all the same.
