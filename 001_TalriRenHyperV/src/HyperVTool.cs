@@ -1764,9 +1764,12 @@ namespace TalriRen.HyperV
             }
             catch (Exception e)
             {
-                // The server for disk 0 is only closed here on failure. On success the first loop
-                // pass closes it in its finally block.
+                // The server for disk 0 is only closed here on failure, and the replication client
+                // stopped and the munge completed. On success the first loop pass closes the server
+                // in its finally block, and the finally below does the rest.
                 closeNBD(ce, targetPuter, opt);
+                client.stopRepClientRemote();
+                abm.completeMunge(srcVM, 1, result.storedAmount, true, false);
                 throw new Exception(e.Message);
             }
 
@@ -2424,15 +2427,10 @@ namespace TalriRen.HyperV
             BackupResults result = new BackupResults();
             BackupOptions bo = new BackupOptions();
 
-            // The job and VM records are always updated, even if the backup throws. On failure the
-            // job options come from an empty BackupOptions, because deserialization only runs
-            // after a successful backup.
+            // The job and VM records are always updated, even if the backup throws. The job
+            // options are read before the backup, so a failure writes them back as they were.
             try
             {
-                result = abm.executeVHDBackup(pair.host.Computer, disksToMunge, diskSizes, meta, opt);
-                // serialize the VM's info back up to VMMetaInfo
-                this.JVD.MetaInfo = SerializerHelper.Serialize<VMMetaInfo>(meta);
-
                 // Get the bounds, if they exist
                 if (this.Job.JobOptions != "")
                 {
@@ -2442,6 +2440,10 @@ namespace TalriRen.HyperV
                     }
                     catch { }
                 }
+
+                result = abm.executeVHDBackup(pair.host.Computer, disksToMunge, diskSizes, meta, opt);
+                // serialize the VM's info back up to VMMetaInfo
+                this.JVD.MetaInfo = SerializerHelper.Serialize<VMMetaInfo>(meta);
             }
             finally
             {

@@ -37,7 +37,7 @@ namespace Tests.TalriRenHyperV
         /// guest phys1 its access IP, of host hv1; app01 of host hv2), then lists the VMs made on that
         /// host (name, state, CPUs, NICs, MB, disks).
         /// </summary>
-        string[] Run(ProductDb db, string vmName, string body, string host = "hv1")
+        string[] Run(ProductDb db, string vmName, string body, string host = "hv1", string options = "")
         {
             AgentTools.Install(db.BasePath);
             db.Exec("INSERT INTO host (hostID, hostName, virtType, username, password, uuid) VALUES (1, @p0, 3, 'administrator', 'pw', 'host-uuid')", host);
@@ -59,7 +59,7 @@ namespace Tests.TalriRenHyperV
                     NimbusCommon.VisorInterface tool = null;
                     System.Action<NimbusCommon.JobType> init = t =>
                     {
-                        var vo = new NimbusCommon.VisorOptions(settings, new NimbusCommon.Job { JobId = ""7"", JobType = t, JobOptions = """" }, native, null,
+                        var vo = new NimbusCommon.VisorOptions(settings, new NimbusCommon.Job { JobId = ""7"", JobType = t, JobOptions = @""" + options + @""" }, native, null,
                             native.getVm(" + Vm + @", 1 << 20), hv1, ro, null, null);
                         vo.repSourceHost = hv1;
                         tool = new TalriRen.HyperV.HyperVTool();
@@ -115,6 +115,21 @@ namespace Tests.TalriRenHyperV
                     "ok Cleaning up rep cache",
                     "ok Processing drive 0 [ 60 GB ]  - Progress: 100%  [60 GB]"
                 }, Log(db));
+            }
+        }
+
+        [Fact]
+        public void AFailedBackupKeepsTheJobsOptions()
+        {
+            string options = new BackupOptions { EmailErrorsOnly = true }.serialize();
+            File.Delete(Disks + @"\db01.vhd");
+            using (var db = new ProductDb())
+            {
+                Run(db, "db01", @"
+                    init(NimbusCommon.JobType.BACKUP);
+                    try { tool.performEnhancedBackup(); } catch (System.Exception e) { System.Console.WriteLine(e.Message); }", "hv1", options);
+
+                Assert.Equal(options, db.Exec("SELECT options FROM job"));
             }
         }
 
@@ -218,6 +233,26 @@ namespace Tests.TalriRenHyperV
                     @"ok Processing drive D:\ [ 265.66 GB ]  - Progress: 100%  [10 KB]",
                     "ok Processing complete.  Required an additional 0 bytes"
                 }, Log(db));
+            }
+        }
+
+        [Fact]
+        public void AReplicationThroughTheGuestThatFailsBeforeItsVolumesStopsItsClient()
+        {
+            using (var db = new ProductDb())
+            {
+                // The second pass names a volume the guest does not have: its shadow copy fails. The
+                // program then lists the guest's processes and ends (a client left running would keep it).
+                string[] output = Run(db, "web01", @"
+                    ro.replicationType = (int)NimbusCommon.ReplicationType.QHB_REP;
+                    init(NimbusCommon.JobType.REPLICATE);
+                    tool.replicateVM(new System.Collections.Generic.List<string> { @""C:\"" });
+                    init(NimbusCommon.JobType.REPLICATE);
+                    try { tool.replicateVM(new System.Collections.Generic.List<string> { @""C:\"", @""F:\"" }); } catch (System.Exception e) { System.Console.WriteLine(e.Message); }
+                    foreach (var p in new System.Management.ManagementObjectSearcher(new System.Management.ManagementScope(@""\\phys1\root\cimv2""), new System.Management.ObjectQuery(""select * from Win32_Process"")).Get()) System.Console.WriteLine(p[""CommandLine""]);
+                    System.Environment.Exit(0);");
+
+                Assert.Equal(new[] { @"Volume F:\ not found" }, output);
             }
         }
 
