@@ -50,10 +50,13 @@ namespace Tests.TalriRenHyperV
             using (DomainController dc = new DomainController())
             using (FreshSamples samples = new FreshSamples())
             {
+                string hv1 = Path.Combine(samples.Folder, "hv1.xml");
+                File.WriteAllText(hv1, File.ReadAllText(hv1).Replace("Node and Disk Majority", "No Majority: Disk Only"));
                 Cluster cluster = Clustered(dc, samples);
 
                 FailoverCluster fc = cluster.FailoverCluster;
-                Assert.Equal(new object[] { "HVCLUSTER", DomainController.Sid("HVCLUSTER"), "Cluster Disk 1" }, new object[] { fc.Name, fc.ID, fc.Quorum.Name });
+                Assert.Equal(new object[] { "HVCLUSTER", DomainController.Sid("HVCLUSTER"), "Cluster Disk 1", Quorum.QuorumTypes.DiskOnly },
+                    new object[] { fc.Name, fc.ID, fc.Quorum.Name, fc.QuorumType });
                 Assert.Equal(new[] { "HV1", "HV2" }, fc.Nodes.Select(n => n.Name));
                 Assert.Equal(new[] { DomainController.Sid("HV1"), DomainController.Sid("HV2") }, cluster.FailoverHosts.Select(h => h.Host.ID));
                 FailoverClusterVirtualMachine web = Assert.Single(cluster.VMs);
@@ -105,6 +108,11 @@ namespace Tests.TalriRenHyperV
                 Assert.Equal(new[] { "web01 111", group.Name + " 111" }, fc.ResourceGroups.Select(g => g.Name + " " + g.GroupType));
                 Assert.Equal("Cluster Disk 3", disk.Name);
                 Assert.Empty(fc.AvailableDisk);
+
+                // The new group holds no machine yet: it is listed without one.
+                Cluster regrouped = Clustered(dc, samples);
+                Assert.Equal(new[] { "web01", null }, regrouped.VMs.Select(v => v.VM == null ? null : v.VM.Name));
+                Assert.Null(regrouped.getFailoverVMForVM(regrouped.FailoverHosts[0].Host.findVMByName("db01")));
             }
         }
     }

@@ -70,25 +70,31 @@ namespace TalriRen.HyperV.Computer
                             // Parse the virtual machine resources, find the one which has the 
                             // correct resource id; 
                             VirtualMachine vm = null;
-                            foreach(FailoverClusterHost fcH in FailoverHosts)
+                            // A group with no "Virtual Machine" resource has no machine to look for.
+                            if (vmResource != null)
                             {
-                                foreach(VirtualMachine ivm in fcH.Host.VMs)
+                                foreach(FailoverClusterHost fcH in FailoverHosts)
                                 {
-                                    // A group with no "Virtual Machine" resource leaves vmResource
-                                    // null, and this line then throws.
-                                    System.Management.ManagementBaseObject obj = vmResource.PrivateProperties;
-                                    foreach (System.Management.PropertyData prop in obj.Properties)
+                                    foreach(VirtualMachine ivm in fcH.Host.VMs)
                                     {
-                                        if (prop.Name == "VmID")
+                                        System.Management.ManagementBaseObject obj = vmResource.PrivateProperties;
+                                        foreach (System.Management.PropertyData prop in obj.Properties)
                                         {
-                                            // IDs are compared case-insensitively here but exactly
-                                            // in getHostForVMID, so the two lookups can disagree
-                                            // on casing.
-                                            if (prop.Value.ToString().ToLower() == ivm.ID.ToLower())
+                                            if (prop.Name == "VmID")
                                             {
-                                                vm = ivm;
-                                                break;
+                                                // IDs are compared case-insensitively here but exactly
+                                                // in getHostForVMID, so the two lookups can disagree
+                                                // on casing.
+                                                if (prop.Value.ToString().ToLower() == ivm.ID.ToLower())
+                                                {
+                                                    vm = ivm;
+                                                    break;
+                                                }
                                             }
+                                        }
+                                        if (vm != null)
+                                        {
+                                            break;
                                         }
                                     }
                                     if (vm != null)
@@ -96,13 +102,9 @@ namespace TalriRen.HyperV.Computer
                                         break;
                                     }
                                 }
-                                if (vm != null)
-                                {
-                                    break;
-                                }
                             }
                             // Added even when no host reports the machine, so the entry's VM may
-                            // be null and getFailoverVMForVM will throw on it.
+                            // be null; getFailoverVMForVM passes over such entries.
                             FailoverClusterVirtualMachine failoverVM = new FailoverClusterVirtualMachine(vm, vmResource, vmConfigResource, rgVM);
                             m_vms.Add(failoverVM);
                         }
@@ -200,7 +202,7 @@ namespace TalriRen.HyperV.Computer
         {
             foreach (FailoverClusterVirtualMachine fvm in VMs)
             {
-                if (fvm.VM.ID == vm.ID)
+                if (fvm.VM != null && fvm.VM.ID == vm.ID)
                 {
                     return fvm;
                 }

@@ -102,9 +102,8 @@ namespace TalriRen.HyperV.FailoverClustering
         {
             get 
             {                                
-                // This switch reads QuorumPath, the same property QuorumPath returns, and matches
-                // it against quorum type names.
-                switch (MSCluster_Cluster["QuorumPath"].ToString())
+                // Matches the cluster's quorum type name.
+                switch (MSCluster_Cluster["QuorumType"].ToString())
                 {
                     case "Node and Disk Majority":
                         return Quorum.QuorumTypes.NodeAndDiskMajority;
