@@ -29,9 +29,11 @@ namespace Tests.TalriRenHyperV
 
                 Assert.Equal(new object[] { VirtualComputer.State.Enabled, false, 4096UL, 2 },
                     new object[] { web.CurrentState, web.isGen2(), web.Memory.Settings.VirtualQuantity, web.Processors.Count });
-                Assert.Equal("0:0", string.Join(",", web.IDEControllers.Select(c => c.Address + ":" + c.DiskDrives.Count)));
+                // Each controller holds one drive at address 0, so 1 is the next free one.
+                TalriRen.HyperV.Computer.IDEController ide = Assert.Single(web.IDEControllers);
+                Assert.Equal(new[] { 0, 1, 1 }, new[] { ide.Address, ide.DiskDrives.Count, ide.nextAvailableAddress() });
                 SCSIController scsi = Assert.Single(web.SCSIControllers);
-                Assert.Equal(1, scsi.nextAvailableAddress(1));
+                Assert.Equal(1, scsi.nextAvailableAddress(0));
                 Assert.Equal(new[] { @"D:\VMs\web01\web01.vhd Dynamic IDE 0", @"D:\VMs\web01\web01-data.vhd Fixed SCSI 0" },
                     web.VHDs.Select(v => v.Path + " " + v.VHDType + " " + v.Controller.Type + " " + v.IndexOnController));
                 Assert.Equal(@"D:\VMs\web01", web.GlobalSettings.LateBoundObject["ExternalDataRoot"]);
@@ -162,6 +164,7 @@ namespace Tests.TalriRenHyperV
                 VirtualSystemSettingData second = app.snapshotVM();
                 Assert.NotEqual(first, second.InstanceID);
                 Assert.Equal("Microsoft:Hyper-V:Snapshot:Realized", second.LateBoundObject["VirtualSystemType"]);
+                Assert.Equal(new[] { @"D:\VMs\app01\app01.vhdx" }, new Snapshot(app, second).VHDs.Select(v => v.Path));
 
                 app.deleteVMSnapshot(new Snapshot(app, second), false);
                 Assert.Equal(first, HVWmiUtils.GetLastSnapshot(app.ComputerSystem.LateBoundObject)["InstanceID"]);

@@ -17,13 +17,14 @@ namespace TalriRen.HyperV.Computer
                 {
                     m_diskDrives = new List<DiskDrive>();
 
-                    foreach (ManagementObject o in ((ManagementObject)Settings.LateBoundObject).GetRelated("Msvm_ResourceAllocationSettingData"))
+                    // The drives are the machine's disk drive settings (type 22) whose Parent names
+                    // this controller.
+                    foreach (ManagementObject o in ((ManagementObject)VM.CurrentVirtualSystemSettingData.LateBoundObject).GetRelated("Msvm_ResourceAllocationSettingData"))
                     {
                         var settings = new ResourceAllocationSettingData(o);
 
                         if (settings.ResourceType == 22 &&
-                            (settings.ResourceSubType == "Microsoft Emulated IDE Controller" ||
-                            settings.ResourceSubType == "Microsoft:Hyper-V:Emulated IDE Controller"))
+                            new ManagementPath(settings.Parent).RelativePath == Settings.Path.RelativePath)
                         {
                             m_diskDrives.Add(new DiskDrive(VM, settings));
                         }

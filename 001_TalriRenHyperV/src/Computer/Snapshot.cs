@@ -118,6 +118,14 @@ namespace TalriRen.HyperV.Computer
                     {
                         m_resources.Add(new ResourceAllocationSettingData(resource));
                     }
+                    // v2 hosts keep the disks' settings as storage allocation settings.
+                    if (m_vm.Host.OSName.Contains("2012"))
+                    {
+                        foreach (ManagementObject resource in this.Settings.LateBoundObject.GetRelated("Msvm_StorageAllocationSettingData"))
+                        {
+                            m_resources.Add(new ResourceAllocationSettingData(resource));
+                        }
+                    }
                 }
 
                 return m_resources;

@@ -53,8 +53,8 @@ namespace TalriRen.HyperV.Computer
 
         /// <summary>
         /// Cached after the first read; nextAvailableAddress clears the cache so it sees current
-        /// drives. Only related settings with resource type 22 and the synthetic SCSI subtype are
-        /// kept.
+        /// drives. Only the machine's settings with resource type 22 whose Parent is this
+        /// controller are kept.
         /// </summary>
         public List<DiskDrive> DiskDrives
         {
@@ -62,13 +62,14 @@ namespace TalriRen.HyperV.Computer
                 if (m_diskDrives == null)
                 {
                     m_diskDrives = new List<DiskDrive>();
-                    foreach (ManagementObject r in Settings.LateBoundObject.GetRelated("Msvm_ResourceAllocationSettingData"))
+                    foreach (ManagementObject r in VM.CurrentVirtualSystemSettingData.LateBoundObject.GetRelated("Msvm_ResourceAllocationSettingData"))
                     {
                         ResourceAllocationSettingData settings = new ResourceAllocationSettingData(r);
 
-                        // Filter out the actual Disk Drives associated with this SCSI Controller
+                        // Filter out the actual Disk Drives associated with this SCSI Controller:
+                        // those whose Parent names it
                         if (settings.ResourceType == 22 &&
-                            settings.ResourceSubType == "Microsoft Synthetic SCSI Controller")
+                            new ManagementPath(settings.Parent).RelativePath == Settings.Path.RelativePath)
                         {
                             m_diskDrives.Add(new DiskDrive(this.VM, settings));
                         }
