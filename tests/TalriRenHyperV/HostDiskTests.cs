@@ -27,8 +27,8 @@ namespace Tests.TalriRenHyperV
                 Host host = new Host(new ConnectionContext(name, "administrator", "pw"));
                 VHDInfo base1 = host.createVHD(@"D:\VMs\base" + ext, 1UL << 30);
                 VHDInfo child = host.createAVHD(@"D:\VMs\base" + ext, @"D:\VMs\child.avhd" + ext.Substring(4));
-                Assert.Equal(new object[] { "3", 1L << 30, "4", @"D:\VMs\base" + ext },
-                    new object[] { base1.Type, base1.Size, child.Type, child.DifferencingParentPath });
+                Assert.Equal(new object[] { "3", 1L << 30, null, "4", @"D:\VMs\base" + ext },
+                    new object[] { base1.Type, base1.Size, base1.DifferencingParentPath, child.Type, child.DifferencingParentPath });
                 // Hyper-V starts the work as a job (4096) and the disk is there once it completes.
                 Assert.Equal("4", VHD.CreateVHD(host, @"D:\VMs\child2.avhd", VHD.VHD_TYPE.Differencing, @"D:\VMs\base" + ext).Type);
 
@@ -59,6 +59,12 @@ namespace Tests.TalriRenHyperV
                 Assert.True(db.removeVHD(db.VHDs[1]));
                 db.refresh();
                 Assert.Equal(new[] { "db01.vhd", "web01.vhd" }, db.VHDs.Select(v => Path.GetFileName(v.Path)));
+
+                // On a 2012 R2 host too a disk added on SCSI is found on its controller.
+                VirtualMachine app = new Host(new ConnectionContext("hv2", "administrator", "pw")).findVMByName("app01");
+                app.addVHDToNextSCSIAddressbyPath(@"D:\VMs\base.vhdx", 0);
+                app.refresh();
+                Assert.Equal(new[] { "IDE", "SCSI" }, app.VHDs.Select(v => v.Controller.Type.ToString()));
             }
         }
     }

@@ -65,12 +65,13 @@ namespace TalriRen.HyperV.Computer
 
                     //Get the parent - which should be our storage driver:
                     String parentOfDrive = raData.Parent; 
-                    // The drive's own Parent names its controller; only a synthetic SCSI
-                    // controller or one of the two emulated IDE subtype names is recognised.
+                    // The drive's own Parent names its controller; only the synthetic SCSI or
+                    // emulated IDE subtype names (v1 and v2) are recognised.
                     ManagementPath mp = new ManagementPath(parentOfDrive); 
                     ManagementObject scsiController = new ManagementObject(Host.VirtualizationScope,mp, null);
                     ResourceAllocationSettingData scsiControllerRA = new ResourceAllocationSettingData(scsiController); 
-                    if (scsiControllerRA.ResourceType == ResourceAllocationSettingData.ResourceType_Defs.SCSI_Controller && scsiControllerRA.ResourceSubType == "Microsoft Synthetic SCSI Controller")
+                    if (scsiControllerRA.ResourceType == ResourceAllocationSettingData.ResourceType_Defs.SCSI_Controller &&
+                        (scsiControllerRA.ResourceSubType == "Microsoft Synthetic SCSI Controller" || scsiControllerRA.ResourceSubType == "Microsoft:Hyper-V:Synthetic SCSI Controller"))
                     {
                         m_controller = new SCSIController(this.VM, scsiControllerRA);
                     }

@@ -85,8 +85,7 @@ namespace TalriRen.HyperV.Computer
             XmlNode nodeValue = this.VHDInfoDocument.SelectSingleNode(content);
             if (nodeValue == null)
             {
-                // Even a missing ParentPath falls through to the later throw, so every missing
-                // property raises an exception.
+                // Only a missing ParentPath (a disk with no parent) is allowed; it gives null.
                 if (propertyName != "ParentPath")
                 {
                     throw new Exception("GetVirtualHardDiskInfo returned an invalid CIM_XML instance");
@@ -96,7 +95,7 @@ namespace TalriRen.HyperV.Computer
             {
                 return nodeValue.Value;
             }
-            throw new Exception("vhd info broken");
+            return null;
         }
     }
 }
