@@ -37,14 +37,18 @@ namespace TalriRen.HyperV.Computer
                 {
                     // The result is cached, but only once found; if every entry is Unknown, the
                     // domain stays null and the query runs again on each read.
-                    foreach (ManagementObject o in (new ManagementObjectSearcher(CimV2Scope, new ObjectQuery("Select * From Win32_NTDomain"))).Get())
+                    using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(CimV2Scope, new ObjectQuery("Select * From Win32_NTDomain")))
+                    using (ManagementObjectCollection domains = searcher.Get())
                     {
-                        // The first entry whose Status is not Unknown is taken as the host's
-                        // domain.
-                        if ((o["Status"]).ToString() != "Unknown")
+                        foreach (ManagementObject o in domains)
                         {
-                            m_domain = new Domain(o);
-                            break;
+                            // The first entry whose Status is not Unknown is taken as the host's
+                            // domain.
+                            if ((o["Status"]).ToString() != "Unknown")
+                            {
+                                m_domain = new Domain(o);
+                                break;
+                            }
                         }
                     }
                 }

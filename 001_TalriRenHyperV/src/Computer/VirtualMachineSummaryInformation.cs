@@ -92,10 +92,11 @@ namespace TalriRen.HyperV.Computer
                         requestedInformation, 
                         systemSettings, 
                         out outSummaryInformation);
-                    // A nonzero code throws before any result is added, but the empty list has
-                    // already been stored, so the next access returns it without a new query.
+                    // A nonzero code throws before any result is added; the empty list is dropped
+                    // so that the next access queries again.
                     if (resultCode != 0)
                     {
+                        m_summaryInfos = null;
                         throw new Exception("Could not getsummary info for VM. Return code: " + resultCode.ToString());
                     }
 
