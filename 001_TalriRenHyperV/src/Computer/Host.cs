@@ -533,26 +533,22 @@ namespace TalriRen.HyperV.Computer
         }
         internal bool is2012()
         {
-            try
+            // A failed OS query is thrown, not taken as an older host, so the connection check
+            // tries again rather than keeping the older virtualization namespace.
+            if (string.IsNullOrEmpty(m_is2012))
             {
-                if (string.IsNullOrEmpty(m_is2012))
+                if (this.Host.OSName.Contains("2012"))
                 {
-                    if (this.Host.OSName.Contains("2012"))
-                    {
-                        m_is2012 = "true";
-                    }
-                    else
-                    {
-                        m_is2012 = "false";
-                    }
+                    m_is2012 = "true";
                 }
-                if (m_is2012 == "true")
+                else
                 {
-                    return true;
+                    m_is2012 = "false";
                 }
             }
-            catch
+            if (m_is2012 == "true")
             {
+                return true;
             }
             return false;
         }
