@@ -93,17 +93,18 @@ namespace Tests.NimbusCommon
                 Assert.Contains(Vm + "/notes.txt", Encoding.ASCII.GetString(File.ReadAllBytes(disks[0])));
                 Assert.Contains(file, Encoding.ASCII.GetString(File.ReadAllBytes(disks[0])));
                 Assert.Equal(new byte[10240], File.ReadAllBytes(disks[1]));
-                // The second run stores only the blocks that changed: none of D:'s.
-                Func<string, string[]> run = stored => new[]
+                // The second run stores only the blocks that changed: none of D:'s. The completion
+                // counts all that a run stored: the system partition, C: and D:.
+                Func<string, string, string[]> run = (stored, total) => new[]
                 {
                     "ok Detected a System/Utility partition [ 100 MB ]  - 100%",
                     "ok Creating a VSS snapshot for the selected volumes... Complete.",
                     @"ok Processing drive C:\ [ 200 GB ]  - Progress: 100%  [" + DiskUtil.bytesToString(new FileInfo(disks[0]).Length) + "]",
                     @"ok Processing drive D:\ [ 265.66 GB ]  - Progress: 100%  [" + stored + "]",
                     "ok Executing Post-script (final): post.sh, complete. (0)",
-                    "ok Processing complete.  Required an additional 0 bytes"
+                    "ok Processing complete.  Required an additional " + total
                 };
-                Assert.Equal(run("10 KB").Concat(run("0 bytes")), Log(db));
+                Assert.Equal(run("10 KB", "30 KB").Concat(run("0 bytes", "20 KB")), Log(db));
                 Assert.Equal("done\ndone\n", File.ReadAllText(share + @"\UserScripts\ran.txt"));
                 // The boot entry made for the system partition is rolled back; the snapshot is released as a success.
                 Assert.Equal("added entry: 105906176\nremoved entry: 105906176\n", File.ReadAllText(share + @"\logs\previous_BCDTool.log"));

@@ -231,7 +231,8 @@ namespace Tests.TalriRenHyperV
                     "ok Creating a VSS snapshot for the selected volumes... Complete.",
                     @"ok Processing drive C:\ [ 200 GB ]  - Progress: 100%  [" + DiskUtil.bytesToString(c.Length) + "]",
                     @"ok Processing drive D:\ [ 265.66 GB ]  - Progress: 100%  [10 KB]",
-                    "ok Processing complete.  Required an additional 0 bytes"
+                    // All that the backup stored: C: and the system partition's and D:'s 10 KB each.
+                    "ok Processing complete.  Required an additional " + DiskUtil.bytesToString(c.Length + 2 * 10240)
                 }, Log(db));
             }
         }

@@ -93,46 +93,47 @@ namespace TalriRen.HyperV.ActiveDirectory{
         }
         public string getComputerNameBySID(string sidStr) {
             try {
-                using (DirectoryEntry entry = new DirectoryEntry()) {
-                    // Binds to the root of the given domain with the stored credentials. Each call
-                    // opens a new connection.
-                    entry.Path = "LDAP://" + this.Domain;
-                    entry.Username = this.Username;
-                    entry.Password = this.Password;
+                DirectoryEntry entry = new DirectoryEntry();
+                // Binds to the root of the given domain with the stored credentials. Each call
+                // opens a new connection.
+                entry.Path = "LDAP://" + this.Domain;
+                entry.Username = this.Username;
+                entry.Password = this.Password;
 
-                    // Convert string to IntPtr
-                    IntPtr ptr2 = new IntPtr(0);
-                    // The native call allocates the binary SID. It is copied into managed memory
-                    // before the pointer is released below.
-                    bool sid = ConvertStringSidToSid(sidStr, out ptr2);
-                    if (!sid) throw new Exception("Could not convert sid");
+                // Convert string to IntPtr
+                IntPtr ptr2 = new IntPtr(0);
+                // The native call allocates the binary SID. It is copied into managed memory
+                // before the pointer is released below.
+                bool sid = ConvertStringSidToSid(sidStr, out ptr2);
+                if (!sid) throw new Exception("Could not convert sid");
 
-                    // Convert from SID to byte array
-                    int length = GetLengthSid(ptr2);
-                    byte[] bytes = new byte[length];
-                    Marshal.Copy(ptr2, bytes, 0, length);
-                    // Freed as soon as it is copied, so the later search holds no native memory.
-                    Marshal.FreeHGlobal(ptr2);
+                // Convert from SID to byte array
+                int length = GetLengthSid(ptr2);
+                byte[] bytes = new byte[length];
+                Marshal.Copy(ptr2, bytes, 0, length);
+                // Freed as soon as it is copied, so the later search holds no native memory.
+                Marshal.FreeHGlobal(ptr2);
 
-                    using (DirectorySearcher searcher = new DirectorySearcher()) {
-                        searcher.SearchRoot = entry;
+                DirectorySearcher searcher = new DirectorySearcher();
+                searcher.SearchRoot = entry;
 
-                        // Set filter...
-                        searcher.Filter = "(|(objectSid=" + this.BuildFilterOctetString(bytes) + "))";
+                // Set filter...
+                searcher.Filter = "(|(objectSid=" + this.BuildFilterOctetString(bytes) + "))";
 
-                        // Set Client timeout
-                        searcher.ClientTimeout = new TimeSpan(0, 0, 10);
+                // Set Client timeout
+                searcher.ClientTimeout = new TimeSpan(0, 0, 10);
 
-                        SearchResult result = searcher.FindOne();
+                SearchResult result = searcher.FindOne();
 
-                        // Returns cn=name
-                        using (DirectoryEntry resultEntry = result.GetDirectoryEntry()) {
-                            // The entry name comes back as "CN=Name". For example, "CN=HOST01" becomes
-                            // "host01".
-                            return resultEntry.Name.ToLower().Replace("cn=", "");
-                        }
-                    }
-                }
+                // Returns cn=name
+                DirectoryEntry resultEntry = result.GetDirectoryEntry();
+                // The entry name comes back as "CN=Name". For example, "CN=HOST01" becomes
+                // "host01".
+                string name = resultEntry.Name.ToLower().Replace("cn=", "");
+                resultEntry.Dispose();
+                searcher.Dispose();
+                entry.Dispose();
+                return name;
             }
             catch (Exception ex) {
                 // Every failure, including a failed SID conversion, is reported as a connection

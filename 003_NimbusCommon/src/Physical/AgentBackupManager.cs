@@ -175,7 +175,6 @@ namespace NimbusCommon.Physical
                     cc = 0;
                     vNum++;
                     br.protectedAmount = 0;
-                    br.storedAmount = 0;
                 }
                 succ = true;
             }
