@@ -15,20 +15,7 @@ namespace TalriRen.HyperV.Computer
                 // counted by nextAvailableAddress on this instance.
                 if (m_diskDrives == null)
                 {
-                    m_diskDrives = new List<DiskDrive>();
-
-                    // The drives are the machine's disk drive settings (type 22) whose Parent names
-                    // this controller.
-                    foreach (ManagementObject o in ((ManagementObject)VM.CurrentVirtualSystemSettingData.LateBoundObject).GetRelated("Msvm_ResourceAllocationSettingData"))
-                    {
-                        var settings = new ResourceAllocationSettingData(o);
-
-                        if (settings.ResourceType == 22 &&
-                            new ManagementPath(settings.Parent).RelativePath == Settings.Path.RelativePath)
-                        {
-                            m_diskDrives.Add(new DiskDrive(VM, settings));
-                        }
-                    }
+                    m_diskDrives = findDiskDrives();
                 }
 
                 return m_diskDrives;

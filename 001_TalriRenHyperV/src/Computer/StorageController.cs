@@ -45,6 +45,25 @@ namespace TalriRen.HyperV.Computer
         {
             VM = vm;
         }
+
+        /// <summary>
+        /// The machine's disk drive settings (resource type 22) whose Parent names this controller.
+        /// </summary>
+        protected List<DiskDrive> findDiskDrives()
+        {
+            List<DiskDrive> drives = new List<DiskDrive>();
+            foreach (ManagementObject r in VM.CurrentVirtualSystemSettingData.LateBoundObject.GetRelated("Msvm_ResourceAllocationSettingData"))
+            {
+                ResourceAllocationSettingData settings = new ResourceAllocationSettingData(r);
+
+                if (settings.ResourceType == 22 &&
+                    new ManagementPath(settings.Parent).RelativePath == Settings.Path.RelativePath)
+                {
+                    drives.Add(new DiskDrive(VM, settings));
+                }
+            }
+            return drives;
+        }
     }
     public class SCSIController : StorageController
     {
@@ -61,19 +80,7 @@ namespace TalriRen.HyperV.Computer
             get {
                 if (m_diskDrives == null)
                 {
-                    m_diskDrives = new List<DiskDrive>();
-                    foreach (ManagementObject r in VM.CurrentVirtualSystemSettingData.LateBoundObject.GetRelated("Msvm_ResourceAllocationSettingData"))
-                    {
-                        ResourceAllocationSettingData settings = new ResourceAllocationSettingData(r);
-
-                        // Filter out the actual Disk Drives associated with this SCSI Controller:
-                        // those whose Parent names it
-                        if (settings.ResourceType == 22 &&
-                            new ManagementPath(settings.Parent).RelativePath == Settings.Path.RelativePath)
-                        {
-                            m_diskDrives.Add(new DiskDrive(this.VM, settings));
-                        }
-                    }
+                    m_diskDrives = findDiskDrives();
                 }
                 return m_diskDrives; 
             }
