@@ -11,7 +11,7 @@ bin=$root/examples/bin/Debug/net48
 dotnet build "$root/examples/Examples.csproj" -v q -nologo
 rm -rf "$bin/DBs" "$bin/ds"
 mkdir -p "$bin/DBs" "$bin/ds" "$bin/bin"
-sqlite3 "$bin/DBs/nimbusdb.db" < "$root/003_NimbusCommon/nimbusdb.sql"
+sqlite3 "$bin/DBs/nimbusdb.db" < "$root/NimbusCommon/nimbusdb.sql"
 sqlite3 "$bin/DBs/nimbusdb.db" < "$root/stubs/sample/sample.sql"
 
 # The agent tools under the names the code gives them, as tests/NimbusCommon/AgentTools.cs installs them.

@@ -6,12 +6,12 @@
 # shares. Answer the program's prompts at the terminal.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
-bin=$root/002_Alike/bin/Debug/net48
+bin=$root/Alike/bin/Debug/net48
 
-dotnet build "$root/002_Alike/Alike.csproj" -v q -nologo
+dotnet build "$root/Alike/Alike.csproj" -v q -nologo
 mkdir -p "$bin/DBs"
 rm -f "$bin/DBs/nimbusdb.db"
-sqlite3 "$bin/DBs/nimbusdb.db" < "$root/003_NimbusCommon/nimbusdb.sql"
+sqlite3 "$bin/DBs/nimbusdb.db" < "$root/NimbusCommon/nimbusdb.sql"
 sqlite3 "$bin/DBs/nimbusdb.db" < "$root/stubs/sample/sample.sql"
 
 # The admin share \\name\admin$ of each sample machine (/name/admin$ under MONO_IOMAP=all).

@@ -3,7 +3,7 @@
 
 Usage: xenhost.py PORT [DATA.json]   (listens on 127.0.0.1:PORT; data defaults to pool.json here)
 
-Answers what XenWrapper (004_XenServer) calls, from the data file's objects:
+Answers what XenWrapper (XenServer) calls, from the data file's objects:
 session.login_with_password (refusing a user/password not in "users"), and CLASS.get_all_records
 for every class the file holds. Answers take XenServer's form,
 {Status: Success, Value: ...} or {Status: Failure, ErrorDescription: [code, ...]}.

@@ -1,7 +1,7 @@
 /*
  * Stand-in for interproc.dll, the product's native publish/subscribe library between local
  * processes (not in the tree and not to be had), as InterprocConnection (003) calls it. Built by
- * 003_NimbusCommon/NimbusCommon.csproj into libinterproc.so beside the assemblies, where Mono finds
+ * NimbusCommon/NimbusCommon.csproj into libinterproc.so beside the assemblies, where Mono finds
  * it for DllImport("interproc.dll"). Strings are UTF-8 char*, C# long is 64-bit.
  * One connection a process: init(client) binds a Unix datagram socket <dir>/c<client>-<pid> in the
  * shared folder <dir> = $TMPDIR/interproc (/tmp/interproc); subscribe(topic) puts an entry of that

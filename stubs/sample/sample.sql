@@ -1,5 +1,5 @@
 -- Sample data for the program's runs and tests, over the shipped schema
--- (003_NimbusCommon/nimbusdb.sql). Every host points at a stand-in on this machine:
+-- (NimbusCommon/nimbusdb.sql). Every host points at a stand-in on this machine:
 -- XenServer at stubs/XenServerHost on 127.0.0.1:18090, Hyper-V and physical hosts at the WMI
 -- descriptions in stubs/Wmi/samples (hv1, hv2, phys1); the vendor's server is reached through the
 -- proxy setting, stubs/VendorServer on 127.0.0.1:18080. hv-offline, phys-offline and

@@ -1,10 +1,10 @@
 /*
  * Stand-in for uidao.dll, the product's native data-access library (not in the tree and not to be
- * had). Built by 003_NimbusCommon/NimbusCommon.csproj into libuidao.so beside the assemblies, where
+ * had). Built by NimbusCommon/NimbusCommon.csproj into libuidao.so beside the assemblies, where
  * Mono finds it for DllImport("uidao.dll"). It exports only the entry points that the tree calls
  * through Interop/GfsInterop and that NativeImpl needs, with the signatures they declare (strings
  * are UTF-8 char*, bool is a 4-byte int), and does the work in SQLite on the product DB
- * <base path>\DBs\nimbusdb.db, made from 003_NimbusCommon/nimbusdb.sql.
+ * <base path>\DBs\nimbusdb.db, made from NimbusCommon/nimbusdb.sql.
  * Lists come through batons: getAllX runs the query and answers a baton id (> 0); each loadX call
  * fills the next row (N_UIDAO_OK) until N_UIDAO_OBJECTS_EXHUASTED; freeBaton releases it.
  * Product keys: stored keys are listed, but no key decodes and no activation succeeds.

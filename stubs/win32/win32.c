@@ -1,6 +1,6 @@
 /*
  * Stand-in for the Windows system libraries (kernel32, advapi32, netapi32, mpr, shell32) that
- * 001/003 call through DllImport. Built by 003_NimbusCommon/NimbusCommon.csproj into libwin32.so
+ * 001/003 call through DllImport. Built by NimbusCommon/NimbusCommon.csproj into libwin32.so
  * beside the assemblies; NimbusCommon.dll.config and TalriRen.HyperV.dll.config map the Windows
  * library names to it. It exports only the functions the tree calls, with the signatures they
  * declare as Mono marshals them on Linux: CharSet.Unicode strings are UTF-16 (uint16_t *), Ansi,

@@ -7,7 +7,7 @@ using System.IO;
 
 namespace NimbusCommon.Physical
 {
-    public partial class Computer
+    public class Computer
 	{
         
         public Computer()
