@@ -66,18 +66,18 @@ namespace Alike
             Stream formDataStream = new System.IO.MemoryStream();
             // Parts are separated by CRLF before each boundary line, so none is written before the
             // first part.
-            bool needsCLRF = false;
+            bool needsCRLF = false;
 
             foreach (var param in postParameters)
             {
                 // Add a CRLF to allow multiple parameters to be added.
                 // Skip it on the first parameter, add it to subsequent parameters.
-                if (needsCLRF)
+                if (needsCRLF)
                 {
                     formDataStream.Write(encoding.GetBytes("\r\n"), 0, encoding.GetByteCount("\r\n"));
                 }
 
-                needsCLRF = true;
+                needsCRLF = true;
 
                 if (param.Value is FileParameter)
                 {

@@ -37,8 +37,8 @@ namespace Alike
                 Console.Write("Proceed? (y/n): ");
                 // ReadKey(...).Key is a ConsoleKey, whose name for the Y key is "Y" whichever case
                 // was typed.
-                string sz = Console.ReadKey(false).Key.ToString();
-                if (!(sz == "y" || sz == "Y"))
+                string proceed = Console.ReadKey(false).Key.ToString();
+                if (!(proceed == "y" || proceed == "Y"))
                 {
                     Console.WriteLine("Exiting...");
                     Environment.Exit(0);
@@ -52,19 +52,19 @@ namespace Alike
 
                 string outputfile = "AlikeLicenseReport.dat";
                 collectInfo(outputfile, path);
-                string sz1 = "REPLACE_WITH_32_CHAR_KEY________";
-                string sz2 = "REPLACE_WITH_32_CHAR_IV_________";
+                string key = "REPLACE_WITH_32_CHAR_KEY________";
+                string iv = "REPLACE_WITH_32_CHAR_IV_________";
 
                 // The plain report is read back, encrypted, and written over the same file as
                 // Base64 text, so only the encrypted form remains on disk.
-                string p = File.ReadAllText(outputfile);
-                string j = EncryptRJ256(sz1, sz2, p);
+                string report = File.ReadAllText(outputfile);
+                string encrypted = EncryptRJ256(key, iv, report);
                 File.Delete(outputfile);
-                File.WriteAllText(outputfile, j);
+                File.WriteAllText(outputfile, encrypted);
 
                 Console.Write("Submit report directly to Vendorco servers? (y/n) ");
-                string sz4 = Console.ReadKey(false).Key.ToString();
-                if (sz4 == "y" || sz4 == "Y")
+                string submitNow = Console.ReadKey(false).Key.ToString();
+                if (submitNow == "y" || submitNow == "Y")
                 {
                     Console.Write("\nSubmitting encrypted report, please wait...");
                     submit(outputfile);
@@ -73,7 +73,7 @@ namespace Alike
                     Console.WriteLine("with your new Alike v4.0 licensing details and instructions.");
                     Console.WriteLine("Thank you for choosing Alike!");
                     Console.WriteLine("\nPress any key to continue.");
-                    Console.ReadKey(true).Key.ToString();
+                    Console.ReadKey(true);
                 }
                 else
                 {
@@ -81,7 +81,7 @@ namespace Alike
                     Console.WriteLine("maintenance@vendorco.example");
                     Console.WriteLine("Report file: " + outputfile);
                     Console.WriteLine("Press any key to continue.");
-                    Console.ReadKey(true).Key.ToString();
+                    Console.ReadKey(true);
                 }
 
                 Environment.Exit(0);
@@ -92,68 +92,66 @@ namespace Alike
                 Console.WriteLine("\nAn error was encountered!  Please contact support for assistance!\n");
                 Console.WriteLine(err.Message);
                 Console.WriteLine("\nPress any key to continue.");
-                Console.ReadKey(true).Key.ToString();
+                Console.ReadKey(true);
                 Environment.Exit(2);
             }
         }
 
-        static void collectInfo(string poopFile, string basePath)
+        static void collectInfo(string reportFile, string basePath)
         {
             // Lines are appended, so any older report must be removed first or it would be mixed
             // into this one.
-            if (File.Exists(poopFile))
+            if (File.Exists(reportFile))
             {
-                File.Delete(poopFile);
+                File.Delete(reportFile);
                 Console.WriteLine("Removed old report file.");
             }
             // The report's first line is its collection time; every later line starts with a tag
             // such as "installid:", "key:" or "host:".
-            string p = "time:" + DateTime.Now.ToString();
-            poopToFile(poopFile, p);
+            writeToReport(reportFile, "time:" + DateTime.Now.ToString());
 
             NativeImpl native = new NativeImpl(basePath);
 
-            SettingsManager mn = new SettingsManager(basePath);
+            SettingsManager settings = new SettingsManager(basePath);
 
-            string installID = mn.getSetting("nimbus", "installID");
+            string installID = settings.getSetting("nimbus", "installID");
     
-        poopToFile(poopFile, "installid:" + installID);
+        writeToReport(reportFile, "installid:" + installID);
         
         List<ProductLicense> licenses = native.getLicenses();
-        foreach (ProductLicense ff in licenses)
+        foreach (ProductLicense license in licenses)
         {
             // Only licenses of product type XML are reported.
-            if (ff.Product == ProductType.XML)
+            if (license.Product == ProductType.XML)
             {
-                string poop = "key:"+ff.Key+"|v3.0,"+ff.getEditionName()+"|"+ff.Quantity;
-                poopToFile(poopFile, poop);
+                string line = "key:"+license.Key+"|v3.0,"+license.getEditionName()+"|"+license.Quantity;
+                writeToReport(reportFile, line);
             }
         }
 
-        List<HostServer> h = native.getAllHosts();
-        List<HostServer> lic = native.getLicensedHosts();
+        List<HostServer> allHosts = native.getAllHosts();
+        List<HostServer> licensedHosts = native.getLicensedHosts();
 
         // UUIDs of licensed hosts, used to flag matching hosts found through each hypervisor
         // connection.
-        List<string> uu = new List<string>();
-        foreach (HostServer x in lic)
+        List<string> licensedUUIDs = new List<string>();
+        foreach (HostServer x in licensedHosts)
         {
-            uu.Add(x.UUID);
+            licensedUUIDs.Add(x.UUID);
         }
 
         // Each host is wrapped in its own try, so one unreachable host is reported on the console
         // and the rest are still collected.
-        foreach (HostServer hh in h)
+        foreach (HostServer dbHost in allHosts)
         {
             try
             {
-                if (hh.IsLicensed)
+                if (dbHost.IsLicensed)
                 {
-                    string m = "Gathering info for host: " + hh.Name + ", please wait.";
-                    Console.WriteLine(m);
+                    Console.WriteLine("Gathering info for host: " + dbHost.Name + ", please wait.");
                 }
-                HostServer host = hh;
-                if (hh.Type == VirtType.XenServer)
+                HostServer host = dbHost;
+                if (dbHost.Type == VirtType.XenServer)
                 {
                     XenWrapper xw = new XenWrapper();
                     xw.connect(ref host);
@@ -162,34 +160,33 @@ namespace Alike
                     List<HostServer> hosts = xw.getHostVMDetailsForTargetManager();
                     foreach (HostServer x in hosts)
                     {
-                        if (uu.Contains(x.UUID))
+                        if (licensedUUIDs.Contains(x.UUID))
                         {
                             x.IsLicensed = true;
                         }
-                        poopToFile(poopFile, x);
+                        writeToReport(reportFile, x);
                     }
                 }
-                else if (hh.Type == VirtType.HyperV)
+                else if (dbHost.Type == VirtType.HyperV)
                 {
                     HyperVWrapper hw = new HyperVWrapper(host);
                     hw.populateHostServer(ref host);
 
-                    if (uu.Contains(host.UUID))
+                    if (licensedUUIDs.Contains(host.UUID))
                     {
                         host.IsLicensed = true;
                     }
-                    poopToFile(poopFile, host);
+                    writeToReport(reportFile, host);
                 }
-                else if (hh.Type == VirtType.Physical)
+                else if (dbHost.Type == VirtType.Physical)
                 {
                     // Physical hosts are probed here, but no line is written to the report for
                     // them.
                     Computer computer = new Computer(host);
-                    VMInfo v = new VMInfo(host.Name, host.Name);
                     try
                     {
                             computer.testConnections();
-                            VMInfo info = computer.getVMInfo();
+                            computer.getVMInfo();
                     } catch
                     {
                     }
@@ -197,7 +194,7 @@ namespace Alike
             }
             catch (Exception err)
             {
-                Console.WriteLine("Failed to connect to host: " + hh.Name + "\nError:" + err.Message);
+                Console.WriteLine("Failed to connect to host: " + dbHost.Name + "\nError:" + err.Message);
             }
        }
        Console.WriteLine("Finished metadata collection.");
@@ -206,23 +203,22 @@ namespace Alike
         /// <summary>
         /// Writes one host as a single "host:" line.
         /// </summary>
-        static void poopToFile(string filename, HostServer h)
+        static void writeToReport(string filename, HostServer h)
         {
-            string poop = poopHost(h);
-            poopToFile(filename,poop);
+            writeToReport(filename,hostLine(h));
         }
 
         /// <summary>
         /// Creates the file on first write and appends afterwards, one line per call.
         /// </summary>
-        static void poopToFile(string filename, string poop)
+        static void writeToReport(string filename, string line)
         {
             if (!File.Exists(filename))
             {
                 //create the file
                 using (StreamWriter sw = File.CreateText(filename))
                 {
-                    sw.WriteLine(poop);
+                    sw.WriteLine(line);
                 }
                 return;
             }
@@ -230,7 +226,7 @@ namespace Alike
             //it exists already, append
             using (StreamWriter sw = File.AppendText(filename))
             {
-                sw.WriteLine(poop);
+                sw.WriteLine(line);
             }
 
 
@@ -241,7 +237,7 @@ namespace Alike
         /// Fields are separated by '|' in a fixed order: licensed flag (1 or 0), name, UUID, pool,
         /// type, software, sockets, CPUs, CPU info, CPU speed.
         /// </summary>
-        static string poopHost(HostServer h)
+        static string hostLine(HostServer h)
         {
             int lic = 0;
             if (h.IsLicensed)
@@ -250,8 +246,7 @@ namespace Alike
             }
             // Trailing whitespace is trimmed from CpuInfo so the field ends cleanly before the
             // separator.
-            string poopsor = "host:"+lic+"|"+h.Name+"|"+h.UUID + "|" + h.PoolID + "|" + h.Type + "|" + h.SoftwareInfo + "|" + h.socketNum + "|" + h.CpuNum + "|" + h.CpuInfo.TrimEnd() + "|" + h.CpuSpeed;
-            return poopsor;
+            return "host:"+lic+"|"+h.Name+"|"+h.UUID + "|" + h.PoolID + "|" + h.Type + "|" + h.SoftwareInfo + "|" + h.socketNum + "|" + h.CpuNum + "|" + h.CpuInfo.TrimEnd() + "|" + h.CpuSpeed;
         }
 
         static void submit(string filename)
@@ -304,14 +299,6 @@ namespace Alike
 
         static string EncryptRJ256(string prm_key, string prm_iv, string prm_text_to_encrypt)
         {
-
-            string sEncryptedString;
-
-
-            string SEncryptKey = prm_key; //Needs to be 32 ASCI characters Long.
-            string SEncryptIV = prm_iv;  //Needs to be 32 ASCI characters Long.
-            string SToEncrypt = prm_text_to_encrypt;
-
             RijndaelManaged RijndaelCipher = new RijndaelManaged();
 
             // Zero padding fills the last 32-byte block with zero bytes, so a 100-byte report
@@ -325,32 +312,28 @@ namespace Alike
 
             // ASCII keeps one byte per character, so a 32-character key gives the 32 bytes a
             // 256-bit key needs; the IV must likewise be 32 bytes to match the block size.
-            Byte[] Key = System.Text.Encoding.ASCII.GetBytes(SEncryptKey);
-            Byte[] IV = System.Text.Encoding.ASCII.GetBytes(SEncryptIV);
+            Byte[] Key = System.Text.Encoding.ASCII.GetBytes(prm_key);
+            Byte[] IV = System.Text.Encoding.ASCII.GetBytes(prm_iv);
 
             ICryptoTransform Encryptor = RijndaelCipher.CreateEncryptor(Key, IV);
 
             MemoryStream msEncrypt = new MemoryStream();
-            CryptoStream csEncrypt = new CryptoStream((System.IO.Stream)msEncrypt, Encryptor, CryptoStreamMode.Write);
+            CryptoStream csEncrypt = new CryptoStream(msEncrypt, Encryptor, CryptoStreamMode.Write);
 
             // ASCII encoding turns every non-ASCII character in the report into '?' before
             // encryption.
-            byte[] toEncrypt = System.Text.Encoding.ASCII.GetBytes(SToEncrypt);
+            byte[] toEncrypt = System.Text.Encoding.ASCII.GetBytes(prm_text_to_encrypt);
 
             csEncrypt.Write(toEncrypt, 0, toEncrypt.Length);
             csEncrypt.FlushFinalBlock();
 
             byte[] encrypted = msEncrypt.ToArray();
 
-            sEncryptedString = Convert.ToBase64String(encrypted);
-
-            return sEncryptedString;
+            return Convert.ToBase64String(encrypted);
         }
 
         public static string DecryptRJ256(string prm_key, string prm_iv, string prm_text_to_decrypt)
         {
-            string SEncryptedText = prm_text_to_decrypt;
-
             RijndaelManaged RijndaelCipher = new RijndaelManaged();
 
             RijndaelCipher.Padding = PaddingMode.Zeros;
@@ -363,7 +346,7 @@ namespace Alike
 
             ICryptoTransform decryptor = RijndaelCipher.CreateDecryptor(Key, IV);
 
-            byte[] encryptedSource = Convert.FromBase64String(SEncryptedText);
+            byte[] encryptedSource = Convert.FromBase64String(prm_text_to_decrypt);
 
             // The buffer is as long as the ciphertext, so the result keeps the zero padding bytes
             // as trailing NUL characters.
@@ -384,49 +367,49 @@ namespace Alike
         /// </summary>
         public static void findOrAskForDB()
         {
-            string pr =  new FileInfo(Application.ExecutablePath).DirectoryName+"\\DBs";
-            string pr2 = pr+"\\nimbusdb.db";
-            if (!Directory.Exists(pr))
+            string dbDir =  new FileInfo(Application.ExecutablePath).DirectoryName+"\\DBs";
+            string dbFile = dbDir+"\\nimbusdb.db";
+            if (!Directory.Exists(dbDir))
             {
-                Directory.CreateDirectory(pr);
+                Directory.CreateDirectory(dbDir);
             }
 
 
-            string confs = "";
+            string installedDb = "";
 
             // The key is only read, which needs no administrator rights; it is absent on machines
             // without an install.
             RegistryKey rk = Registry.LocalMachine.OpenSubKey("Software\\Quorum Software\\Nimbus");
-            object o = null;
+            object installPath = null;
             if (rk != null)
             {
-                o = rk.GetValue("InstallPath");
+                installPath = rk.GetValue("InstallPath");
                 rk.Close();
             }
-            if (o == null)
+            if (installPath == null)
             {
-                confs = "";
+                installedDb = "";
             }
             else
             {
-                confs = (string)o + "\\DBs\\nimbusdb.db";
+                installedDb = (string)installPath + "\\DBs\\nimbusdb.db";
             }
 
             // An installed database always replaces a local copy, so the report reflects the
             // current install.
-            if (File.Exists(confs))
+            if (File.Exists(installedDb))
             {
-                if (File.Exists(pr2))
+                if (File.Exists(dbFile))
                 {
-                    File.Delete(pr2);
+                    File.Delete(dbFile);
                 }
-                File.Copy(confs, pr2);
+                File.Copy(installedDb, dbFile);
                 Console.WriteLine("Found existing Alike install. Copying DB for local use.");
                 return;
             }
 
             // With no install found, a database left in the local folder is used as is.
-            if (File.Exists(pr2))
+            if (File.Exists(dbFile))
             {
                 Console.WriteLine("Found existing DB in local folder.  Attempting to use.");
                 return;
@@ -435,21 +418,21 @@ namespace Alike
 
             Console.WriteLine("Could not find an existing Alike (v3.x) installation on this system!");
             Console.WriteLine("Please copy your Alike's \"NimbusDB.db\" file to this path:");
-            Console.WriteLine(pr);
+            Console.WriteLine(dbDir);
             Console.Write("\nPress \"C\" when the file is there, or \"E\" to Exit: ");
 
             while (true)
             {
                 // As in Main, this compares against ConsoleKey names such as "C" and "E".
-                string t = Console.ReadKey(false).Key.ToString();
-                if (t == "e" || t == "E")
+                string choice = Console.ReadKey(false).Key.ToString();
+                if (choice == "e" || choice == "E")
                 {
                     Console.WriteLine("\n\nExiting");
                     Environment.Exit(0);
                     break;
-                } else if (t == "C" || t == "c"){
+                } else if (choice == "C" || choice == "c"){
                     // The file is checked once; if it is not there the program exits.
-                    if (File.Exists(pr2))
+                    if (File.Exists(dbFile))
                     {
                         Console.WriteLine("\nDatabase file found.");
                     } else {
