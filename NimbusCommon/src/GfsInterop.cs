@@ -84,24 +84,24 @@ namespace NimbusCommon
 
         public List<string> listTags()
         {
-            string[] foo = new string[STR_LEN];
+            string[] tags = new string[STR_LEN];
             int maxTags = MAX_CHILD_ITEMS;
 
-            initStringArray(foo, STR_LEN);
+            initStringArray(tags, STR_LEN);
 
-            throwIfError(listGfsTags(foo, ref maxTags));
+            throwIfError(listGfsTags(tags, ref maxTags));
 
-            return new List<string>(foo).GetRange(0, maxTags);
+            return new List<string>(tags).GetRange(0, maxTags);
         }
         public string getTagForSchedule(int schedId, int siteId, string installId)
         {
-            StringBuilder foo = new StringBuilder(STR_LEN);
-            int error = getGfsTagForSchedule(schedId, siteId, installId, foo);
+            StringBuilder tagName = new StringBuilder(STR_LEN);
+            int error = getGfsTagForSchedule(schedId, siteId, installId, tagName);
             if (error == N_GFS_OBJECT_NOT_FOUND)
                 return null;
 
             throwIfError(error);
-            return foo.ToString();
+            return tagName.ToString();
         }
         public void setTagForSchedule(int schedId, int siteId, string installId, string tag)
         {
@@ -192,11 +192,11 @@ namespace NimbusCommon
             return;
         }
 
-        private void initStringArray(string[] foo, int initSize)
+        private void initStringArray(string[] items, int initSize)
         {
-            for (int i = 0; i < foo.Length; i++)
+            for (int i = 0; i < items.Length; i++)
             {
-                foo[i] = initString(initSize);
+                items[i] = initString(initSize);
             }
         }
         private string initString(int initSize)

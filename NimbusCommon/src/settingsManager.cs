@@ -294,11 +294,11 @@ namespace NimbusCommon
             }
         }
 
-        private void initStringArray(string[] foo, int initSize)
+        private void initStringArray(string[] items, int initSize)
         {
-            for (int x = 0; x < foo.Length; x++)
+            for (int x = 0; x < items.Length; x++)
             {
-                foo[x] = initString(initSize);
+                items[x] = initString(initSize);
             }
         }
 
