@@ -23,8 +23,8 @@ namespace NimbusCommon
             string databaseDir = @"c:\kurgan";
             if (!Directory.Exists(databaseDir))
             {
-                Assembly SampleAssembly = Assembly.GetEntryAssembly();
-                databaseDir = Path.GetDirectoryName(SampleAssembly.Location);
+                Assembly entryAssembly = Assembly.GetEntryAssembly();
+                databaseDir = Path.GetDirectoryName(entryAssembly.Location);
             }
             databaseDir = databaseDir + @"\DBs\nimbusdb.db";
             m_connection = new SQLiteConnection("Data Source=" + databaseDir + ";Version=3;");

@@ -84,8 +84,8 @@ namespace NimbusCommon
             Stream httpstream = null;
             System.Net.HttpWebResponse response = null;
 
-            System.Reflection.Assembly Assy = System.Reflection.Assembly.GetEntryAssembly();
-            string thisbase = System.IO.Path.GetDirectoryName(Assy.Location);
+            System.Reflection.Assembly entryAssembly = System.Reflection.Assembly.GetEntryAssembly();
+            string thisbase = System.IO.Path.GetDirectoryName(entryAssembly.Location);
 
             try
             {

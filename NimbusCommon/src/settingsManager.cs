@@ -21,8 +21,8 @@ namespace NimbusCommon
             if (!System.IO.Directory.Exists(trialPath))
             {
                 //use the exe path
-                System.Reflection.Assembly ass = System.Reflection.Assembly.GetEntryAssembly();
-                trialPath = System.IO.Path.GetDirectoryName(ass.Location);
+                System.Reflection.Assembly entryAssembly = System.Reflection.Assembly.GetEntryAssembly();
+                trialPath = System.IO.Path.GetDirectoryName(entryAssembly.Location);
             }
             return trialPath;
         }
