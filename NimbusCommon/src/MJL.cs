@@ -19,12 +19,12 @@ namespace NimbusCommon
 
         public static JLEntry entry(Int64 jobId, int status, int messageId)
         {
-            int jid = 0;
+            int entryId = 0;
             // An empty parameter string means the message is saved without substitution values.
-            Interop.saveJobEntryEx(jobId, status, messageId, "", ref jid);
+            Interop.saveJobEntryEx(jobId, status, messageId, "", ref entryId);
             return new JLEntry()
             {
-                EntryId = jid,
+                EntryId = entryId,
                 JobId = jobId,
                 MessageId = messageId,
                 Status = status
