@@ -306,8 +306,8 @@ namespace NimbusCommon
                     else
                     {
                         // an int list
-                        string[] hirs = System.Text.RegularExpressions.Regex.Split(guidChunks[8], ",");
-                        foreach (string j in hirs)
+                        string[] hostIds = System.Text.RegularExpressions.Regex.Split(guidChunks[8], ",");
+                        foreach (string j in hostIds)
                         {
                             int ix = 0;
                             if (int.TryParse(j, out ix))
@@ -319,43 +319,43 @@ namespace NimbusCommon
                 }
             }
  
-            string egg = guidChunks[0];
-            string[] eggVersionG = System.Text.RegularExpressions.Regex.Split(egg, guidDelim);
+            string vmList = guidChunks[0];
+            string[] vmRecords = System.Text.RegularExpressions.Regex.Split(vmList, guidDelim);
 
-            foreach (string inege in eggVersionG)
+            foreach (string vmRecord in vmRecords)
             {
-                if (inege == "")
+                if (vmRecord == "")
                 {
                     continue;
                 }
 
-                string[] bentoBox = System.Text.RegularExpressions.Regex.Split(inege, delim);
+                string[] fields = System.Text.RegularExpressions.Regex.Split(vmRecord, delim);
                 //0 is vmid
                 // vm name
                 // vm snap name
                 // drives
                 // excludes
                 // includes
-                if (bentoBox.Length<3) {
+                if (fields.Length<3) {
                     throw new Exception("Malformed data to deserialize");
                 }
 
                 BackupVMInfo binf = new BackupVMInfo();
-                binf.VMID = int.Parse(bentoBox[0]);
-                binf.VmName = bentoBox[1];
-                binf.SnapUUID = bentoBox[2];
-                if (bentoBox.Length == 3) continue; //so shut up. Force Quit Backup was just created.
-                string drives = bentoBox[3];
-                string excludes = bentoBox[4];
-                string extexcludes = bentoBox[5];
+                binf.VMID = int.Parse(fields[0]);
+                binf.VmName = fields[1];
+                binf.SnapUUID = fields[2];
+                if (fields.Length == 3) continue; //so shut up. Force Quit Backup was just created.
+                string drives = fields[3];
+                string excludes = fields[4];
+                string extexcludes = fields[5];
                 string vols = "";
-                if (bentoBox.Length > 6)
+                if (fields.Length > 6)
                 {
-                    vols = bentoBox[6];
+                    vols = fields[6];
                 }
-                if (bentoBox.Length > 7)
+                if (fields.Length > 7)
                 {
-                    if (bentoBox[7] != "") binf.SiteId = int.Parse(bentoBox[7]);
+                    if (fields[7] != "") binf.SiteId = int.Parse(fields[7]);
                 }
 
                 // parse drives
