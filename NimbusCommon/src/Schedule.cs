@@ -118,19 +118,19 @@ namespace NimbusCommon
                 if (days[day])
                 {
                     //its going to run today
-                    int now2 = now.Hour * 60 + now.Minute;
-                    if (now2 < FirstOccuranceMin)
+                    int nowMin = now.Hour * 60 + now.Minute;
+                    if (nowMin < FirstOccuranceMin)
                     {
                         //its going to run today before now
                         date = date.AddMinutes(FirstOccuranceMin);
                     }
                     else if (Occurances > 0 &&
-                        FirstOccuranceMin < now2 && now2 < (FirstOccuranceMin + Period * Occurances))
+                        FirstOccuranceMin < nowMin && nowMin < (FirstOccuranceMin + Period * Occurances))
                     {
                         //its occurance_times into runs now,
                         //calculate which number occurance is coming up. 
 
-                        int nextOccurance = (FirstOccuranceMin + Period * Occurances) - now2;
+                        int nextOccurance = (FirstOccuranceMin + Period * Occurances) - nowMin;
                         int nextOccuranceNum = nextOccurance / Period;
                         nextOccuranceNum = Occurances - nextOccuranceNum;
                         date = date.AddMinutes(FirstOccuranceMin + (nextOccuranceNum * Period));
