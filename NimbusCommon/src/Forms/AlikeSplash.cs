@@ -165,7 +165,7 @@ namespace NimbusCommon.Forms
             base.OnLoad(e);
         }
 
-        private void label1_Click(object sender, EventArgs e)
+        private void eula_Click(object sender, EventArgs e)
         {
             try
             {
@@ -330,7 +330,7 @@ namespace NimbusCommon.Forms
             this.eula.Size = new System.Drawing.Size(98, 13);
             this.eula.TabIndex = 1;
             this.eula.Text = "License Agreement";
-            this.eula.Click += new System.EventHandler(this.label1_Click);
+            this.eula.Click += new System.EventHandler(this.eula_Click);
             // 
             // Copyright
             // 
