@@ -174,9 +174,9 @@ namespace NimbusCommon
         public static string getInstallID()
         {
             SettingsManager setManager = new SettingsManager();
-            System.Collections.Generic.Dictionary<string, string> stuff = setManager.getSettings("nimbus");
+            System.Collections.Generic.Dictionary<string, string> settings = setManager.getSettings("nimbus");
             string installID;
-            stuff.TryGetValue("installID", out installID);
+            settings.TryGetValue("installID", out installID);
             return installID;
         }
  
