@@ -65,7 +65,7 @@ namespace NimbusCommon
         public static extern int storeSettings(string dbPath, string[] keys, string[] vals, int keyCount);
         
         [DllImport("uidao.dll", EntryPoint = "setSettingItem")]
-        public static extern int setSettingItem(string item, string vale);
+        public static extern int setSettingItem(string item, string value);
 
         /// <summary>
         /// beginTX and commitTX return nothing, so a failure inside the transaction only shows up
@@ -110,8 +110,8 @@ namespace NimbusCommon
             ref int jobType, ref Int64 timestamp, ref int schedType,
             ref int interval, ref int occurances, ref int virtType,
             int[] days,
-            StringBuilder username, 
-            StringBuilder password, 
+            StringBuilder jobOptions, 
+            StringBuilder restoreOptions, 
             StringBuilder targetPath, 
             [MarshalAs(UnmanagedType.CustomMarshaler, MarshalTypeRef = typeof(StringArrayMarshaler)), In, Out] string[] targets,
             [MarshalAs(UnmanagedType.CustomMarshaler, MarshalTypeRef = typeof(StringArrayMarshaler)), In, Out] string[] targetGuids,
@@ -128,7 +128,7 @@ namespace NimbusCommon
         [DllImport("uidao.dll", EntryPoint="saveSchedule")]
         public static extern int saveSchedule(ref Int64 schedId, string schedName, int jobType, Int64 timestamp,
         int schedType, int interval, int occurances, int[] days, string options,
-        string passwd, string targetPath, string[] targets,
+        string restoreOptions, string targetPath, string[] targets,
         string[] targetGuids, int[] targetVersions, int virtType,
         int targetCount, int runBase, int[] extensions, int extensionCount, int active);
 
@@ -154,16 +154,16 @@ namespace NimbusCommon
             ref int activeState);
 
         [DllImport("uidao.dll", EntryPoint = "saveJob")]
-        public static extern int saveJob(ref Int64 schedId, string targetPath, string options);
+        public static extern int saveJob(ref Int64 jobId, string targetPath, string options);
 
         [DllImport("uidao.dll", EntryPoint="destroySchedule")]
-        public static extern int destroySchedule(int outId);
+        public static extern int destroySchedule(int schedId);
 
         [DllImport("uidao.dll", EntryPoint="destroyJobEntry")]
-        public static extern int destroyJobEntry(Int64 outId);
+        public static extern int destroyJobEntry(Int64 jobId);
 
         [DllImport("uidao.dll", EntryPoint="destroyJobLogEntry")]
-        public static extern int destroyJobLogEntry(Int64 outId);
+        public static extern int destroyJobLogEntry(Int64 entryId);
 
         [DllImport("uidao.dll", EntryPoint="getSchedule")]
         public static extern int getSchedule(string name, ref Int64 outId);
@@ -248,10 +248,10 @@ namespace NimbusCommon
             int version, int format, int maxVersionsOnsite, int maxVersionsOffsite, int action, string poolID, Int64 timestamp, int virtType, bool quickSave);
 
         [DllImport("uidao.dll", EntryPoint = "updateVmAccessIP")]
-        public static extern int updateVmAccessIP(Int64 hostID, string ip);
+        public static extern int updateVmAccessIP(Int64 vmId, string ip);
 
         [DllImport("uidao.dll", EntryPoint="updateVmAuthProfile")]
-        public static extern int updateVmAuthProfile(Int64 hostID, int authP);
+        public static extern int updateVmAuthProfile(Int64 vmId, int authP);
 
 
         #endregion
@@ -287,7 +287,7 @@ namespace NimbusCommon
         public static extern void pruneDBforMSPSync(string dbName);
 
         [DllImport("uidao.dll", EntryPoint = "updateVmVersionAction")]
-        public static extern int updateVmVersionAction(Int64 hostID, int version, int action);
+        public static extern int updateVmVersionAction(Int64 vmId, int version, int action);
 
         [DllImport("uidao.dll", EntryPoint = "updateVmRetention")]
         public static extern int updateVmRetention(Int64 vmId, int onsite, int offsite);
@@ -375,7 +375,7 @@ namespace NimbusCommon
             StringBuilder value, int maxStrLen);
 
         [DllImport("uidao.dll", EntryPoint = "setInternalItem")]
-        public static extern int setInternalItem(string item, string vale);
+        public static extern int setInternalItem(string item, string value);
 
         [DllImport("uidao.dll", EntryPoint = "getVolumeGuids")]
         public static extern int getVolumeGuids([MarshalAs(UnmanagedType.CustomMarshaler, MarshalTypeRef = typeof(StringArrayMarshaler)), In, Out] string[] guids, ref int max);
@@ -418,7 +418,7 @@ namespace NimbusCommon
             bool motion, int vmOwner, string publicIP, string mac);
 
         [DllImport("uidao.dll", EntryPoint="delAppliance")]
-        public static extern int delAppliance(Int64 hostID);
+        public static extern int delAppliance(Int64 appID);
 
         [DllImport("uidao.dll", EntryPoint="getAppliances")]
         public static extern int getAppliances();
@@ -439,7 +439,7 @@ namespace NimbusCommon
             ref int checkedOut);
 
         [DllImport("uidao.dll", EntryPoint = "saveAbdNet")]
-        public static extern int saveAbdNet(ref Int64 appID, string poolID,
+        public static extern int saveAbdNet(ref Int64 abdnetID, string poolID,
             string ip, string mask, string gw, string dns,
             string pubAddress, string netID, string mac, bool checkedOut);
 
@@ -460,11 +460,11 @@ namespace NimbusCommon
             StringBuilder version);
 
         [DllImport("uidao.dll", EntryPoint = "saveAbdImage")]
-        public static extern int saveAbdImage(ref Int64 appID, string poolID,
+        public static extern int saveAbdImage(ref Int64 imageID, string poolID,
             string uuid, string srid, string version);
 
         [DllImport("uidao.dll", EntryPoint = "delAbdImage")]
-        public static extern int delAbdImage(Int64 abdnetID, bool alsoNets);
+        public static extern int delAbdImage(Int64 imageID, bool alsoNets);
 
         [DllImport("uidao.dll", EntryPoint = "getAbdImages")]
         public static extern int getAbdImages();
