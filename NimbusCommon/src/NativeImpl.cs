@@ -788,9 +788,9 @@ namespace NimbusCommon
             return readJobs(Interop.getAllJobsBySchedule(schedID, days));
         }
 
-        public Job getJob(String rezId)
+        public Job getJob(String jobId)
         {
-            return (Job)first(readJobs(Interop.getOneJob(long.Parse(rezId))));
+            return (Job)first(readJobs(Interop.getOneJob(long.Parse(jobId))));
         }
 
         /// <summary>
@@ -806,10 +806,10 @@ namespace NimbusCommon
         /// <summary>
         /// The VM's last maxJobs jobs, only completed ones with showOnlySucceeded.
         /// </summary>
-        public List<Job> jobsByVm(String rezId, int maxJobs, bool showOnlySucceeded)
+        public List<Job> jobsByVm(String vmName, int maxJobs, bool showOnlySucceeded)
         {
             List<Job> jobs = new List<Job>();
-            foreach (Job j in readJobs(Interop.getJobsByVm(rezId)))
+            foreach (Job j in readJobs(Interop.getJobsByVm(vmName)))
             {
                 if (!showOnlySucceeded || j.Status == (int)JobStatus.complete)
                 {
@@ -1005,17 +1005,17 @@ namespace NimbusCommon
             return nets;
         }
 
-        public void setAbdNet(ABDNet app)
+        public void setAbdNet(ABDNet net)
         {
-            long id = app.id;
-            check(Interop.saveAbdNet(ref id, app.poolID, app.IP, app.netmask, app.gateway, app.dns, app.publicIP, app.netID, app.MAC,
-                app.checkedOut));
-            app.id = (int)id;
+            long id = net.id;
+            check(Interop.saveAbdNet(ref id, net.poolID, net.IP, net.netmask, net.gateway, net.dns, net.publicIP, net.netID, net.MAC,
+                net.checkedOut));
+            net.id = (int)id;
         }
 
-        public void deleteABDNet(ABDNet app)
+        public void deleteABDNet(ABDNet net)
         {
-            check(Interop.delAbdNet(app.id));
+            check(Interop.delAbdNet(net.id));
         }
 
         public List<ABDImage> getAllAbdImages()
@@ -1060,20 +1060,20 @@ namespace NimbusCommon
             return new ABDImage();
         }
 
-        public void setAbdImage(ABDImage app)
+        public void setAbdImage(ABDImage image)
         {
-            long id = app.id;
-            check(Interop.saveAbdImage(ref id, app.poolID, app.UUID, app.SRID, app.version));
-            app.id = (int)id;
+            long id = image.id;
+            check(Interop.saveAbdImage(ref id, image.poolID, image.UUID, image.SRID, image.version));
+            image.id = (int)id;
         }
 
         /// <summary>
         /// An image already gone is no error: the deployment manager deletes before it
         /// re-imports, and again after a failed import.
         /// </summary>
-        public void deleteABDImage(ABDImage app, bool alsoNets)
+        public void deleteABDImage(ABDImage image, bool alsoNets)
         {
-            int rc = Interop.delAbdImage(app.id, alsoNets);
+            int rc = Interop.delAbdImage(image.id, alsoNets);
             if (rc != Interop.N_UIDAO_OBJECT_NOT_FOUND)
             {
                 check(rc);

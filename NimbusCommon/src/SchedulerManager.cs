@@ -59,9 +59,9 @@ namespace NimbusCommon
         List<Job> tailJobsChunk(int offset, int type, int chunkSize);
         List<Job> tailJobsByDay(int fromTime);
         List<Job> jobsBySchedule(int schedID, int days);
-        Job getJob(String rezId);
+        Job getJob(String jobId);
         void setJob(Job j);
-        List<Job> jobsByVm(String rezId, int maxJobs, bool showOnlySucceeded);
+        List<Job> jobsByVm(String vmName, int maxJobs, bool showOnlySucceeded);
         List<JobEntry> jobEntriesByJob(Job job);
         void deleteJobEntry(long jobid);
         void deleteJobLogEntry(long entryid);
@@ -85,13 +85,13 @@ namespace NimbusCommon
 
         List<ABDNet> getAllAbdNets();
         List<ABDNet> getAbdNetsByPool(String poolUUID);
-        void setAbdNet(ABDNet app);
-        void deleteABDNet(ABDNet app);
+        void setAbdNet(ABDNet net);
+        void deleteABDNet(ABDNet net);
 
         List<ABDImage> getAllAbdImages();
         ABDImage getAbdImageByPool(String poolUUID);
-        void setAbdImage(ABDImage app);
-        void deleteABDImage(ABDImage app, bool alsoNets);
+        void setAbdImage(ABDImage image);
+        void deleteABDImage(ABDImage image, bool alsoNets);
 
         /// <summary>
         /// Returns an int status from reserving an appliance in a pool rather than the appliance
