@@ -26,11 +26,10 @@ namespace NimbusCommon
 		
 		public string getString()
 		{
-			string str = numHosts +"|"+numPools+"|"+numSeenVms+"|"+numProtectedVms+"|"+numSchedules
+			return numHosts +"|"+numPools+"|"+numSeenVms+"|"+numProtectedVms+"|"+numSchedules
                 +"|"+numBlocks + "|" + numBDBs + "|" + virtualStored + "|" + alikeOS +
                 "|" + numVMFiles + "|" + numCorruptVMFiles + "|" + numActiveGrovels + 
 				"|"+numberOfJobsRun + "|"+numberOfJobsRunFailed+"|"+numberOfRestoreJobsRun+"|"+numberOfRestoreJobsFailed+"|"+avgJobSpeed+"|"+actualStored;	
-			return str;
 		}
 		 
 		public void loadData(ScheduleJobManager manager)
@@ -81,8 +80,7 @@ namespace NimbusCommon
             val = manager.getStatistic("actualBytesConsumed");
             long.TryParse(val, out actualStored);
 
-            OSDetection.OSVersion os = OSDetection.getOSVersion();
-            alikeOS = (int)os;
+            alikeOS = (int)OSDetection.getOSVersion();
 
             val = manager.getStatistic("numberOfVMFiles");
             int.TryParse(val, out numVMFiles);

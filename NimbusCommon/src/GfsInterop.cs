@@ -163,7 +163,6 @@ namespace NimbusCommon
             int[] masks = new int[map.Count];
             int[] ids = new int[map.Count];
             UInt64[] times = new UInt64[map.Count];
-            UInt64[] versions = new UInt64[map.Count];
 
             int i = 0;
             foreach (DateTime dt in map.Keys)

@@ -33,8 +33,6 @@ namespace NimbusCommon
                         System.Diagnostics.ProcessStartInfo PSI = new System.Diagnostics.ProcessStartInfo( "IExplore.exe", sUrl );
                         //Create a new process
                         System.Diagnostics.Process.Start( PSI );
-
-                        PSI = null;
                     }
                     catch( Exception ex2 )
                     {
@@ -277,16 +275,14 @@ namespace NimbusCommon
 
                     if (freeSpace <= minFree)
                     {
-                        string eStr = "Out of temporary space for VM export. Available: " + freeSpace + ", minFree: " + minFree;
-                        throw new IOException(eStr);
+                        throw new IOException("Out of temporary space for VM export. Available: " + freeSpace + ", minFree: " + minFree);
                     }
                 }
                 // end file download loop
             }
             catch (WebException webExc)
             {
-                String emsg = "Download failed with Web error: " + webExc.Message + ", inner error:" + webExc.InnerException;
-                throw new System.Exception(emsg);
+                throw new System.Exception("Download failed with Web error: " + webExc.Message + ", inner error:" + webExc.InnerException);
             }
             catch (DirectoryNotFoundException dirP)
             {

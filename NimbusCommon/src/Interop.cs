@@ -312,8 +312,7 @@ namespace NimbusCommon
         /// </summary>
         public static int saveJobEntryBadDebug(Int64 jobId, string description)
         {
-            string descVal = "DEBUG: " + description;
-            return saveJobEntryBad(jobId, 2, descVal);
+            return saveJobEntryBad(jobId, 2, "DEBUG: " + description);
         }
 
         [DllImport("uidao.dll", EntryPoint = "saveJobEntryEx")]

@@ -57,8 +57,7 @@ namespace NimbusCommon
         }
         public static String NewRandomPassword()
         {
-            String pw = RandomString();
-            return pw;
+            return RandomString();
         }
     }
 }

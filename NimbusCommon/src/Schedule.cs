@@ -93,13 +93,12 @@ namespace NimbusCommon
         /// </summary>
         public DateTime getNextRunTime(DateTime now)
         {
-            DateTime date = new DateTime();
             int day = ((int)now.DayOfWeek);
             int year, month, monthDay;
             year = now.Year;
             month = now.Month;
             monthDay = now.Day;
-            date = new DateTime(year, month, monthDay);
+            DateTime date = new DateTime(year, month, monthDay);
             
             if (Type == ScheduleType.solo)
             {
