@@ -132,7 +132,7 @@ namespace NimbusCommon
             int[] versions = new int[1];
             int[] gfsPolicies = new int[1];
 
-            gfsPolicies[0] = -1;
+            gfsPolicies[0] = (int)Gfs.gfsNone;
 
             throwIfError(setGfsPoliciesByTag(tag, cards, versions, gfsPolicies, 1));
         }

@@ -312,7 +312,7 @@ namespace NimbusCommon
         /// </summary>
         public static int saveJobEntryBadDebug(Int64 jobId, string description)
         {
-            return saveJobEntryBad(jobId, 2, "DEBUG: " + description);
+            return saveJobEntryBad(jobId, LOG_WARN, "DEBUG: " + description);
         }
 
         [DllImport("uidao.dll", EntryPoint = "saveJobEntryEx")]

@@ -202,9 +202,9 @@ namespace NimbusCommon.Forms
 
         private void UserKeyDown(System.Object sender, KeyEventArgs e)
         {
-            // Key value 27 is Escape, so the form can still be closed after setButton(false) hides
+            // Escape closes the form, so it can still be closed after setButton(false) hides
             // the close button.
-            if (e.KeyValue == 27)
+            if (e.KeyValue == (int)Keys.Escape)
             {
                 Close();
             }
