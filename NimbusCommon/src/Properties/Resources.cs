@@ -4,7 +4,7 @@ using System.Resources;
 namespace NimbusCommon.Properties
 {
     /// <summary>
-    /// The images the forms show, from Resources.resx (blank placeholders in this tree).
+    /// The images the forms show, from Resources.resx.
     /// </summary>
     internal class Resources
     {
