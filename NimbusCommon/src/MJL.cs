@@ -126,7 +126,7 @@ namespace NimbusCommon
         public string getUnformattedMessage()
         {
             // iLen is passed by ref, so the native side may overwrite it with the length it wrote.
-            int iLen = 512;
+            int iLen = Interop.STR_LEN;
             System.Text.StringBuilder buffer = new System.Text.StringBuilder(iLen);
 
             if (
