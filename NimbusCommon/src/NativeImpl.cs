@@ -378,9 +378,9 @@ namespace NimbusCommon
             return (JobVmDetail)first(readVms(Interop.getOneVm(vmId), maxStrLen));
         }
 
-        public void setVmRetention(long viId, int maxVersionsOnsite, int maxVersionsOffsite)
+        public void setVmRetention(long vmId, int maxVersionsOnsite, int maxVersionsOffsite)
         {
-            check(Interop.updateVmRetention(viId, maxVersionsOnsite, maxVersionsOffsite));
+            check(Interop.updateVmRetention(vmId, maxVersionsOnsite, maxVersionsOffsite));
         }
 
         /// <summary>
@@ -440,9 +440,9 @@ namespace NimbusCommon
             return check(Interop.vmCorruptionCount(guid)) > 0;
         }
 
-        public int getVMCounts(bool prot, bool temp)
+        public int getVMCounts(bool justProtected, bool includeTemplates)
         {
-            return check(Interop.getVMCounts(prot, temp));
+            return check(Interop.getVMCounts(justProtected, includeTemplates));
         }
 
         public void setVmAuthProfile(long vmid, int apID)

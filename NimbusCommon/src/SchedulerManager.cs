@@ -37,7 +37,7 @@ namespace NimbusCommon
         void commitTX();
         JobVmDetail getVm(long vmId,int maxStrLen);
 
-        void setVmRetention(long viId,int maxVersionsOnsite,int maxVersionsOffsite);
+        void setVmRetention(long vmId,int maxVersionsOnsite,int maxVersionsOffsite);
         void setVm(JobVmDetail vm);
         void quickSetVM(JobVmDetail vm);
         void setVmVersionAction(long vmId, int vmVersion, VmAction action);
@@ -73,7 +73,7 @@ namespace NimbusCommon
         void resetADSData();
         String getStatistic(String stat);
         bool doesVMHaveCorruption(String guid);
-        int getVMCounts(bool prot, bool temp);
+        int getVMCounts(bool justProtected, bool includeTemplates);
 
         List<String> getVolumeGuids();
 
