@@ -19,12 +19,12 @@ namespace NimbusCommon
 
         public static JLEntry entry(Int64 jobId, int status, int messageId)
         {
-            int jid = 0;
+            int entryId = 0;
             // An empty parameter string means the message is saved without substitution values.
-            Interop.saveJobEntryEx(jobId, status, messageId, "", ref jid);
+            Interop.saveJobEntryEx(jobId, status, messageId, "", ref entryId);
             return new JLEntry()
             {
-                EntryId = jid,
+                EntryId = entryId,
                 JobId = jobId,
                 MessageId = messageId,
                 Status = status
@@ -126,7 +126,7 @@ namespace NimbusCommon
         public string getUnformattedMessage()
         {
             // iLen is passed by ref, so the native side may overwrite it with the length it wrote.
-            int iLen = 512;
+            int iLen = Interop.STR_LEN;
             System.Text.StringBuilder buffer = new System.Text.StringBuilder(iLen);
 
             if (

@@ -21,8 +21,8 @@ namespace NimbusCommon
             if (!System.IO.Directory.Exists(trialPath))
             {
                 //use the exe path
-                System.Reflection.Assembly ass = System.Reflection.Assembly.GetEntryAssembly();
-                trialPath = System.IO.Path.GetDirectoryName(ass.Location);
+                System.Reflection.Assembly entryAssembly = System.Reflection.Assembly.GetEntryAssembly();
+                trialPath = System.IO.Path.GetDirectoryName(entryAssembly.Location);
             }
             return trialPath;
         }
@@ -294,11 +294,11 @@ namespace NimbusCommon
             }
         }
 
-        private void initStringArray(string[] foo, int initSize)
+        private void initStringArray(string[] items, int initSize)
         {
-            for (int x = 0; x < foo.Length; x++)
+            for (int x = 0; x < items.Length; x++)
             {
-                foo[x] = initString(initSize);
+                items[x] = initString(initSize);
             }
         }
 

@@ -165,7 +165,7 @@ namespace NimbusCommon.Forms
             base.OnLoad(e);
         }
 
-        private void label1_Click(object sender, EventArgs e)
+        private void eula_Click(object sender, EventArgs e)
         {
             try
             {
@@ -202,9 +202,9 @@ namespace NimbusCommon.Forms
 
         private void UserKeyDown(System.Object sender, KeyEventArgs e)
         {
-            // Key value 27 is Escape, so the form can still be closed after setButton(false) hides
+            // Escape closes the form, so it can still be closed after setButton(false) hides
             // the close button.
-            if (e.KeyValue == 27)
+            if (e.KeyValue == (int)Keys.Escape)
             {
                 Close();
             }
@@ -330,7 +330,7 @@ namespace NimbusCommon.Forms
             this.eula.Size = new System.Drawing.Size(98, 13);
             this.eula.TabIndex = 1;
             this.eula.Text = "License Agreement";
-            this.eula.Click += new System.EventHandler(this.label1_Click);
+            this.eula.Click += new System.EventHandler(this.eula_Click);
             // 
             // Copyright
             // 
