@@ -10,8 +10,8 @@ namespace NimbusCommon.Physical
     /// </summary>
     public class ExecuteRemoteProcess : RemoteProcess
     {
-        public ExecuteRemoteProcess(Computer puter, String commandLineArguments, TimeSpan maxWaitTime, String remoteFilePath)
-            : base(puter, commandLineArguments, maxWaitTime)
+        public ExecuteRemoteProcess(Computer computer, String commandLineArguments, TimeSpan maxWaitTime, String remoteFilePath)
+            : base(computer, commandLineArguments, maxWaitTime)
         {
             RemoteExecutablePath = remoteFilePath;
             RemoteExecutableSharePath = remoteFilePath;

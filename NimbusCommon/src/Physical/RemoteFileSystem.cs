@@ -12,22 +12,22 @@ namespace NimbusCommon.Physical
         /// <summary>
         /// Default constructor. Just remembering the system we're using. 
         /// </summary>
-        /// <param name="puter">The machine you want to operate on</param>
-        public RemoteFileSystem(Computer puter) { this.Computer = puter; }
+        /// <param name="computer">The machine you want to operate on</param>
+        public RemoteFileSystem(Computer computer) { this.Computer = computer; }
 
         #region properties
         /// <summary>
         /// private var to hold the system machine details
         /// </summary>
-        private Computer m_puter;
+        private Computer m_computer;
 
         /// <summary>
         /// accessor to the private variable
         /// </summary>
         protected Computer Computer
         {
-            get { return m_puter; }
-            set { m_puter = value; }
+            get { return m_computer; }
+            set { m_computer = value; }
         }
         #endregion
 

@@ -13,14 +13,14 @@ namespace NimbusCommon.Physical
     public class RemoteProcess
     {
         private const int POLL_MS = 1000;
-        private Computer m_puter;
+        private Computer m_computer;
         private String m_arguments;
         private TimeSpan m_maxWaitTime;
         private uint m_processId = 0;
 
-        public RemoteProcess(Computer puter, String commandLine, TimeSpan maxWaitTime)
+        public RemoteProcess(Computer computer, String commandLine, TimeSpan maxWaitTime)
         {
-            m_puter = puter;
+            m_computer = computer;
             m_arguments = commandLine;
             m_maxWaitTime = maxWaitTime;
         }
@@ -40,7 +40,7 @@ namespace NimbusCommon.Physical
         /// </summary>
         protected String RemoteStorageFolder { get; set; }
 
-        protected Computer Computer { get { return m_puter; } }
+        protected Computer Computer { get { return m_computer; } }
         /// <summary>
         /// The arguments after the executable (or the whole command line).
         /// </summary>
@@ -65,11 +65,11 @@ namespace NimbusCommon.Physical
         {
             get
             {
-                if (m_puter.CimV2Scope == null || !m_puter.CimV2Scope.IsConnected)
+                if (m_computer.CimV2Scope == null || !m_computer.CimV2Scope.IsConnected)
                 {
-                    m_puter.testWMI();
+                    m_computer.testWMI();
                 }
-                return m_puter.CimV2Scope;
+                return m_computer.CimV2Scope;
             }
         }
 
@@ -109,7 +109,7 @@ namespace NimbusCommon.Physical
             int result = Convert.ToInt32(outParams["ReturnValue"]);
             if (result != 0)
             {
-                throw new Exception("Could not start \"" + commandLine + "\" on " + m_puter.ComputerName + " (error " + result + ")");
+                throw new Exception("Could not start \"" + commandLine + "\" on " + m_computer.ComputerName + " (error " + result + ")");
             }
             m_processId = Convert.ToUInt32(outParams["ProcessId"]);
 
@@ -120,7 +120,7 @@ namespace NimbusCommon.Physical
                 {
                     if (DateTime.Now > giveUp)
                     {
-                        throw new TimeoutException("\"" + commandLine + "\" still runs on " + m_puter.ComputerName + " after " + m_maxWaitTime);
+                        throw new TimeoutException("\"" + commandLine + "\" still runs on " + m_computer.ComputerName + " after " + m_maxWaitTime);
                     }
                     Thread.Sleep(POLL_MS);
                 }
@@ -162,16 +162,16 @@ namespace NimbusCommon.Physical
     {
         private String m_localExecutablePath;
 
-        public CopyAndExecuteRemoteProcess(Computer puter, String commandLineArguments, TimeSpan maxWaitTime, String localExecutablePath)
-            : this(puter, commandLineArguments, maxWaitTime, localExecutablePath, Path.GetFileName(localExecutablePath))
+        public CopyAndExecuteRemoteProcess(Computer computer, String commandLineArguments, TimeSpan maxWaitTime, String localExecutablePath)
+            : this(computer, commandLineArguments, maxWaitTime, localExecutablePath, Path.GetFileName(localExecutablePath))
         {
         }
 
         /// <summary>
         /// remoteName: the name the executable takes on the remote machine.
         /// </summary>
-        public CopyAndExecuteRemoteProcess(Computer puter, String commandLineArguments, TimeSpan maxWaitTime, String localExecutablePath, String remoteName)
-            : base(puter, commandLineArguments, maxWaitTime)
+        public CopyAndExecuteRemoteProcess(Computer computer, String commandLineArguments, TimeSpan maxWaitTime, String localExecutablePath, String remoteName)
+            : base(computer, commandLineArguments, maxWaitTime)
         {
             m_localExecutablePath = localExecutablePath;
             RemoteExecutableName = remoteName;

@@ -26,10 +26,10 @@ namespace NimbusCommon.Physical
         /// Issues a task to start repclient in the background; returns once it runs remotely or
         /// failed to start (isErrored).
         /// </summary>
-        public void startRemote(Computer puter, mungeOptions opt, int jobID)
+        public void startRemote(Computer computer, mungeOptions opt, int jobID)
         {
             this.m_jobID = jobID;
-            repClientTS = delegate() { startRepClientRemote(puter, opt); };
+            repClientTS = delegate() { startRepClientRemote(computer, opt); };
             repClientThread = new Thread(repClientTS);
             repClientThread.Start();
             m_started.WaitOne();
@@ -172,9 +172,9 @@ namespace NimbusCommon.Physical
         }
 
 
-        private void startRepClientRemote(Computer puter, mungeOptions opt)
+        private void startRepClientRemote(Computer computer, mungeOptions opt)
         {
-            m_remoteAdminSharePath = puter.BrinodorSoftwareRemoteAdminShare;
+            m_remoteAdminSharePath = computer.BrinodorSoftwareRemoteAdminShare;
 
             isErrored = true;
             try
@@ -204,7 +204,7 @@ namespace NimbusCommon.Physical
 
 
                 // The timeout is 90 hours and 10 minutes.
-                CopyAndExecuteRemoteProcess cep = new CopyAndExecuteRemoteProcess(puter, args, new TimeSpan(90, 10, 0), fullPath, "CALRERIA.exe");
+                CopyAndExecuteRemoteProcess cep = new CopyAndExecuteRemoteProcess(computer, args, new TimeSpan(90, 10, 0), fullPath, "CALRERIA.exe");
                 cep.execute(false);
                 isErrored = false;
                 m_started.Set();
