@@ -160,14 +160,14 @@ namespace Visor
 
         public void performEnhancedBackup()
         {
-            NimbusCommon.Physical.Computer lucy = this.connectToRemoteSystem();
-            NimbusCommon.VMMetaInfo mi = lucy.getMetaInfo();
+            NimbusCommon.Physical.Computer computer = this.connectToRemoteSystem();
+            NimbusCommon.VMMetaInfo mi = computer.getMetaInfo();
 
             // It's possible WMI reports that the system is UEFI,
             // but the VMMetaInfo.isGen2 is not set.  Force it here
             // so backup will properly create a System Reserved partition
             // providing we're capturing the boot volume.
-            if (lucy.BootMode == NimbusCommon.Physical.BootType.UEFI && !mi.isGen2)
+            if (computer.BootMode == NimbusCommon.Physical.BootType.UEFI && !mi.isGen2)
             {
                 mi.isGen2 = true;
                 NimbusCommon.Interop.saveJobEntryBadDebug(this.jobID, "ADDING GEN2 MetaInfo (found from WMI)");
@@ -180,15 +180,15 @@ namespace Visor
             // Force bootable devices, even if the remote system is not bootable
             bm.forcePortableBoot = true;
 
-            List<string> requestedDriveLetters = lucy.getRequestedDriveLetters(m_bo, this.vmID);
+            List<string> requestedDriveLetters = computer.getRequestedDriveLetters(m_bo, this.vmID);
 
             NimbusCommon.Interop.saveJobEntryBad(this.jobID, 0, "Performing physical backup now.");
-            bm.executeBackup(lucy, requestedDriveLetters, mi, m_forceQHBThrottle, true);
+            bm.executeBackup(computer, requestedDriveLetters, mi, m_forceQHBThrottle, true);
 
             // The metadata is serialized after executeBackup, so any changes the backup made to mi
             // are saved with the job.
-            lucy.MetaInfo = NimbusCommon.SerializerHelper.Serialize<NimbusCommon.VMMetaInfo>(mi);
-            this.jobDetail.MetaInfo = lucy.MetaInfo;
+            computer.MetaInfo = NimbusCommon.SerializerHelper.Serialize<NimbusCommon.VMMetaInfo>(mi);
+            this.jobDetail.MetaInfo = computer.MetaInfo;
 
             this.updateJobInfo(m_bo, mi);
         }
