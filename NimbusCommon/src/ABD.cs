@@ -119,16 +119,16 @@ namespace NimbusCommon
                 //always make sure the connection is closed before we start
                 if (inExec != null) { inExec.Close(); }
 
-                bool commSuccess, connectionClosed;
+                bool commSuccess, connected;
                 commSuccess = false;
-                connectionClosed = false;
+                connected = false;
                 int retries = 5;
                 while (retries != 0) 
                 {
                     try
                     {
                         commSuccess = false;
-                        connectionClosed = false;
+                        connected = false;
                         //connection bounces between private and public network depending on retry count
                         if (retries % 2 == 0)
                         {
@@ -143,11 +143,11 @@ namespace NimbusCommon
                         try
                         {
                             inExec.Connect();
-                            connectionClosed = true;
+                            connected = true;
                         }
                         catch (Exception e) 
                         {
-                            connectionClosed = false;
+                            connected = false;
                             throw e;
                         }
 
@@ -171,7 +171,7 @@ namespace NimbusCommon
                         retries--;
                     }
                 }
-                if (!connectionClosed) { throw new Exception("Failed to connect to ABD (" + IP + ") after " + 8 + " retries."); }
+                if (!connected) { throw new Exception("Failed to connect to ABD (" + IP + ") after " + 8 + " retries."); }
                 if (!commSuccess) { throw new Exception("Connected to the wrong ABD on " + IP + "!"); }
             }
         }
