@@ -345,17 +345,17 @@ namespace NimbusCommon {
             oTrustee["Name"] = username;
             oTrustee["SID"] = SIDArray;
 
-	        ManagementObject oDACL = new ManagementClass(new ManagementPath("Win32_Ace"),null);
+	        ManagementObject oACE = new ManagementClass(new ManagementPath("Win32_Ace"),null);
             // The ACE is built from fixed numeric values: an access mask of 2032127, AceFlags 3,
             // AceType 0, and a descriptor ControlFlags value of 4.
-            oDACL["AccessMask"] = 2032127;
-            oDACL["AceFlags"] = 3;
-            oDACL["AceType"] = 0;
-            oDACL["Trustee"] = oTrustee;
+            oACE["AccessMask"] = 2032127;
+            oACE["AceFlags"] = 3;
+            oACE["AceType"] = 0;
+            oACE["Trustee"] = oTrustee;
 
             ManagementObject oSD = new ManagementClass(new ManagementPath("Win32_SecurityDescriptor"),null);
             oSD["ControlFlags"] = 4;
-            oSD["DACL"] = new object[] { oDACL };
+            oSD["DACL"] = new object[] { oACE };
 
             // If no share has this name, this returns null and the next call throws.
             Share shareToUse = getLocalShareByName(sharename);
@@ -378,16 +378,16 @@ namespace NimbusCommon {
         }
 
         public static void deleteLocalUser(string username) {
-            DirectoryEntry AD = new DirectoryEntry("WinNT://" + Environment.MachineName);
-            DirectoryEntries users = AD.Children;
+            DirectoryEntry machine = new DirectoryEntry("WinNT://" + Environment.MachineName);
+            DirectoryEntries users = machine.Children;
             DirectoryEntry user = users.Find(username);
             users.Remove(user);
         }
 
         //creates the local user, or resets its password if it already exists
         public static void createLocalUser(string username, string password, string fullname) {
-            DirectoryEntry AD = new DirectoryEntry("WinNT://" + Environment.MachineName);
-            DirectoryEntries users = AD.Children;
+            DirectoryEntry machine = new DirectoryEntry("WinNT://" + Environment.MachineName);
+            DirectoryEntries users = machine.Children;
             bool foundUser = false;
             // Name matching is case-insensitive. For an existing account only the password is
             // reset, and its flags and full name are left as they are.
