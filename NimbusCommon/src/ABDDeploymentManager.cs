@@ -36,7 +36,7 @@ namespace NimbusCommon
         /// <summary>
         /// Both streams are redirected; runProcess reads both while the tool runs.
         /// </summary>
-        private static Process getNewXenToolProcesses(string args, string exe)
+        private static Process getNewXenToolProcess(string args, string exe)
         {
             return new Process
             {
@@ -142,7 +142,7 @@ namespace NimbusCommon
             ABDImage image = manager.getAbdImageByPool(poolID);
 
             string arguments = "-a " + image.id + " -h " + hostid.ToString() + " -d";
-            Process proc = getNewXenToolProcesses(arguments, exePath);
+            Process proc = getNewXenToolProcess(arguments, exePath);
             string error = runProcess(proc);
 
             // The database row is removed whatever the tool reported, so a failed delete still
@@ -170,7 +170,7 @@ namespace NimbusCommon
             image = manager.getAbdImageByPool(poolID);
             string arguments = "-a " + image.id + " -h " + host.Id;
 
-            Process proc = getNewXenToolProcesses(arguments, exePath);
+            Process proc = getNewXenToolProcess(arguments, exePath);
             string error = runProcess(proc);
 
             bool result = string.IsNullOrEmpty(error);
