@@ -70,14 +70,14 @@ namespace NimbusCommon
             if (p.Substring(0,2) == @"\\")
                 return size;
 
-            string[] a = Directory.GetDirectories(p);
-            foreach (string name in a)
+            string[] dirs = Directory.GetDirectories(p);
+            foreach (string name in dirs)
             {
                 size += getDirectorySize(name, filter);
             }
 
-            string[] b = Directory.GetFiles(p, filter);
-            foreach (string name in b)
+            string[] files = Directory.GetFiles(p, filter);
+            foreach (string name in files)
             {
                 FileInfo info = new FileInfo(name);
 
