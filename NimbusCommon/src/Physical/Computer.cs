@@ -670,15 +670,15 @@ namespace NimbusCommon.Physical
 		{
 		doWMIConnect();
 
-		ManagementClass wmiOsEnvironment = new ManagementClass("stdRegProv");
-		wmiOsEnvironment.Scope = m_wmiScope;
-		ManagementBaseObject inParams = wmiOsEnvironment.GetMethodParameters("EnumValues");
+		ManagementClass registry = new ManagementClass("stdRegProv");
+		registry.Scope = m_wmiScope;
+		ManagementBaseObject inParams = registry.GetMethodParameters("EnumValues");
 
 		inParams.SetPropertyValue("sSubKeyName", "SYSTEM\\CurrentControlSet\\services\\" + key);
 
-		ManagementBaseObject outBoj = wmiOsEnvironment.InvokeMethod("EnumValues", inParams, null);
+		ManagementBaseObject outParams = registry.InvokeMethod("EnumValues", inParams, null);
 
-		string[]  enumerateValues = (string[])outBoj.Properties["sNames"].Value;
+		string[]  enumerateValues = (string[])outParams.Properties["sNames"].Value;
 
 		int value = 4;
 		if (enumerateValues != null)
@@ -687,10 +687,10 @@ namespace NimbusCommon.Physical
 		{
 		if (ev == subkey)
 		{
-		inParams = wmiOsEnvironment.GetMethodParameters("GetDWORDValue");
+		inParams = registry.GetMethodParameters("GetDWORDValue");
 		inParams.SetPropertyValue("sSubKeyName", "SYSTEM\\CurrentControlSet\\services\\" + key);
 		inParams.SetPropertyValue("sValueName", ev);
-		string val = wmiOsEnvironment.InvokeMethod("GetDWORDValue", inParams, null).Properties["uValue"].Value.ToString();
+		string val = registry.InvokeMethod("GetDWORDValue", inParams, null).Properties["uValue"].Value.ToString();
 		Int32.TryParse(val, out value);
 		break;
 		}
@@ -1155,7 +1155,7 @@ namespace NimbusCommon.Physical
 		string manufacturer = "";
 		string interfaceType = "";
 
-		Disk sysdisk = new Disk();
+		Disk disk = new Disk();
 
 		try
 		{
@@ -1168,17 +1168,17 @@ namespace NimbusCommon.Physical
 		{
 		}
 
-		sysdisk.name = Convert.ToString(mo["Name"]);
-		sysdisk.index = Convert.ToInt32(Convert.ToString(mo["Index"]));
-		sysdisk.size = Convert.ToUInt64(mo["size"]);
-		sysdisk.description = Convert.ToString(mo["Description"]); //size IS REALLY PHYSICAL size
+		disk.name = Convert.ToString(mo["Name"]);
+		disk.index = Convert.ToInt32(Convert.ToString(mo["Index"]));
+		disk.size = Convert.ToUInt64(mo["size"]);
+		disk.description = Convert.ToString(mo["Description"]); //size IS REALLY PHYSICAL size
 		if ((model.Contains("ISCSI")||
 		caption.Contains("ISCSI")||
-		sysdisk.description.ToUpper().Contains("ISCSI") ||
+		disk.description.ToUpper().Contains("ISCSI") ||
 		manufacturer.Contains("ISCSI") ||
-		sysdisk.name.ToUpper().Contains("ISCSI")) &&
+		disk.name.ToUpper().Contains("ISCSI")) &&
 		interfaceType.Contains("SCSI"))
-		sysdisk.iSCSI = true;
+		disk.iSCSI = true;
 
 		foreach(ManagementObject b in mo.GetRelated("Win32_DiskPartition"))//Win32_DiskPartition
 		{
@@ -1188,11 +1188,11 @@ namespace NimbusCommon.Physical
 		// One GPT partition marks the whole disk as GPT; the flag is never reset for later
 		// partitions.
 		if (b["Type"].ToString().StartsWith("GPT"))
-		sysdisk.partitionType = 1;
+		disk.partitionType = 1;
 
 		if (boot)
 		{
-		sysdisk.bootPartitionIndex = Convert.ToInt32(b["Index"]);
+		disk.bootPartitionIndex = Convert.ToInt32(b["Index"]);
 		}
 
 		// A partition with no logical disk has no drive letter; only a boot primary one is
@@ -1211,14 +1211,14 @@ namespace NimbusCommon.Physical
 		v.primary = true;
 		v.index = volcount;
 		v.utilityPartition = true;
-		sysdisk.volumes.Add(v);
+		disk.volumes.Add(v);
 
-		sysdisk.hasUtilityPartition = true;
+		disk.hasUtilityPartition = true;
 
 		// Win8 and Win2012 take this branch only when no system volume was found earlier.
 		if ((OS == OSDetection.OSVersion.Win8 || OS == OSDetection.OSVersion.Win2012) && String.IsNullOrEmpty(bootVolumeString))
 		{
-		bootVolumeString = @"\\?\GLOBALROOT\Device\Harddisk"+sysdisk.index.ToString()+@"\Partition"+sysdisk.bootPartitionIndex.ToString();
+		bootVolumeString = @"\\?\GLOBALROOT\Device\Harddisk"+disk.index.ToString()+@"\Partition"+disk.bootPartitionIndex.ToString();
 		m_bootType = BootType.UEFI;
 		}
 		}
@@ -1239,7 +1239,7 @@ namespace NimbusCommon.Physical
 		{
 		v.label = Convert.ToString(ld["VolumeName"]);
 		if (v.label.ToUpper().Contains("ISCSI"))
-		sysdisk.iSCSI = true;
+		disk.iSCSI = true;
 		}
 		catch{}
 
@@ -1273,11 +1273,11 @@ namespace NimbusCommon.Physical
 		}
 		}
 
-		sysdisk.volumes.Add(v);
+		disk.volumes.Add(v);
 		volcount++;
 		}
 		}
-		m_disks.Add(sysdisk);
+		m_disks.Add(disk);
 		}
 		}
 
