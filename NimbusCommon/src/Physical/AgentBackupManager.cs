@@ -157,7 +157,7 @@ namespace NimbusCommon.Physical
                     throw new Exception("Ending replication of " + computer.DisplayName + " due to errors.");
             }
 
-            int cc = 1;
+            int notifyVSSWriters = 1;
             bool succ = false;
             handlePreSysPart(computer, opt, volumes);
             handleSystemPartition(computer, opt, br);
@@ -172,7 +172,7 @@ namespace NimbusCommon.Physical
                     mungeVolume(computer, vmi, vNum, kvp.Key, kvp.Value, addAmt, br, opt);
                     if (vNum == 0)
                         addAmt = 0;
-                    cc = 0;
+                    notifyVSSWriters = 0;
                     vNum++;
                     br.protectedAmount = 0;
                 }
@@ -182,7 +182,7 @@ namespace NimbusCommon.Physical
             {
                 if (opt.doReplication)
                     repClient.stopRepClientRemote();
-                completeMunge(computer, cc, br.storedAmount, true, succ);
+                completeMunge(computer, notifyVSSWriters, br.storedAmount, true, succ);
             }
 
             return br;
@@ -1374,8 +1374,8 @@ namespace NimbusCommon.Physical
             List<string> files = new List<string>();
             if (!Directory.Exists(dir))
                 return files;
-            string[] tmpst = Directory.GetFiles(dir);
-            foreach (string f in tmpst)
+            string[] allFiles = Directory.GetFiles(dir);
+            foreach (string f in allFiles)
                 files.Add(f);
             files.Sort();
             return files;
@@ -1494,12 +1494,12 @@ namespace NimbusCommon.Physical
             process.execute(true);
 
             //it can take a while for the file to show up because its written remotely
-            int locIt = 50;
+            int tries = 50;
             while (!File.Exists(hclFile))
             {
                 Thread.Sleep(200);
-                locIt--;
-                if (locIt == 0)
+                tries--;
+                if (tries == 0)
                     throw new Exception("Scan hcl was not created properly: " + hclFile);
             }
 
@@ -1633,8 +1633,8 @@ namespace NimbusCommon.Physical
             {
                 startRepClientLocal(targetNBD, opt);
             };
-            Thread thrr = new Thread(nbdPumper);
-            thrr.Start();
+            Thread repClientThread = new Thread(nbdPumper);
+            repClientThread.Start();
             Thread.Sleep(2000);             //if we don't wait, and the transfer write-tries to lock the share faster than the thread starts, BOOM.
 
             //copy our local cachefile into the datastore
@@ -1819,7 +1819,7 @@ namespace NimbusCommon.Physical
 
             bool succ = false;
             int vNum = 0;
-            int cc = 1;
+            int notifyVSSWriters = 1;
             long addAmt = (long)br.protectedAmount;
 
             int sumCount = 0;
@@ -1830,7 +1830,7 @@ namespace NimbusCommon.Physical
                     mungeVolume(computer, mi, vNum, kvp.Key, kvp.Value, addAmt, br, opt);
                     if (vNum == 0)
                         addAmt = 0;
-                    cc = 0;
+                    notifyVSSWriters = 0;
                     vNum++;
                     sumCount++;
                 }
@@ -1840,7 +1840,7 @@ namespace NimbusCommon.Physical
             {
                 if (opt.doReplication)
                     repClient.stopRepClientRemote();
-                completeMunge(computer, cc, br.storedAmount, true, succ);
+                completeMunge(computer, notifyVSSWriters, br.storedAmount, true, succ);
             }
         }
 
