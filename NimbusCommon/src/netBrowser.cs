@@ -113,7 +113,7 @@ namespace NimbusCommon
 
             WNetCancelConnection2(resource.RemoteName, 1, true);
 
-            bool bRet = LogonUser(user, server, pass, 9, LOGON32_PROVIDER_DEFAULT, ref token);
+            bool bRet = LogonUser(user, server, pass, LOGON32_LOGON_NEW_CREDENTIALS, LOGON32_PROVIDER_DEFAULT, ref token);
             if (!bRet)
             {
                 int err = Marshal.GetLastWin32Error();
