@@ -426,7 +426,7 @@ namespace NimbusCommon
                     //also notify the Size progress updator to stop reporting
                     output = Regex.Replace(output, "\n", ", ");
                     output = Regex.Replace(output, "\r", "");
-                    Interop.saveJobEntryBad(opt.jobID, 1, "Munge Failure for disk: " + opt.diskPosition + ". Output:" + output + ". StdErr: " + stdErr);
+                    Interop.saveJobEntryBad(opt.jobID, Interop.LOG_ERROR, "Munge Failure for disk: " + opt.diskPosition + ". Output:" + output + ". StdErr: " + stdErr);
                     hasFail = true;
                     inProgress = false;
                     throw new Exception("Munge Failure for disk: " + opt.diskPosition + ". Output:" + output + (!string.IsNullOrEmpty(stdErr) ? ". StdErr: " + stdErr : ""));
@@ -442,11 +442,11 @@ namespace NimbusCommon
                 if (e.Message.Contains("bad superblock"))
                 {
                     //copy init failure: invalid filesystem format
-                    MJL.entry(opt.jobID, 1, 190500000);
+                    MJL.entry(opt.jobID, Interop.LOG_ERROR, 190500000);
                 }
                 else if (e.Message.Contains("write-protected, mounting read-only"))
                 {
-                    MJL.entry(opt.jobID, 1, 190500002);
+                    MJL.entry(opt.jobID, Interop.LOG_ERROR, 190500002);
                 }
                 else
                 {
@@ -455,7 +455,7 @@ namespace NimbusCommon
                         //copy but not ready failure, with the error message as argument
                         string msg = e.Message;
                         if (msg.Contains("code : 28")) { msg = "Out of space on ADS!"; }
-                        JLEntry msg2 = MJL.format(opt.jobID, 1, 190500001) % msg;
+                        JLEntry msg2 = MJL.format(opt.jobID, Interop.LOG_ERROR, 190500001) % msg;
                         MJL.entry(msg2);
                     }
                     catch { }
@@ -561,15 +561,15 @@ namespace NimbusCommon
                 if (e.Message.Contains("wrong fs type, bad option, bad superblock on"))
                 {
                     //restore init failure: invalid filesystem format
-                    MJL.entry(opt.jobID, 1, 190500000);
+                    MJL.entry(opt.jobID, Interop.LOG_ERROR, 190500000);
                 }
                 else if (e.Message.Contains("write-protected, mounting read-only"))
                 {
-                    MJL.entry(opt.jobID, 1, 190500002);
+                    MJL.entry(opt.jobID, Interop.LOG_ERROR, 190500002);
                 }
                 else
                 {
-                    Interop.saveJobEntryBad(opt.jobID, 1, e.Message);
+                    Interop.saveJobEntryBad(opt.jobID, Interop.LOG_ERROR, e.Message);
                 }
             }
             finally
@@ -758,15 +758,15 @@ namespace NimbusCommon
                 if (e.Message.Contains("wrong fs type, bad option, bad superblock on"))
                 {
                     //copy init failure: invalid filesystem format
-                    MJL.entry(opt.jobID, 1, 190500000);
+                    MJL.entry(opt.jobID, Interop.LOG_ERROR, 190500000);
                 }
                 else if (e.Message.Contains("write-protected, mounting read-only"))
                 {
-                    MJL.entry(opt.jobID, 1, 190500002);
+                    MJL.entry(opt.jobID, Interop.LOG_ERROR, 190500002);
                 }
                 else
                 {
-                    Interop.saveJobEntryBad(opt.jobID, 1, e.Message);
+                    Interop.saveJobEntryBad(opt.jobID, Interop.LOG_ERROR, e.Message);
                 }
                 hasFail = true;
             }
@@ -866,15 +866,15 @@ namespace NimbusCommon
                 if (e.Message.Contains("wrong fs type, bad option, bad superblock on"))
                 {
                     //copy init failure: invalid filesystem format
-                    MJL.entry(opt.jobID, 1, 190500000);
+                    MJL.entry(opt.jobID, Interop.LOG_ERROR, 190500000);
                 }
                 else if (e.Message.Contains("write-protected, mounting read-only"))
                 {
-                    MJL.entry(opt.jobID, 1, 190500002);
+                    MJL.entry(opt.jobID, Interop.LOG_ERROR, 190500002);
                 }
                 else
                 {
-                    Interop.saveJobEntryBad(opt.jobID, 1, e.Message);
+                    Interop.saveJobEntryBad(opt.jobID, Interop.LOG_ERROR, e.Message);
                 }
                 hasFail = true;
                 // Cleanup connections after a failure too, so that neither end keeps its device and port
@@ -1037,7 +1037,7 @@ namespace NimbusCommon
             {
                 baseMsg += "Progress: ";
                 string msg = "0%";
-                Interop.saveJobEntryBadEx(jobID, 0, baseMsg + msg, ref count);
+                Interop.saveJobEntryBadEx(jobID, Interop.LOG_INFO, baseMsg + msg, ref count);
                 Thread.Sleep(3000);
 
                 while (go)
@@ -1045,16 +1045,16 @@ namespace NimbusCommon
                     //get progress from munger sibling process (child of xenbackup)
                     double progress = getMungeProgress(device, jobID);
                     msg = string.Format("{0:0.##}", progress) + "%";
-                    Interop.saveJobEntryBadEx(jobID, 0, baseMsg + msg, ref count);
+                    Interop.saveJobEntryBadEx(jobID, Interop.LOG_INFO, baseMsg + msg, ref count);
                     
                     if (progress >= 100.0) { break; } //safety need to do this sooner or later to exit the while loop and go into the update finished db record 
                     Thread.Sleep(2000);
                 }
-                Interop.saveJobEntryBadEx(jobID, 0, baseMsg + "100%", ref count);
+                Interop.saveJobEntryBadEx(jobID, Interop.LOG_INFO, baseMsg + "100%", ref count);
             }
             catch(Exception e) // probably a race condition, we were able to read the file when mungeProgress called, but after mungeDisk terminated and munger had deleted it
             {
-                JLEntry msg2 = MJL.format(jobID, 1, 190500008) % e.Message;
+                JLEntry msg2 = MJL.format(jobID, Interop.LOG_ERROR, 190500008) % e.Message;
                 MJL.entry(msg2);
             }
         }

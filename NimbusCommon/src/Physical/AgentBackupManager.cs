@@ -699,7 +699,7 @@ namespace NimbusCommon.Physical
                 string msg = e.Message;
                 if (msg.Contains("specified network name is no longer available"))
                     msg = "Network timeout while detecting progress.";
-                JLEntry je = (MJL.format(jobID, 1, 190500008) % msg);
+                JLEntry je = (MJL.format(jobID, Interop.LOG_ERROR, 190500008) % msg);
                 MJL.entry(je);
             }
             finally

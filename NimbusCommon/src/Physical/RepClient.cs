@@ -199,7 +199,7 @@ namespace NimbusCommon.Physical
                     args += " -P";
                 }
 
-                Interop.saveJobEntryBad(m_jobID, 0, "Establishing data connection to remote device on " + opt.targetAddress + ":" + opt.tcpPort);
+                Interop.saveJobEntryBad(m_jobID, Interop.LOG_INFO, "Establishing data connection to remote device on " + opt.targetAddress + ":" + opt.tcpPort);
                 Interop.saveJobEntryBadDebug(m_jobID, "Starting repClient: " + args);
 
 
@@ -215,7 +215,7 @@ namespace NimbusCommon.Physical
             }
             catch (Exception ex)
             {
-                Interop.saveJobEntryBad(m_jobID, 1, "Failure running replication client on target system (CALRERIA.exe). Error: " + ex.Message);
+                Interop.saveJobEntryBad(m_jobID, Interop.LOG_ERROR, "Failure running replication client on target system (CALRERIA.exe). Error: " + ex.Message);
                 isErrored = true;
             }
             finally

@@ -182,7 +182,7 @@ namespace Visor
 
             List<string> requestedDriveLetters = computer.getRequestedDriveLetters(m_bo, this.vmID);
 
-            NimbusCommon.Interop.saveJobEntryBad(this.jobID, 0, "Performing physical backup now.");
+            NimbusCommon.Interop.saveJobEntryBad(this.jobID, NimbusCommon.Interop.LOG_INFO, "Performing physical backup now.");
             bm.executeBackup(computer, requestedDriveLetters, mi, m_forceQHBThrottle, true);
 
             // The metadata is serialized after executeBackup, so any changes the backup made to mi
@@ -195,7 +195,7 @@ namespace Visor
 
         public void abortOperations()
         {
-            NimbusCommon.Interop.saveJobEntryBad(this.jobID, 1, "PLACEHOLDER FOR PHYSICAL JOB ABORT.");
+            NimbusCommon.Interop.saveJobEntryBad(this.jobID, NimbusCommon.Interop.LOG_ERROR, "PLACEHOLDER FOR PHYSICAL JOB ABORT.");
         }
 
         private void validateLicensing()
