@@ -21,8 +21,7 @@ namespace NimbusCommon.Physical
             string currentDS = dsPath.Replace('/', '\\');
             try
             {
-                string localPath = MiscUtil.getLocalPathFromUNC(currentDS);
-                currentDS = localPath;
+                currentDS = MiscUtil.getLocalPathFromUNC(currentDS);
                     Interop.saveJobEntryBadDebug(opt.jobID, "Found a local ADS, adjusting:" + currentDS);
             }
             catch { }
@@ -146,7 +145,7 @@ namespace NimbusCommon.Physical
             opt.vmID = computer.VMID;
             opt.validateUniversalRestore = needsValidation;
             BackupResults br = new BackupResults();
-            SortedDictionary<string, string> vssVols = new SortedDictionary<string, string>();
+            SortedDictionary<string, string> vssVols;
             prepareForMunge(computer, volumes, vmi, opt);
 
             RepClient repClient = new RepClient();
@@ -162,7 +161,7 @@ namespace NimbusCommon.Physical
             handlePreSysPart(computer, opt, volumes);
             handleSystemPartition(computer, opt, br);
             doVSSforMunge(computer, volumes, out vssVols, opt);
-            long addAmt = (long)br.protectedAmount; ;
+            long addAmt = (long)br.protectedAmount;
             
             try
             {
@@ -206,16 +205,14 @@ namespace NimbusCommon.Physical
             opt.localBinaryBasePath = InternalsManager.getBasePath() + "\\bin\\";
             string localMungerPath = opt.localBinaryBasePath + "munger.exe";
             string dsPath = m_ads.path.Replace("/", "\\");
-            string dsLocalPath = dsPath; //fancy calling these options fields
             opt.dsUNCPath = dsPath;
-            opt.dsLocalPath = dsLocalPath;
+            opt.dsLocalPath = dsPath;
             opt.localMungerPath = localMungerPath;
 
             //if its really local, pretend we're just local
             try
             {
-                string localPath = MiscUtil.getLocalPathFromUNC(opt.dsLocalPath);
-                opt.dsLocalPath = localPath;
+                opt.dsLocalPath = MiscUtil.getLocalPathFromUNC(opt.dsLocalPath);
             }
             catch { }
 
@@ -317,16 +314,14 @@ namespace NimbusCommon.Physical
             string localMungerPath = opt.localBinaryBasePath + "munger.exe";
             string dsPath = m_ads.path.Replace("/", "\\");
             dsPath = dsPath.Trim(new char[] { '"' });
-            string dsLocalPath = dsPath; //fancy calling these options fields
             opt.dsUNCPath = dsPath;
-            opt.dsLocalPath = dsLocalPath;
+            opt.dsLocalPath = dsPath;
             opt.localMungerPath = localMungerPath;
 
             //if its really local, pretend we're just local
             try
             {
-                string localPath = MiscUtil.getLocalPathFromUNC(opt.dsLocalPath);
-                opt.dsLocalPath = localPath;
+                opt.dsLocalPath = MiscUtil.getLocalPathFromUNC(opt.dsLocalPath);
             }
             catch { }
 
@@ -783,9 +778,8 @@ namespace NimbusCommon.Physical
 
             foreach (string vol in invols)
             { 
-                string tmp = vol;
                 char[] chars = { '\\' };
-                string stmp = tmp.TrimEnd(chars);
+                string stmp = vol.TrimEnd(chars);
                 stmp += "\\";
 
                 res += stmp + ",";
@@ -1804,7 +1798,7 @@ namespace NimbusCommon.Physical
             BackupResults br = new BackupResults();
             handlePreSysPart(computer, opt, srcDriveLetters);
 
-            SortedDictionary<string, string> vssVols = new SortedDictionary<string, string>();
+            SortedDictionary<string, string> vssVols;
             doVSSforMunge(computer, srcDriveLetters, out vssVols, opt);
 
             RepClient repClient = new RepClient();

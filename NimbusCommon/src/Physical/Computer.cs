@@ -19,22 +19,14 @@ namespace NimbusCommon.Physical
         {
         string hfile = SettingsManager.getBasePath();
 
-        string username;
-        string password;
-        string domain;
-
         JobVmDetail vmd = DBManager.Instance.getVMbyHostID(host.Id);
-        AuthProfile api = null;
-        api = DBManager.Instance.getAuth(vmd.AuthProfile); /*use discovered info for now*/
+        AuthProfile api = DBManager.Instance.getAuth(vmd.AuthProfile); /*use discovered info for now*/
         this.ComputerName = vmd.AccessIP;
-        username = api.Username;
-        password = api.Password;
-        domain = api.Context;
 
-        this.Username = username;
-        this.Password = password;
+        this.Username = api.Username;
+        this.Password = api.Password;
 
-        this.Domain = domain;
+        this.Domain = api.Context;
         }
 		private string m_domain = null;
 
@@ -901,8 +893,7 @@ namespace NimbusCommon.Physical
 		{
 		get
 		{
-		string shares = @"\\"+m_computerName+@"\admin$";
-		return shares;
+		return @"\\"+m_computerName+@"\admin$";
 		}
 		}
 
@@ -912,8 +903,6 @@ namespace NimbusCommon.Physical
 		/// </summary>
 		private void setCred(bool passthru)
 		{
-		string system = m_computerName;
-
 		ConnectionOptions opts = new ConnectionOptions();
 		if (!passthru)
 		{
@@ -936,7 +925,7 @@ namespace NimbusCommon.Physical
 		opts.Impersonation = ImpersonationLevel.Impersonate;
 		opts.Authentication = AuthenticationLevel.PacketPrivacy;
 
-		m_wmiScope = new ManagementScope(@"\\"+ system +@"\root\cimv2",opts);
+		m_wmiScope = new ManagementScope(@"\\"+ m_computerName +@"\root\cimv2",opts);
 		}
 
 		/// <summary>

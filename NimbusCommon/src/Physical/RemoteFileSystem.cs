@@ -61,7 +61,7 @@ namespace NimbusCommon.Physical
         public bool removeDirectory(string directoryPath)
         {
             RemoteProcess proc = new RemoteProcess(Computer, "cmd.exe /C rmdir \"" + directoryPath.Replace("\"", "") + "\"", new TimeSpan(0, 0, 5));
-            int i = proc.execute(true);
+            proc.execute(true);
 
             return !directoryExists(directoryPath);
 

@@ -85,8 +85,7 @@ namespace Visor
             Dictionary<string, string> settings = vo.settings;
             // A missing "blockSize" key throws KeyNotFoundException, and a value that is not a
             // number throws FormatException. Both escape from Init.
-            string m_blockSzString = vo.settings["blockSize"];
-            m_blockSize = Int32.Parse(m_blockSzString);
+            m_blockSize = Int32.Parse(vo.settings["blockSize"]);
 
             // these are the SAME for every VM in that it is just used
             // for the physical data store.
