@@ -219,7 +219,7 @@ namespace NimbusCommon
                         Thread.Sleep(30000);
                         ourExec.ChannelExec.getSession().sendKeepAliveMsg();
                     }
-                    catch (Exception e) { string res = e.Message; return; }
+                    catch (Exception) { return; }
                 } 
             });
             thgKeepAlive.IsBackground = true;
@@ -334,8 +334,7 @@ namespace NimbusCommon
 
         public string getABDVersion()
         {
-            string version = "Unknown";
-            version = execute("/usr/sbin/munger -V");
+            string version = execute("/usr/sbin/munger -V");
             version = version.Trim();
             return version;
         }
@@ -806,8 +805,7 @@ namespace NimbusCommon
                 Thread.Sleep(1000);
                 // Thread for the size
                 if (opt.numThreads > 6) { opt.numThreads = 6; }
-                ThreadStart mi = null;
-                mi = delegate() { mungeProgress(opt.jobID, opt.diskPosition.ToString(), ref inProgress, opt.baseMsg, false); };
+                ThreadStart mi = delegate() { mungeProgress(opt.jobID, opt.diskPosition.ToString(), ref inProgress, opt.baseMsg, false); };
                 thgMungeProgress = new Thread(mi);
                 thgMungeProgress.Start();
 

@@ -153,8 +153,7 @@ namespace NimbusCommon
             }
 
             bool result = string.IsNullOrEmpty(error);
-            ABDDeploymentResult deResult = buildResult(result, error);
-            return deResult;
+            return buildResult(result, error);
         }
 
         public static ABDDeploymentResult importABDImage(string exePath, string abdVersion, HostServer host, string srID, string poolID, ScheduleJobManager manager)
@@ -187,8 +186,7 @@ namespace NimbusCommon
                 manager.deleteABDImage(image, true);
             }
 
-            ABDDeploymentResult deResult = buildResult(result, error);
-            return deResult;
+            return buildResult(result, error);
         }
 
         /// <summary>
@@ -201,8 +199,7 @@ namespace NimbusCommon
             string SRID = image.SRID;
             deleteABDImage(exePath, poolID, host, manager, true, false);
 
-            ABDDeploymentResult deResult = importABDImage(exePath, abdVersion, host, SRID, poolID, manager);
-            return deResult;
+            return importABDImage(exePath, abdVersion, host, SRID, poolID, manager);
         }
 
         private static ABDDeploymentResult buildResult(bool worked, string error)

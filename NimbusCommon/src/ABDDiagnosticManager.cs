@@ -134,8 +134,7 @@ namespace NimbusCommon
             if (m_ipc.Connected)
             {
                 Dictionary<string, string> outVals = new Dictionary<string, string>();
-                string payload = "";
-                outVals["stopBenchmark"] = payload;
+                outVals["stopBenchmark"] = "";
                 m_ipc.send(outVals, 1);
             }
             else
@@ -173,14 +172,12 @@ namespace NimbusCommon
         private void xt_ErrorDataReceived(object sender, System.Diagnostics.DataReceivedEventArgs e)
         {
             // e.Data is null at end of stream, and that null is passed on to the handlers.
-            string err = e.Data;
-            onNewError(err);
+            onNewError(e.Data);
         }
 
         private void xt_OutputDataReceived(object sender, System.Diagnostics.DataReceivedEventArgs e)
         {
-            string output = e.Data;
-            onNewMessage(output);
+            onNewMessage(e.Data);
         }
     }
 }
