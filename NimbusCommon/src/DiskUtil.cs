@@ -58,8 +58,7 @@ namespace NimbusCommon
             }
 
 
-            string ret = fmt.ToString("###.##") + " " + type;
-            return ret;
+            return fmt.ToString("###.##") + " " + type;
 
         }
 

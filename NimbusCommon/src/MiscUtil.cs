@@ -139,8 +139,7 @@ namespace NimbusCommon {
 
         public static string getMspFilterString() {
             SettingsManager s = new SettingsManager();
-            string filterString = s.getSettingEncrypted("nimbus", "clientFilter");
-            return filterString;
+            return s.getSettingEncrypted("nimbus", "clientFilter");
         }
 
         public static void setMspFilterString(string filter) {
@@ -913,8 +912,7 @@ namespace NimbusCommon {
                     MessageBox.Show("There are no available IP addresses to use for a local CIFS Share.\n Please give this host an IP Address and edit the Data Store settings in the settings page.", "Data Store Share Creation Error", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }));
             }
-            shareInfo si = createDSShare(localPath, ip);
-            return si;
+            return createDSShare(localPath, ip);
         }
 
         /// <summary>

@@ -76,8 +76,7 @@ namespace NimbusCommon
                     // The process id is read before stopping, because a stopped service reports 0
                     // and its process could no longer be found.
                     ManagementObject wmiService = new ManagementObject("Win32_service.Name='" + controller.ServiceName + "'");
-                    object processIdRaw = wmiService.GetPropertyValue("ProcessId");
-                    int processId = (int)(uint)processIdRaw;
+                    int processId = (int)(uint)wmiService.GetPropertyValue("ProcessId");
                     Process p = Process.GetProcessById(processId);
 
                     controller.Stop();
@@ -161,8 +160,7 @@ namespace NimbusCommon
 
         public static bool stopBackupSchedulerService()
         {
-            bool result = stopService(scheduler);
-            return result;
+            return stopService(scheduler);
         }
 
         public static bool startBackupSchedulerService()
