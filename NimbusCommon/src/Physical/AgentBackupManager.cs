@@ -923,14 +923,14 @@ namespace NimbusCommon.Physical
 
                 //The QHybridAgent.exe file can still be held open for a moment after the agent exits,
                 //so retry removing it for a while.
-                string remoteVSSBin = computer.BrinodorSoftwareRemoteAdminShare + "\\QHybridAgent.exe";
+                string remoteAgentBin = computer.BrinodorSoftwareRemoteAdminShare + "\\QHybridAgent.exe";
                 int to = 20;
-                while (File.Exists(remoteVSSBin))
+                while (File.Exists(remoteAgentBin))
                 {
                     try
                     {
                         Interop.saveJobEntryBadDebug(m_jobID, "Trying to remove QHB agent from remote system.");
-                        File.Delete(remoteVSSBin);
+                        File.Delete(remoteAgentBin);
                         break;
                     }
                     catch {}
@@ -1709,14 +1709,14 @@ namespace NimbusCommon.Physical
         public CopyAndExecuteRemoteProcess startNBDServer(Computer computer, string srcVolume, mungeOptions opt)
         {
             CopyAndExecuteRemoteProcess cep = null;
-            string id = "QSRepServer.exe";
+            string remoteName = "QSRepServer.exe";
             computer.cleanAdminShare();
 
             try
             {
-                string cmdNBD = InternalsManager.getBasePath() + "\\bin\\";
+                string binDir = InternalsManager.getBasePath() + "\\bin\\";
                 
-                string path = cmdNBD + "NBD-Server.exe";
+                string path = binDir + "NBD-Server.exe";
                 string cmdArgs = " -d \"" + srcVolume + "\"";
                 cmdArgs += " -p " + opt.tcpPort.ToString();
                 cmdArgs += " -t 600";
@@ -1726,12 +1726,12 @@ namespace NimbusCommon.Physical
                     cmdArgs += " -P";
                 Interop.saveJobEntryBadDebug(m_jobID, "Starting NBDServer: " + path + ", args: " + cmdArgs);
 
-                cep = new CopyAndExecuteRemoteProcess(computer, cmdArgs, new TimeSpan(24, 10, 0), path, id);
+                cep = new CopyAndExecuteRemoteProcess(computer, cmdArgs, new TimeSpan(24, 10, 0), path, remoteName);
                 cep.execute(false);
             }
             catch (Exception e)
             {
-                throw new Exception("Failed to execute " + id + " remotely: " + e.Message);
+                throw new Exception("Failed to execute " + remoteName + " remotely: " + e.Message);
             }
 
             return cep;
@@ -1925,9 +1925,9 @@ namespace NimbusCommon.Physical
         {
             if (!String.IsNullOrEmpty(filename))
             {
-                StreamWriter breaker2 = new StreamWriter(filename);
-                breaker2.WriteLine("Wakey wakey, eggs and bacey");
-                breaker2.Close();
+                StreamWriter sw = new StreamWriter(filename);
+                sw.WriteLine("Wakey wakey, eggs and bacey");
+                sw.Close();
             }
 
             return filename;
@@ -1940,7 +1940,7 @@ namespace NimbusCommon.Physical
         {
             string baseDir = InternalsManager.getBasePath() + "\\bin\\";
 
-            string localCacheBinary = baseDir + "repbreaker";
+            string localBreaker = baseDir + "repbreaker";
             string localResFile = baseDir + "result.0";
 
             string nbdBreaker = computer.BrinodorSoftwareRemoteAdminShare + "qsnbdbreaker";
@@ -1949,8 +1949,8 @@ namespace NimbusCommon.Physical
             //stale files the replication process leaves behind
             if (File.Exists(localHCL))
                 File.Delete(localHCL);
-            if (File.Exists(localCacheBinary))
-                File.Delete(localCacheBinary);
+            if (File.Exists(localBreaker))
+                File.Delete(localBreaker);
             if (File.Exists(remoteRes))
                 File.Delete(remoteRes);
             if (File.Exists(localResFile))
