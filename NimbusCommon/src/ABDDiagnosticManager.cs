@@ -55,8 +55,8 @@ namespace NimbusCommon
                     p.StartInfo.CreateNoWindow = true;
                     p.StartInfo.FileName = ExePath;
                     // Async output processing requires events
-                    p.OutputDataReceived += xt_OutputDataReceived;
-                    p.ErrorDataReceived += xt_ErrorDataReceived;
+                    p.OutputDataReceived += process_OutputDataReceived;
+                    p.ErrorDataReceived += process_ErrorDataReceived;
                     // Launch DiagnosticTest app
                     if (quick)
                     {
@@ -169,13 +169,13 @@ namespace NimbusCommon
             }
         }
 
-        private void xt_ErrorDataReceived(object sender, System.Diagnostics.DataReceivedEventArgs e)
+        private void process_ErrorDataReceived(object sender, System.Diagnostics.DataReceivedEventArgs e)
         {
             // e.Data is null at end of stream, and that null is passed on to the handlers.
             onNewError(e.Data);
         }
 
-        private void xt_OutputDataReceived(object sender, System.Diagnostics.DataReceivedEventArgs e)
+        private void process_OutputDataReceived(object sender, System.Diagnostics.DataReceivedEventArgs e)
         {
             onNewMessage(e.Data);
         }
