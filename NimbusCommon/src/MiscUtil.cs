@@ -542,7 +542,7 @@ namespace NimbusCommon {
                 info.ui2_remote = resource;
                 info.ui2_password = Marshal.StringToHGlobalAuto(password);
                 info.ui2_username = user;
-                // The default logon domain (null), not the share's path.
+                // null: the default logon domain.
                 info.ui2_domainname = null;
                 Marshal.StructureToPtr(info, pBuf, false);
                 // Level 2 tells NetUseAdd that the buffer holds a USE_INFO_2 structure. The return
