@@ -36,7 +36,7 @@ namespace NimbusCommon
         /// <summary>
         /// Both streams are redirected; runProcess reads both while the tool runs.
         /// </summary>
-        private static Process getNewXenToolProcesses(string args, string exe)
+        private static Process getNewXenToolProcess(string args, string exe)
         {
             return new Process
             {
@@ -142,7 +142,7 @@ namespace NimbusCommon
             ABDImage image = manager.getAbdImageByPool(poolID);
 
             string arguments = "-a " + image.id + " -h " + hostid.ToString() + " -d";
-            Process proc = getNewXenToolProcesses(arguments, exePath);
+            Process proc = getNewXenToolProcess(arguments, exePath);
             string error = runProcess(proc);
 
             // The database row is removed whatever the tool reported, so a failed delete still
@@ -153,8 +153,7 @@ namespace NimbusCommon
             }
 
             bool result = string.IsNullOrEmpty(error);
-            ABDDeploymentResult deResult = buildResult(result, error);
-            return deResult;
+            return buildResult(result, error);
         }
 
         public static ABDDeploymentResult importABDImage(string exePath, string abdVersion, HostServer host, string srID, string poolID, ScheduleJobManager manager)
@@ -170,7 +169,7 @@ namespace NimbusCommon
             image = manager.getAbdImageByPool(poolID);
             string arguments = "-a " + image.id + " -h " + host.Id;
 
-            Process proc = getNewXenToolProcesses(arguments, exePath);
+            Process proc = getNewXenToolProcess(arguments, exePath);
             string error = runProcess(proc);
 
             bool result = string.IsNullOrEmpty(error);
@@ -187,8 +186,7 @@ namespace NimbusCommon
                 manager.deleteABDImage(image, true);
             }
 
-            ABDDeploymentResult deResult = buildResult(result, error);
-            return deResult;
+            return buildResult(result, error);
         }
 
         /// <summary>
@@ -201,8 +199,7 @@ namespace NimbusCommon
             string SRID = image.SRID;
             deleteABDImage(exePath, poolID, host, manager, true, false);
 
-            ABDDeploymentResult deResult = importABDImage(exePath, abdVersion, host, SRID, poolID, manager);
-            return deResult;
+            return importABDImage(exePath, abdVersion, host, SRID, poolID, manager);
         }
 
         private static ABDDeploymentResult buildResult(bool worked, string error)

@@ -55,8 +55,8 @@ namespace NimbusCommon
                     p.StartInfo.CreateNoWindow = true;
                     p.StartInfo.FileName = ExePath;
                     // Async output processing requires events
-                    p.OutputDataReceived += xt_OutputDataReceived;
-                    p.ErrorDataReceived += xt_ErrorDataReceived;
+                    p.OutputDataReceived += process_OutputDataReceived;
+                    p.ErrorDataReceived += process_ErrorDataReceived;
                     // Launch DiagnosticTest app
                     if (quick)
                     {
@@ -134,8 +134,7 @@ namespace NimbusCommon
             if (m_ipc.Connected)
             {
                 Dictionary<string, string> outVals = new Dictionary<string, string>();
-                string payload = "";
-                outVals["stopBenchmark"] = payload;
+                outVals["stopBenchmark"] = "";
                 m_ipc.send(outVals, 1);
             }
             else
@@ -170,17 +169,15 @@ namespace NimbusCommon
             }
         }
 
-        private void xt_ErrorDataReceived(object sender, System.Diagnostics.DataReceivedEventArgs e)
+        private void process_ErrorDataReceived(object sender, System.Diagnostics.DataReceivedEventArgs e)
         {
             // e.Data is null at end of stream, and that null is passed on to the handlers.
-            string err = e.Data;
-            onNewError(err);
+            onNewError(e.Data);
         }
 
-        private void xt_OutputDataReceived(object sender, System.Diagnostics.DataReceivedEventArgs e)
+        private void process_OutputDataReceived(object sender, System.Diagnostics.DataReceivedEventArgs e)
         {
-            string output = e.Data;
-            onNewMessage(output);
+            onNewMessage(e.Data);
         }
     }
 }

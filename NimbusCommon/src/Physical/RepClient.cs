@@ -26,10 +26,10 @@ namespace NimbusCommon.Physical
         /// Issues a task to start repclient in the background; returns once it runs remotely or
         /// failed to start (isErrored).
         /// </summary>
-        public void startRemote(Computer puter, mungeOptions opt, int jobID)
+        public void startRemote(Computer computer, mungeOptions opt, int jobID)
         {
             this.m_jobID = jobID;
-            repClientTS = delegate() { startRepClientRemote(puter, opt); };
+            repClientTS = delegate() { startRepClientRemote(computer, opt); };
             repClientThread = new Thread(repClientTS);
             repClientThread.Start();
             m_started.WaitOne();
@@ -172,9 +172,9 @@ namespace NimbusCommon.Physical
         }
 
 
-        private void startRepClientRemote(Computer puter, mungeOptions opt)
+        private void startRepClientRemote(Computer computer, mungeOptions opt)
         {
-            m_remoteAdminSharePath = puter.BrinodorSoftwareRemoteAdminShare;
+            m_remoteAdminSharePath = computer.BrinodorSoftwareRemoteAdminShare;
 
             isErrored = true;
             try
@@ -199,12 +199,12 @@ namespace NimbusCommon.Physical
                     args += " -P";
                 }
 
-                Interop.saveJobEntryBad(m_jobID, 0, "Establishing data connection to remote device on " + opt.targetAddress + ":" + opt.tcpPort);
+                Interop.saveJobEntryBad(m_jobID, Interop.LOG_INFO, "Establishing data connection to remote device on " + opt.targetAddress + ":" + opt.tcpPort);
                 Interop.saveJobEntryBadDebug(m_jobID, "Starting repClient: " + args);
 
 
                 // The timeout is 90 hours and 10 minutes.
-                CopyAndExecuteRemoteProcess cep = new CopyAndExecuteRemoteProcess(puter, args, new TimeSpan(90, 10, 0), fullPath, "CALRERIA.exe");
+                CopyAndExecuteRemoteProcess cep = new CopyAndExecuteRemoteProcess(computer, args, new TimeSpan(90, 10, 0), fullPath, "CALRERIA.exe");
                 cep.execute(false);
                 isErrored = false;
                 m_started.Set();
@@ -215,7 +215,7 @@ namespace NimbusCommon.Physical
             }
             catch (Exception ex)
             {
-                Interop.saveJobEntryBad(m_jobID, 1, "Failure running replication client on target system (CALRERIA.exe). Error: " + ex.Message);
+                Interop.saveJobEntryBad(m_jobID, Interop.LOG_ERROR, "Failure running replication client on target system (CALRERIA.exe). Error: " + ex.Message);
                 isErrored = true;
             }
             finally
