@@ -302,21 +302,21 @@ namespace TalriRen.HyperV
 			    throw new Exception("Backup unavailable, VM is not online.");
 		    }
 
-		    Physical.Computer puter = new Physical.Computer();
+		    Physical.Computer computer = new Physical.Computer();
 		    HyperVVMMetaInfo meta = new HyperVVMMetaInfo(vm);
 
             // A configured access IP takes priority. With one, the connection is tried only on
             // that address, and the enhanced fallback is not used.
             if (!String.IsNullOrEmpty(JVD.AccessIP))
             {
-                puter.ComputerName = JVD.AccessIP;
+                computer.ComputerName = JVD.AccessIP;
                 AuthProfile ap = DBManager.Instance.getAuth(JVD.AuthProfile);
-                puter.Username = ap.Username;
-                puter.Password = ap.Password;
-                puter.Domain = ap.Context;
-                puter.testConnections();
-                puter.populateInfo();
-                puter.isOSSupported();
+                computer.Username = ap.Username;
+                computer.Password = ap.Password;
+                computer.Domain = ap.Context;
+                computer.testConnections();
+                computer.populateInfo();
+                computer.isOSSupported();
             }
             else
             {
@@ -341,15 +341,15 @@ namespace TalriRen.HyperV
                 {
                     try
                     {
-                        puter = new Physical.Computer();
-                        puter.ComputerName = ip;
+                        computer = new Physical.Computer();
+                        computer.ComputerName = ip;
                         AuthProfile ap = DBManager.Instance.getAuth(JVD.AuthProfile);
-                        puter.Username = ap.Username;
-                        puter.Password = ap.Password;
-                        puter.Domain = ap.Context;
-                        puter.testConnections();
-                        puter.populateInfo();
-                        puter.isOSSupported();
+                        computer.Username = ap.Username;
+                        computer.Password = ap.Password;
+                        computer.Domain = ap.Context;
+                        computer.testConnections();
+                        computer.populateInfo();
+                        computer.isOSSupported();
                         atLeastOneSuccess = true;
                         break;
                     }
@@ -374,11 +374,11 @@ namespace TalriRen.HyperV
                 }
             }
 
-            Interop.saveJobEntryBad((long)JobID, 0, "Q-Hybrid Backup of " + JVD.Name + " (" + puter.ComputerName + ")");
+            Interop.saveJobEntryBad((long)JobID, 0, "Q-Hybrid Backup of " + JVD.Name + " (" + computer.ComputerName + ")");
 
-            puter.VMID = this.VMID;
+            computer.VMID = this.VMID;
             // get the VM's metadata
-            VMMetaInfo info = puter.getMetaInfo();
+            VMMetaInfo info = computer.getMetaInfo();
             // Gen2 details are recorded in the metadata so a later restore or replica can recreate
             // a Gen2 VM with the same secure boot setting.
             if (vm.isGen2())
@@ -414,18 +414,18 @@ namespace TalriRen.HyperV
             Physical.AgentBackupManager abm = new Physical.AgentBackupManager(addInfo, this.JobID);
 
             // Map the drives we want to backup
-            List<String> disksToMunge = mapDrivesToVolumes(puter, bo, vm);
+            List<String> disksToMunge = mapDrivesToVolumes(computer, bo, vm);
 
             // The job record is updated even when the backup throws. The VM metadata is only saved
             // after a successful backup.
             try
             {
-                BackupResults result = abm.executeBackup(puter, disksToMunge, info, this.m_forceQHBThrottle);
+                BackupResults result = abm.executeBackup(computer, disksToMunge, info, this.m_forceQHBThrottle);
 
                 // serialize the VM's info back up to VMMetaInfo
-                puter.MetaInfo = SerializerHelper.Serialize<VMMetaInfo>(info);
+                computer.MetaInfo = SerializerHelper.Serialize<VMMetaInfo>(info);
 
-                JVD.MetaInfo = puter.MetaInfo;
+                JVD.MetaInfo = computer.MetaInfo;
             }
             finally
             {
@@ -436,7 +436,7 @@ namespace TalriRen.HyperV
         }
 
         // account for the vms with 2+ vhds per region
-        private List<String> mapDrivesToVolumes(Physical.Computer tmp, BackupOptions bo, Computer.VirtualMachine vm)
+        private List<String> mapDrivesToVolumes(Physical.Computer computer, BackupOptions bo, Computer.VirtualMachine vm)
         {
             List<String> result = new List<String>();
             List<String> volumeIDs = new List<String>();
@@ -478,7 +478,7 @@ namespace TalriRen.HyperV
 
             String volumeDebug = "";
             // map volumes to drive letters
-            foreach (Physical.Disk aDisk in tmp.Disks)
+            foreach (Physical.Disk aDisk in computer.Disks)
             {
                 foreach (Physical.Volume aVol in aDisk.volumes)
                 {
@@ -992,11 +992,11 @@ namespace TalriRen.HyperV
 		    Computer.Host destHost = Host;
 		    // The host computer is connected and probed right away (see convertHostToComputer), so
 		    // bad host credentials fail before any disk is written.
-		    Physical.Computer hostPuter = this.convertHostToComputer(Host.Context.Username, Host.Context.Password, this.HostServer.Name);
+		    Physical.Computer hostComputer = this.convertHostToComputer(Host.Context.Username, Host.Context.Password, this.HostServer.Name);
 
             // the nbd server binds to a per vm location
             int tempVM = (int)this.JVD.VmId;
-		    hostPuter.setAdminSubPath(tempVM.ToString());
+		    hostComputer.setAdminSubPath(tempVM.ToString());
 
             // what did the user override?
             String customSR = RestoreOptions.sr_name;
@@ -1084,7 +1084,7 @@ namespace TalriRen.HyperV
                     customSR        = customSR.TrimEnd('\\');
                     String fileBase = customSR + "\\" + MiscUtil.cleanseString(xinfo.Name) + "_";
                     curFile         = fileBase + opt.diskPosition + extVHD;
-                    while (hostPuter.remoteFileExists(curFile))
+                    while (hostComputer.remoteFileExists(curFile))
                     {
                         fileBase += opt.diskPosition;
                         curFile = fileBase + opt.diskPosition + extVHD;
@@ -1105,7 +1105,7 @@ namespace TalriRen.HyperV
                 try
                 {
                     Interop.saveJobEntryBadDebug((long)JobID, "DEBUG: Beginning restore of device " + curFile);
-                    abm.restoreSingleVHD(curFile, opt, hostPuter, vbd);
+                    abm.restoreSingleVHD(curFile, opt, hostComputer, vbd);
                     opt.diskPosition++;
 
                 }
@@ -1116,7 +1116,7 @@ namespace TalriRen.HyperV
 			
             // The host computer is connected again after the disk writes, so later steps work on a
             // fresh connection.
-            hostPuter = this.convertHostToComputer(Host.Context.Username, Host.Context.Password, this.HostServer.Name);
+            hostComputer = this.convertHostToComputer(Host.Context.Username, Host.Context.Password, this.HostServer.Name);
 
             List<TalriRen.HyperV.WMI.ResourceAllocationSettingData> vmSets = new List<TalriRen.HyperV.WMI.ResourceAllocationSettingData>();
             if (!existingVM)
@@ -1354,22 +1354,22 @@ namespace TalriRen.HyperV
                 customSR = Host.ManagementServices.ManagementServiceSettings.DefaultVirtualHardDiskPath;
             
             // 4. Check the VM position
-            Physical.Computer hostPuter = vmHost.host.Computer;
+            Physical.Computer hostComputer = vmHost.host.Computer;
             // NB that our scan cache has moved under the VMGUID
             int tempVm = (int)this.JVD.VmId;
-            hostPuter.setAdminSubPath(tempVm.ToString());
-            hostPuter.testConnections();
+            hostComputer.setAdminSubPath(tempVm.ToString());
+            hostComputer.testConnections();
                 
-            Physical.Computer targetPuter = convertHostToComputer(RestoreOptions.host.Username, RestoreOptions.host.Password, RestoreOptions.host.Name);
+            Physical.Computer targetComputer = convertHostToComputer(RestoreOptions.host.Username, RestoreOptions.host.Password, RestoreOptions.host.Name);
             // NB that our scan cache has moved under the VMGUID
             int tempVm2 = (int)this.JVD.VmId;
-            targetPuter.setAdminSubPath(tempVm2.ToString());
+            targetComputer.setAdminSubPath(tempVm2.ToString());
 
             Host targetHost = HostFinder.getHostForHostServer(RestoreOptions.host);
-            targetPuter.testConnections();
+            targetComputer.testConnections();
             // The target admin share is cleared before new work starts, so stop files or logs from
             // an earlier run cannot affect the new block-device servers.
-            targetPuter.cleanAdminShare();
+            targetComputer.cleanAdminShare();
 
             // do not continue if user wants gen2 and host doesn't support it
             if (vmHost.vm.isGen2() == true)
@@ -1380,7 +1380,7 @@ namespace TalriRen.HyperV
                 }
             }
 
-            Interop.saveJobEntryBad((long)JobID, 0, "Replicating " + JVD.Name + " => " + targetPuter.ComputerName + " [Agentless]");
+            Interop.saveJobEntryBad((long)JobID, 0, "Replicating " + JVD.Name + " => " + targetComputer.ComputerName + " [Agentless]");
 
             // 5. is there already a vm where we expect to be copying to?
             bool needToRebuildVHD = true;
@@ -1394,13 +1394,13 @@ namespace TalriRen.HyperV
                 if (vmInfo.isGen2)
                 {
                     genType = 2;
-                    Interop.saveJobEntryBad((long)JobID, 0, "Creating new Gen2 VM " + controlVMName + " on " + targetPuter.ComputerName);
+                    Interop.saveJobEntryBad((long)JobID, 0, "Creating new Gen2 VM " + controlVMName + " on " + targetComputer.ComputerName);
                 }
                 else
                 {
-                    Interop.saveJobEntryBad((long)JobID, 0, "Creating new VM " + controlVMName + " on " + targetPuter.ComputerName);
+                    Interop.saveJobEntryBad((long)JobID, 0, "Creating new VM " + controlVMName + " on " + targetComputer.ComputerName);
                 }
-                targetVM = createNewVM(targetHost, targetPuter, controlVMName, vmInfo, vmSettings, customSR, out diskInfo, genType);
+                targetVM = createNewVM(targetHost, targetComputer, controlVMName, vmInfo, vmSettings, customSR, out diskInfo, genType);
 #endregion
                 opt.justBorn = true;
 
@@ -1463,7 +1463,7 @@ namespace TalriRen.HyperV
                 // Placeholder entry for prepareForMunge. The real snapshot disk paths replace this
                 // list after the snapshot.
                 disksToMunge.Add("fake");
-                abm.prepareForMunge(hostPuter, disksToMunge, vmInfo, opt);
+                abm.prepareForMunge(hostComputer, disksToMunge, vmInfo, opt);
                 Snapshot snap = null;
                 try
                 {
@@ -1500,7 +1500,7 @@ namespace TalriRen.HyperV
                         // start the client							
 
                         RepClient client = new RepClient();
-                        client.startRemote(hostPuter, opt, this.m_jobID);
+                        client.startRemote(hostComputer, opt, this.m_jobID);
 
                         // do the replication
                         // replicate each disk
@@ -1513,9 +1513,9 @@ namespace TalriRen.HyperV
                                 opt.diskSize = (ulong)targetVM.VHDs[i].Size;
                                 
                                 // Start the NBD
-                                ce = scanAndNBDVHD(targetPuter, targetVM.VHDs[i].Path, opt, abm);
+                                ce = scanAndNBDVHD(targetComputer, targetVM.VHDs[i].Path, opt, abm);
 
-                                abm.mungeDisk(hostPuter, vmInfo, i, pathToVHD, protectedAmount, result, opt);
+                                abm.mungeDisk(hostComputer, vmInfo, i, pathToVHD, protectedAmount, result, opt);
                             }
                             catch (Exception e)
                             {
@@ -1527,7 +1527,7 @@ namespace TalriRen.HyperV
                                 // log carries the next disk's number and not the current one.
                                 i++;
                                 opt.diskPosition++;
-                                closeNBD(ce, targetPuter, opt);
+                                closeNBD(ce, targetComputer, opt);
                             }
 
                         }
@@ -1540,7 +1540,7 @@ namespace TalriRen.HyperV
                     finally
                     {
 
-                        abm.completeMunge(hostPuter, 0, storedAmount, false, needToCleanup);
+                        abm.completeMunge(hostComputer, 0, storedAmount, false, needToCleanup);
                     }
                 }
                 catch (HyperVJobException hvje)
@@ -1567,12 +1567,12 @@ namespace TalriRen.HyperV
                     }
                     try
                     {
-                        targetPuter.cleanAdminShare();
+                        targetComputer.cleanAdminShare();
                     }
                     catch { }
                     try
                     {
-                        hostPuter.cleanAdminShare();
+                        hostComputer.cleanAdminShare();
                     }
                     catch { }
 
@@ -1667,14 +1667,14 @@ namespace TalriRen.HyperV
             if (String.IsNullOrEmpty(customSR))
                 customSR = this.Host.ManagementServices.ManagementServiceSettings.DefaultVirtualHardDiskPath;
 
-            // targetPuter
-            Physical.Computer targetPuter = this.convertHostToComputer(Host.Context.Username, Host.Context.Password, this.HostServer.Name);
+            // targetComputer
+            Physical.Computer targetComputer = this.convertHostToComputer(Host.Context.Username, Host.Context.Password, this.HostServer.Name);
             // NB that our scan cache has moved under the VMGUID
             int tempVmID = (int)this.JVD.VmId;
-            targetPuter.setAdminSubPath(tempVmID.ToString());
-            targetPuter.cleanAdminShare();
+            targetComputer.setAdminSubPath(tempVmID.ToString());
+            targetComputer.cleanAdminShare();
 
-            Interop.saveJobEntryBad((long)JobID, 0, "Replicating " + JVD.Name + " => " + targetPuter.ComputerName);
+            Interop.saveJobEntryBad((long)JobID, 0, "Replicating " + JVD.Name + " => " + targetComputer.ComputerName);
 
             VirtualMachine targetVM = null;
 
@@ -1690,14 +1690,14 @@ namespace TalriRen.HyperV
                 // (re)map volumes to disk indices
                 xinfo.vbds = srcVM.getDisksForVolumeConversion(driveLetters);
 
-                Interop.saveJobEntryBad((long)JobID, 0, "Creating new VM " + controlVMName + " on " + targetPuter.ComputerName);
+                Interop.saveJobEntryBad((long)JobID, 0, "Creating new VM " + controlVMName + " on " + targetComputer.ComputerName);
                 int genType = 1;
                 if (xinfo.isGen2)
                 {
                     genType = 2;
                 }
                 // createNewVM also generates the new refernce to the VHDs created on the remote host.
-                targetVM = createNewVM(Host, targetPuter, controlVMName, xinfo, vmSets, customSR, out vhdInfo, genType);
+                targetVM = createNewVM(Host, targetComputer, controlVMName, xinfo, vmSets, customSR, out vhdInfo, genType);
                 opt.justBorn = true;
 
                 srcVM.testConnections();
@@ -1747,7 +1747,7 @@ namespace TalriRen.HyperV
             try
             {
                 // Start the NBD
-                ce = scanAndNBDVHD(targetPuter, vhd.Path, opt, abm);
+                ce = scanAndNBDVHD(targetComputer, vhd.Path, opt, abm);
                 Interop.saveJobEntryBadDebug((long)JobID, "NBD Server started for: " + vhd.Path);
 
                 abm.stampQHBScanCache((int)opt.vmID, opt.dsUNCPath);
@@ -1767,7 +1767,7 @@ namespace TalriRen.HyperV
                 // The server for disk 0 is only closed here on failure, and the replication client
                 // stopped and the munge completed. On success the first loop pass closes the server
                 // in its finally block, and the finally below does the rest.
-                closeNBD(ce, targetPuter, opt);
+                closeNBD(ce, targetComputer, opt);
                 client.stopRepClientRemote();
                 abm.completeMunge(srcVM, 1, result.storedAmount, true, false);
                 throw new Exception(e.Message);
@@ -1802,7 +1802,7 @@ namespace TalriRen.HyperV
                             Interop.saveJobEntryBadDebug((long)JobID, "DEBUG: Beginning to process volume " + pair.Key);
 
                             // Start the NBD
-                            ce = scanAndNBDVHD(targetPuter, vhd.Path, opt, abm);
+                            ce = scanAndNBDVHD(targetComputer, vhd.Path, opt, abm);
                             Interop.saveJobEntryBadDebug((long)JobID, "DEBUG: NBD Server started for: " + vhd.Path);
                         }
 
@@ -1828,7 +1828,7 @@ namespace TalriRen.HyperV
                         curIndex++;
                         opt.diskPosition++;
                         correctedIndex++;
-                        closeNBD(ce, targetPuter, opt);
+                        closeNBD(ce, targetComputer, opt);
                     }
                 }
                 needToCleanup = true;
@@ -1844,7 +1844,7 @@ namespace TalriRen.HyperV
                 // status stays 1 unless at least one volume succeeded. It is passed on to
                 // completeMunge together with the cleanup flag.
                 abm.completeMunge(srcVM, status, result.storedAmount, true, needToCleanup);
-                targetPuter.cleanAdminShare();
+                targetComputer.cleanAdminShare();
                 if (opt.doMunge == true)
                 {
                     updateJobInfo(bo, xinfo);
@@ -1899,14 +1899,14 @@ namespace TalriRen.HyperV
             }
         }
 
-        private void closeNBD(CopyAndExecuteRemoteProcess nbdServer, Physical.Computer hostPuter, mungeOptions opt)
+        private void closeNBD(CopyAndExecuteRemoteProcess nbdServer, Physical.Computer hostComputer, mungeOptions opt)
         {
             /*
              * Stop using the Process Exit technique, introduce something more explicit
              */
 
             // make a stopper
-            String aFile = hostPuter.BrinodorSoftwareRemoteAdminShare + @"\qsnbdbreaker";
+            String aFile = hostComputer.BrinodorSoftwareRemoteAdminShare + @"\qsnbdbreaker";
             // Stop file for the block-device server: writing it asks the server to exit, and the
             // server is expected to delete it once it has seen it. The wait loop below relies on
             // that deletion.
@@ -1935,13 +1935,13 @@ namespace TalriRen.HyperV
             }
 
             // Move the NBDServer logs to their disk line
-            String oldLog = hostPuter.BrinodorSoftwareRemoteAdminShare + @"\repServer.log";
+            String oldLog = hostComputer.BrinodorSoftwareRemoteAdminShare + @"\repServer.log";
             // The server always writes to the same log name, so the log is renamed per disk
             // position to stop the next disk from overwriting it. Any older log with the target
             // name is deleted first, because File.Move throws if the destination exists.
             if (System.IO.File.Exists(oldLog))
             {
-                String newLog = hostPuter.BrinodorSoftwareRemoteAdminShare + @"\QHB_ER_repServer_disk" + opt.diskPosition + ".log";
+                String newLog = hostComputer.BrinodorSoftwareRemoteAdminShare + @"\QHB_ER_repServer_disk" + opt.diskPosition + ".log";
                 if (System.IO.File.Exists(newLog))
                 {
                     System.IO.File.Delete(newLog);
@@ -1964,7 +1964,7 @@ namespace TalriRen.HyperV
         /// disk position, for example &lt;share&gt;\repCache\42\0.hcl for the first disk of VM 42.
         /// So opt.diskPosition must be set to the right disk before the call.
         /// </summary>
-        private Physical.CopyAndExecuteRemoteProcess scanAndNBDVHD(Physical.Computer hostPuter, String pathToVHD, mungeOptions opt, Physical.AgentBackupManager abm)
+        private Physical.CopyAndExecuteRemoteProcess scanAndNBDVHD(Physical.Computer hostComputer, String pathToVHD, mungeOptions opt, Physical.AgentBackupManager abm)
         {
             // check scanCache
             String cachePath = DsUNCPath.Replace('/', '\\') + "\\repCache\\" + opt.vmID + "\\" + opt.diskPosition + ".hcl";
@@ -1978,7 +1978,7 @@ namespace TalriRen.HyperV
                 String zz = "Scanning device for changes... ";
                 int zzz = 0;
                 Interop.saveJobEntryBadEx((long)this.JobID, 0, zz, ref zzz);
-                String newVHDPath = abm.scanVHDFile(hostPuter, pathToVHD, opt);
+                String newVHDPath = abm.scanVHDFile(hostComputer, pathToVHD, opt);
                 Interop.saveJobEntryBadEx((long)this.JobID, 0, zz + " Complete.", ref zzz);
                 String cacheDir = DsUNCPath.Replace('/', '\\') + "\\repCache\\" + opt.vmID;
                 if (!System.IO.Directory.Exists(cacheDir))
@@ -1991,12 +1991,12 @@ namespace TalriRen.HyperV
                 // That can only happen if something else wrote it after the existence check above.
                 System.IO.File.Copy(newVHDPath, dstPath);
                 // keep the scan log per disk
-                String aLog = hostPuter.BrinodorSoftwareRemoteAdminShare + "\\QHB.log";
+                String aLog = hostComputer.BrinodorSoftwareRemoteAdminShare + "\\QHB.log";
                 // The scan log has a fixed name, so it is moved per disk. File.Move throws if a
                 // log for this disk position is already there.
                 if (System.IO.File.Exists(aLog))
                 {
-                    String aLog2 = hostPuter.BrinodorSoftwareRemoteAdminShare + "\\QHB_ER_Scan_disk" + opt.diskPosition + ".log";
+                    String aLog2 = hostComputer.BrinodorSoftwareRemoteAdminShare + "\\QHB_ER_Scan_disk" + opt.diskPosition + ".log";
                     System.IO.File.Move(aLog, aLog2);
                 }
                 Interop.saveJobEntryBadDebug((long)JobID, "DScan complete, created HCL: " + dstPath);
@@ -2006,7 +2006,7 @@ namespace TalriRen.HyperV
                 Interop.saveJobEntryBad((long)JobID, 0, "Found existing cache for this device.  No device scan required.");
             }
             // nbd server startup
-            return abm.startNBDServer(hostPuter, pathToVHD, opt);
+            return abm.startNBDServer(hostComputer, pathToVHD, opt);
         }
 
         void VisorInterface.scrubOrphanABDs()
@@ -2085,17 +2085,17 @@ namespace TalriRen.HyperV
             {
                 try
                 {
-                    Physical.Computer puter = new Physical.Computer();
-                    puter.ComputerName = JVD.AccessIP;
+                    Physical.Computer computer = new Physical.Computer();
+                    computer.ComputerName = JVD.AccessIP;
                     AuthProfile ap = DBManager.Instance.getAuth(JVD.AuthProfile);
-                    puter.Username = ap.Username;
-                    puter.Password = ap.Password;
-                    puter.Domain = ap.Context;
-                    puter.VMID = this.VMID;
-                    puter.testConnections();
-                    puter.populateInfo();
-                    puter.isOSSupported();
-                    return puter;
+                    computer.Username = ap.Username;
+                    computer.Password = ap.Password;
+                    computer.Domain = ap.Context;
+                    computer.VMID = this.VMID;
+                    computer.testConnections();
+                    computer.populateInfo();
+                    computer.isOSSupported();
+                    return computer;
                 }
                 catch (Exception e)
                 {
@@ -2104,17 +2104,17 @@ namespace TalriRen.HyperV
             }
         }
 
-        private void takeDiskOffline(Physical.Computer puter, String deviceString)
+        private void takeDiskOffline(Physical.Computer computer, String deviceString)
         {
             // If the last character of the device string is not a digit, TryParse fails and no
             // diskpart script is run. The default value is overwritten by TryParse in either case.
             int driveNo = 2; // default to a known bad / not boot drive
             // The script is written through the admin share, but diskpart is given the same file's
             // path as the remote machine sees it. The two paths must point at the same file.
-            String scriptFile = puter.BrinodorSoftwareRemoteAdminShare + "dpscript." + this.JobID.ToString();
-            String otherScriptFile = puter.BrinodorSoftwareRemoteAdminPath + "dpscript." + this.JobID.ToString();
-            String dp = puter.RemoteAdminPath + "\\system32\\diskpart.exe";
-            if (!puter.remoteFileExists(dp))
+            String scriptFile = computer.BrinodorSoftwareRemoteAdminShare + "dpscript." + this.JobID.ToString();
+            String otherScriptFile = computer.BrinodorSoftwareRemoteAdminPath + "dpscript." + this.JobID.ToString();
+            String dp = computer.RemoteAdminPath + "\\system32\\diskpart.exe";
+            if (!computer.remoteFileExists(dp))
             {
                 throw new Exception("Could not find remote binary for disk offlining");
             }
@@ -2132,7 +2132,7 @@ namespace TalriRen.HyperV
                     }
                     // The remote run is capped at 2 minutes. Every failure, including a timeout,
                     // is swallowed, so the caller is never told the disk stayed online.
-                    ExecuteRemoteProcess job = new ExecuteRemoteProcess(puter, "/s " + otherScriptFile, new TimeSpan(0, 2, 0), dp);
+                    ExecuteRemoteProcess job = new ExecuteRemoteProcess(computer, "/s " + otherScriptFile, new TimeSpan(0, 2, 0), dp);
                     job.execute(true);
                     if (File.Exists(scriptFile))
                         File.Delete(scriptFile);
@@ -2171,7 +2171,7 @@ namespace TalriRen.HyperV
             return vm;
         }
 
-        private VirtualMachine createNewVM(Host h, Physical.Computer hostPuter, String vmName, VMMetaInfo xinfo, List<ResourceAllocationSettingData> vmSettings, String baseVHDPath, out List<VHDInfo> newVHDs, int genType)
+        private VirtualMachine createNewVM(Host h, Physical.Computer hostComputer, String vmName, VMMetaInfo xinfo, List<ResourceAllocationSettingData> vmSettings, String baseVHDPath, out List<VHDInfo> newVHDs, int genType)
         {                    
             // The VM is created before its disks. If a VHD cannot be created later, the VM is left
             // on the host without disks, and the next run finds it by name as an existing replica.
@@ -2198,7 +2198,7 @@ namespace TalriRen.HyperV
                 // again. The base then keeps the extra digits for all later disks. For example, if
                 // "vm-0.vhdx" exists, the next tries are "vm-00.vhdx", "vm-000.vhdx" and so on,
                 // and disk 1 becomes "vm-01.vhdx".
-                while (hostPuter.remoteFileExists(potentialFile))
+                while (hostComputer.remoteFileExists(potentialFile))
                 {
                     baseVHDPath += i;
                     potentialFile = baseVHDPath + i + extVHD;
@@ -2277,17 +2277,17 @@ namespace TalriRen.HyperV
             {
                 try
                 {
-                    Physical.Computer puter = new Physical.Computer();
-                    puter.ComputerName = JVD.AccessIP;
+                    Physical.Computer computer = new Physical.Computer();
+                    computer.ComputerName = JVD.AccessIP;
                     AuthProfile ap = DBManager.Instance.getAuth(JVD.AuthProfile);
-                    puter.Username = ap.Username;
-                    puter.Password = ap.Password;
-                    puter.Domain = ap.Context;
-                    puter.VMID = this.VMID;
-                    puter.testConnections();
-                    puter.populateInfo();
-                    puter.isOSSupported();
-                    return puter;
+                    computer.Username = ap.Username;
+                    computer.Password = ap.Password;
+                    computer.Domain = ap.Context;
+                    computer.VMID = this.VMID;
+                    computer.testConnections();
+                    computer.populateInfo();
+                    computer.isOSSupported();
+                    return computer;
                 }
                 catch (Exception e)
                 {
