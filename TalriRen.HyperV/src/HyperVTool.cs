@@ -795,18 +795,18 @@ namespace TalriRen.HyperV
             Snapshot snap = null;
             try
             {
-                String zz = "Taking snapshot of VM... ";
-                int zzz = 0;
-                Interop.saveJobEntryBadEx((long)this.JobID, 0, zz, ref zzz);
+                String baseMsg = "Taking snapshot of VM... ";
+                int entryID = 0;
+                Interop.saveJobEntryBadEx((long)this.JobID, 0, baseMsg, ref entryID);
                 snap = new Snapshot(vmHost.vm, vmHost.vm.snapshotVM());
                 // This null check can never be true, since the object was just built with new. A
                 // failed snapshot call shows up as an exception instead.
                 if (snap == null)
                 {
-                    Interop.saveJobEntryBadEx((long)this.JobID, 0, zz + " FAILED.", ref zzz);
+                    Interop.saveJobEntryBadEx((long)this.JobID, 0, baseMsg + " FAILED.", ref entryID);
                     throw new Exception("Hyper-V host failed to take snapshot of VM.");
                 }
-                Interop.saveJobEntryBadEx((long)this.JobID, 0, zz + " Complete.", ref zzz);
+                Interop.saveJobEntryBadEx((long)this.JobID, 0, baseMsg + " Complete.", ref entryID);
 
                 // Disk paths are taken from the snapshot's view of the VM, so the munge reads the
                 // frozen disks and not the live ones.
@@ -1453,8 +1453,8 @@ namespace TalriRen.HyperV
 
             // enhanced replication always works on the whole VM
             {
-                List<VHD> diskz = jobVHDs(vmHost.vm);
-                if (diskz.Count == 0)
+                List<VHD> vhds = jobVHDs(vmHost.vm);
+                if (vhds.Count == 0)
                 {
                     throw new Exception("VM has no disks to protect!");
                 }
@@ -1467,16 +1467,16 @@ namespace TalriRen.HyperV
                 Snapshot snap = null;
                 try
                 {
-                    String zz = "Taking snapshot of VM... ";
-                    int zzz = 0;
-                    Interop.saveJobEntryBadEx((long)this.JobID, 0, zz, ref zzz);
+                    String baseMsg = "Taking snapshot of VM... ";
+                    int entryID = 0;
+                    Interop.saveJobEntryBadEx((long)this.JobID, 0, baseMsg, ref entryID);
                     snap = new Snapshot(vmHost.vm, vmHost.vm.snapshotVM());
                     if (snap == null)
                     {
-                        Interop.saveJobEntryBadEx((long)this.JobID, 0, zz + " FAILED.", ref zzz);
+                        Interop.saveJobEntryBadEx((long)this.JobID, 0, baseMsg + " FAILED.", ref entryID);
                         throw new Exception("Hyper-V host failed to take snapshot of VM.");
                     }
-                    Interop.saveJobEntryBadEx((long)this.JobID, 0, zz + " Complete.", ref zzz);
+                    Interop.saveJobEntryBadEx((long)this.JobID, 0, baseMsg + " Complete.", ref entryID);
 
                     disksToMunge = new List<string>();
                     foreach (VHD vhd in snap.VM.VHDs)
@@ -1975,11 +1975,11 @@ namespace TalriRen.HyperV
             {
                 Interop.saveJobEntryBadDebug((long)JobID, "DEBUG: Scanning disk for changes (" + pathToVHD + ")");
                 
-                String zz = "Scanning device for changes... ";
-                int zzz = 0;
-                Interop.saveJobEntryBadEx((long)this.JobID, 0, zz, ref zzz);
+                String baseMsg = "Scanning device for changes... ";
+                int entryID = 0;
+                Interop.saveJobEntryBadEx((long)this.JobID, 0, baseMsg, ref entryID);
                 String newVHDPath = abm.scanVHDFile(hostComputer, pathToVHD, opt);
-                Interop.saveJobEntryBadEx((long)this.JobID, 0, zz + " Complete.", ref zzz);
+                Interop.saveJobEntryBadEx((long)this.JobID, 0, baseMsg + " Complete.", ref entryID);
                 String cacheDir = DsUNCPath.Replace('/', '\\') + "\\repCache\\" + opt.vmID;
                 if (!System.IO.Directory.Exists(cacheDir))
                 {
@@ -2498,7 +2498,7 @@ namespace TalriRen.HyperV
          * UNIMPLEMENTABLE METHODS AMONG ALL TOOLS!
          */
 
-        public void performBenchmark(bool something)
+        public void performBenchmark(bool quick)
         {
             throw new Exception("The method or operation is not implemented.");
         }
