@@ -408,10 +408,10 @@ namespace TalriRen.HyperV
             info.Name = JVD.Name;
 
             // setup the credentials needed to talk to the ADS
-            Physical.ADSInfo addInfo = new Physical.ADSInfo(this.dsUser, this.dsPass, this.dsUNCPath);
+            Physical.ADSInfo adsInfo = new Physical.ADSInfo(this.dsUser, this.dsPass, this.dsUNCPath);
 
 		    // backup my machina
-            Physical.AgentBackupManager abm = new Physical.AgentBackupManager(addInfo, this.JobID);
+            Physical.AgentBackupManager abm = new Physical.AgentBackupManager(adsInfo, this.JobID);
 
             // Map the drives we want to backup
             List<String> disksToMunge = mapDrivesToVolumes(computer, bo, vm);
@@ -773,10 +773,10 @@ namespace TalriRen.HyperV
                 vmHost.host.Computer.populateInfo();
 
             // setup the credentials needed to talk to the ADS
-            Physical.ADSInfo addInfo = new Physical.ADSInfo(this.dsUser, this.dsPass, this.dsUNCPath);
+            Physical.ADSInfo adsInfo = new Physical.ADSInfo(this.dsUser, this.dsPass, this.dsUNCPath);
 
             // done mapping
-            Physical.AgentBackupManager abm = new Physical.AgentBackupManager(addInfo, this.JobID);
+            Physical.AgentBackupManager abm = new Physical.AgentBackupManager(adsInfo, this.JobID);
 
             // clean the remote share
             abm.cleanRemoteShare(vmHost.host.Computer);
@@ -984,8 +984,8 @@ namespace TalriRen.HyperV
                 }
             }
 
-            Physical.ADSInfo addInfo = new Physical.ADSInfo(opt.dsUser, opt.dsPass, opt.dsUNCPath);
-            Physical.AgentBackupManager abm = new Physical.AgentBackupManager(addInfo, this.JobID);
+            Physical.ADSInfo adsInfo = new Physical.ADSInfo(opt.dsUser, opt.dsPass, opt.dsUNCPath);
+            Physical.AgentBackupManager abm = new Physical.AgentBackupManager(adsInfo, this.JobID);
 
             // build paths
             HyperVWrapper hhw = new HyperVWrapper(Host);
@@ -1432,8 +1432,8 @@ namespace TalriRen.HyperV
             }
 
             // setup the credentials needed to talk to the ADS
-            Physical.ADSInfo addInfo = new Physical.ADSInfo(this.dsUser, this.dsPass, this.dsUNCPath);
-            Physical.AgentBackupManager abm = new Physical.AgentBackupManager(addInfo, this.JobID);
+            Physical.ADSInfo adsInfo = new Physical.ADSInfo(this.dsUser, this.dsPass, this.dsUNCPath);
+            Physical.AgentBackupManager abm = new Physical.AgentBackupManager(adsInfo, this.JobID);
             
             // clean up remote stuff before going
             vmHost.host.Computer.testConnections();
@@ -1723,8 +1723,8 @@ namespace TalriRen.HyperV
             }
 
             // setup the credentials needed to talk to the ADS
-            Physical.ADSInfo addInfo = new Physical.ADSInfo(this.dsUser, this.dsPass, this.dsUNCPath);
-            Physical.AgentBackupManager abm = new Physical.AgentBackupManager(addInfo, this.JobID);
+            Physical.ADSInfo adsInfo = new Physical.ADSInfo(this.dsUser, this.dsPass, this.dsUNCPath);
+            Physical.AgentBackupManager abm = new Physical.AgentBackupManager(adsInfo, this.JobID);
             HyperVWrapper hvw = new HyperVWrapper(Host);
 
             Physical.AgentBackupManager.checkForScanCache(needToRebuildVHD, true, opt, this.DsUNCPath);
