@@ -957,12 +957,12 @@ namespace TalriRen.HyperV
 
             bool existingVM         = false;
 
-            VMMetaInfo xinfo = null;
+            VMMetaInfo vmInfo = null;
             try
 		    {
 			    // Restore depends on metadata saved by an earlier backup. Missing or unreadable
 			    // metadata stops the restore here, before anything changes on the host.
-			    xinfo = SerializerHelper.Deserialize<VMMetaInfo>(this.JVD.MetaInfo);
+			    vmInfo = SerializerHelper.Deserialize<VMMetaInfo>(this.JVD.MetaInfo);
 		    }
 		    catch(Exception e)
 		    {
@@ -970,7 +970,7 @@ namespace TalriRen.HyperV
 		    }
 
             int genType = 1;
-            if (xinfo.isGen2)
+            if (vmInfo.isGen2)
             {
                 genType = 2;
 
@@ -1058,7 +1058,7 @@ namespace TalriRen.HyperV
 	
             // Do this in two passes to avoid creating files if one fails
 
-            foreach (qVBD vbd in xinfo.vbds)
+            foreach (qVBD vbd in vmInfo.vbds)
             {
                 // mungeOptions is passed by reference here (opt2 is the same object), so per-disk
                 // changes such as diskPosition affect opt.
@@ -1082,7 +1082,7 @@ namespace TalriRen.HyperV
                     // taken, the position is appended to the base again, for example "vm_0.vhdx"
                     // becomes "vm_00.vhdx".
                     customSR        = customSR.TrimEnd('\\');
-                    String fileBase = customSR + "\\" + MiscUtil.cleanseString(xinfo.Name) + "_";
+                    String fileBase = customSR + "\\" + MiscUtil.cleanseString(vmInfo.Name) + "_";
                     curFile         = fileBase + opt.diskPosition + extVHD;
                     while (hostComputer.remoteFileExists(curFile))
                     {
@@ -1121,7 +1121,7 @@ namespace TalriRen.HyperV
             List<TalriRen.HyperV.WMI.ResourceAllocationSettingData> vmSets = new List<TalriRen.HyperV.WMI.ResourceAllocationSettingData>();
             if (!existingVM)
             {
-                if (xinfo.isGen2)
+                if (vmInfo.isGen2)
                 {
                     Interop.saveJobEntryBadDebug((long)JobID, "DEBUG: Creating new Gen2 VM.");
                 }
@@ -1140,7 +1140,7 @@ namespace TalriRen.HyperV
                 int controllerIndex = 0;
                 foreach (String file in newDisks)
                 {
-                    if (xinfo.isGen2)
+                    if (vmInfo.isGen2)
                     {
                         // gen2 VMs can only have one IDE, using SCSI until we find out what doesn't work
                         Interop.saveJobEntryBadDebug((long)JobID, "Attaching VDI to SCSI:" + controllerIndex);
@@ -1172,24 +1172,24 @@ namespace TalriRen.HyperV
 
             // CPU, NIC and memory settings are applied to new and existing VMs alike. For an
             // existing VM, the NIC step adds more NICs whenever the counts differ.
-            updateVMMeta(Host, targetExistingVM, vmName, xinfo);
+            updateVMMeta(Host, targetExistingVM, vmName, vmInfo);
 
             // Set Gen2-Specific stuff AFTER we've got the disks added and configured is different between versions
-            if (xinfo.isGen2)
+            if (vmInfo.isGen2)
             {
                 // if secureboot was disabled on the source, disable it here too
-                if (xinfo.Platform.ContainsKey("SecureBoot"))
+                if (vmInfo.Platform.ContainsKey("SecureBoot"))
                 {
-                    if (xinfo.Platform["SecureBoot"] == "false")
+                    if (vmInfo.Platform["SecureBoot"] == "false")
                     {
                         targetExistingVM.disableSecureBoot();
                     }
                 }
 
                 // in case we find the efi boot path, we set it on the VM
-                if (xinfo.Platform.ContainsKey("EFIBootFile"))
+                if (vmInfo.Platform.ContainsKey("EFIBootFile"))
                 {
-                    String efi = xinfo.Platform["EFIBootFile"];
+                    String efi = vmInfo.Platform["EFIBootFile"];
                     String[] EFISplit = efi.Split('|');
                     // The EFI string must split into exactly two parts on '|'. Anything else is
                     // only logged, and the VM keeps its default boot entry.
@@ -1659,7 +1659,7 @@ namespace TalriRen.HyperV
         /// volumes are streamed through VSS, one volume per target VHD in sorted volume order, with
         /// the first volume carrying the system partition offset.
         /// </summary>
-        private void replicateVMQHBPart2(List<String> driveLetters, mungeOptions opt, BackupOptions bo, Physical.Computer srcVM, VMMetaInfo xinfo)
+        private void replicateVMQHBPart2(List<String> driveLetters, mungeOptions opt, BackupOptions bo, Physical.Computer srcVM, VMMetaInfo vmInfo)
         {
             List<TalriRen.HyperV.WMI.ResourceAllocationSettingData> vmSets = new List<TalriRen.HyperV.WMI.ResourceAllocationSettingData>();
 
@@ -1683,21 +1683,21 @@ namespace TalriRen.HyperV
             List<VHDInfo> vhdInfo = new List<VHDInfo>();
 
             bool needToRebuildVHD = true;
-            String controlVMName = xinfo.Name + "-Alike Replica";
+            String controlVMName = vmInfo.Name + "-Alike Replica";
             targetVM = findTargetVM(Host, controlVMName, out vhdInfo);
             if (targetVM == null)
             {
                 // (re)map volumes to disk indices
-                xinfo.vbds = srcVM.getDisksForVolumeConversion(driveLetters);
+                vmInfo.vbds = srcVM.getDisksForVolumeConversion(driveLetters);
 
                 Interop.saveJobEntryBad((long)JobID, 0, "Creating new VM " + controlVMName + " on " + targetComputer.ComputerName);
                 int genType = 1;
-                if (xinfo.isGen2)
+                if (vmInfo.isGen2)
                 {
                     genType = 2;
                 }
                 // createNewVM also generates the new refernce to the VHDs created on the remote host.
-                targetVM = createNewVM(Host, targetComputer, controlVMName, xinfo, vmSets, customSR, out vhdInfo, genType);
+                targetVM = createNewVM(Host, targetComputer, controlVMName, vmInfo, vmSets, customSR, out vhdInfo, genType);
                 opt.justBorn = true;
 
                 srcVM.testConnections();
@@ -1729,7 +1729,7 @@ namespace TalriRen.HyperV
 
             Physical.AgentBackupManager.checkForScanCache(needToRebuildVHD, true, opt, this.DsUNCPath);
 
-            abm.prepareForMunge(srcVM, driveLetters, xinfo, opt);
+            abm.prepareForMunge(srcVM, driveLetters, vmInfo, opt);
 
             // (2) Munge the diskz 
             Physical.BackupResults result = new Physical.BackupResults();
@@ -1808,7 +1808,7 @@ namespace TalriRen.HyperV
 
                         opt.diskPosition = curIndex;
 
-                        abm.mungeVolume(srcVM, xinfo, curIndex, pair.Key, pair.Value, protectedAmount, result, opt);
+                        abm.mungeVolume(srcVM, vmInfo, curIndex, pair.Key, pair.Value, protectedAmount, result, opt);
 
                         // don't apply the sysVol offset for the remaining drives
                         if (curIndex == 0) { protectedAmount = 0; }
@@ -1847,7 +1847,7 @@ namespace TalriRen.HyperV
                 targetComputer.cleanAdminShare();
                 if (opt.doMunge == true)
                 {
-                    updateJobInfo(bo, xinfo);
+                    updateJobInfo(bo, vmInfo);
                 }
             }
         }
@@ -2019,19 +2019,19 @@ namespace TalriRen.HyperV
             throw new Exception("The method or operation is not implemented.");
         }
 
-        private void updateVMMeta(Host host, VirtualMachine vm, String VMName, VMMetaInfo xinfo)
+        private void updateVMMeta(Host host, VirtualMachine vm, String VMName, VMMetaInfo vmInfo)
         {		
 
 		    // If necessary, change the cpus value            
-            if (vm.Processors.Count != xinfo.NumCPUs)
-                vm.setProcessorCount((int)xinfo.NumCPUs);
+            if (vm.Processors.Count != vmInfo.NumCPUs)
+                vm.setProcessorCount((int)vmInfo.NumCPUs);
 		
 		    // If necessary, change the interface value
-            if (vm.NICs.Count != xinfo.vifs.Count)
+            if (vm.NICs.Count != vmInfo.vifs.Count)
             {
                 try
                 {
-                    for (int i = 0; i < xinfo.vifs.Count; ++i)
+                    for (int i = 0; i < vmInfo.vifs.Count; ++i)
                         vm.addNIC();
                 }
                 catch (Exception e)
@@ -2041,13 +2041,13 @@ namespace TalriRen.HyperV
             }
 		
 		    // If necessary, memory value
-		    if ((long)(vm.Memory.Settings.VirtualQuantity * 1024) != xinfo.MemoryStaticMax)
+		    if ((long)(vm.Memory.Settings.VirtualQuantity * 1024) != vmInfo.MemoryStaticMax)
 		    {
 			    long desiredMemory = 512;
 			    try
 			    {
 				    // conver the bytes to MB
-				    desiredMemory = xinfo.MemoryStaticMax / 1024 / 1024;
+				    desiredMemory = vmInfo.MemoryStaticMax / 1024 / 1024;
 				    // also make sure it is even
 				    if ((desiredMemory % 2) != 0)
 					    desiredMemory++;
@@ -2171,7 +2171,7 @@ namespace TalriRen.HyperV
             return vm;
         }
 
-        private VirtualMachine createNewVM(Host h, Physical.Computer hostComputer, String vmName, VMMetaInfo xinfo, List<ResourceAllocationSettingData> vmSettings, String baseVHDPath, out List<VHDInfo> newVHDs, int genType)
+        private VirtualMachine createNewVM(Host h, Physical.Computer hostComputer, String vmName, VMMetaInfo vmInfo, List<ResourceAllocationSettingData> vmSettings, String baseVHDPath, out List<VHDInfo> newVHDs, int genType)
         {                    
             // The VM is created before its disks. If a VHD cannot be created later, the VM is left
             // on the host without disks, and the next run finds it by name as an existing replica.
@@ -2191,7 +2191,7 @@ namespace TalriRen.HyperV
             {
                 extVHD = ".vhdx";
             }
-            foreach (qVBD vbd in xinfo.vbds)
+            foreach (qVBD vbd in vmInfo.vbds)
             {
                 String potentialFile = baseVHDPath + i + extVHD;
                 // When a file with the name already exists, the index is appended to the base
@@ -2212,12 +2212,12 @@ namespace TalriRen.HyperV
             }
 
 		    // Make VM match what we had before
-            if(xinfo.isGen2)
+            if(vmInfo.isGen2)
             {
                 // if secureboot was disabled on the source, disable it here too
-                if (xinfo.Platform.ContainsKey("SecureBoot"))
+                if (vmInfo.Platform.ContainsKey("SecureBoot"))
                 {
-                    if (xinfo.Platform["SecureBoot"] == "false")
+                    if (vmInfo.Platform["SecureBoot"] == "false")
                     {
                         vm.disableSecureBoot();
                     }
