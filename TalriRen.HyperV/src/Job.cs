@@ -86,21 +86,21 @@ namespace TalriRen.HyperV
         {
             if (job != null)
             {
-                ManagementObject jobOjb = new ManagementObject(Host.VirtualizationScope, job, null);
-                jobOjb.Get();
-                m_currentJob = jobOjb;
-                while ((ushort)jobOjb["JobState"] == Job.Starting || (ushort)jobOjb["JobState"] == Job.Running)
+                ManagementObject jobObj = new ManagementObject(Host.VirtualizationScope, job, null);
+                jobObj.Get();
+                m_currentJob = jobObj;
+                while ((ushort)jobObj["JobState"] == Job.Starting || (ushort)jobObj["JobState"] == Job.Running)
                 {
                     System.Threading.Thread.Sleep(50);
                     // Get re-reads the instance; without it the cached state would never change
                     // and the loop would not end.
-                    jobOjb.Get();
+                    jobObj.Get();
                 }
                 bool success = true;
-                ushort jobState = (ushort)jobOjb["JobState"];
+                ushort jobState = (ushort)jobObj["JobState"];
                 if (jobState != Job.Completed)
                 {
-                    ErrorCode = (ushort)jobOjb["ErrorCode"];
+                    ErrorCode = (ushort)jobObj["ErrorCode"];
                     success = false;
                 }
                 return success;

@@ -274,14 +274,14 @@ namespace TalriRen {namespace HyperV { namespace Computer {
             {
                 if(m_nics == null){
                     m_nics = new List<NIC>();
-                    ManagementObject vsSettins = getVmSettings();
-                    ManagementObjectCollection adapters = vsSettins.GetRelated("Msvm_EmulatedEthernetPortSettingData");
+                    ManagementObject vsSettings = getVmSettings();
+                    ManagementObjectCollection adapters = vsSettings.GetRelated("Msvm_EmulatedEthernetPortSettingData");
                     foreach(ManagementObject adapter in adapters) {
                         // Adds through the NICs property, which returns m_nics now that it is set,
                         // so this does not recurse.
                         NICs.Add(new EmulatedNIC(this,new EmulatedEthernetPortSettingData(adapter),null));
                     }
-                    adapters = vsSettins.GetRelated("Msvm_SyntheticEthernetPortSettingData");
+                    adapters = vsSettings.GetRelated("Msvm_SyntheticEthernetPortSettingData");
                     foreach(ManagementObject adapter in adapters) {
                         NICs.Add(new SyntheticNIC(this,new SyntheticEthernetPortSettingData(adapter),null));
                     }
@@ -295,17 +295,17 @@ namespace TalriRen {namespace HyperV { namespace Computer {
         /// every non-2012 caller depends on that cache.
         /// </summary>
         private ManagementObject getVmSettings() {
-            ManagementObject vsSettins = null;
+            ManagementObject vsSettings = null;
             if (this.Host.OSName.Contains("2012"))
             {
                 ManagementObject cs = (ManagementObject)ComputerSystem.LateBoundObject;
-                vsSettins = HVWmiUtils.GetVirtualMachineSettings(cs);
+                vsSettings = HVWmiUtils.GetVirtualMachineSettings(cs);
             }
             else
             {
-                vsSettins = (ManagementObject)(((VirtualSystemSettingData)CurrentVirtualSystemSettingData).LateBoundObject);
+                vsSettings = (ManagementObject)(((VirtualSystemSettingData)CurrentVirtualSystemSettingData).LateBoundObject);
             }
-            return vsSettins;
+            return vsSettings;
         }
 
 		public List<Processor> Processors
