@@ -599,7 +599,7 @@ namespace TalriRen.HyperV.Computer
 
             Job j = new Job(this.Host);
 
-            if (!(ret == 0 || ret == 4096))
+            if (!(ret == ReturnCode.Completed || ret == ReturnCode.Started))
             {
                 throw new Exception("Could not create avhd " + newpath + ". Error:" + ret);
             }
@@ -642,7 +642,7 @@ namespace TalriRen.HyperV.Computer
             Job j = new Job(this.Host);
             if (!j.WaitOnJob(outjob))
             {
-                if ((j.ErrorCode == 32774
+                if ((j.ErrorCode == ReturnCode.SystemInUse
                     || j.ErrorMessage.Contains("The process cannot access the file because it is being used by another process")
                     || j.ErrorMessage.Contains("The requested resource is in use")
                     || (j.ErrorMessage.Contains("0x800700AA") && retries > 0)) && retries > 0)

@@ -116,7 +116,7 @@ namespace TalriRen.HyperV.Computer
             uint ret = ComputerSystem.RequestStateChange((UInt16)requestedState, new TimeSpan(0, 1, 0), out path);
             // 0 means the change finished at once and 4096 means it was started as a job; any
             // other code fails here.
-            if (ret != 0 && ret != 4096)
+            if (ret != ReturnCode.Completed && ret != ReturnCode.Started)
             {
                 throw new Exception("Could not invoke request state change method, return value: " + ret);                
             }

@@ -1681,7 +1681,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
             UInt32 y = removeVirtualSystemResource((ManagementObject)vhd.Settings.LateBoundObject);
             UInt32 x = removeVirtualSystemResource((ManagementObject)vhd.SyntheticDiskDrive.Settings.LateBoundObject);
             // True when both removals completed, at once or through their jobs.
-            return (x == 0 || x == ReturnCode.Started) && (y == 0 || y == ReturnCode.Started);
+            return (x == ReturnCode.Completed || x == ReturnCode.Started) && (y == ReturnCode.Completed || y == ReturnCode.Started);
         }
 
         //Forces the TLFS to re-enumerate its PDC lists

@@ -94,7 +94,7 @@ namespace TalriRen.HyperV.Computer
                         out outSummaryInformation);
                     // A nonzero code throws before any result is added; the empty list is dropped
                     // so that the next access queries again.
-                    if (resultCode != 0)
+                    if (resultCode != ReturnCode.Completed)
                     {
                         m_summaryInfos = null;
                         throw new Exception("Could not getsummary info for VM. Return code: " + resultCode.ToString());
