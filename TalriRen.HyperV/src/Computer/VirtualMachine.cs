@@ -15,7 +15,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
         //Fields---------------------------------------------------------
         private const Int32 MAX_SCSI_CONTROLLERS = 4;
         /// <summary>
-        /// Same value that snapshotVMV2 passes as the snapshot type.
+        /// The snapshot type that snapshotVMV2 passes to CreateSnapshot.
         /// </summary>
         private const UInt16 SnapshotTypeRecovery = 32768;
         private List<IDEController> m_ideControllers = null;
@@ -716,8 +716,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                     // An empty SnapshotSettings string passes no extra settings.
                     inParams["AffectedSystem"] = cs.Path.Path;
                     inParams["SnapshotSettings"] = "";
-                    // Passes the literal value rather than the SnapshotTypeRecovery constant.
-                    inParams["SnapshotType"] =  (UInt16)32768;
+                    inParams["SnapshotType"] =  SnapshotTypeRecovery;
 
                     using (ManagementBaseObject output = oss.InvokeMethod("CreateSnapshot", inParams, null))
                     {
