@@ -383,7 +383,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                                 ResourceAllocationSettingData ctrl = new ResourceAllocationSettingData(ctrlPDC);
                                 // ResourceType 6 with the v2 subtype name; hosts without "2012" in
                                 // the name use the older subtype text below.
-                                if (ctrl.ResourceType == 6 && ctrl.ResourceSubType == "Microsoft:Hyper-V:Synthetic SCSI Controller")
+                                if (ctrl.ResourceType == ResourceAllocationSettingData.ResourceType_Defs.SCSI_Controller && ctrl.ResourceSubType == "Microsoft:Hyper-V:Synthetic SCSI Controller")
                                 {
                                     m_scsiControllers.Add(new SCSIController(this, ctrl));
 
@@ -398,7 +398,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                         foreach (ManagementObject ctrlPDC in ctrls)
                         {
                             ResourceAllocationSettingData ctrl = new ResourceAllocationSettingData(ctrlPDC);
-                            if(ctrl.ResourceType == 6 && ctrl.ResourceSubType == "Microsoft Synthetic SCSI Controller") {
+                            if(ctrl.ResourceType == ResourceAllocationSettingData.ResourceType_Defs.SCSI_Controller && ctrl.ResourceSubType == "Microsoft Synthetic SCSI Controller") {
                                 m_scsiControllers.Add(new SCSIController(this,ctrl));
                             }
                         }
@@ -424,7 +424,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                                 ResourceAllocationSettingData ctrl = new ResourceAllocationSettingData(ctrlPDC);
                                 // ResourceType 5 is an IDE controller. The subtype text differs
                                 // between the v2 and v1 namespaces.
-                                if (ctrl.ResourceType == 5 && ctrl.ResourceSubType == "Microsoft:Hyper-V:Emulated IDE Controller")
+                                if (ctrl.ResourceType == ResourceAllocationSettingData.ResourceType_Defs.IDE_Controller && ctrl.ResourceSubType == "Microsoft:Hyper-V:Emulated IDE Controller")
                                 {
                                     m_ideControllers.Add(new IDEController(this, ctrl));
                                 }
@@ -438,7 +438,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                         foreach (ManagementObject ctrlPDC in ctrls)
                         {
                             ResourceAllocationSettingData ctrl = new ResourceAllocationSettingData(ctrlPDC);
-                            if (ctrl.ResourceType == 5 && ctrl.ResourceSubType == "Microsoft Emulated IDE Controller")
+                            if (ctrl.ResourceType == ResourceAllocationSettingData.ResourceType_Defs.IDE_Controller && ctrl.ResourceSubType == "Microsoft Emulated IDE Controller")
                             {
 
                                 m_ideControllers.Add(new IDEController(this, ctrl));
@@ -1374,7 +1374,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
         //Server 2008 R2 VID
         public SCSIController addSCSIControllerV1()
         {
-            ManagementObject controllerSetting = GetResourceAllocationsettingDataDefault(this.Host.VirtualizationScope, 6,"Microsoft Synthetic SCSI Controller",null);
+            ManagementObject controllerSetting = GetResourceAllocationsettingDataDefault(this.Host.VirtualizationScope, ResourceAllocationSettingData.ResourceType_Defs.SCSI_Controller,"Microsoft Synthetic SCSI Controller",null);
             ManagementPath controllerPath;
             UInt32 result = addVirtualSystemResource(controllerSetting, out controllerPath);
             // Always returns null, even after the controller is added; callers must reload
