@@ -51,7 +51,7 @@ namespace TalriRen.HyperV.Computer
                         FailoverClustering.Resource vmConfigResource = null;
 
                         // Group type 111 marks a virtual-machine group; other groups are skipped.
-                        if (rg.GroupType == 111) //All virtual machine rgs == 111
+                        if (rg.GroupType == ResourceGroup.VirtualMachineGroupType) //All virtual machine rgs == 111
                         {
                             rgVM = rg; 
                             // If a group holds several resources of the same type, the last one
