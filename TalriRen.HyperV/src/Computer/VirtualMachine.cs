@@ -1088,7 +1088,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                         {
                             // Picks the capability whose ValueRole is Default (0) and loads its
                             // PartComponent as the template.
-                            if (Convert.ToInt16(settingsDefineCapabilities["ValueRole"]) == (UInt16)ValueRange.Default)
+                            if (Convert.ToInt16(settingsDefineCapabilities["ValueRole"]) == (UInt16)ValueRole.Default)
                             {
                                 result = new ManagementObject(scope, new ManagementPath(settingsDefineCapabilities["PartComponent"].ToString()), null);
                                 // The break leaves only the innermost loop, so a later capability
@@ -1135,7 +1135,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                         ManagementObjectCollection settingsDefineCapabilitiesCollection = allocationCapabilitiesHostPool.GetRelationships("Msvm_SettingsDefineCapabilities");
                         foreach (ManagementObject settingsDefineCapabilities in settingsDefineCapabilitiesCollection)
                         {
-                            if (Convert.ToInt16(settingsDefineCapabilities["ValueRole"]) == (UInt16)ValueRange.Default)
+                            if (Convert.ToInt16(settingsDefineCapabilities["ValueRole"]) == (UInt16)ValueRole.Default)
                             {
                                 result = new ManagementObject(scope, new ManagementPath(settingsDefineCapabilities["PartComponent"].ToString()), null);
                                 break;
