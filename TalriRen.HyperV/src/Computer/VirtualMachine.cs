@@ -1073,12 +1073,12 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                 queryString = string.Format(@"select * from Msvm_ResourcePool where ResourceType = '{0}' and ResourceSubType ='{1}' and OtherResourceType = null", resourceType, resourceSubType);
             }
             ManagementObjectSearcher resourceSetting = new ManagementObjectSearcher(scope, new ObjectQuery(queryString));
-            ManagementObjectCollection vssds = resourceSetting.Get();
+            ManagementObjectCollection resourcePools = resourceSetting.Get();
             // A default is returned only when exactly one pool matches; otherwise the result is
             // null.
-            if (vssds.Count == 1)
+            if (resourcePools.Count == 1)
             {
-                foreach (ManagementObject item in vssds)
+                foreach (ManagementObject item in resourcePools)
                 {
                     ManagementObjectCollection allocationCapabilitiesHostPoolCollection = item.GetRelated("Msvm_AllocationCapabilities");
                     foreach (ManagementObject allocationCapabilitiesHostPool in allocationCapabilitiesHostPoolCollection)
@@ -1124,10 +1124,10 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                 }
             }
             ManagementObjectSearcher resourceSetting = new ManagementObjectSearcher(scope, new ObjectQuery(queryString));
-            ManagementObjectCollection vssds = resourceSetting.Get();
-            if (vssds.Count == 1)
+            ManagementObjectCollection resourcePools = resourceSetting.Get();
+            if (resourcePools.Count == 1)
             {
-                foreach (ManagementObject item in vssds)
+                foreach (ManagementObject item in resourcePools)
                 {
                     ManagementObjectCollection allocationCapabilitiesHostPoolCollection = item.GetRelated("Msvm_AllocationCapabilities");
                     foreach (ManagementObject allocationCapabilitiesHostPool in allocationCapabilitiesHostPoolCollection)
