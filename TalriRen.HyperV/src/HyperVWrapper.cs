@@ -402,7 +402,7 @@ namespace TalriRen.HyperV
                 // VirtualQuantity is cast to long as is; its unit comes from the memory settings
                 // object.
                 tmpVMInfo.Memory = (long)vmToConvert.Memory.Settings.VirtualQuantity;
-                tmpVMInfo.CpuNum = (long)vmToConvert.Processors.Count;
+                tmpVMInfo.CpuNum = vmToConvert.Processors.Count;
                 // Fixed value for every VM; not read from the host.
                 tmpVMInfo.CpuPriority = 2;
                 tmpVMInfo.Disks = new List<NimbusCommon.VMDisk>();

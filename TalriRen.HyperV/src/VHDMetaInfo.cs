@@ -28,7 +28,7 @@ namespace TalriRen.HyperV
         /// </summary>
         public VHDMetaInfo(SerializationInfo info, StreamingContext context)
         {
-            Path = (string)info.GetString("Path");
+            Path = info.GetString("Path");
         }
         public void GetObjectData(SerializationInfo info, StreamingContext context)
         {

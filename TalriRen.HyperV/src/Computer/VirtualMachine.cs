@@ -303,7 +303,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
             }
             else
             {
-                vsSettings = (ManagementObject)(((VirtualSystemSettingData)CurrentVirtualSystemSettingData).LateBoundObject);
+                vsSettings = (ManagementObject)CurrentVirtualSystemSettingData.LateBoundObject;
             }
             return vsSettings;
         }
@@ -393,7 +393,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                     }
                     else
                     {
-                        ManagementObject vsSettings = (ManagementObject)((((VirtualSystemSettingData)CurrentVirtualSystemSettingData).LateBoundObject));
+                        ManagementObject vsSettings = (ManagementObject)CurrentVirtualSystemSettingData.LateBoundObject;
                         ManagementObjectCollection ctrls = vsSettings.GetRelated("Msvm_ResourceAllocationSettingData");
                         foreach (ManagementObject ctrlPDC in ctrls)
                         {
@@ -433,7 +433,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                     }
                     else
                     {
-                        ManagementObject vsSettings = (ManagementObject)((((VirtualSystemSettingData)CurrentVirtualSystemSettingData).LateBoundObject));
+                        ManagementObject vsSettings = (ManagementObject)CurrentVirtualSystemSettingData.LateBoundObject;
                         ManagementObjectCollection ctrls = vsSettings.GetRelated("Msvm_ResourceAllocationSettingData");
                         foreach (ManagementObject ctrlPDC in ctrls)
                         {
@@ -1345,12 +1345,12 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                 throw new System.Exception("Could not invoke GetVirtualSystemImportSettingData method, return value: " + result);
             }
             // Sets the import options on the object the service returned.
-            importSettingData["GenerateNewId"] = (bool)generateNewID;
+            importSettingData["GenerateNewId"] = generateNewID;
             importSettingData["Name"] = name;
 
             // When copyFiles is true, all three target roots are set to the same directory.
             if(copyFiles){//Need to reset paths for imported VHDs.
-                importSettingData["CreateCopy"] = (bool)true;
+                importSettingData["CreateCopy"] = true;
                 importSettingData["TargetVmDataRoot"] = rootDirectoryToCopy;
                 importSettingData["TargetSnapshotDataRoot"] = rootDirectoryToCopy;
                 importSettingData["TargetVhdDataRoot"] = rootDirectoryToCopy;

@@ -28,7 +28,7 @@ namespace TalriRen.HyperV.FailoverClustering
             PropertyDataCollection outParamsPropCollection = outParams.Properties;
             // The AddToCluster output's Path names the new cluster disk object; it is opened in
             // the same scope as the available disk.
-            String clusterObject = (string)outParamsPropCollection["Path"].Value.ToString();
+            String clusterObject = outParamsPropCollection["Path"].Value.ToString();
             ManagementObject m_mscluster_clusterObject = new ManagementObject(MSCluster_AvailableDisk.Scope, new ManagementPath(clusterObject), null);
             Resource associatedClusterResource = null;
             // Takes the first resource related to the new disk through MSCluster_ResourceToDisk,
