@@ -1060,9 +1060,6 @@ namespace TalriRen.HyperV
 
             foreach (qVBD vbd in vmInfo.vbds)
             {
-                // mungeOptions is passed by reference here (opt2 is the same object), so per-disk
-                // changes such as diskPosition affect opt.
-                mungeOptions opt2           = opt;
                 String curFile              = "";
 
 

@@ -194,10 +194,9 @@ namespace TalriRen.HyperV
             }
             catch (Exception)
             {
-                int tmpZero = 0;
                 // The arguments are the ID (0), name, credentials, type, and a trailing true whose
                 // meaning is defined in HostServer.
-                NimbusCommon.HostServer server = new NimbusCommon.HostServer(tmpZero, this.Host.Name, this.Host.Context.Username,
+                NimbusCommon.HostServer server = new NimbusCommon.HostServer(0, this.Host.Name, this.Host.Context.Username,
                 this.Host.Context.Password, NimbusCommon.VirtType.HyperV, true);
                 this.populateHostServer(ref server);
                 hostServerList.Add(server);

@@ -75,9 +75,8 @@ namespace TalriRen.HyperV.ActiveDirectory{
         {
             try
             {
-                string sid = string.Empty;
                 // If computer not found, then the exception is raised.
-                sid = this.getComputerSIDByName(computerName);
+                string sid = this.getComputerSIDByName(computerName);
                 if (string.IsNullOrEmpty(sid))
                 {
                     return false;

@@ -346,7 +346,6 @@ namespace TalriRen.HyperV.Computer
             {
                 if (m_volumes == null || m_volumes.Count == 0)
                 {
-                    m_volumes = new List<Volume>();
                     m_volumes = getVolumes();
                    
                 }

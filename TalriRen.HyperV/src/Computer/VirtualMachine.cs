@@ -136,9 +136,8 @@ namespace TalriRen {namespace HyperV { namespace Computer {
 
             if (isGen2())
             {
-                bool SecureBoot = false;
                 // The cast throws if the property comes back null.
-                SecureBoot = (bool)getVmSettings()["SecureBootEnabled"];
+                bool SecureBoot = (bool)getVmSettings()["SecureBootEnabled"];
                 return SecureBoot;
             }
            
@@ -496,11 +495,9 @@ namespace TalriRen {namespace HyperV { namespace Computer {
         public string ConfigurationFileLocations{
             get
             {
-                String X;
-                X = Host.ManagementServices.ManagementServiceSettings.DefaultExternalDataRoot;
                 // The path is DefaultExternalDataRoot followed directly by the system Name and
                 // ".xml", with no separator added, so the root needs its own trailing separator.
-                String root = X + ComputerSystem.Name + ".xml";
+                String root = Host.ManagementServices.ManagementServiceSettings.DefaultExternalDataRoot + ComputerSystem.Name + ".xml";
                 return root;
             }
         }
@@ -758,8 +755,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
             //Create the Snapshot and saved it
             ManagementPath resultingSystem;
             ManagementPath job;
-            UInt32 result = new UInt32();
-            result = Host.ManagementServices.VirtualSystemManagementService.CreateVirtualSystemSnapshot(this.ComputerSystem.Path, out job, out resultingSystem);
+            UInt32 result = Host.ManagementServices.VirtualSystemManagementService.CreateVirtualSystemSnapshot(this.ComputerSystem.Path, out job, out resultingSystem);
             // Any code other than Completed is handled as a job to wait for; a Completed result
             // does not reach the job wait.
             if(result != ReturnCode.Completed){
@@ -1402,11 +1398,10 @@ namespace TalriRen {namespace HyperV { namespace Computer {
         {
             // Works on a clone, so the shared default object is not changed.
             ManagementObject syntheticDiskDrive = (ManagementObject)GetDefaultSyntheticDiskDrive(this.Host.VirtualizationScope).Clone();
-            Int32 addressOnParent = address;
 
             syntheticDiskDrive["Parent"] = path.ToString();
             // The address is written as a string.
-            syntheticDiskDrive["AddressOnParent"] = addressOnParent.ToString();
+            syntheticDiskDrive["AddressOnParent"] = address.ToString();
             ManagementPath syntheticDiskDrivePath = null;
             UInt32 result = 0;
             if (this.Host.OSName.Contains("2012"))

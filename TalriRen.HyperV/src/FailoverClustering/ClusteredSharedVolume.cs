@@ -36,15 +36,13 @@ namespace TalriRen.HyperV.FailoverClustering
         {
             get
             {
-                ManagementObject diskpartition;
                 if (m_diskpartition == null)
                 {
                     // Only the first related partition is used; if none is related, the property
                     // stays null and the query runs again on the next read.
                     foreach (ManagementObject diskPartition in MSCluster_ClusterSharedVolume.GetRelated("MSCluster_DiskPartition", "MSCluster_ClusterSharedVolumeToPartition", null, null, "PartComponent", "GroupComponent", false, null))
                     {
-                        diskpartition = diskPartition;
-                        m_diskpartition = new DiskPartition(diskpartition);
+                        m_diskpartition = new DiskPartition(diskPartition);
                         break;
                     }
                 }
@@ -60,15 +58,13 @@ namespace TalriRen.HyperV.FailoverClustering
         {
             get
             {
-                ManagementObject OwnerNodeObj;
                 if (m_ownerNode == null)
                 {
                     // Only the first active owner node is taken; with no owner the result is null
                     // and the lookup repeats on each read.
                     foreach (ManagementObject nodeObj in MSCluster_Resource.GetRelated("MSCluster_Node", "MSCluster_NodeToActiveResource", null, null, "GroupComponent", "PartComponent", false, null))
                     {
-                        OwnerNodeObj = nodeObj;
-                        m_ownerNode = new Node(OwnerNodeObj);
+                        m_ownerNode = new Node(nodeObj);
                         break;
                     }
                 }
@@ -169,11 +165,9 @@ namespace TalriRen.HyperV.FailoverClustering
         public static Resource GetCSVRelatedResource(ManagementObject csv)
         {
             Resource res = null;
-            ManagementObject resource;
             foreach (ManagementObject r in csv.GetRelated("MSCluster_Resource", "MSCluster_ClusterSharedVolumeToResource", null, null, "PartComponent", "GroupComponent", false, null))
             {
-                resource = r;
-                res = new Resource(resource);
+                res = new Resource(r);
                 break;
             }
             return res;
