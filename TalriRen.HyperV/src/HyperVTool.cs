@@ -810,10 +810,10 @@ namespace TalriRen.HyperV
 
                 // Disk paths are taken from the snapshot's view of the VM, so the munge reads the
                 // frozen disks and not the live ones.
-                List<String> tmp = new List<String>();
+                List<String> disksToMunge = new List<String>();
                 foreach (VHD vhd in snap.VM.VHDs)
                 {
-                    tmp.Add(vhd.Path);
+                    disksToMunge.Add(vhd.Path);
                 }
 
 
@@ -823,7 +823,7 @@ namespace TalriRen.HyperV
                 try
                 {
                     // setup all the stuff we need to munge
-                    result = performMunge(tmp, vmHost, opt, abm);
+                    result = performMunge(disksToMunge, vmHost, opt, abm);
                     storedAmount = result.storedAmount;
                     // Cleanup is only requested after a successful munge. completeMunge still runs
                     // on failure, and its own errors are logged so they do not hide the original
@@ -875,16 +875,16 @@ namespace TalriRen.HyperV
         {
             List<String> result = new List<String>();
 
-            string _tmp;
+            string driveLetter;
 
             foreach (VHD vhd in vhds)
             {
                 // Takes the first two characters, for example "D:" from "D:\VMs\a.vhdx". UNC paths
                 // give "\\" instead.
-                _tmp = vhd.Path.Substring(0, 2);
-                if (!result.Contains(_tmp))
+                driveLetter = vhd.Path.Substring(0, 2);
+                if (!result.Contains(driveLetter))
                 {
-                    result.Add(_tmp);
+                    result.Add(driveLetter);
                 }
             }
 	        return result;

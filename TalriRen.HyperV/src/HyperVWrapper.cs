@@ -470,8 +470,8 @@ namespace TalriRen.HyperV
                     {
                         foreach (TalriRen.HyperV.Computer.NIC nic in vmToConvert.NICs)
                         {
-                            NimbusCommon.VMNIC tmpNIc = this.convertNICToVMNIC(nic);
-                            tmpVMInfo.NICs.Add(tmpNIc);
+                            NimbusCommon.VMNIC tmpVMNic = this.convertNICToVMNIC(nic);
+                            tmpVMInfo.NICs.Add(tmpVMNic);
                         }
                     }
                     catch (Exception ex)

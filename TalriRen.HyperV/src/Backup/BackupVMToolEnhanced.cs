@@ -166,14 +166,14 @@ namespace TalriRen.HyperV.Backup {
         /// it.
         /// </summary>
         protected void addVolumeIfNecessary(Volume vol) {
-            bool addVol = false;
+            bool alreadyListed = false;
             foreach (Volume vol2 in VolumesToShadowCopy) {
                 if (vol2.ID == vol.ID) {
-                    addVol = true;
+                    alreadyListed = true;
                     break;
                 }
             }
-            if (!addVol) {
+            if (!alreadyListed) {
                 VolumesToShadowCopy.Add(vol);
             }
         }

@@ -135,8 +135,8 @@ namespace TalriRen.HyperV.Computer
                     string ddAddress = dd.Settings.Address;
                     try
                     {
-                        int idAdress = Convert.ToInt32(ddAddress);
-                        if (idAdress == i)
+                        int idAddress = Convert.ToInt32(ddAddress);
+                        if (idAddress == i)
                         {
                             found = true;
                             break;

@@ -68,17 +68,17 @@ namespace TalriRen.HyperV.Computer
                     // The drive's own Parent names its controller; only the synthetic SCSI or
                     // emulated IDE subtype names (v1 and v2) are recognised.
                     ManagementPath mp = new ManagementPath(parentOfDrive); 
-                    ManagementObject scsiController = new ManagementObject(Host.VirtualizationScope,mp, null);
-                    ResourceAllocationSettingData scsiControllerRA = new ResourceAllocationSettingData(scsiController); 
-                    if (scsiControllerRA.ResourceType == ResourceAllocationSettingData.ResourceType_Defs.SCSI_Controller &&
-                        (scsiControllerRA.ResourceSubType == "Microsoft Synthetic SCSI Controller" || scsiControllerRA.ResourceSubType == "Microsoft:Hyper-V:Synthetic SCSI Controller"))
+                    ManagementObject controllerObject = new ManagementObject(Host.VirtualizationScope,mp, null);
+                    ResourceAllocationSettingData controllerRA = new ResourceAllocationSettingData(controllerObject); 
+                    if (controllerRA.ResourceType == ResourceAllocationSettingData.ResourceType_Defs.SCSI_Controller &&
+                        (controllerRA.ResourceSubType == "Microsoft Synthetic SCSI Controller" || controllerRA.ResourceSubType == "Microsoft:Hyper-V:Synthetic SCSI Controller"))
                     {
-                        m_controller = new SCSIController(this.VM, scsiControllerRA);
+                        m_controller = new SCSIController(this.VM, controllerRA);
                     }
-                    else if (scsiControllerRA.ResourceType == ResourceAllocationSettingData.ResourceType_Defs.IDE_Controller &&
-                                (scsiControllerRA.ResourceSubType == "Microsoft Emulated IDE Controller" || scsiControllerRA.ResourceSubType == "Microsoft:Hyper-V:Emulated IDE Controller"))
+                    else if (controllerRA.ResourceType == ResourceAllocationSettingData.ResourceType_Defs.IDE_Controller &&
+                                (controllerRA.ResourceSubType == "Microsoft Emulated IDE Controller" || controllerRA.ResourceSubType == "Microsoft:Hyper-V:Emulated IDE Controller"))
                     {
-                        m_controller = new IDEController(this.VM, scsiControllerRA);
+                        m_controller = new IDEController(this.VM, controllerRA);
                     }
                  }
                 // Stays null for any other controller type, and the lookup then runs again on
@@ -181,10 +181,10 @@ namespace TalriRen.HyperV.Computer
                     return host.createAVHD(parentPath, path);
                 }
                 ManagementPath job;
-                uint job1 = host.ManagementServices.ImageManagementService.CreateDifferencingVirtualHardDisk(parentPath, path, out job);
+                uint ret = host.ManagementServices.ImageManagementService.CreateDifferencingVirtualHardDisk(parentPath, path, out job);
                 // Completed (0) or Started (4096): the method blocks until the job finishes. Any
                 // other code throws before the job is waited on.
-                if (job1 == ReturnCode.Completed || job1 == ReturnCode.Started)
+                if (ret == ReturnCode.Completed || ret == ReturnCode.Started)
                 {
                     Job createVHDJob = new Job(host);
                     if (!createVHDJob.WaitOnJob(job))
