@@ -62,7 +62,7 @@ namespace TalriRen.HyperV
         {
             get
             {
-                ushort tmp = 0; ;
+                ushort tmp = 0;
                 lock (lockError){
                     tmp = m_errorCode;
                 }

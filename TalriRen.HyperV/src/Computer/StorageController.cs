@@ -107,7 +107,7 @@ namespace TalriRen.HyperV.Computer
                         m_wmi_scsicontroller = new SCSIProtocolController(sc);
                     }
                 }
-                return m_wmi_scsicontroller; ;
+                return m_wmi_scsicontroller;
             }
         }
         public SCSIController(VirtualMachine vm, ResourceAllocationSettingData settings)
