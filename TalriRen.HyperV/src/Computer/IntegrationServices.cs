@@ -89,59 +89,59 @@ namespace TalriRen.HyperV.Computer
             ManagementObject currentSettings = (ManagementObject) VM.CurrentVirtualSystemSettingData.LateBoundObject; 
             // Only the first related instance is kept and the inner component is read from that
             // one.
-            foreach (ManagementObject mo2 in currentSettings.GetRelated("Msvm_HeartbeatComponentSettingData"))
+            foreach (ManagementObject settingData in currentSettings.GetRelated("Msvm_HeartbeatComponentSettingData"))
             {
-                m_wmi_HeartBeatComponentSettingData = new HeartbeatComponentSettingData(mo2);
+                m_wmi_HeartBeatComponentSettingData = new HeartbeatComponentSettingData(settingData);
                 // The runtime component is reached through its setting data, so it stays null
                 // whenever the setting data is absent.
-                foreach (ManagementObject mo3 in mo2.GetRelated("Msvm_HeartbeatComponent"))
+                foreach (ManagementObject component in settingData.GetRelated("Msvm_HeartbeatComponent"))
                 {
-                    m_wmi_HeartBeatComponent = new HeartbeatComponent(mo3);
+                    m_wmi_HeartBeatComponent = new HeartbeatComponent(component);
                     break; 
                 }
                 break; 
             }
 
-            foreach (ManagementObject mo2 in currentSettings.GetRelated("Msvm_KvpExchangeComponentSettingData"))
+            foreach (ManagementObject settingData in currentSettings.GetRelated("Msvm_KvpExchangeComponentSettingData"))
             {
-                m_wmi_KvpExchangeComponentSettingData = new KvpExchangeComponentSettingData(mo2);
-                foreach (ManagementObject mo3 in mo2.GetRelated("Msvm_KvpExchangeComponent"))
+                m_wmi_KvpExchangeComponentSettingData = new KvpExchangeComponentSettingData(settingData);
+                foreach (ManagementObject component in settingData.GetRelated("Msvm_KvpExchangeComponent"))
                 {
-                    m_wmi_KvpExchangeComponent = new KvpExchangeComponent(mo3);
+                    m_wmi_KvpExchangeComponent = new KvpExchangeComponent(component);
                     break;
                 }
                 break;
             }
 
-            foreach (ManagementObject mo2 in currentSettings.GetRelated("Msvm_TimeSyncComponentSettingData"))
+            foreach (ManagementObject settingData in currentSettings.GetRelated("Msvm_TimeSyncComponentSettingData"))
             {
-                m_wmi_TimeSyncComponentSettingData = new TimeSyncComponentSettingData(mo2);
-                foreach (ManagementObject mo3 in mo2.GetRelated("Msvm_TimeSyncComponent"))
+                m_wmi_TimeSyncComponentSettingData = new TimeSyncComponentSettingData(settingData);
+                foreach (ManagementObject component in settingData.GetRelated("Msvm_TimeSyncComponent"))
                 {
-                    m_wmi_TimeSyncComponent = new TimeSyncComponent(mo3);
+                    m_wmi_TimeSyncComponent = new TimeSyncComponent(component);
                     break;
                 }
                 break;
             }
 
-            foreach (ManagementObject mo2 in currentSettings.GetRelated("Msvm_VssComponentSettingData"))
+            foreach (ManagementObject settingData in currentSettings.GetRelated("Msvm_VssComponentSettingData"))
             {
-                m_wmi_VssComponentSettingData = new VssComponentSettingData(mo2);
-                foreach (ManagementObject mo3 in mo2.GetRelated("Msvm_VssComponent"))
+                m_wmi_VssComponentSettingData = new VssComponentSettingData(settingData);
+                foreach (ManagementObject component in settingData.GetRelated("Msvm_VssComponent"))
                 {
-                    m_wmi_VssComponent = new VssComponent(mo3);
+                    m_wmi_VssComponent = new VssComponent(component);
                     break;
                 }
                 break;
             }
             
             // Shutdown is read last, but the five blocks are independent and can be reordered.
-            foreach (ManagementObject mo2 in currentSettings.GetRelated("Msvm_ShutdownComponentSettingData"))
+            foreach (ManagementObject settingData in currentSettings.GetRelated("Msvm_ShutdownComponentSettingData"))
             {
-                m_wmi_ShutdownComponentSettingData = new ShutdownComponentSettingData(mo2);
-                foreach (ManagementObject mo3 in mo2.GetRelated("Msvm_ShutdownComponent"))
+                m_wmi_ShutdownComponentSettingData = new ShutdownComponentSettingData(settingData);
+                foreach (ManagementObject component in settingData.GetRelated("Msvm_ShutdownComponent"))
                 {
-                    m_wmi_ShutdownComponent = new ShutdownComponent(mo3);
+                    m_wmi_ShutdownComponent = new ShutdownComponent(component);
                     break;
                 }
                 break;
