@@ -89,7 +89,7 @@ namespace TalriRen.HyperV.Computer
             // Neither argument is checked for null; a null settings object makes ID, Name and
             // MAC_Address throw NullReferenceException on first read.
             EthernetPortSettings = settings;
-            // The port is stored but none of the members shown read it, so only the settings
+            // The port is stored but no member of this class reads it, so only the settings
             // object drives what this NIC reports.
             EthernetPort = port;
         }

@@ -28,7 +28,7 @@ namespace TalriRen.HyperV.Computer
         }
 
         /// <summary>
-        /// The port object is stored but none of the shown members read it.
+        /// The port object is stored but no member of this class reads it.
         /// </summary>
         public SyntheticNIC(VirtualMachine vm, SyntheticEthernetPortSettingData settings, SyntheticEthernetPort port): base(vm)
         {

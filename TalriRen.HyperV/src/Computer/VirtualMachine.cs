@@ -1475,8 +1475,8 @@ namespace TalriRen {namespace HyperV { namespace Computer {
             virtualHardDisk["HostResource"] = vhdPathArray;
             ManagementPath virtualHardDiskPath = null;
             UInt32 result = 0;
-            // Callers reach this method only on "2012" hosts, so the else branch is not reached
-            // from the code shown.
+            // Callers in this library reach this method only on "2012" hosts, so the else branch
+            // is not reached from them.
             if (this.Host.OSName.Contains("2012"))
             {
                 result = addResourceSetting(virtualHardDisk, out virtualHardDiskPath);
