@@ -29,17 +29,17 @@ namespace TalriRen.HyperV.FailoverClustering
             // The AddToCluster output's Path names the new cluster disk object; it is opened in
             // the same scope as the available disk.
             String clusterObject = outParamsPropCollection["Path"].Value.ToString();
-            ManagementObject m_mscluster_clusterObject = new ManagementObject(MSCluster_AvailableDisk.Scope, new ManagementPath(clusterObject), null);
+            ManagementObject clusterDisk = new ManagementObject(MSCluster_AvailableDisk.Scope, new ManagementPath(clusterObject), null);
             Resource associatedClusterResource = null;
             // Takes the first resource related to the new disk through MSCluster_ResourceToDisk,
             // where the disk is the PartComponent; if none is related, the resource stays null and
             // Disk gets null.
-            foreach (ManagementObject resourceObject in m_mscluster_clusterObject.GetRelated("MSCluster_Resource", "MSCluster_ResourceToDisk", null, null, "GroupComponent", "PartComponent", false, null))
+            foreach (ManagementObject resourceObject in clusterDisk.GetRelated("MSCluster_Resource", "MSCluster_ResourceToDisk", null, null, "GroupComponent", "PartComponent", false, null))
             {
                 associatedClusterResource = new Resource(resourceObject);
                 break;
             }
-            Disk theNewClusterDisk = new Disk(associatedClusterResource, m_mscluster_clusterObject);
+            Disk theNewClusterDisk = new Disk(associatedClusterResource, clusterDisk);
             return theNewClusterDisk;
         }
     }
