@@ -988,7 +988,6 @@ namespace TalriRen.HyperV
             Physical.AgentBackupManager abm = new Physical.AgentBackupManager(adsInfo, this.JobID);
 
             // build paths
-            HyperVWrapper hhw = new HyperVWrapper(Host);
 		    Computer.Host destHost = Host;
 		    // The host computer is connected and probed right away (see convertHostToComputer), so
 		    // bad host credentials fail before any disk is written.
@@ -1339,7 +1338,6 @@ namespace TalriRen.HyperV
             // 3. Get the VM's info
             VMMetaInfo vmInfo = getMetaInfo(vmHost.vm);
             vmInfo.Name = JVD.Name;
-            int tmp = (int)this.JVD.VmId;
 
             List<TalriRen.HyperV.WMI.ResourceAllocationSettingData> vmSettings = new List<TalriRen.HyperV.WMI.ResourceAllocationSettingData>();
 
@@ -1722,7 +1720,6 @@ namespace TalriRen.HyperV
             // setup the credentials needed to talk to the ADS
             Physical.ADSInfo adsInfo = new Physical.ADSInfo(this.dsUser, this.dsPass, this.dsUNCPath);
             Physical.AgentBackupManager abm = new Physical.AgentBackupManager(adsInfo, this.JobID);
-            HyperVWrapper hvw = new HyperVWrapper(Host);
 
             Physical.AgentBackupManager.checkForScanCache(needToRebuildVHD, true, opt, this.DsUNCPath);
 

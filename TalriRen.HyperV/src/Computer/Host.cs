@@ -252,8 +252,7 @@ namespace TalriRen.HyperV.Computer
         {
             get
             {
-                string name = Win32_OperatingSystem["Caption"].ToString();
-                return name;
+                return Win32_OperatingSystem["Caption"].ToString();
             }
         }
         

@@ -1620,8 +1620,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
             String[] vhdPathArray = { vhd };
             virtualHardDisk["Connection"] = vhdPathArray;
             ManagementPath virtualHardDiskPath = null;
-            UInt32 result = 0;
-            result = addVirtualSystemResource(virtualHardDisk, out virtualHardDiskPath);
+            UInt32 result = addVirtualSystemResource(virtualHardDisk, out virtualHardDiskPath);
             ManagementObject vhdResult = new ManagementObject(this.Host.VirtualizationScope, virtualHardDiskPath, null);
             return new VHD(this,new ResourceAllocationSettingData(vhdResult));
         }
@@ -1662,8 +1661,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
             String[] vhdPathArray = { vhd.Path };
             virtualHardDisk["Connection"] = vhdPathArray;
             ManagementPath virtualHardDiskPath = null;
-            UInt32 result = 0;
-            result = addVirtualSystemResource(virtualHardDisk, out virtualHardDiskPath);
+            UInt32 result = addVirtualSystemResource(virtualHardDisk, out virtualHardDiskPath);
             ManagementObject vhdResult = new ManagementObject(this.Host.VirtualizationScope, virtualHardDiskPath, null);
             return new VHD(this, new ResourceAllocationSettingData(vhdResult));
         }
