@@ -25,7 +25,7 @@ namespace TalriRen.HyperV.Computer
                     ManagementObject diskDrive = null;
                     // Uses the first Msvm_DiskDrive related to the settings; if none exists the
                     // result is null and the lookup repeats.
-                    foreach (ManagementObject disk in ((ManagementObject)Settings.LateBoundObject).GetRelated("Msvm_DiskDrive"))
+                    foreach (ManagementObject disk in Settings.LateBoundObject.GetRelated("Msvm_DiskDrive"))
                     {
                         diskDrive = disk;
                         break;

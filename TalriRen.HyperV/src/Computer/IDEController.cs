@@ -31,7 +31,7 @@ namespace TalriRen.HyperV.Computer
                 if (m_wmi_idecontroller == null)
                 {
                     ManagementObject obj = null;
-                    foreach (ManagementObject o in ((ManagementObject)Settings.LateBoundObject).GetRelated("Msvm_IDEController"))
+                    foreach (ManagementObject o in Settings.LateBoundObject.GetRelated("Msvm_IDEController"))
                     {
                         obj = o;
                         break;

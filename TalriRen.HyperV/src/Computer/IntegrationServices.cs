@@ -86,7 +86,7 @@ namespace TalriRen.HyperV.Computer
 
             // Each lookup takes only the first related match, so a missing component leaves both
             // of its fields null rather than throwing.
-            ManagementObject currentSettings = (ManagementObject) VM.CurrentVirtualSystemSettingData.LateBoundObject; 
+            ManagementObject currentSettings = VM.CurrentVirtualSystemSettingData.LateBoundObject; 
             // Only the first related instance is kept and the inner component is read from that
             // one.
             foreach (ManagementObject settingData in currentSettings.GetRelated("Msvm_HeartbeatComponentSettingData"))

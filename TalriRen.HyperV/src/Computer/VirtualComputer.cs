@@ -46,7 +46,7 @@ namespace TalriRen.HyperV.Computer
                 {
                     // Only the first related global settings object is cached; if none exists it
                     // stays null and is searched again next time.
-                    foreach (ManagementObject settings in ((ManagementObject)ComputerSystem.LateBoundObject).GetRelated("Msvm_VirtualSystemGlobalSettingData"))
+                    foreach (ManagementObject settings in ComputerSystem.LateBoundObject.GetRelated("Msvm_VirtualSystemGlobalSettingData"))
                     {
                         m_globalSettings = new VirtualSystemGlobalSettingData(settings);                        
                         break;

@@ -149,7 +149,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
         {
             if (isGen2())
             {
-                ManagementObject computerSystem = (ManagementObject)ComputerSystem.LateBoundObject;
+                ManagementObject computerSystem = ComputerSystem.LateBoundObject;
                 // ovms is opened and disposed but not used; the change goes through
                 // modifyVirtualSystemSettings.
                 using (ManagementObject ovms = HVWmiUtils.GetVirtualMachineManagementService(this.Host.VirtualizationScope))
@@ -188,7 +188,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                         // The new first entry is the prefix, then the source InstanceID, then a
                         // trailing backslash.
                         bootOrder[0] = placeat + BootSourceID + "\\";
-                        ManagementObject computerSystem = (ManagementObject)ComputerSystem.LateBoundObject;
+                        ManagementObject computerSystem = ComputerSystem.LateBoundObject;
                         using (ManagementObject ovms = HVWmiUtils.GetVirtualMachineManagementService(this.Host.VirtualizationScope))
                         using (ManagementObject settings = HVWmiUtils.GetVirtualMachineSettings(computerSystem))
                         {
@@ -216,7 +216,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
         public VirtualSystemSettingData CurrentVirtualSystemSettingData{
             get{
                 if(m_currentVirtualSystemSettingData == null){
-                    ManagementObject ct = (ManagementObject)ComputerSystem.LateBoundObject;
+                    ManagementObject ct = ComputerSystem.LateBoundObject;
                     ManagementObject msds = null;
 
                     // Follows Msvm_SettingsDefineState from the computer system to its settings;
@@ -256,10 +256,10 @@ namespace TalriRen {namespace HyperV { namespace Computer {
             get{
                 if(m_snapshots == null){
                     m_snapshots = new List<Snapshot>();
-                    ManagementObject ct = (ManagementObject)ComputerSystem.LateBoundObject;
+                    ManagementObject ct = ComputerSystem.LateBoundObject;
                     // Holds every settings object related through Msvm_ElementSettingData, in WMI
                     // enumeration order, which getLatestSnapshot treats as creation order.
-                    foreach(ManagementObject m in ((ManagementObject)ComputerSystem.LateBoundObject).GetRelated(   "Msvm_VirtualSystemSettingData", "Msvm_ElementSettingData", null, null, "SettingData",  "ManagedElement", false, null)){
+                    foreach(ManagementObject m in ComputerSystem.LateBoundObject.GetRelated(   "Msvm_VirtualSystemSettingData", "Msvm_ElementSettingData", null, null, "SettingData",  "ManagedElement", false, null)){
                         m_snapshots.Add(new Snapshot(this, new VirtualSystemSettingData(m)));
                     }
                 }
@@ -297,12 +297,12 @@ namespace TalriRen {namespace HyperV { namespace Computer {
             ManagementObject vsSettings = null;
             if (this.Host.OSName.Contains("2012"))
             {
-                ManagementObject cs = (ManagementObject)ComputerSystem.LateBoundObject;
+                ManagementObject cs = ComputerSystem.LateBoundObject;
                 vsSettings = HVWmiUtils.GetVirtualMachineSettings(cs);
             }
             else
             {
-                vsSettings = (ManagementObject)CurrentVirtualSystemSettingData.LateBoundObject;
+                vsSettings = CurrentVirtualSystemSettingData.LateBoundObject;
             }
             return vsSettings;
         }
@@ -372,7 +372,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
 
                     if (this.Host.OSName.Contains("2012"))
                     {
-                        ManagementObject cs = (ManagementObject)ComputerSystem.LateBoundObject;
+                        ManagementObject cs = ComputerSystem.LateBoundObject;
                         // vms is opened only to be disposed.
                         using (ManagementObject vms = HVWmiUtils.GetVirtualMachineManagementService(this.Host.VirtualizationScope))
                         using (ManagementObject vsSettings = HVWmiUtils.GetVirtualMachineSettings(cs))
@@ -392,7 +392,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                     }
                     else
                     {
-                        ManagementObject vsSettings = (ManagementObject)CurrentVirtualSystemSettingData.LateBoundObject;
+                        ManagementObject vsSettings = CurrentVirtualSystemSettingData.LateBoundObject;
                         ManagementObjectCollection ctrls = vsSettings.GetRelated("Msvm_ResourceAllocationSettingData");
                         foreach (ManagementObject ctrlPDC in ctrls)
                         {
@@ -414,7 +414,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
 
                     if (this.Host.OSName.Contains("2012"))
                     {
-                        ManagementObject cs = (ManagementObject)ComputerSystem.LateBoundObject;
+                        ManagementObject cs = ComputerSystem.LateBoundObject;
                         using (ManagementObject vms = HVWmiUtils.GetVirtualMachineManagementService(this.Host.VirtualizationScope))
                         using (ManagementObject vsSettings = HVWmiUtils.GetVirtualMachineSettings(cs))
                         {
@@ -432,7 +432,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                     }
                     else
                     {
-                        ManagementObject vsSettings = (ManagementObject)CurrentVirtualSystemSettingData.LateBoundObject;
+                        ManagementObject vsSettings = CurrentVirtualSystemSettingData.LateBoundObject;
                         ManagementObjectCollection ctrls = vsSettings.GetRelated("Msvm_ResourceAllocationSettingData");
                         foreach (ManagementObject ctrlPDC in ctrls)
                         {
@@ -458,7 +458,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
 
                     if (this.Host.OSName.Contains("2012"))
                     {
-                        ManagementObject cs = (ManagementObject)ComputerSystem.LateBoundObject;
+                        ManagementObject cs = ComputerSystem.LateBoundObject;
                         using (ManagementObject vms = HVWmiUtils.GetVirtualMachineManagementService(this.Host.VirtualizationScope))
                         using (ManagementObject vsSettings = HVWmiUtils.GetVirtualMachineSettings(cs))
                         {
@@ -540,7 +540,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
         /// Edits the cached settings and sends them with the v1 ModifyVirtualSystem call.
         /// </summary>
         public void rename(string newName){
-            ((ManagementObject)CurrentVirtualSystemSettingData.LateBoundObject)["ElementName"] = newName;
+            CurrentVirtualSystemSettingData.LateBoundObject["ElementName"] = newName;
             modifyVirtualSystem();
         }
 
@@ -561,7 +561,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
         }
 
         public void setStaticMemoryMBV1(long amount){
-            ManagementObject settings = (ManagementObject)CurrentVirtualSystemSettingData.LateBoundObject;
+            ManagementObject settings = CurrentVirtualSystemSettingData.LateBoundObject;
 
             // Only the first memory setting is changed.
             foreach(ManagementObject setting in settings.GetRelated("Msvm_MemorySettingData")){
@@ -575,7 +575,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
 
         public void setStaticMemoryMBV2(long amount)
         {
-            ManagementObject cs = (ManagementObject)ComputerSystem.LateBoundObject;
+            ManagementObject cs = ComputerSystem.LateBoundObject;
             using (ManagementObject vms = HVWmiUtils.GetVirtualMachineManagementService(this.Host.VirtualizationScope))
             using (ManagementObject settings = HVWmiUtils.GetVirtualMachineSettings(cs))
             {
@@ -608,7 +608,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
 
         public void setProcessorCountV1(int num)
         {
-            ManagementObject settings = (ManagementObject)CurrentVirtualSystemSettingData.LateBoundObject;
+            ManagementObject settings = CurrentVirtualSystemSettingData.LateBoundObject;
 
             foreach (ManagementObject setting in settings.GetRelated("Msvm_ProcessorSettingData"))
             {
@@ -620,7 +620,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
 
         public void setProcessorCountV2(int num)
         {
-            ManagementObject cs = (ManagementObject)ComputerSystem.LateBoundObject;
+            ManagementObject cs = ComputerSystem.LateBoundObject;
             using (ManagementObject vms = HVWmiUtils.GetVirtualMachineManagementService(this.Host.VirtualizationScope))
             using (ManagementObject settings = HVWmiUtils.GetVirtualMachineSettings(cs))
             {
@@ -663,7 +663,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
 
         public void addNIC2()
         {
-            ManagementObject cs = (ManagementObject)ComputerSystem.LateBoundObject;
+            ManagementObject cs = ComputerSystem.LateBoundObject;
             using (ManagementObject vms = HVWmiUtils.GetVirtualMachineManagementService(this.Host.VirtualizationScope))
             using (ManagementObject settings = HVWmiUtils.GetVirtualMachineSettings(cs))
             using (ManagementObject syntheticAdapter = GetDefaultSyntheticAdapter(this.Host.VirtualizationScope))
@@ -704,7 +704,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                 // As of 12/9/2013 the CreateSnapshot Method on the Vannilla 2012 was broken. the snapshot operation would fail but
                 // still Create an Error.  Workaround change the Snapshot type to SnapshotTypeRecovery = 32768.
 
-            ManagementObject cs = (ManagementObject)ComputerSystem.LateBoundObject;
+            ManagementObject cs = ComputerSystem.LateBoundObject;
             using (ManagementObject oss = HVWmiUtils.GetVirtualMachineSnapshotService(this.Host.VirtualizationScope))
             {
                 //Take the next snapshot
@@ -777,7 +777,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
 
             if (this.Host.OSName.Contains("2012"))
             {
-                ManagementObject cs = (ManagementObject)ComputerSystem.LateBoundObject;
+                ManagementObject cs = ComputerSystem.LateBoundObject;
                 ManagementObject ss = HVWmiUtils.GetLastSnapshot(cs);
                 VirtualSystemSettingData latest = new VirtualSystemSettingData(ss);
                 return latest;
@@ -803,7 +803,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
 
         public void deleteVMSnapshotV2(Snapshot snapshot, bool deleteTree)
         {
-            ManagementObject cs = (ManagementObject)ComputerSystem.LateBoundObject;
+            ManagementObject cs = ComputerSystem.LateBoundObject;
             using (ManagementObject oss = HVWmiUtils.GetVirtualMachineSnapshotService(this.Host.VirtualizationScope))
             using (ManagementBaseObject inParams = oss.GetMethodParameters("DestroySnapshot"))
             {
@@ -856,7 +856,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
             ManagementPath job;
             ManagementPath resultingSystem;
             // Sends the cached current settings as CIM DTD 2.0 text and waits for the job.
-            UInt32 result = this.Host.ManagementServices.VirtualSystemManagementService.ModifyVirtualSystem(this.ComputerSystem.Path,  ((ManagementObject)CurrentVirtualSystemSettingData.LateBoundObject).GetText(TextFormat.CimDtd20),out job,out resultingSystem);
+            UInt32 result = this.Host.ManagementServices.VirtualSystemManagementService.ModifyVirtualSystem(this.ComputerSystem.Path,  CurrentVirtualSystemSettingData.LateBoundObject.GetText(TextFormat.CimDtd20),out job,out resultingSystem);
             if (result == ReturnCode.Completed || result == ReturnCode.Started)
             {
                 Job jobObject = new Job(this.Host);
@@ -1243,7 +1243,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                 int i = 0;
                 foreach (ResourceAllocationSettingData rasd in vmSettings)
                 {
-                    resourceSettings[i++] = ((ManagementObject)rasd.LateBoundObject).GetText(TextFormat.CimDtd20);
+                    resourceSettings[i++] = rasd.LateBoundObject.GetText(TextFormat.CimDtd20);
                 }
             }
             ManagementPath templatePath = templateVM == null ? null : templateVM.Path;
@@ -1670,8 +1670,8 @@ namespace TalriRen {namespace HyperV { namespace Computer {
         {
             // The disk is removed before its drive, so the drive has nothing attached when it is
             // removed.
-            UInt32 y = removeVirtualSystemResource((ManagementObject)vhd.Settings.LateBoundObject);
-            UInt32 x = removeVirtualSystemResource((ManagementObject)vhd.SyntheticDiskDrive.Settings.LateBoundObject);
+            UInt32 y = removeVirtualSystemResource(vhd.Settings.LateBoundObject);
+            UInt32 x = removeVirtualSystemResource(vhd.SyntheticDiskDrive.Settings.LateBoundObject);
             // True when both removals completed, at once or through their jobs.
             return (x == ReturnCode.Completed || x == ReturnCode.Started) && (y == ReturnCode.Completed || y == ReturnCode.Started);
         }
