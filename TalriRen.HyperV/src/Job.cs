@@ -42,7 +42,7 @@ namespace TalriRen.HyperV
                 ManagementBaseObject errorEx = CurrentJob.InvokeMethod("GetErrorEx", null, null);
                 uint returnValue = (uint)errorEx["ReturnValue"];
                 // A failed error query yields an empty string rather than an exception.
-                if (returnValue != 0) return "";
+                if (returnValue != WMI.ReturnCode.Completed) return "";
 
                 string[] errors = (string[])errorEx["Errors"];
                 string errorMessage;
