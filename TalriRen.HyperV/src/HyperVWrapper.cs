@@ -194,10 +194,9 @@ namespace TalriRen.HyperV
             }
             catch (Exception)
             {
-                int tmpZero = 0;
                 // The arguments are the ID (0), name, credentials, type, and a trailing true whose
                 // meaning is defined in HostServer.
-                NimbusCommon.HostServer server = new NimbusCommon.HostServer(tmpZero, this.Host.Name, this.Host.Context.Username,
+                NimbusCommon.HostServer server = new NimbusCommon.HostServer(0, this.Host.Name, this.Host.Context.Username,
                 this.Host.Context.Password, NimbusCommon.VirtType.HyperV, true);
                 this.populateHostServer(ref server);
                 hostServerList.Add(server);
@@ -402,7 +401,7 @@ namespace TalriRen.HyperV
                 // VirtualQuantity is cast to long as is; its unit comes from the memory settings
                 // object.
                 tmpVMInfo.Memory = (long)vmToConvert.Memory.Settings.VirtualQuantity;
-                tmpVMInfo.CpuNum = (long)vmToConvert.Processors.Count;
+                tmpVMInfo.CpuNum = vmToConvert.Processors.Count;
                 // Fixed value for every VM; not read from the host.
                 tmpVMInfo.CpuPriority = 2;
                 tmpVMInfo.Disks = new List<NimbusCommon.VMDisk>();
@@ -471,8 +470,8 @@ namespace TalriRen.HyperV
                     {
                         foreach (TalriRen.HyperV.Computer.NIC nic in vmToConvert.NICs)
                         {
-                            NimbusCommon.VMNIC tmpNIc = this.convertNICToVMNIC(nic);
-                            tmpVMInfo.NICs.Add(tmpNIc);
+                            NimbusCommon.VMNIC tmpVMNic = this.convertNICToVMNIC(nic);
+                            tmpVMInfo.NICs.Add(tmpVMNic);
                         }
                     }
                     catch (Exception ex)

@@ -15,7 +15,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
         //Fields---------------------------------------------------------
         private const Int32 MAX_SCSI_CONTROLLERS = 4;
         /// <summary>
-        /// Same value that snapshotVMV2 passes as the snapshot type.
+        /// The snapshot type that snapshotVMV2 passes to CreateSnapshot.
         /// </summary>
         private const UInt16 SnapshotTypeRecovery = 32768;
         private List<IDEController> m_ideControllers = null;
@@ -136,9 +136,8 @@ namespace TalriRen {namespace HyperV { namespace Computer {
 
             if (isGen2())
             {
-                bool SecureBoot = false;
                 // The cast throws if the property comes back null.
-                SecureBoot = (bool)getVmSettings()["SecureBootEnabled"];
+                bool SecureBoot = (bool)getVmSettings()["SecureBootEnabled"];
                 return SecureBoot;
             }
            
@@ -150,7 +149,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
         {
             if (isGen2())
             {
-                ManagementObject computerSystem = (ManagementObject)ComputerSystem.LateBoundObject;
+                ManagementObject computerSystem = ComputerSystem.LateBoundObject;
                 // ovms is opened and disposed but not used; the change goes through
                 // modifyVirtualSystemSettings.
                 using (ManagementObject ovms = HVWmiUtils.GetVirtualMachineManagementService(this.Host.VirtualizationScope))
@@ -189,7 +188,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                         // The new first entry is the prefix, then the source InstanceID, then a
                         // trailing backslash.
                         bootOrder[0] = placeat + BootSourceID + "\\";
-                        ManagementObject computerSystem = (ManagementObject)ComputerSystem.LateBoundObject;
+                        ManagementObject computerSystem = ComputerSystem.LateBoundObject;
                         using (ManagementObject ovms = HVWmiUtils.GetVirtualMachineManagementService(this.Host.VirtualizationScope))
                         using (ManagementObject settings = HVWmiUtils.GetVirtualMachineSettings(computerSystem))
                         {
@@ -217,7 +216,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
         public VirtualSystemSettingData CurrentVirtualSystemSettingData{
             get{
                 if(m_currentVirtualSystemSettingData == null){
-                    ManagementObject ct = (ManagementObject)ComputerSystem.LateBoundObject;
+                    ManagementObject ct = ComputerSystem.LateBoundObject;
                     ManagementObject msds = null;
 
                     // Follows Msvm_SettingsDefineState from the computer system to its settings;
@@ -257,10 +256,10 @@ namespace TalriRen {namespace HyperV { namespace Computer {
             get{
                 if(m_snapshots == null){
                     m_snapshots = new List<Snapshot>();
-                    ManagementObject ct = (ManagementObject)ComputerSystem.LateBoundObject;
+                    ManagementObject ct = ComputerSystem.LateBoundObject;
                     // Holds every settings object related through Msvm_ElementSettingData, in WMI
                     // enumeration order, which getLatestSnapshot treats as creation order.
-                    foreach(ManagementObject m in ((ManagementObject)ComputerSystem.LateBoundObject).GetRelated(   "Msvm_VirtualSystemSettingData", "Msvm_ElementSettingData", null, null, "SettingData",  "ManagedElement", false, null)){
+                    foreach(ManagementObject m in ComputerSystem.LateBoundObject.GetRelated(   "Msvm_VirtualSystemSettingData", "Msvm_ElementSettingData", null, null, "SettingData",  "ManagedElement", false, null)){
                         m_snapshots.Add(new Snapshot(this, new VirtualSystemSettingData(m)));
                     }
                 }
@@ -274,14 +273,14 @@ namespace TalriRen {namespace HyperV { namespace Computer {
             {
                 if(m_nics == null){
                     m_nics = new List<NIC>();
-                    ManagementObject vsSettins = getVmSettings();
-                    ManagementObjectCollection adapters = vsSettins.GetRelated("Msvm_EmulatedEthernetPortSettingData");
+                    ManagementObject vsSettings = getVmSettings();
+                    ManagementObjectCollection adapters = vsSettings.GetRelated("Msvm_EmulatedEthernetPortSettingData");
                     foreach(ManagementObject adapter in adapters) {
                         // Adds through the NICs property, which returns m_nics now that it is set,
                         // so this does not recurse.
                         NICs.Add(new EmulatedNIC(this,new EmulatedEthernetPortSettingData(adapter),null));
                     }
-                    adapters = vsSettins.GetRelated("Msvm_SyntheticEthernetPortSettingData");
+                    adapters = vsSettings.GetRelated("Msvm_SyntheticEthernetPortSettingData");
                     foreach(ManagementObject adapter in adapters) {
                         NICs.Add(new SyntheticNIC(this,new SyntheticEthernetPortSettingData(adapter),null));
                     }
@@ -295,17 +294,17 @@ namespace TalriRen {namespace HyperV { namespace Computer {
         /// every non-2012 caller depends on that cache.
         /// </summary>
         private ManagementObject getVmSettings() {
-            ManagementObject vsSettins = null;
+            ManagementObject vsSettings = null;
             if (this.Host.OSName.Contains("2012"))
             {
-                ManagementObject cs = (ManagementObject)ComputerSystem.LateBoundObject;
-                vsSettins = HVWmiUtils.GetVirtualMachineSettings(cs);
+                ManagementObject cs = ComputerSystem.LateBoundObject;
+                vsSettings = HVWmiUtils.GetVirtualMachineSettings(cs);
             }
             else
             {
-                vsSettins = (ManagementObject)(((VirtualSystemSettingData)CurrentVirtualSystemSettingData).LateBoundObject);
+                vsSettings = CurrentVirtualSystemSettingData.LateBoundObject;
             }
-            return vsSettins;
+            return vsSettings;
         }
 
 		public List<Processor> Processors
@@ -373,7 +372,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
 
                     if (this.Host.OSName.Contains("2012"))
                     {
-                        ManagementObject cs = (ManagementObject)ComputerSystem.LateBoundObject;
+                        ManagementObject cs = ComputerSystem.LateBoundObject;
                         // vms is opened only to be disposed.
                         using (ManagementObject vms = HVWmiUtils.GetVirtualMachineManagementService(this.Host.VirtualizationScope))
                         using (ManagementObject vsSettings = HVWmiUtils.GetVirtualMachineSettings(cs))
@@ -383,7 +382,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                                 ResourceAllocationSettingData ctrl = new ResourceAllocationSettingData(ctrlPDC);
                                 // ResourceType 6 with the v2 subtype name; hosts without "2012" in
                                 // the name use the older subtype text below.
-                                if (ctrl.ResourceType == 6 && ctrl.ResourceSubType == "Microsoft:Hyper-V:Synthetic SCSI Controller")
+                                if (ctrl.ResourceType == ResourceAllocationSettingData.ResourceType_Defs.SCSI_Controller && ctrl.ResourceSubType == "Microsoft:Hyper-V:Synthetic SCSI Controller")
                                 {
                                     m_scsiControllers.Add(new SCSIController(this, ctrl));
 
@@ -393,12 +392,12 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                     }
                     else
                     {
-                        ManagementObject vsSettings = (ManagementObject)((((VirtualSystemSettingData)CurrentVirtualSystemSettingData).LateBoundObject));
+                        ManagementObject vsSettings = CurrentVirtualSystemSettingData.LateBoundObject;
                         ManagementObjectCollection ctrls = vsSettings.GetRelated("Msvm_ResourceAllocationSettingData");
                         foreach (ManagementObject ctrlPDC in ctrls)
                         {
                             ResourceAllocationSettingData ctrl = new ResourceAllocationSettingData(ctrlPDC);
-                            if(ctrl.ResourceType == 6 && ctrl.ResourceSubType == "Microsoft Synthetic SCSI Controller") {
+                            if(ctrl.ResourceType == ResourceAllocationSettingData.ResourceType_Defs.SCSI_Controller && ctrl.ResourceSubType == "Microsoft Synthetic SCSI Controller") {
                                 m_scsiControllers.Add(new SCSIController(this,ctrl));
                             }
                         }
@@ -415,7 +414,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
 
                     if (this.Host.OSName.Contains("2012"))
                     {
-                        ManagementObject cs = (ManagementObject)ComputerSystem.LateBoundObject;
+                        ManagementObject cs = ComputerSystem.LateBoundObject;
                         using (ManagementObject vms = HVWmiUtils.GetVirtualMachineManagementService(this.Host.VirtualizationScope))
                         using (ManagementObject vsSettings = HVWmiUtils.GetVirtualMachineSettings(cs))
                         {
@@ -424,7 +423,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                                 ResourceAllocationSettingData ctrl = new ResourceAllocationSettingData(ctrlPDC);
                                 // ResourceType 5 is an IDE controller. The subtype text differs
                                 // between the v2 and v1 namespaces.
-                                if (ctrl.ResourceType == 5 && ctrl.ResourceSubType == "Microsoft:Hyper-V:Emulated IDE Controller")
+                                if (ctrl.ResourceType == ResourceAllocationSettingData.ResourceType_Defs.IDE_Controller && ctrl.ResourceSubType == "Microsoft:Hyper-V:Emulated IDE Controller")
                                 {
                                     m_ideControllers.Add(new IDEController(this, ctrl));
                                 }
@@ -433,12 +432,12 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                     }
                     else
                     {
-                        ManagementObject vsSettings = (ManagementObject)((((VirtualSystemSettingData)CurrentVirtualSystemSettingData).LateBoundObject));
+                        ManagementObject vsSettings = CurrentVirtualSystemSettingData.LateBoundObject;
                         ManagementObjectCollection ctrls = vsSettings.GetRelated("Msvm_ResourceAllocationSettingData");
                         foreach (ManagementObject ctrlPDC in ctrls)
                         {
                             ResourceAllocationSettingData ctrl = new ResourceAllocationSettingData(ctrlPDC);
-                            if (ctrl.ResourceType == 5 && ctrl.ResourceSubType == "Microsoft Emulated IDE Controller")
+                            if (ctrl.ResourceType == ResourceAllocationSettingData.ResourceType_Defs.IDE_Controller && ctrl.ResourceSubType == "Microsoft Emulated IDE Controller")
                             {
 
                                 m_ideControllers.Add(new IDEController(this, ctrl));
@@ -459,7 +458,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
 
                     if (this.Host.OSName.Contains("2012"))
                     {
-                        ManagementObject cs = (ManagementObject)ComputerSystem.LateBoundObject;
+                        ManagementObject cs = ComputerSystem.LateBoundObject;
                         using (ManagementObject vms = HVWmiUtils.GetVirtualMachineManagementService(this.Host.VirtualizationScope))
                         using (ManagementObject vsSettings = HVWmiUtils.GetVirtualMachineSettings(cs))
                         {
@@ -496,11 +495,9 @@ namespace TalriRen {namespace HyperV { namespace Computer {
         public string ConfigurationFileLocations{
             get
             {
-                String X;
-                X = Host.ManagementServices.ManagementServiceSettings.DefaultExternalDataRoot;
                 // The path is DefaultExternalDataRoot followed directly by the system Name and
                 // ".xml", with no separator added, so the root needs its own trailing separator.
-                String root = X + ComputerSystem.Name + ".xml";
+                String root = Host.ManagementServices.ManagementServiceSettings.DefaultExternalDataRoot + ComputerSystem.Name + ".xml";
                 return root;
             }
         }
@@ -543,7 +540,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
         /// Edits the cached settings and sends them with the v1 ModifyVirtualSystem call.
         /// </summary>
         public void rename(string newName){
-            ((ManagementObject)CurrentVirtualSystemSettingData.LateBoundObject)["ElementName"] = newName;
+            CurrentVirtualSystemSettingData.LateBoundObject["ElementName"] = newName;
             modifyVirtualSystem();
         }
 
@@ -564,7 +561,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
         }
 
         public void setStaticMemoryMBV1(long amount){
-            ManagementObject settings = (ManagementObject)CurrentVirtualSystemSettingData.LateBoundObject;
+            ManagementObject settings = CurrentVirtualSystemSettingData.LateBoundObject;
 
             // Only the first memory setting is changed.
             foreach(ManagementObject setting in settings.GetRelated("Msvm_MemorySettingData")){
@@ -578,7 +575,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
 
         public void setStaticMemoryMBV2(long amount)
         {
-            ManagementObject cs = (ManagementObject)ComputerSystem.LateBoundObject;
+            ManagementObject cs = ComputerSystem.LateBoundObject;
             using (ManagementObject vms = HVWmiUtils.GetVirtualMachineManagementService(this.Host.VirtualizationScope))
             using (ManagementObject settings = HVWmiUtils.GetVirtualMachineSettings(cs))
             {
@@ -611,7 +608,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
 
         public void setProcessorCountV1(int num)
         {
-            ManagementObject settings = (ManagementObject)CurrentVirtualSystemSettingData.LateBoundObject;
+            ManagementObject settings = CurrentVirtualSystemSettingData.LateBoundObject;
 
             foreach (ManagementObject setting in settings.GetRelated("Msvm_ProcessorSettingData"))
             {
@@ -623,7 +620,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
 
         public void setProcessorCountV2(int num)
         {
-            ManagementObject cs = (ManagementObject)ComputerSystem.LateBoundObject;
+            ManagementObject cs = ComputerSystem.LateBoundObject;
             using (ManagementObject vms = HVWmiUtils.GetVirtualMachineManagementService(this.Host.VirtualizationScope))
             using (ManagementObject settings = HVWmiUtils.GetVirtualMachineSettings(cs))
             {
@@ -666,7 +663,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
 
         public void addNIC2()
         {
-            ManagementObject cs = (ManagementObject)ComputerSystem.LateBoundObject;
+            ManagementObject cs = ComputerSystem.LateBoundObject;
             using (ManagementObject vms = HVWmiUtils.GetVirtualMachineManagementService(this.Host.VirtualizationScope))
             using (ManagementObject settings = HVWmiUtils.GetVirtualMachineSettings(cs))
             using (ManagementObject syntheticAdapter = GetDefaultSyntheticAdapter(this.Host.VirtualizationScope))
@@ -707,7 +704,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                 // As of 12/9/2013 the CreateSnapshot Method on the Vannilla 2012 was broken. the snapshot operation would fail but
                 // still Create an Error.  Workaround change the Snapshot type to SnapshotTypeRecovery = 32768.
 
-            ManagementObject cs = (ManagementObject)ComputerSystem.LateBoundObject;
+            ManagementObject cs = ComputerSystem.LateBoundObject;
             using (ManagementObject oss = HVWmiUtils.GetVirtualMachineSnapshotService(this.Host.VirtualizationScope))
             {
                 //Take the next snapshot
@@ -716,8 +713,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                     // An empty SnapshotSettings string passes no extra settings.
                     inParams["AffectedSystem"] = cs.Path.Path;
                     inParams["SnapshotSettings"] = "";
-                    // Passes the literal value rather than the SnapshotTypeRecovery constant.
-                    inParams["SnapshotType"] =  (UInt16)32768;
+                    inParams["SnapshotType"] =  SnapshotTypeRecovery;
 
                     using (ManagementBaseObject output = oss.InvokeMethod("CreateSnapshot", inParams, null))
                     {
@@ -759,8 +755,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
             //Create the Snapshot and saved it
             ManagementPath resultingSystem;
             ManagementPath job;
-            UInt32 result = new UInt32();
-            result = Host.ManagementServices.VirtualSystemManagementService.CreateVirtualSystemSnapshot(this.ComputerSystem.Path, out job, out resultingSystem);
+            UInt32 result = Host.ManagementServices.VirtualSystemManagementService.CreateVirtualSystemSnapshot(this.ComputerSystem.Path, out job, out resultingSystem);
             // Any code other than Completed is handled as a job to wait for; a Completed result
             // does not reach the job wait.
             if(result != ReturnCode.Completed){
@@ -782,7 +777,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
 
             if (this.Host.OSName.Contains("2012"))
             {
-                ManagementObject cs = (ManagementObject)ComputerSystem.LateBoundObject;
+                ManagementObject cs = ComputerSystem.LateBoundObject;
                 ManagementObject ss = HVWmiUtils.GetLastSnapshot(cs);
                 VirtualSystemSettingData latest = new VirtualSystemSettingData(ss);
                 return latest;
@@ -808,7 +803,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
 
         public void deleteVMSnapshotV2(Snapshot snapshot, bool deleteTree)
         {
-            ManagementObject cs = (ManagementObject)ComputerSystem.LateBoundObject;
+            ManagementObject cs = ComputerSystem.LateBoundObject;
             using (ManagementObject oss = HVWmiUtils.GetVirtualMachineSnapshotService(this.Host.VirtualizationScope))
             using (ManagementBaseObject inParams = oss.GetMethodParameters("DestroySnapshot"))
             {
@@ -861,7 +856,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
             ManagementPath job;
             ManagementPath resultingSystem;
             // Sends the cached current settings as CIM DTD 2.0 text and waits for the job.
-            UInt32 result = this.Host.ManagementServices.VirtualSystemManagementService.ModifyVirtualSystem(this.ComputerSystem.Path,  ((ManagementObject)CurrentVirtualSystemSettingData.LateBoundObject).GetText(TextFormat.CimDtd20),out job,out resultingSystem);
+            UInt32 result = this.Host.ManagementServices.VirtualSystemManagementService.ModifyVirtualSystem(this.ComputerSystem.Path,  CurrentVirtualSystemSettingData.LateBoundObject.GetText(TextFormat.CimDtd20),out job,out resultingSystem);
             if (result == ReturnCode.Completed || result == ReturnCode.Started)
             {
                 Job jobObject = new Job(this.Host);
@@ -1074,12 +1069,12 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                 queryString = string.Format(@"select * from Msvm_ResourcePool where ResourceType = '{0}' and ResourceSubType ='{1}' and OtherResourceType = null", resourceType, resourceSubType);
             }
             ManagementObjectSearcher resourceSetting = new ManagementObjectSearcher(scope, new ObjectQuery(queryString));
-            ManagementObjectCollection vssds = resourceSetting.Get();
+            ManagementObjectCollection resourcePools = resourceSetting.Get();
             // A default is returned only when exactly one pool matches; otherwise the result is
             // null.
-            if (vssds.Count == 1)
+            if (resourcePools.Count == 1)
             {
-                foreach (ManagementObject item in vssds)
+                foreach (ManagementObject item in resourcePools)
                 {
                     ManagementObjectCollection allocationCapabilitiesHostPoolCollection = item.GetRelated("Msvm_AllocationCapabilities");
                     foreach (ManagementObject allocationCapabilitiesHostPool in allocationCapabilitiesHostPoolCollection)
@@ -1089,7 +1084,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                         {
                             // Picks the capability whose ValueRole is Default (0) and loads its
                             // PartComponent as the template.
-                            if (Convert.ToInt16(settingsDefineCapabilities["ValueRole"]) == (UInt16)ValueRange.Default)
+                            if (Convert.ToInt16(settingsDefineCapabilities["ValueRole"]) == (UInt16)ValueRole.Default)
                             {
                                 result = new ManagementObject(scope, new ManagementPath(settingsDefineCapabilities["PartComponent"].ToString()), null);
                                 // The break leaves only the innermost loop, so a later capability
@@ -1125,10 +1120,10 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                 }
             }
             ManagementObjectSearcher resourceSetting = new ManagementObjectSearcher(scope, new ObjectQuery(queryString));
-            ManagementObjectCollection vssds = resourceSetting.Get();
-            if (vssds.Count == 1)
+            ManagementObjectCollection resourcePools = resourceSetting.Get();
+            if (resourcePools.Count == 1)
             {
-                foreach (ManagementObject item in vssds)
+                foreach (ManagementObject item in resourcePools)
                 {
                     ManagementObjectCollection allocationCapabilitiesHostPoolCollection = item.GetRelated("Msvm_AllocationCapabilities");
                     foreach (ManagementObject allocationCapabilitiesHostPool in allocationCapabilitiesHostPoolCollection)
@@ -1136,7 +1131,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                         ManagementObjectCollection settingsDefineCapabilitiesCollection = allocationCapabilitiesHostPool.GetRelationships("Msvm_SettingsDefineCapabilities");
                         foreach (ManagementObject settingsDefineCapabilities in settingsDefineCapabilitiesCollection)
                         {
-                            if (Convert.ToInt16(settingsDefineCapabilities["ValueRole"]) == (UInt16)ValueRange.Default)
+                            if (Convert.ToInt16(settingsDefineCapabilities["ValueRole"]) == (UInt16)ValueRole.Default)
                             {
                                 result = new ManagementObject(scope, new ManagementPath(settingsDefineCapabilities["PartComponent"].ToString()), null);
                                 break;
@@ -1248,7 +1243,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                 int i = 0;
                 foreach (ResourceAllocationSettingData rasd in vmSettings)
                 {
-                    resourceSettings[i++] = ((ManagementObject)rasd.LateBoundObject).GetText(TextFormat.CimDtd20);
+                    resourceSettings[i++] = rasd.LateBoundObject.GetText(TextFormat.CimDtd20);
                 }
             }
             ManagementPath templatePath = templateVM == null ? null : templateVM.Path;
@@ -1346,12 +1341,12 @@ namespace TalriRen {namespace HyperV { namespace Computer {
                 throw new System.Exception("Could not invoke GetVirtualSystemImportSettingData method, return value: " + result);
             }
             // Sets the import options on the object the service returned.
-            importSettingData["GenerateNewId"] = (bool)generateNewID;
+            importSettingData["GenerateNewId"] = generateNewID;
             importSettingData["Name"] = name;
 
             // When copyFiles is true, all three target roots are set to the same directory.
             if(copyFiles){//Need to reset paths for imported VHDs.
-                importSettingData["CreateCopy"] = (bool)true;
+                importSettingData["CreateCopy"] = true;
                 importSettingData["TargetVmDataRoot"] = rootDirectoryToCopy;
                 importSettingData["TargetSnapshotDataRoot"] = rootDirectoryToCopy;
                 importSettingData["TargetVhdDataRoot"] = rootDirectoryToCopy;
@@ -1375,7 +1370,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
         //Server 2008 R2 VID
         public SCSIController addSCSIControllerV1()
         {
-            ManagementObject controllerSetting = GetResourceAllocationsettingDataDefault(this.Host.VirtualizationScope, 6,"Microsoft Synthetic SCSI Controller",null);
+            ManagementObject controllerSetting = GetResourceAllocationsettingDataDefault(this.Host.VirtualizationScope, ResourceAllocationSettingData.ResourceType_Defs.SCSI_Controller,"Microsoft Synthetic SCSI Controller",null);
             ManagementPath controllerPath;
             UInt32 result = addVirtualSystemResource(controllerSetting, out controllerPath);
             // Always returns null, even after the controller is added; callers must reload
@@ -1403,11 +1398,10 @@ namespace TalriRen {namespace HyperV { namespace Computer {
         {
             // Works on a clone, so the shared default object is not changed.
             ManagementObject syntheticDiskDrive = (ManagementObject)GetDefaultSyntheticDiskDrive(this.Host.VirtualizationScope).Clone();
-            Int32 addressOnParent = address;
 
             syntheticDiskDrive["Parent"] = path.ToString();
             // The address is written as a string.
-            syntheticDiskDrive["AddressOnParent"] = addressOnParent.ToString();
+            syntheticDiskDrive["AddressOnParent"] = address.ToString();
             ManagementPath syntheticDiskDrivePath = null;
             UInt32 result = 0;
             if (this.Host.OSName.Contains("2012"))
@@ -1481,8 +1475,8 @@ namespace TalriRen {namespace HyperV { namespace Computer {
             virtualHardDisk["HostResource"] = vhdPathArray;
             ManagementPath virtualHardDiskPath = null;
             UInt32 result = 0;
-            // Callers reach this method only on "2012" hosts, so the else branch is not reached
-            // from the code shown.
+            // Callers in this library reach this method only on "2012" hosts, so the else branch
+            // is not reached from them.
             if (this.Host.OSName.Contains("2012"))
             {
                 result = addResourceSetting(virtualHardDisk, out virtualHardDiskPath);
@@ -1626,8 +1620,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
             String[] vhdPathArray = { vhd };
             virtualHardDisk["Connection"] = vhdPathArray;
             ManagementPath virtualHardDiskPath = null;
-            UInt32 result = 0;
-            result = addVirtualSystemResource(virtualHardDisk, out virtualHardDiskPath);
+            UInt32 result = addVirtualSystemResource(virtualHardDisk, out virtualHardDiskPath);
             ManagementObject vhdResult = new ManagementObject(this.Host.VirtualizationScope, virtualHardDiskPath, null);
             return new VHD(this,new ResourceAllocationSettingData(vhdResult));
         }
@@ -1668,8 +1661,7 @@ namespace TalriRen {namespace HyperV { namespace Computer {
             String[] vhdPathArray = { vhd.Path };
             virtualHardDisk["Connection"] = vhdPathArray;
             ManagementPath virtualHardDiskPath = null;
-            UInt32 result = 0;
-            result = addVirtualSystemResource(virtualHardDisk, out virtualHardDiskPath);
+            UInt32 result = addVirtualSystemResource(virtualHardDisk, out virtualHardDiskPath);
             ManagementObject vhdResult = new ManagementObject(this.Host.VirtualizationScope, virtualHardDiskPath, null);
             return new VHD(this, new ResourceAllocationSettingData(vhdResult));
         }
@@ -1678,10 +1670,10 @@ namespace TalriRen {namespace HyperV { namespace Computer {
         {
             // The disk is removed before its drive, so the drive has nothing attached when it is
             // removed.
-            UInt32 y = removeVirtualSystemResource((ManagementObject)vhd.Settings.LateBoundObject);
-            UInt32 x = removeVirtualSystemResource((ManagementObject)vhd.SyntheticDiskDrive.Settings.LateBoundObject);
+            UInt32 y = removeVirtualSystemResource(vhd.Settings.LateBoundObject);
+            UInt32 x = removeVirtualSystemResource(vhd.SyntheticDiskDrive.Settings.LateBoundObject);
             // True when both removals completed, at once or through their jobs.
-            return (x == 0 || x == ReturnCode.Started) && (y == 0 || y == ReturnCode.Started);
+            return (x == ReturnCode.Completed || x == ReturnCode.Started) && (y == ReturnCode.Completed || y == ReturnCode.Started);
         }
 
         //Forces the TLFS to re-enumerate its PDC lists
